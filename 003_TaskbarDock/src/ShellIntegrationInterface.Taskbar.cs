@@ -1,0 +1,114 @@
+using System;
+using System.Windows.Forms;
+using RenvaVex.Common;
+using Drawing = System.Drawing;
+using TaskbarDock.ShellUtils.TaskbarAPI;
+using TaskbarDock.ShellIntegration.Data;
+using TaskbarDock.ShellIntegration.Data.Interop;
+using TaskbarDock.ShellIntegration.Utils;
+using System.Threading;
+
+namespace TaskbarDock
+{
+    public static partial class ShellIntegrationInterface
+    {
+        public static partial class Taskbar
+        {
+            #region API Window Handles
+            public static IntPtr hwndTaskbar
+            {
+                get
+                {
+                    IntPtr Result = Win32.FindWindow("Shell_TrayWnd", "");
+                    return Result;
+                }
+            }
+            public static IntPtr hwndRebar
+            {
+                get
+                {
+                    IntPtr Parent = hwndTaskbar;
+                    IntPtr Result = Win32.FindWindowEx(Parent, IntPtr.Zero, "ReBarWindow32", "");
+                    return Result;
+                }
+            }
+            public static IntPtr hwndRunningApps
+            {
+                get
+                {
+                    IntPtr Parent = hwndRebar;
+                    IntPtr Result = Win32.FindWindowEx_NoName(Parent, IntPtr.Zero, "MSTaskSwWClass", IntPtr.Zero);
+                    return Result;
+                }
+            }
+            public static IntPtr hwndRunningAppsList
+            {
+                get
+                {
+                    IntPtr Parent = hwndRunningApps;
+                    IntPtr Result = Win32.FindWindowEx_NoName(Parent, IntPtr.Zero, "MSTaskListWClass", IntPtr.Zero);
+                    return Result;
+                }
+            }
+            #endregion
+
+            #region Invokations
+
+            private static MethodInvoker _SettingsChanged;
+            public static event MethodInvoker SettingsChanged;
+
+            private static MethodInvoker _PinnedRemoved;
+            private static MethodInvoker _PinnedAdded;
+            private static MethodInvoker _BinnedRemoved;
+            private static MethodInvoker _BinnedAdded;
+            private static MethodInvoker _BinnedUpdated;
+            private static MethodInvoker _ActiveWindowChanged;
+            private static MethodInvoker _TaskbarItemsChanged;
+
+            private static HotkeyChordLaunchedEventEventHandler _HotkeyChordLaunched;
+            private static HotkeyShowBinEventHandler _HotkeyShowBin;
+
+            private static StatNotifyEventHandler _StatNotifyEvent;
+
+            private static OverlayIconChangedEventHandler _OverlayIconChanged;
+            #endregion
+            
+            static string _RecycleBinLocalizedName;
+
+            #region Properties
+            private static bool _Dragging = false;
+            private static bool _ExternalDragging = false;
+
+            private static IntPtr _PlusIconHandle;
+
+            #endregion
+
+            #region Events
+            private static DockStyle EdgeLast = DockStyle.None;
+            private static TaskbarModeType TaskbarModeLast;
+
+            private static MethodInvoker _MouseoverItemTitleChanged_LeaveDetect;
+            private static MethodInvoker _MouseoverItemTitleChanged_EnterDetect;
+            private static MethodInvoker _BoundsChanged;
+
+            #endregion
+
+            #region Monitor Hotkeys
+            private static TaskbarDock.ShellIntegration.Notifications.WindowMessageNotification _MonitorHotkeys_XLR;
+            private static TaskbarDock.ShellIntegration.Notifications.WindowMessageNotification _MonitorHotkeys_Archive;
+            private static TaskbarDock.ShellIntegration.Notifications.WindowMessageNotification _MonitorHotkeys_Stats;
+            #endregion
+
+            #region Monitor Settings
+            private static MethodInvoker _MonitorTaskbarAPI_SettingsChanged;
+            #endregion
+            #region Monitor Settings
+            private static MethodInvoker _MonitorTaskbarAPI_Bounds;
+            private static MethodInvoker _MonitorTaskbarAPI_ItemDetailsCompleted;
+            private static MethodInvoker _MonitorTaskbarAPI_MouseState;
+            #endregion
+        }
+
+
+    }
+}
