@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using RenvaVex.Common;
 using RenvaVex.Common.Skinning;
-using RenvaVex.Common.GraphicsUtils;
+using static RenvaVex.Common.GraphicsUtils;
 using System.Drawing;
 using System.IO;
 using TaskbarDock;

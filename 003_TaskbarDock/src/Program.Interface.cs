@@ -10,10 +10,8 @@ using System.Threading;
 using System.Linq;
 
 using TaskbarDock;
-using Constants;
-using Constants.Directories;
-using Constants.Interface;
-using Taskbar.PInvoke;
+using TaskbarDock.Constants;
+using static TaskbarDock.Constants.Directories;
 
 using Utils = TaskbarDock.Utils;
 

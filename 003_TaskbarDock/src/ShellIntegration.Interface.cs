@@ -2,15 +2,13 @@ using System;
 using System.Diagnostics;
 using System.Collections.Generic;
 using RenvaVex.Common;
-using RenvaVex.Common.GraphicsUtils;
+using static RenvaVex.Common.GraphicsUtils;
 using System.Windows.Forms;
 using System.IO;
 using System.Drawing;
 using System.Drawing.Imaging;
 using TaskbarDock.ShellIntegration;
 using TaskbarDock.API;
-using TaskbarDockUtils;
-using TaskbarDockConstants;
 using TaskbarDockUI.Controls;
 using System.Diagnostics.CodeAnalysis;
 using FlyoutBubbleWrapper = TaskbarDockUI.Controls.FlyoutBubbleWrapper;
@@ -66,10 +64,10 @@ namespace TaskbarDock
             private bool _PopupOpacitySmoothingActive;
             private Timer _PopupOpacitySmoothingTimer;
 
-            public event ItemChangedHandler PopupInitalize;
-            public event ItemChangedHandler PopupUninitalize;
-            public event ItemChangedHandler PopupOpacityChanged;
-            public event ItemChangedHandler PopupLocationChanged;
+            public event ItemChangedHandler PopupInitalize { add { am += value; } remove { am -= value; } }
+            public event ItemChangedHandler PopupUninitalize { add { an += value; } remove { an -= value; } }
+            public event ItemChangedHandler PopupOpacityChanged { add { ao += value; } remove { ao -= value; } }
+            public event ItemChangedHandler PopupLocationChanged { add { ap += value; } remove { ap -= value; } }
 
             private List<IFlyout> AllPopups;
             private List<IFlyout> AllActivePopups;
@@ -83,10 +81,6 @@ namespace TaskbarDock
             private Rectangle _SettingsPanelParentBounds;
             private double _SettingsPanelOpacity;
 
-            public event ItemChangedHandler SettingsPanelInitalize;
-            public event ItemChangedHandler SettingsPanelUninitalize;
-            public event ItemChangedHandler SettingsPanelOpacityChanged;
-            public event ItemChangedHandler SettingsPanelLocationChanged;
 
             public IFlyout SettingsFlyout;
             private bool _IsPressed;
@@ -137,8 +131,6 @@ namespace TaskbarDock
             #endregion
 
             public event ItemChangedHandler Added;
-            public event ItemChangedHandler BoundsChanged;
-            public event ItemChangedHandler ExactBoundsChanged;
             public event ItemChangedHandler Pressed;
             public event ItemChangedHandler Released;
             public event ItemChangedHandler HandleInput;
@@ -189,7 +181,7 @@ namespace TaskbarDock
                     _Bounds = value;
                     bool ScrolledOffScreen = IsScrolledOffScreenCurrent;
                     if (ScrolledOffScreen && !IsScrolledOffScreen) IsScrolledOffScreen = ScrolledOffScreen;
-                    if (BoundsChanged != null) BoundsChanged(this);
+                    if (ay != null) ay(this);
                     if (!ScrolledOffScreen && IsScrolledOffScreen) IsScrolledOffScreen = ScrolledOffScreen;
                 }
             }
@@ -205,7 +197,7 @@ namespace TaskbarDock
                 {
                     if (_ExactBounds == value) return;
                     _ExactBounds = value;
-                    if (ExactBoundsChanged != null) ExactBoundsChanged(this);
+                    if (az != null) az(this);
                 }
             }
 
@@ -446,7 +438,7 @@ namespace TaskbarDock
                 foreach (FlyoutBubbleWrapper Wrapper in AllActivePopupsGlass)
                     Wrapper.UnlockUpdating();
 
-                if (LocationChanged && PopupLocationChanged != null) PopupLocationChanged(this);
+                if (LocationChanged && ap != null) ap(this);
             }
 
             private void UpdatePopupLocations()
@@ -466,7 +458,7 @@ namespace TaskbarDock
                 foreach (FlyoutBubbleWrapper Wrapper in AllActivePopupsGlass)
                     Wrapper.UnlockUpdating();
 
-                if (LocationChanged && PopupLocationChanged != null) PopupLocationChanged(this);
+                if (LocationChanged && ap != null) ap(this);
             }
             #endregion
         }

@@ -149,7 +149,7 @@ namespace TaskbarDock
                 Created += (e) => { IsReadyChanged += new MethodInvoker(TaskbarItem_IsReadyChanged); };
                 Removed += (e) => { IsReadyChanged -= new MethodInvoker(TaskbarItem_IsReadyChanged); };
 
-                if (Created != null) Created(this);
+                if (ax != null) ax(this);
             }
 
             #region "Main"
@@ -165,19 +165,19 @@ namespace TaskbarDock
             {
                 if (OpenWindowHandles.Contains(hwndOverlayIconChanged))
                 {
-                    if (UpdateOverlayIcon(hwndOverlayIconChanged)) if (OverlayIconChanged != null) OverlayIconChanged(this);
+                    if (UpdateOverlayIcon(hwndOverlayIconChanged)) if (bo != null) bo(this);
                 }
             }
 
             void Taskbar_StatNotifyEvent(int EventType, int EventSubType)
             {
-                if (StatNotifyEvent != null) StatNotifyEvent(EventType, EventSubType);
+                if (br != null) br(EventType, EventSubType);
             }
 
             void Taskbar_HotkeyChordLaunched(string TaskbarIconTitle, int BinIconIndex)
             {
                 if (TaskbarIconTitle != Title) return;
-                if (HotkeyChordLaunched != null) HotkeyChordLaunched(TaskbarIconTitle, BinIconIndex);
+                if (bq != null) bq(TaskbarIconTitle, BinIconIndex);
             }
 
             void Taskbar_HotkeyShowBin(string TaskbarIconTitle)

@@ -5,16 +5,13 @@ using System.Windows.Forms;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using RenvaVex.Common;
-using TaskbarDock.Helpers;
 using System.Diagnostics;
 using TaskbarDock.API;
 using System.Xml.XPath;
 using System.Diagnostics.CodeAnalysis;
-using TaskbarDock.XmlConfigurationNET;
-using TaskbarDock.ShellIntegration.Data;
-using TaskbarDock.ShellIntegration.Data.Interop;
+using static TaskbarDock.ShellIntegration.Data;
+using static TaskbarDock.ShellIntegration.Data.Interop;
 using TaskbarDock.ShellIntegration;
-using TaskbarDock.ShellIntegration.Utils;
 using System.Timers;
 
 namespace TaskbarDock

@@ -1,4 +1,3 @@
-using TaskbarDockInterface;
 
 using RenvaVex.Common;
 
@@ -83,7 +82,8 @@ namespace TaskbarDock
 
       public enum TaskbarModeType
       {
-        CombineAlways = 0, DontCombine = 1
+        CombineAlways = 0, DontCombine = 1,
+        Normal = CombineAlways, SingleRow = CombineAlways, OneLevelWithProgress = CombineAlways
       }
 
       public static TaskbarModeType TaskbarMode { get { return TaskbarModeLast; } }

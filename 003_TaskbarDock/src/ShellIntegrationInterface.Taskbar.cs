@@ -2,10 +2,8 @@ using System;
 using System.Windows.Forms;
 using RenvaVex.Common;
 using Drawing = System.Drawing;
-using TaskbarDock.ShellUtils.TaskbarAPI;
-using TaskbarDock.ShellIntegration.Data;
-using TaskbarDock.ShellIntegration.Data.Interop;
-using TaskbarDock.ShellIntegration.Utils;
+using static TaskbarDock.ShellIntegration.Data;
+using static TaskbarDock.ShellIntegration.Data.Interop;
 using System.Threading;
 
 namespace TaskbarDock

@@ -10,10 +10,10 @@ namespace TaskbarDock {
 	using System.Drawing;
 	using System.Threading;
 	using Microsoft.Win32;
-	using RenvaVex.Common.GraphicsUtils;
-	using RenvaVex.Common.Tasking;
+	using static RenvaVex.Common.GraphicsUtils;
 	using TaskbarDock.ShellUtils;
-	using TaskbarDock.UI.Controls;
+	using RequestMessages = TaskbarDock.ShellIntegration.RequestMessages;
+	using TaskbarDockUI.Controls;
 
 	public static partial class ShellIntegrationInterface {
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using TaskbarDock.API;
-using TaskbarDock.ShellIntegrationInterface;
+using static TaskbarDock.ShellIntegrationInterface;
 using System.IO;
 using System.Reflection;
 using System.Threading;

@@ -1,7 +1,7 @@
 using System;
 using System.Text;
 using RenvaVex.Common;
-using RenvaVex.Common.Win32;
+using static RenvaVex.Common.Win32;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using System.Windows.Forms;

@@ -489,6 +489,7 @@ namespace TaskbarDock
             QuickTimer.Start();
         }
 
+        [System.Runtime.CompilerServices.OverloadResolutionPriority(1)]
         public static void QuickTimer(int Delay, System.Action QuickMethod)
         {
             System.Windows.Forms.Timer QuickTimer = new System.Windows.Forms.Timer();

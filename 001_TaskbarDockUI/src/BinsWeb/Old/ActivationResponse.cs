@@ -49,7 +49,7 @@ namespace BinsWeb.Old
             _ResultCode = -1;
         }
 
-        public ActivationResponse(ActivationErrorTypes ErrorCode)
+        public ActivationResponse(TaskbarDockUI.Services.Activation.SerialNumberEntry.ActivationErrorTypes ErrorCode)
         {
             _ResultCode = (int)ErrorCode;
         }

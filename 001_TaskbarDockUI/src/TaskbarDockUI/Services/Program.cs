@@ -9,6 +9,7 @@ using System.Drawing;
 using TaskbarDock.Constants;
 using NativeInterop = RenvaVex.Common.Win32;
 using Timer = System.Windows.Forms.Timer;
+using Keys = System.Windows.Forms.Keys;
 using TaskbarDockUI.Services.Activation;
 using TaskbarDockUI.Controls;
 
@@ -339,40 +340,7 @@ namespace TaskbarDockUI.Services
                                 if (NativeInterop.FindWindow("Shell_TrayWnd", "") == IntPtr.Zero)
                                 {
 
-                                    // An off-screen 10x10 window that is never activated gives
-                                    // this thread a visible window while it waits for the shell;
-                                    // it is closed once injection has happened.
-                                    var wnd = new DragExtender();
-                                    wnd.WindowStartupLocation = System.Windows.WindowStartupLocation.Manual;
-                                    wnd.Left = -10000;
-                                    wnd.Top = -10000;
-                                    wnd.Width = 10;
-                                    wnd.Height = 10;
-                                    wnd.ShowActivated = false;
-                                    wnd.Visibility = System.Windows.Visibility.Visible;
-                                    var injecttimer = new Timer();
-                                    injecttimer.Interval = 10;
-                                    injecttimer.Tick += delegate(object a, EventArgs b)
-                                    {
-
-                                            // explorer not ready yet; do a cheap test to see if it is or not, then if not, delay the injection
-                                            if (NativeInterop.FindWindow("Shell_TrayWnd", "") == IntPtr.Zero) return; // not yet..
-                                            if (!NativeInterop.IsWindowVisible(NativeInterop.FindWindow("Shell_TrayWnd", ""))) return; // not fully loaded yet..
-                                            // Third test: a Shell_TrayWnd with no GW_CHILD (5)
-                                            // window yet has not built its contents, so injecting
-                                            // now would be too early; the timer keeps polling
-                                            // every 10 ms until a child exists.
-                                            if (NativeInterop.GetWindow(NativeInterop.FindWindow("Shell_TrayWnd", ""), 5) == IntPtr.Zero) return;
-                                                // Stop the timer before the slow injection call so
-                                                // that a later tick cannot start a second injection
-                                                // while this one runs.
-                                                injecttimer.Stop();
-                                                Installation.LoadDllInExplorerViaHook(false);
-                                                wnd.Close();
-                                                StartElevatedHooks();
-                                    
-                                    };
-                                    injecttimer.Start();
+                                    WaitForShellThenInject();
                                 }
                                 else
                                 {
@@ -545,6 +513,48 @@ namespace TaskbarDockUI.Services
                 if (Installation.CreateStartMenuLink()) TaskbarDock.Settings.StartMenuEntryCreated = true;
         }
         static DateTime lastinteraction = DateTime.MinValue;
+
+        /// <summary>
+        /// Names the WPF DragExtender, so it stays out of MainReal: Mono rejects a whole method that
+        /// names a WPF type, even in a branch not taken.
+        /// </summary>
+        private static void WaitForShellThenInject()
+        {
+            // An off-screen 10x10 window that is never activated gives
+            // this thread a visible window while it waits for the shell;
+            // it is closed once injection has happened.
+            var wnd = new DragExtender();
+            wnd.WindowStartupLocation = System.Windows.WindowStartupLocation.Manual;
+            wnd.Left = -10000;
+            wnd.Top = -10000;
+            wnd.Width = 10;
+            wnd.Height = 10;
+            wnd.ShowActivated = false;
+            wnd.Visibility = System.Windows.Visibility.Visible;
+            var injecttimer = new Timer();
+            injecttimer.Interval = 10;
+            injecttimer.Tick += delegate(object a, EventArgs b)
+            {
+
+                    // explorer not ready yet; do a cheap test to see if it is or not, then if not, delay the injection
+                    if (NativeInterop.FindWindow("Shell_TrayWnd", "") == IntPtr.Zero) return; // not yet..
+                    if (!NativeInterop.IsWindowVisible(NativeInterop.FindWindow("Shell_TrayWnd", ""))) return; // not fully loaded yet..
+                    // Third test: a Shell_TrayWnd with no GW_CHILD (5)
+                    // window yet has not built its contents, so injecting
+                    // now would be too early; the timer keeps polling
+                    // every 10 ms until a child exists.
+                    if (NativeInterop.GetWindow(NativeInterop.FindWindow("Shell_TrayWnd", ""), 5) == IntPtr.Zero) return;
+                        // Stop the timer before the slow injection call so
+                        // that a later tick cannot start a second injection
+                        // while this one runs.
+                        injecttimer.Stop();
+                        Installation.LoadDllInExplorerViaHook(false);
+                        wnd.Close();
+                        StartElevatedHooks();
+            
+            };
+            injecttimer.Start();
+        }
 
         // only starts hook server for now, not the injecting client subprocesses, as we'd have to get CreateProcessWithLogonW which does
         // command line inputs and working directories.

@@ -3,7 +3,7 @@ using System.Windows.Forms;
 using System.Globalization;
 using TaskbarDock;
 using RenvaVex.Common;
-using TaskbarDock.ShellIntegrationInterface;
+using static TaskbarDock.ShellIntegrationInterface;
 
 namespace TaskbarDockUI.Services
 {

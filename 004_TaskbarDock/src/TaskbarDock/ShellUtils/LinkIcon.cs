@@ -11,7 +11,6 @@ using System.Drawing;
 using System.IO;
 using System.Xml.Serialization;
 using TaskbarDock.ShellUtils;
-using TaskbarDockConstants;
 
 namespace TaskbarDock.ShellUtils
 {

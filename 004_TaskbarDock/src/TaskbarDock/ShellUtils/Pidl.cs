@@ -15,7 +15,7 @@ using System.Xml;
 using System.Text;
 using System.Windows.Forms;
 using TaskbarDock;
-using RenvaVex.Common.Win32;
+using static RenvaVex.Common.Win32;
 using RenvaVex.Common;
 
 namespace TaskbarDock.ShellUtils

@@ -11,7 +11,6 @@ using System.Xml.Serialization;
 using Microsoft.Win32;
 using System.Drawing;
 using System.Drawing.Imaging;
-using RenvaVex.Common.Win32;
 using RenvaVex.Common;
 
 namespace TaskbarDock.ShellUtils

@@ -170,7 +170,7 @@ namespace TaskbarDockUI.Services.Activation {
                         string SignedString = "";
                         SignedString += Flags;
                         SignedString += WinTrust.MachineSID.ToUpper().Trim();
-                        return BinsWeb.Encryption.VerifyData(TaskbarDockUI.Services.Keys.Activation_PublicKey, SignedString, VerificationSignature);
+                        return BinsWeb.Encryption.VerifyData(TaskbarDockUI.Services.Activation.Keys.Activation_PublicKey, SignedString, VerificationSignature);
                     }
                 }
             } catch (Exception ex) {

@@ -9,7 +9,7 @@ using System.Net.Cache;
 using System.Threading;
 using System.Diagnostics;
 using TaskbarDock;
-using TaskbarDock.UI.Controls;
+using TaskbarDockUI.Controls;
 
 namespace TaskbarDockUI.Services.Activation
 {
@@ -159,7 +159,7 @@ namespace TaskbarDockUI.Services.Activation
 			InitializeComponent();
 
 			MuteWebBrowser();
-			SerialNumberBox.Text = TaskbarDock.TaskbarDock.Settings.SerialNumber;
+			SerialNumberBox.Text = TaskbarDock.Settings.SerialNumber;
 
 			this.FixSerialNumerField();
 
@@ -263,7 +263,7 @@ namespace TaskbarDockUI.Services.Activation
 				{
 					if (Activation.GivingUserSpecialTreatment) Activation.UpdateIsReady(); // Clears cache
 
-					TaskbarDock.TaskbarDock.Error.Log("Problem completing activation");
+					TaskbarDock.Error.Log("Problem completing activation");
 					MessageBox.Show(
 						"Unlocking was successful, but there was a problem completing the process. Please try again. \n\n" + CannedMsg_ContactSupport,
 						"Bins",
@@ -363,7 +363,7 @@ namespace TaskbarDockUI.Services.Activation
 			GoBackBtn.Enabled = true;
 			if (ActData == null)
 			{
-				TaskbarDock.TaskbarDock.Settings.SerialNumber = SerialNumberBox.Text;
+				TaskbarDock.Settings.SerialNumber = SerialNumberBox.Text;
 				CompleteOfflineActivation ofa = new CompleteOfflineActivation(GetActivationVerificationURL(SN, "ui"));
 				if (ofa.ShowDialog(this) == DialogResult.OK)
 				{
@@ -373,7 +373,7 @@ namespace TaskbarDockUI.Services.Activation
 						MessageBoxButtons.OK,
 						MessageBoxIcon.Information);
 
-					TaskbarDock.TaskbarDock.Settings.SerialNumber = SerialNumberBox.Text; // we already know this is the correct S/N
+					TaskbarDock.Settings.SerialNumber = SerialNumberBox.Text; // we already know this is the correct S/N
 					this.DialogResult = DialogResult.OK;
 					this.Close();
 				}
@@ -388,7 +388,7 @@ namespace TaskbarDockUI.Services.Activation
 				MessageBoxButtons.OK,
 				MessageBoxIcon.Information);
 
-			TaskbarDock.TaskbarDock.Settings.SerialNumber = SerialNumberBox.Text; // we already know this is the correct S/N
+			TaskbarDock.Settings.SerialNumber = SerialNumberBox.Text; // we already know this is the correct S/N
 			this.DialogResult = DialogResult.OK;
 			this.Close();
 		}
@@ -399,7 +399,7 @@ namespace TaskbarDockUI.Services.Activation
 			{
 				if (!Activation.VerifyVerificationCode(ActData.ResultLicenseData))
 				{
-					TaskbarDock.TaskbarDock.Error.Log("Unlock code not valid: " + ActData.ResultLicenseData);
+					TaskbarDock.Error.Log("Unlock code not valid: " + ActData.ResultLicenseData);
 					ActData.ResultCode = (int)ActivationErrorTypes.GenericFailure;
 					ActData.ResultMessage = TaskbarDockUI.Services.Activation.SerialNumberEntry.CannedMsg_ProblemWithRequest + "\n\n" + CannedMsg_ContactSupport;
 				}
@@ -434,7 +434,7 @@ namespace TaskbarDockUI.Services.Activation
 				{
 					if (Activation.GivingUserSpecialTreatment) Activation.UpdateIsReady(); // Clears cache
 
-					TaskbarDock.TaskbarDock.Error.Log("Problem completing activation");
+					TaskbarDock.Error.Log("Problem completing activation");
 					MessageBox.Show(
 						"Unlocking was successful, but there was a problem completing the process. Please try again. \n\n" + CannedMsg_ContactSupport,
 						"Bins",
@@ -471,7 +471,7 @@ namespace TaskbarDockUI.Services.Activation
 
 		private string GetActivationVerificationURL(string SN, string Mode)
 		{
-			string URL = "http://activation.vendor.example/activation/IsUnlockCodeOK.aspx?sn=" + TaskbarDock.Utils.UrlEncode(BinsWeb.Encryption.EncryptDES(SN, Keys.Activation_PublicSymetricalEncryptionKey_FirstPass)) + "&sid=" + TaskbarDock.Utils.UrlEncode((BinsWeb.Encryption.EncryptDES(TaskbarDock.WinTrust.MachineSID, Keys.Activation_PublicSymetricalEncryptionKey_FirstPass)));
+			string URL = "http://activation.vendor.example/activation/IsUnlockCodeOK.aspx?sn=" + TaskbarDock.Utils.UrlEncode(BinsWeb.Encryption.EncryptDES(SN, Keys.Activation_PublicSymetricalEncryptionKey_FirstPass)) + "&sid=" + TaskbarDock.Utils.UrlEncode((BinsWeb.Encryption.EncryptDES(WinTrust.MachineSID, Keys.Activation_PublicSymetricalEncryptionKey_FirstPass)));
 			if (Mode != "") URL += "&mode=" + Mode;
 			return URL;
 		}
@@ -484,7 +484,7 @@ namespace TaskbarDockUI.Services.Activation
             {
                 System.Windows.Forms.MethodInvoker miNavigate = null;
                 string VerificationUrl = GetActivationVerificationURL(SN, "xmlhtml");
-                TaskbarDock.TaskbarDock.Error.Log("Attempting Unlock (HTMLXML): " + VerificationUrl);
+                TaskbarDock.Error.Log("Attempting Unlock (HTMLXML): " + VerificationUrl);
 
                 this.Invoke(new MethodInvoker(delegate() { webBrowser1.Navigate(VerificationUrl); }));
                 string PageContents = null;
@@ -518,7 +518,7 @@ namespace TaskbarDockUI.Services.Activation
             }
             catch (Exception k)
             {
-                TaskbarDock.TaskbarDock.Error.Log("TryUnlock_WebPage", k);
+                TaskbarDock.Error.Log("TryUnlock_WebPage", k);
                 return null;
             }
 		}
@@ -532,7 +532,7 @@ namespace TaskbarDockUI.Services.Activation
 			for (int iAttempt = 1; iAttempt <= 2; iAttempt++)
 			{
 				string VerificationUrl = GetActivationVerificationURL(SN, "xml");
-				TaskbarDock.TaskbarDock.Error.Log("Attempting Unlock (XML): " + VerificationUrl);
+				TaskbarDock.Error.Log("Attempting Unlock (XML): " + VerificationUrl);
 				try
 				{
 					System.Net.HttpWebRequest request = (HttpWebRequest)WebRequest.CreateDefault(new Uri(VerificationUrl));
@@ -567,7 +567,7 @@ namespace TaskbarDockUI.Services.Activation
 									}
 									catch (Exception k)
 									{
-										TaskbarDock.TaskbarDock.Error.Log("TryUnlock_HttpRequest", k);
+										TaskbarDock.Error.Log("TryUnlock_HttpRequest", k);
 									}
 								}
 							}
@@ -576,7 +576,7 @@ namespace TaskbarDockUI.Services.Activation
 				}
 				catch (Exception k)
 				{
-					TaskbarDock.TaskbarDock.Error.Log("TryUnlock_HttpRequest", k);
+					TaskbarDock.Error.Log("TryUnlock_HttpRequest", k);
 				}
 
 				if (ActData != null) break;

@@ -5,7 +5,7 @@ using TaskbarDock;
 
 using System.Windows.Forms;
 
-using TaskbarDock.ShellIntegrationInterface;
+using static TaskbarDock.ShellIntegrationInterface;
 using System.Drawing;
 
 using RenvaVex.Common;

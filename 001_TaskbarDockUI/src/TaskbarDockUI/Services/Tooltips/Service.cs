@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using TaskbarDock.ShellIntegrationInterface;
+using static TaskbarDock.ShellIntegrationInterface;
 using System.Windows.Forms;
 
 namespace TaskbarDockUI.Services.Tooltips

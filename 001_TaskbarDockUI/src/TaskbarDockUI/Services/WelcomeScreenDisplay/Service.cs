@@ -5,7 +5,7 @@ namespace TaskbarDockUI.Services.WelcomeScreenDisplay {
                 TaskbarDock.ShellIntegrationInterface.ConnectionEstablished += delegate {
                     TaskbarDock.Utils.QuickTimer(100, delegate {
                         // run our process after a small delay - we don't want the Welcome Screen showing while we're animating in or anything...
-                        try { System.Diagnostics.Process.Start(TaskbarDockUI.Program.SettingsExe, "/welcome"); } catch { }
+                        try { System.Diagnostics.Process.Start(TaskbarDockUI.Services.Program.SettingsExe, "/welcome"); } catch { }
                     });
                 };
             }

@@ -7,7 +7,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using TaskbarDockConstants;
 
 namespace RenvaVex.Common.Skinning
 {

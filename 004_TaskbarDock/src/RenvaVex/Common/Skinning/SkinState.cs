@@ -1,9 +1,5 @@
 using System.Drawing.Drawing2D;
 using RenvaVex.Common;
-using RenvaVex.Common.Config;
-using RenvaVex.Common.Extensions;
-using RenvaVex.Common.Processes;
-using RenvaVex.Common.Themes;
 using TaskbarDock;
 using System.Windows;
 

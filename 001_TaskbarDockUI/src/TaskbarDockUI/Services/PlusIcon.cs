@@ -1,0 +1,9 @@
+using System;
+
+namespace TaskbarDockUI.Services
+{
+    public static class PlusIcon
+    {
+        public static void Create() { throw new NotImplementedException("issue 5"); }
+    }
+}

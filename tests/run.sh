@@ -1,0 +1,17 @@
+#!/usr/bin/env bash
+# Builds everything and runs all tests under Mono on a virtual X display.
+# Prints "N passed, N failed" last; exits non-zero when the build or a test fails.
+set -uo pipefail
+cd "$(dirname "$0")/.."
+dotnet build tests/TaskbarDockUI.Tests.csproj -c Release -nologo -v q || exit 1
+runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
+export MONO_IOMAP=all
+# Settings, registry and data folders of the run go to a fresh home, not the user's.
+export HOME=$(mktemp -d)
+xvfb-run -a mono "$runner" tests/bin/Release/net48/TaskbarDockUI.Tests.dll -noshadow -parallel none | tee /tmp/xunit.out
+rc=${PIPESTATUS[0]}
+total=$(grep -oE 'Total: [0-9]+' /tmp/xunit.out | tail -1 | grep -oE '[0-9]+')
+failed=$(grep -oE 'Failed: [0-9]+' /tmp/xunit.out | tail -1 | grep -oE '[0-9]+')
+errors=$(grep -oE 'Errors: [0-9]+' /tmp/xunit.out | tail -1 | grep -oE '[0-9]+')
+echo "$(( ${total:-0} - ${failed:-0} )) passed, $(( ${failed:-0} + ${errors:-0} )) failed"
+[ "$rc" -eq 0 ] && [ "${total:-0}" -gt 0 ]
