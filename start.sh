@@ -1,15 +1,30 @@
 #!/usr/bin/env bash
-# Starts the service exe under Mono with what it needs; arguments are passed on to the exe.
+# Starts the service exe under Mono with the Windows host stand-ins of stubs/: Xvfb when there is no
+# DISPLAY, the stand-in taskbar with the sample buttons, then the exe; arguments are passed on.
 set -u
 cd "$(dirname "$0")"
+top=$PWD
 exe=001_TaskbarDockUI/bin/Release/net48/TaskbarDockUI.exe
-[ -f "$exe" ] || dotnet build 001_TaskbarDockUI/TaskbarDockUI.csproj -c Release -nologo -v q || exit 1
+if [ ! -f "$exe" ] || [ ! -f stubs/lib/explorer ]; then
+  dotnet build 001_TaskbarDockUI/TaskbarDockUI.csproj -c Release -nologo -v q || exit 1
+  bash stubs/build.sh || exit 1
+fi
+pids=()
+trap 'kill "${pids[@]}" 2>/dev/null' EXIT
 if [ -z "${DISPLAY:-}" ]; then
-  Xvfb :57 -screen 0 1280x800x24 >/dev/null 2>&1 &
-  xvfb_pid=$!
-  trap 'kill $xvfb_pid' EXIT
+  Xvfb :57 -screen 0 1280x800x24 >/dev/null 2>&1 & pids+=($!)
   export DISPLAY=:57
   sleep 1
 fi
-export MONO_IOMAP=all
+# The taskbar's pinned links live where Mono puts the roaming application data.
+pinned="${XDG_CONFIG_HOME:-$HOME/.config}/Microsoft/Internet Explorer/Quick Launch/User Pinned/TaskBar"
+mkdir -p "$pinned"
+cp -n stubs/explorer/sample/*.lnk "$pinned/"
+run=$(mktemp -d)
+sed "s|PINNED|$pinned|" stubs/explorer/sample/buttons.txt > "$run/buttons.txt"
+export LD_LIBRARY_PATH=$top/stubs/lib MONO_CONFIG=$top/stubs/win32/mono-config MONO_IOMAP=all
+if ! pgrep -f "$top/stubs/lib/explorer" >/dev/null; then
+  "$top/stubs/lib/explorer" "$run/buttons.txt" & pids+=($!)
+  sleep 0.5
+fi
 mono "$exe" "$@"

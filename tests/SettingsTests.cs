@@ -10,6 +10,8 @@ public class SettingsTests
     [Fact]
     public void SettingsStorageRoundTripsThroughItsFile()
     {
+        // The program makes the folder before it opens settings (ShellIntegrationInterface).
+        System.IO.Directory.CreateDirectory(TaskbarDock.Constants.Directories.SettingsFolders.TaskbarPinnedAppSettings);
         SettingsStorage Store = SettingsStorage.OpenSettings("RoundTrip" + Guid.NewGuid().ToString("N"));
         Store.Set("Count", 5);
         Store.Set("Name", "bin");
@@ -23,7 +25,8 @@ public class SettingsTests
     [Fact]
     public void UsageDataRoundTripsThroughItsSavedString()
     {
-        UsageData Data = new UsageData { Date = "1/1/2000", GUID = "guid", NBins = 3, NBinClicks = 4, NAeroPeekClicks = 5, TMouseInBin = 6 };
+        TaskbarDock.Settings.InstallKey = "guid";
+        UsageData Data = new UsageData { Date = "1/1/2000", NBins = 3, NBinClicks = 4, NAeroPeekClicks = 5, TMouseInBin = 6 };
         string Saved = BinsWeb.Encryption.DecryptDES(Data.ToString(false), Keys.Activation_PublicSymetricalEncryptionKey_FirstPass);
         UsageData Back = new UsageData(Saved);
         Assert.Equal("guid", Back.GUID);

@@ -4,8 +4,10 @@
 set -uo pipefail
 cd "$(dirname "$0")/.."
 dotnet build tests/TaskbarDockUI.Tests.csproj -c Release -nologo -v q || exit 1
+bash stubs/build.sh || exit 1
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
-export MONO_IOMAP=all
+# The Windows host stand-ins (stubs/) take the place of the Windows DLLs.
+export MONO_IOMAP=all LD_LIBRARY_PATH=$PWD/stubs/lib MONO_CONFIG=$PWD/stubs/win32/mono-config
 # Settings, registry and data folders of the run go to a fresh home, not the user's.
 export HOME=$(mktemp -d)
 xvfb-run -a mono "$runner" tests/bin/Release/net48/TaskbarDockUI.Tests.dll -noshadow -parallel none | tee /tmp/xunit.out
