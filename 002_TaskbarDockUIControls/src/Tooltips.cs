@@ -1,9 +1,11 @@
-using System;
-
 namespace TaskbarDockUI.Controls
 {
     public static class Tooltips
     {
-        public static void Startup() { throw new NotImplementedException("issue 5"); }
+        /// <summary>
+        /// Labels are decided item by item by the tooltips service as the taskbar changes, so
+        /// there is nothing to prepare ahead of them.
+        /// </summary>
+        public static void Startup() { }
     }
 }

@@ -69,10 +69,10 @@ namespace TaskbarDock
             public event ItemChangedHandler PopupOpacityChanged { add { ao += value; } remove { ao -= value; } }
             public event ItemChangedHandler PopupLocationChanged { add { ap += value; } remove { ap -= value; } }
 
-            private List<IFlyout> AllPopups;
-            private List<IFlyout> AllActivePopups;
+            private List<IFlyout> AllPopups = new List<IFlyout>();
+            private List<IFlyout> AllActivePopups = new List<IFlyout>();
             public static event MethodInvoker GlobalAnyFlyoutsActiveChanged;
-            private Dictionary<IFlyout, TaskbarDockUI.Controls.GlassPopup> FlyoutGlassContainers;
+            private Dictionary<IFlyout, TaskbarDockUI.Controls.GlassPopup> FlyoutGlassContainers = new Dictionary<IFlyout, TaskbarDockUI.Controls.GlassPopup>();
 
             private bool PopupsActive;
             private bool ExtendedDragCatcherShowing;
@@ -111,7 +111,7 @@ namespace TaskbarDock
             private int _IsPinnedTrackingEnabled;
             private TaskbarLink _PinnedLink;
 
-            private List<ITaskbarLink> _BinnedLinks;
+            private List<ITaskbarLink> _BinnedLinks = new List<ITaskbarLink>();
 
             private bool _JumpListOverrideEnabled;
             #endregion
@@ -125,9 +125,9 @@ namespace TaskbarDock
 
             #region Overlay Icons
             bool OverlayIconActive;
-            private Dictionary<IntPtr, Bitmap> OverlayIconsByWindowHandle;
-            private Dictionary<IntPtr, string> OverlayIconsWindowHandleToLinkPath;
-            private Dictionary<string, List<IntPtr>> OverlayIconsLinkPathToWindowHandles;
+            private Dictionary<IntPtr, Bitmap> OverlayIconsByWindowHandle = new Dictionary<IntPtr, Bitmap>();
+            private Dictionary<IntPtr, string> OverlayIconsWindowHandleToLinkPath = new Dictionary<IntPtr, string>();
+            private Dictionary<string, List<IntPtr>> OverlayIconsLinkPathToWindowHandles = new Dictionary<string, List<IntPtr>>();
             #endregion
 
             public event ItemChangedHandler Added;
