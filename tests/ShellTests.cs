@@ -1,0 +1,58 @@
+using System;
+using System.IO;
+using System.Linq;
+using RenvaVex.Common;
+using TaskbarDock;
+using TaskbarDockUI.Services;
+using TaskbarDockUI.Services.Activation;
+using Xunit;
+
+[Collection("Taskbar")]
+public class ShellTests
+{
+    private readonly StandInTaskbar Taskbar;
+    public ShellTests(StandInTaskbar Taskbar) { this.Taskbar = Taskbar; }
+
+    [Fact]
+    public void TaskbarListFollowsTheTaskbarsButtons()
+    {
+        Assert.Equal(new[] { "Alpha", "Beta", "Gamma" }, ShellIntegrationInterface.TaskbarList.Items.Select(Item => Item.Title));
+        Assert.False(ShellIntegrationInterface.TaskbarList.FindItem("Beta").IsRunning);
+        Assert.True(ShellIntegrationInterface.TaskbarList.FindItem("Gamma").IsRunning);
+        Assert.True(ShellIntegrationInterface.TaskbarList.FindItem("Alpha").Bounds.Width > 0);
+
+        File.AppendAllText(Taskbar.ButtonsFile, "Delta\t\t1\n");
+        Assert.True(StandInTaskbar.WaitFor(() => ShellIntegrationInterface.TaskbarList.FindItem("Delta") != null));
+        File.WriteAllText(Taskbar.ButtonsFile, "Alpha\t\t1\nBeta\t\t0\nGamma\t\t1\n");
+        Assert.True(StandInTaskbar.WaitFor(() => ShellIntegrationInterface.TaskbarList.Items.Count == 3));
+    }
+
+    [Fact]
+    public void DisableAndEnableSetAndClearTheSessionAtom()
+    {
+        StartupFlags.ArgumentsCombined = "";
+        Assert.True(StartupFlags.ProcessStartupFlags(new[] { "/disable" }));
+        Assert.NotEqual(0, Win32.GlobalFindAtom("TaskbarDock::Disabled"));
+        StartupFlags.ArgumentsCombined = "";
+        Assert.True(StartupFlags.ProcessStartupFlags(new[] { "/enable" }));
+        Assert.Equal(0, Win32.GlobalFindAtom("TaskbarDock::Disabled"));
+    }
+}
+
+public class IntegrityTests
+{
+    [Fact]
+    public void TheBuiltExeVerifiesAndAChangedCopyDoesNot()
+    {
+        string Exe = Path.Combine(StandInTaskbar.Root, "001_TaskbarDockUI/bin/Release/net48/TaskbarDockUI.exe");
+        Assert.True(WinTrust.VerifyEmbeddedSignature(Exe));
+        Assert.Equal(WinTrust.WinVerifyTrustResult.Success, WinTrust.LastWinTrustResult);
+
+        string Copy = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".exe");
+        File.Copy(Exe, Copy);
+        File.Copy(Exe + ".sha256", Copy + ".sha256");
+        File.AppendAllText(Copy, "changed");
+        Assert.False(WinTrust.VerifyEmbeddedSignature(Copy));
+        Assert.NotEqual(WinTrust.WinVerifyTrustResult.Success, WinTrust.LastWinTrustResult);
+    }
+}
