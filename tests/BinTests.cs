@@ -1,0 +1,60 @@
+using System;
+using System.IO;
+using System.Reflection;
+using TaskbarDock;
+using TaskbarDock.Constants;
+using TaskbarDockUI.Services;
+using Xunit;
+
+[Collection("Taskbar")]
+public class BinTests
+{
+    private readonly StandInTaskbar Taskbar;
+    public BinTests(StandInTaskbar Taskbar) { this.Taskbar = Taskbar; }
+
+    private static string MakeLink(string Folder, string Name)
+    {
+        Directory.CreateDirectory(Folder);
+        string Link = Path.Combine(Folder, Name + ".lnk");
+        ShellLinks.CreateLinkBasic_WithModelID(Link, "/usr/bin/env", "/usr/bin", "", "");
+        return Link;
+    }
+
+    [Fact]
+    public void StaleBinFoldersAreDeletedAndThoseOfPinnedOrPresentButtonsKept()
+    {
+        MakeLink(Directories.PinnedLinksFolders.TaskbarPinnedApps, "Pinned");
+        foreach (string Name in new[] { "Alpha", "Pinned", "Stale" })
+            Directory.CreateDirectory(Path.Combine(Directories.PinnedLinksFolders.BinnedApps, Name));
+
+        typeof(Program).GetMethod("CleanBinFolders", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+
+        Assert.True(Directory.Exists(Path.Combine(Directories.PinnedLinksFolders.BinnedApps, "Alpha")));
+        Assert.True(Directory.Exists(Path.Combine(Directories.PinnedLinksFolders.BinnedApps, "Pinned")));
+        Assert.False(Directory.Exists(Path.Combine(Directories.PinnedLinksFolders.BinnedApps, "Stale")));
+        File.Delete(Path.Combine(Directories.PinnedLinksFolders.TaskbarPinnedApps, "Pinned.lnk"));
+    }
+
+    [Fact]
+    public void BinnedLinksArePinnedToTheTaskbarAndUnpinnedAgain()
+    {
+        string Bin = Path.Combine(Directories.PinnedLinksFolders.BinnedApps, "Alpha");
+        MakeLink(Bin, "Tool");
+        MakeLink(Bin, "Beta"); // has a button already: skipped
+        try
+        {
+            ShellIntegrationInterface.InvokeUI(new Action(Program.PinBinnedLinks));
+            Assert.Equal(new[] { Path.Combine(Bin, "Tool.lnk") }, Program.BinnedLinksRecentlyPinnedToTaskbar);
+            Assert.True(StandInTaskbar.WaitFor(() => ShellIntegrationInterface.TaskbarList.FindItem("Tool") != null));
+            Assert.True(File.Exists(Path.Combine(Directories.PinnedLinksFolders.TaskbarPinnedApps, "Tool.lnk")));
+
+            ShellIntegrationInterface.InvokeUI(new Action(Program.UnPinBinnedLinks));
+            Assert.True(StandInTaskbar.WaitFor(() => ShellIntegrationInterface.TaskbarList.FindItem("Tool") == null));
+            Assert.False(File.Exists(Path.Combine(Directories.PinnedLinksFolders.TaskbarPinnedApps, "Tool.lnk")));
+        }
+        finally
+        {
+            Directory.Delete(Bin, true);
+        }
+    }
+}
