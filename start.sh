@@ -1,12 +1,15 @@
 #!/usr/bin/env bash
 # Starts the service exe under Mono with the Windows host stand-ins of stubs/: Xvfb when there is no
-# DISPLAY, the stand-in taskbar with the sample buttons, then the exe; arguments are passed on.
+# DISPLAY, the stand-in taskbar with the sample buttons, the activation server, then the exe; arguments
+# are passed on.
 set -u
 cd "$(dirname "$0")"
 top=$PWD
 exe=001_TaskbarDockUI/bin/Release/net48/TaskbarDockUI.exe
-if [ ! -f "$exe" ] || [ ! -f stubs/lib/explorer ]; then
+server=stubs/activation/bin/Release/net48/ActivationServer.exe
+if [ ! -f "$exe" ] || [ ! -f stubs/lib/explorer ] || [ ! -f "$server" ]; then
   dotnet build 001_TaskbarDockUI/TaskbarDockUI.csproj -c Release -nologo -v q || exit 1
+  dotnet build stubs/activation/ActivationServer.csproj -c Release -nologo -v q || exit 1
   bash stubs/build.sh || exit 1
 fi
 pids=()
@@ -27,4 +30,7 @@ if ! pgrep -f "$top/stubs/lib/explorer" >/dev/null; then
   "$top/stubs/lib/explorer" "$run/buttons.txt" & pids+=($!)
   sleep 0.5
 fi
+# The activation server stand-in, reached as the vendor's host through http_proxy.
+mono "$server" 18057 & pids+=($!)
+export http_proxy=http://127.0.0.1:18057
 mono "$exe" "$@"

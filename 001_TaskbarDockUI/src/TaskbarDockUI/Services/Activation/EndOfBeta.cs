@@ -1,13 +1,15 @@
-using System;
-using System.Windows.Forms;
-
 namespace TaskbarDockUI.Services.Activation
 {
-    public class EndOfBeta : Form
+    /// <summary>
+    /// The reminder of EndOfBetaSoon once the beta has ended.
+    /// </summary>
+    public class EndOfBeta : EndOfBetaSoon
     {
         public EndOfBeta()
         {
-            throw new NotImplementedException("issue 6");
+            this.Name = "EndOfBeta";
+            this.Text = "Beta Ended - Bins";
+            label2.Text = "The beta test of Bins has ended. To keep using Bins, please purchase it and enter your unlock code.";
         }
     }
 }
