@@ -256,7 +256,7 @@ namespace TaskbarDockUI.Services {
                     Program.ExitOtherCopies();
                     Thread.Sleep(2500);
                     Uninstallation.ClearSettings();
-                    MessageBox.Show("Bins' settings have been cleared.", "Bins", MessageBoxButtons.YesNo, MessageBoxIcon.Information);
+                    MessageBox.Show("Bins' settings have been cleared.", "Bins", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     return true;
                 case "/uninstall2":
                     Uninstallation.Uninstall(true, true);
