@@ -12,12 +12,46 @@ public class BinTests
     private readonly StandInTaskbar Taskbar;
     public BinTests(StandInTaskbar Taskbar) { this.Taskbar = Taskbar; }
 
-    private static string MakeLink(string Folder, string Name)
+    private static string MakeLink(string Folder, string Name, string Target = "/usr/bin/env")
     {
         Directory.CreateDirectory(Folder);
         string Link = Path.Combine(Folder, Name + ".lnk");
-        ShellLinks.CreateLinkBasic_WithModelID(Link, "/usr/bin/env", "/usr/bin", "", "");
+        ShellLinks.CreateLinkBasic_WithModelID(Link, Target, "/usr/bin", "", "");
         return Link;
+    }
+
+    [Fact]
+    public void APinnedButtonWithABinGetsACompositeIconOnlyBehindTheLicenceGate()
+    {
+        string Bin = Path.Combine(Directories.PinnedLinksFolders.BinnedApps, "Gamma");
+        foreach (System.Drawing.Color Colour in new[] { System.Drawing.Color.Red, System.Drawing.Color.Lime, System.Drawing.Color.Blue })
+        {
+            // A link to a picture shows that picture as its icon.
+            string Picture = Path.Combine(Path.GetTempPath(), Colour.Name + ".png");
+            using (var Image = new System.Drawing.Bitmap(32, 32))
+            {
+                using (var Graphics = System.Drawing.Graphics.FromImage(Image)) Graphics.Clear(Colour);
+                Image.Save(Picture, System.Drawing.Imaging.ImageFormat.Png);
+            }
+            MakeLink(Bin, Colour.Name, Picture);
+        }
+        string PinnedLink = MakeLink(Directories.PinnedLinksFolders.TaskbarPinnedApps, "Gamma");
+        string IconFile = Path.Combine(Directories.SettingsFolders.TaskbarPinnedAppIcons, "Gamma.png");
+        try
+        {
+            ShellIntegrationInterface.InvokeUI(new Action(() => { AppIntegrationInterface.SyncData(); TaskbarDockUI.Services.GroupIcons.Service.Start(); }));
+            Assert.True(StandInTaskbar.WaitFor(() => ShellIntegrationInterface.TaskbarList.FindItem("Gamma").IsPinned));
+            Assert.False(StandInTaskbar.WaitFor(() => File.Exists(IconFile), 2000));
+
+            ShellIntegrationInterface.InvokeUI(new Action(() => ShellIntegrationInterface.TaskbarItem.IsReady = true));
+            Assert.True(StandInTaskbar.WaitFor(() => File.Exists(IconFile)));
+        }
+        finally
+        {
+            ShellIntegrationInterface.InvokeUI(new Action(() => ShellIntegrationInterface.TaskbarItem.IsReady = false));
+            File.Delete(PinnedLink);
+            Directory.Delete(Bin, true);
+        }
     }
 
     [Fact]
