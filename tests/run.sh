@@ -4,9 +4,13 @@
 set -uo pipefail
 cd "$(dirname "$0")/.."
 dotnet build tests/TaskbarDockUI.Tests.csproj -c Release -nologo -v q || exit 1
+dotnet build tests/ExampleExtension/ExampleExtension.csproj -c Release -nologo -v q || exit 1
 dotnet build stubs/activation/ActivationServer.csproj -c Release -nologo -v q || exit 1
 bash stubs/build.sh || exit 1
-runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
+# The runner goes beside the tests and the exe, so that the program's folder (Utils.CurrentFolder, where
+# the skin and the extensions are looked for) is the exe's folder, as in a real start.
+cp -n ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/* tests/bin/Release/net48/
+runner=tests/bin/Release/net48/xunit.console.exe
 # The Windows host stand-ins (stubs/) take the place of the Windows DLLs.
 export MONO_IOMAP=all LD_LIBRARY_PATH=$PWD/stubs/lib MONO_CONFIG=$PWD/stubs/win32/mono-config
 # Settings, registry and data folders of the run go to a fresh home, not the user's.

@@ -50,16 +50,17 @@ namespace TaskbarDock
                     _PopupOpacitySmoothingTimer.Interval = 5;
                     _PopupOpacitySmoothingTimer.Tick += (sender, e) =>
                     {
+                        double OpacityBefore = PopupOpacity;
                         double d = _PopupOpacity - _PopupOpacitySmoothed;
                         double Delta = 0;
-                        if (d > 0) Delta =  Math.Max(_PopupOpacitySmoothingTimer.Interval * 1 / 75.0, Math.Min(d, d / 3));
-                        if (d < 0) Delta = -Math.Max(_PopupOpacitySmoothingTimer.Interval * 1 / 75.0, Math.Min(Math.Abs(d), Math.Abs(d / 3)));
+                        if (d > 0) Delta =  Math.Min(d, Math.Max(_PopupOpacitySmoothingTimer.Interval * 1 / 75.0, d / 3));
+                        if (d < 0) Delta = -Math.Min(Math.Abs(d), Math.Max(_PopupOpacitySmoothingTimer.Interval * 1 / 75.0, Math.Abs(d / 3)));
                         if (d == 0) _PopupOpacitySmoothingActive = false;
                         _PopupOpacitySmoothed += Delta;
                         // Snap sometimes so that it's actually possible to reach 0 and 1, etc... Or else I start getting weird situations:
                         if (_PopupOpacitySmoothed > _PopupOpacity - .001 && _PopupOpacitySmoothed < _PopupOpacity + .001) _PopupOpacitySmoothed = _PopupOpacity;
                         TraceLog.WriteLine("BINNY/UI: UpdatePopup - Tick: " + _PopupOpacitySmoothed + ", opacity is " + PopupOpacity);
-                        TriggerUpdatePopupEvents(PopupOpacity, false, false);
+                        TriggerUpdatePopupEvents(OpacityBefore, PopupOpacity != OpacityBefore, false);
                         Application.DoEvents();
                         TriggerUpdatePopupEvents(PopupOpacity, false, false);
                         Application.DoEvents();

@@ -15,6 +15,7 @@
      mouseover TASKBAR AEROPEEK HOVERED | iconsize 32 | hot<TAB>TITLE
      popup OPACITY OFFSET<TAB>TITLE | jumplist WINDOW OPACITY L T R B
      item L T R B ISCHILD RUNNING<TAB>TITLE (one per button)
+   The last SetAeroPeekOffset posted to the server is kept in its TaskbarDock::AeroPeekOffset.
    Pin requests come as lines "P<link>" / "U<link>" in TaskbarDock::PinRequests of the server.
    Button icons are the PNG files the program writes (TaskbarListIconChanged) under
    ~/.local/share/TaskbarDock/TaskbarPinnedAppIcons and ...Badges. The Recycle Bin's jump list,
@@ -46,13 +47,13 @@
 typedef struct { uint32_t *Pixels; int W, H, X, Y; } IMAGE;
 typedef struct { char Title[512], Link[4096]; int Running, Nub, OwnJumpList; IMAGE Icon, Badge; } BUTTON;
 
-enum { UICREATED, CREATED, MOUSEOVER, PRESSED, DRAGGING, CONTENTS, HOTITEM, POPUP, POPUPINFO, FORCECONTENTS, FORCEPOSITIONS, ICONCHANGED, ICONCOLOR, JUMPLISTDISABLE, NUBMODE, NUBENABLED, NUBOPACITY, BLOCKPAINTING, MESSAGES };
-static const char *Names[MESSAGES] = { "TaskbarDockUICreated", "TaskbarDockCreated", "TaskbarMouseoverChanged", "TaskbarPressedChanged", "TaskbarDraggingChanged", "TaskbarListContentsChanged", "TaskbarListMouseoverItemChanged", "TaskbarListPopupItemChanged", "TaskbarListPopupItemInfoChanged", "TaskbarListForceUpdateContents", "TaskbarListForceSendExactPositions", "TaskbarListIconChanged", "GetIconColor", "JumpListDisable", "NubSetMode", "NubSetEnabled", "NubSetOpacity", "SetBlockPainting" };
+enum { UICREATED, CREATED, MOUSEOVER, PRESSED, DRAGGING, CONTENTS, HOTITEM, POPUP, POPUPINFO, FORCECONTENTS, FORCEPOSITIONS, ICONCHANGED, ICONCOLOR, JUMPLISTDISABLE, NUBMODE, NUBENABLED, NUBOPACITY, BLOCKPAINTING, AEROPEEKOFFSET, MESSAGES };
+static const char *Names[MESSAGES] = { "TaskbarDockUICreated", "TaskbarDockCreated", "TaskbarMouseoverChanged", "TaskbarPressedChanged", "TaskbarDraggingChanged", "TaskbarListContentsChanged", "TaskbarListMouseoverItemChanged", "TaskbarListPopupItemChanged", "TaskbarListPopupItemInfoChanged", "TaskbarListForceUpdateContents", "TaskbarListForceSendExactPositions", "TaskbarListIconChanged", "GetIconColor", "JumpListDisable", "NubSetMode", "NubSetEnabled", "NubSetOpacity", "SetBlockPainting", "SetAeroPeekOffset" };
 static long Msg[MESSAGES];
 
 static Display *D;
 static Window Root, Tray, List, Start, Server, Jump, Clients[16];
-static int Width, Top, ClientCount, Count, Hot = -1, Popup = -1, Mouseover, Hovered, Pressed, Dragging, PressX, JumpShown, PaintLater;
+static int Width, Top, ClientCount, Count, Hot = -1, Popup = -1, Shown, Target, Mouseover, Hovered, Pressed, Dragging, PressX, JumpShown, PaintLater;
 static long HotSince, EnterAt, LeaveAt, BlockUntil, Checked;
 static BUTTON Buttons[MAXBUTTONS];
 static const char *File;
@@ -218,7 +219,7 @@ static void Publish(void)
     XWindowAttributes J = { 0 };
     if (JumpShown) XGetWindowAttributes(D, Jump, &J);
     fprintf(M, "bounds 0 %d %d %d\nlist %d %d %d %d\nedge 3\npressed %d\ndragging %d 0\nmouseover %d 0 %d\niconsize %d\n", Top, Width, Top + BAR, START, Top, Width, Top + BAR, Pressed, Dragging, Mouseover, Hovered, ICON);
-    fprintf(M, "hot\t%s\npopup %d %d\t%s\n", Hot >= 0 ? Buttons[Hot].Title : "", Popup >= 0 ? 255 : 0, Top, Popup >= 0 ? Buttons[Popup].Title : "");
+    fprintf(M, "hot\t%s\npopup %d %d\t%s\n", Hot >= 0 ? Buttons[Hot].Title : "", Popup >= 0 ? Shown : 0, Top, Popup >= 0 ? Buttons[Popup].Title : "");
     fprintf(M, "jumplist %lu %d %d %d %d %d\n", JumpShown ? Jump : 0, JumpShown ? 255 : 0, J.x, J.y, J.x + J.width, J.y + J.height);
     for (int I = 0; I < Count; I++)
         fprintf(M, "item %d 0 %d %d 0 %d\t%s\n", START + I * SLOT, START + (I + 1) * SLOT, BAR, Buttons[I].Running, Buttons[I].Title);
@@ -288,12 +289,13 @@ static void Changed(int Which)
     Paint();
 }
 
+/* The popup item's opacity steps to 255, or back to 0 where the item is let go, in Tick: the native
+   part fades it so. */
 static void SetPopup(int I)
 {
-    Popup = I;
-    Publish();
-    Notify(POPUP);
-    Notify(POPUPINFO);
+    if (I >= 0 && I != Popup) Shown = 0;
+    if (I >= 0) Popup = I;
+    Target = I >= 0 ? 255 : 0;
 }
 
 static void SetHot(int I)
@@ -506,6 +508,7 @@ static long Handle(Window To, long M, long WParam, long LParam)
         Paint();
     }
     else if (M == Msg[BLOCKPAINTING]) BlockUntil = Now() + LParam;
+    else if (M == Msg[AEROPEEKOFFSET]) XChangeProperty(D, Server, A("TaskbarDock::AeroPeekOffset"), XA_CARDINAL, 32, PropModeReplace, (unsigned char *)&WParam, 1);
     else if (M == 0x7B && To == List) ShowJumpList(((short)(LParam & 0xFFFF) - START) / SLOT);
     else return M == Msg[NUBMODE] || M == Msg[NUBOPACITY] || M == Msg[FORCEPOSITIONS];
     return M != 0x7B;
@@ -582,8 +585,8 @@ static void Event(XEvent *E)
     }
 }
 
-/* Timers: the buttons file, hovering (0.5 s on the taskbar), the popup of a pinned button (opens
-   after 0.4 s over it; closes 0.5 s after the pointer left the taskbar for the bare desktop) and
+/* Timers: the buttons file, hovering (0.5 s on the taskbar), the popup of a pinned button (fades in
+   after 0.4 s over it; fades out 0.5 s after the pointer left the taskbar for the bare desktop) and
    the end of blocked painting. */
 static void Tick(void)
 {
@@ -604,6 +607,14 @@ static void Tick(void)
         Changed(MOUSEOVER);
     }
     if (Hot >= 0 && Popup != Hot && Buttons[Hot].Link[0] && T - HotSince > 400) SetPopup(Hot);
+    if (Popup >= 0 && Shown != Target)
+    {
+        Shown += Shown < Target ? 51 : -51;
+        if (Shown == 0) Popup = -1;
+        Publish();
+        Notify(POPUP);
+        Notify(POPUPINFO);
+    }
     if (Popup >= 0 && !Mouseover && T - LeaveAt > 500)
     {
         Window R, Child = None;

@@ -474,7 +474,7 @@ int ShowWindow(HWND H, int Cmd)
     Window F = Frame(H);
     if (Cmd == 0) XUnmapWindow(Dpy, F);
     else if (Cmd == 2 || Cmd == 6 || Cmd == 7 || Cmd == 11) XIconifyWindow(Dpy, F, DefaultScreen(Dpy));
-    else XMapWindow(Dpy, F);
+    else XMapWindow(Dpy, H), XMapWindow(Dpy, F);
     XLeave();
     return A.map_state == IsViewable;
 }
