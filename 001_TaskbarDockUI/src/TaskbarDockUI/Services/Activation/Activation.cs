@@ -66,7 +66,7 @@ namespace TaskbarDockUI.Services.Activation {
         public static void DoActivationPrompt() {
             if (IsDoingActivationPrompt) return;
             IsDoingActivationPrompt = true;
-            new SerialNumberEntry().ShowDialog();
+            using (var Dialog = new SerialNumberEntry()) Dialog.ShowDialog();
             IsDoingActivationPrompt = false;
         }
         public static void DoBetaTesterActivationPrompt() {
@@ -75,9 +75,9 @@ namespace TaskbarDockUI.Services.Activation {
             // Which dialog appears depends on whether the grace period is still running at this
             // moment.
             if(TreatUserSpecialRightNow)
-                new EndOfBetaSoon().ShowDialog();
+                using (var Dialog = new EndOfBetaSoon()) Dialog.ShowDialog();
             else
-                new EndOfBeta().ShowDialog();
+                using (var Dialog = new EndOfBeta()) Dialog.ShowDialog();
             IsDoingActivationPrompt2 = false;
         }
         static event MethodInvoker IsReadyUpdated;
