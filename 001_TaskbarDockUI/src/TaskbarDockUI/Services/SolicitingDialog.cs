@@ -27,6 +27,36 @@ namespace TaskbarDockUI.Services
             this.Page = Page;
         }
 
+        /// <summary>
+        /// Checks every 30 minutes and, once IsDue says so, marks the question asked and shows the
+        /// dialog Make gives, a single time.
+        /// </summary>
+        internal static void AskWhenDue(Func<bool> IsDue, Action MarkShown, Func<SolicitingDialog> Make)
+        {
+            Timer CheckTimer = new Timer();
+            CheckTimer.Interval = 30 * 60 * 1000;
+            CheckTimer.Tick += delegate
+            {
+                if (!IsDue()) return;
+                CheckTimer.Stop();
+                MarkShown();
+                Make().Show();
+            };
+            CheckTimer.Start();
+        }
+
+        /// <summary>
+        /// Due when not asked yet (Shown is 0), once Bins is ready, DaysAfterInstall days after
+        /// the recorded installation date.
+        /// </summary>
+        internal static bool IsDue(int Shown, int DaysAfterInstall)
+        {
+            if (Shown != 0) return false;
+            if (!TaskbarDock.ShellIntegrationInterface.TaskbarItem.IsReady) return false;
+            if (TaskbarDock.Settings.DateInstalled == DateTime.MinValue) return false;
+            return (DateTime.Now - TaskbarDock.Settings.DateInstalled).TotalDays >= DaysAfterInstall;
+        }
+
         private void InitializeComponent()
         {
             this.Picture = new System.Windows.Forms.PictureBox();

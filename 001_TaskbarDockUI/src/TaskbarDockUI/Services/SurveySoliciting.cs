@@ -1,6 +1,4 @@
-using System;
 using TaskbarDock;
-using Timer = System.Windows.Forms.Timer;
 
 namespace TaskbarDockUI.Services
 {
@@ -13,26 +11,15 @@ namespace TaskbarDockUI.Services
 
         public static void Start()
         {
-            Timer CheckTimer = new Timer();
-            CheckTimer.Interval = 30 * 60 * 1000;
-            CheckTimer.Tick += delegate
-            {
-                if (!IsDue()) return;
-                CheckTimer.Stop();
-                Settings.SurveyDialogShown = 1;
-                new SolicitingDialog(Properties.Resources.Survey, "Help shape the next version of Bins",
+            SolicitingDialog.AskWhenDue(IsDue, () => Settings.SurveyDialogShown = 1,
+                () => new SolicitingDialog(Properties.Resources.Survey, "Help shape the next version of Bins",
                     "Would you take a few minutes to answer a short survey about how you use Bins?",
-                    "Take the survey", "http://www.product-vendor.example/bins/survey.aspx?inapp").Show();
-            };
-            CheckTimer.Start();
+                    "Take the survey", "http://www.product-vendor.example/bins/survey.aspx?inapp"));
         }
 
         internal static bool IsDue()
         {
-            if (Settings.SurveyDialogShown != 0) return false;
-            if (!ShellIntegrationInterface.TaskbarItem.IsReady) return false;
-            if (Settings.DateInstalled == DateTime.MinValue) return false;
-            return (DateTime.Now - Settings.DateInstalled).TotalDays >= DaysAfterInstall;
+            return SolicitingDialog.IsDue(Settings.SurveyDialogShown, DaysAfterInstall);
         }
     }
 }
