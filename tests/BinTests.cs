@@ -70,24 +70,30 @@ public class BinTests
     }
 
     [Fact]
-    public void BinnedLinksArePinnedToTheTaskbarAndUnpinnedAgain()
+    public void BinnedLinksArePinnedToTheTaskbarAndUnpinnedAgainOnTheTrayWindowsMessages()
     {
         string Bin = Path.Combine(Directories.PinnedLinksFolders.BinnedApps, "Alpha");
         MakeLink(Bin, "Tool");
         MakeLink(Bin, "Beta"); // has a button already: skipped
+        TrayIcon TrayWindow = null;
+        ShellIntegrationInterface.InvokeUI(new Action(() => TrayWindow = new TrayIcon()));
+        IntPtr Tray = TrayWindow.Handle;
         try
         {
-            ShellIntegrationInterface.InvokeUI(new Action(Program.PinBinnedLinks));
+            RenvaVex.Common.Win32.PostMessage(Tray, RenvaVex.Common.Win32.RegisterWindowMessage("TaskbarDock.Action::PinBinnedLinks"), IntPtr.Zero, IntPtr.Zero);
+            Assert.True(StandInTaskbar.WaitFor(() => Program.BinnedLinksRecentlyPinnedToTaskbar.Count > 0));
             Assert.Equal(new[] { Path.Combine(Bin, "Tool.lnk") }, Program.BinnedLinksRecentlyPinnedToTaskbar);
             Assert.True(StandInTaskbar.WaitFor(() => ShellIntegrationInterface.TaskbarList.FindItem("Tool") != null));
             Assert.True(File.Exists(Path.Combine(Directories.PinnedLinksFolders.TaskbarPinnedApps, "Tool.lnk")));
 
-            ShellIntegrationInterface.InvokeUI(new Action(Program.UnPinBinnedLinks));
+            RenvaVex.Common.Win32.PostMessage(Tray, RenvaVex.Common.Win32.RegisterWindowMessage("TaskbarDock.Action::UnPinBinnedLinks"), IntPtr.Zero, IntPtr.Zero);
             Assert.True(StandInTaskbar.WaitFor(() => ShellIntegrationInterface.TaskbarList.FindItem("Tool") == null));
             Assert.False(File.Exists(Path.Combine(Directories.PinnedLinksFolders.TaskbarPinnedApps, "Tool.lnk")));
         }
         finally
         {
+            // Gone again, so that no later "running copy" is found by the switches under test.
+            ShellIntegrationInterface.InvokeUI(new Action(TrayWindow.Dispose));
             Directory.Delete(Bin, true);
         }
     }
