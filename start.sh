@@ -33,4 +33,4 @@ fi
 # The activation server stand-in, reached as the vendor's host through http_proxy.
 mono "$server" 18057 & pids+=($!)
 export http_proxy=http://127.0.0.1:18057
-mono "$exe" "$@"
+mono "$top/$exe" "$@"

@@ -332,6 +332,9 @@ namespace TaskbarDockUI.Services
                                     TrayIcon icon = new TrayIcon();
                                     Application.Run();
                                 }));
+                                // Mono's Application.Exit ends the first thread's loop alone; a
+                                // background tray thread then ends with it, as both do on .NET.
+                                thread.IsBackground = true;
                                 thread.Start();
 
                                 // Shell_TrayWnd missing means the taskbar is not up yet, as at an

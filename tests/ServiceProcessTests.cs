@@ -1,0 +1,115 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+/// <summary>
+/// The service exe started as a user starts it, on an X display of its own with a stand-in taskbar
+/// there, so that its windows and atoms meet neither the other tests' taskbar nor their process.
+/// </summary>
+public sealed class ServiceProcessTests : IDisposable
+{
+    private readonly Process Xvfb;
+    private readonly string Display;
+    private readonly string ButtonsFile = Path.Combine(Path.GetTempPath(), "service-buttons-" + Guid.NewGuid().ToString("N") + ".txt");
+    private Process Explorer, Service;
+
+    public ServiceProcessTests()
+    {
+        Xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 1280x800x24") { UseShellExecute = false, RedirectStandardOutput = true });
+        Display = ":" + Xvfb.StandardOutput.ReadLine().Trim();
+        File.WriteAllText(ButtonsFile, "Alpha\t\t1\n");
+        Explorer = Run(Path.Combine(StandInTaskbar.Root, "stubs/lib/explorer"), "\"" + ButtonsFile + "\"");
+    }
+
+    private Process Run(string File, string Arguments)
+    {
+        var Info = new ProcessStartInfo(File, Arguments) { UseShellExecute = false };
+        Info.EnvironmentVariables["DISPLAY"] = Display;
+        return Process.Start(Info);
+    }
+
+    private Process Exe(string Switches)
+    {
+        return Run("mono", "\"" + Path.Combine(StandInTaskbar.Root, "001_TaskbarDockUI/bin/Release/net48/TaskbarDockUI.exe") + "\" " + Switches);
+    }
+
+    private string Tool(string Name, string Arguments)
+    {
+        var Info = new ProcessStartInfo(Name, Arguments) { UseShellExecute = false, RedirectStandardOutput = true };
+        Info.EnvironmentVariables["DISPLAY"] = Display;
+        using (Process Q = Process.Start(Info))
+        {
+            string Output = Q.StandardOutput.ReadToEnd();
+            Q.WaitForExit();
+            return Output;
+        }
+    }
+
+    private bool WindowNamed(string Pattern)
+    {
+        return Tool("xdotool", "search --name \"" + Pattern + "\"").Trim() != "";
+    }
+
+    /// <summary>
+    /// Whether a process of this display runs the exe as the hook host (/elevatedhooks /run). It
+    /// is started by another copy of the exe, so this test cannot wait on it as on a child.
+    /// </summary>
+    private bool HookHostRuns()
+    {
+        foreach (string Folder in Directory.GetDirectories("/proc").Where(F => Path.GetFileName(F).All(char.IsDigit)))
+            try
+            {
+                if (File.ReadAllText(Folder + "/cmdline").Replace('\0', ' ').Contains("TaskbarDockUI.exe /elevatedhooks /run") && File.ReadAllText(Folder + "/environ").Contains("DISPLAY=" + Display + "\0"))
+                    return true;
+            }
+            catch (IOException) { }
+        return false;
+    }
+
+    /// <summary>
+    /// Starts the service, answers the unlock dialog it shows without a licence with Cancel and the
+    /// notice after it with OK, then runs /elevatedhooks, which returns once the tray window is up
+    /// and has started the hook host.
+    /// </summary>
+    private void StartServiceAndHooks()
+    {
+        Service = Exe("");
+        Assert.True(StandInTaskbar.WaitFor(() => WindowNamed("^Enter Unlock Code"), 60000));
+        Tool("xdotool", "key Escape");
+        Assert.True(StandInTaskbar.WaitFor(() => WindowNamed("^Bins$")));
+        Tool("xdotool", "key Return");
+        Assert.True(StandInTaskbar.WaitFor(() => !WindowNamed("^Enter Unlock Code|^Bins$")));
+        Assert.True(Exe("/elevatedhooks").WaitForExit(60000));
+        Assert.True(StandInTaskbar.WaitFor(HookHostRuns));
+        System.Threading.Thread.Sleep(2000);
+        Assert.True(HookHostRuns() && !Service.HasExited);
+    }
+
+    [Fact]
+    public void ExitFromTheCommandLineEndsTheRunningServiceAndItsHookHostAndDisablesTheSession()
+    {
+        StartServiceAndHooks();
+        Assert.True(Exe("/exit").WaitForExit(30000));
+        Assert.True(Service.WaitForExit(15000));
+        Assert.True(StandInTaskbar.WaitFor(() => !HookHostRuns()));
+        Assert.Matches("= [1-9]", Tool("xprop", "-root TaskbarDock::Disabled"));
+    }
+
+    [Fact]
+    public void ClosingTheTaskbarEndsTheServiceAndItsHookHost()
+    {
+        StartServiceAndHooks();
+        Explorer.Kill();
+        Assert.True(Service.WaitForExit(15000));
+        Assert.True(StandInTaskbar.WaitFor(() => !HookHostRuns()));
+    }
+
+    public void Dispose()
+    {
+        foreach (Process P in new[] { Service, Explorer, Xvfb })
+            if (P != null && !P.HasExited) P.Kill();
+        File.Delete(ButtonsFile);
+    }
+}
