@@ -1,0 +1,48 @@
+using System;
+using System.Diagnostics;
+using System.Windows.Forms;
+using RenvaVex.Common;
+using TaskbarDock;
+using TaskbarDock.ShellIntegration;
+using Xunit;
+
+[Collection("Taskbar")]
+public class PopupTests
+{
+    public PopupTests(StandInTaskbar Taskbar) { }
+
+    private static void Xdotool(string Arguments)
+    {
+        Process.Start("xdotool", Arguments).WaitForExit();
+    }
+
+    [Fact]
+    public void ThePlusIconIsPublishedOnTheTaskbarAndShownAtTheTopRightOfTheStartButton()
+    {
+        ShellIntegrationInterface.InvokeUI(new MethodInvoker(TaskbarDockUI.Services.PlusIcon.Create));
+        IntPtr Icon = ShellIntegrationInterface.Taskbar.PlusIconHandle;
+        Win32.Rect Start = new Win32.Rect(), Bounds = new Win32.Rect();
+        Win32.GetWindowRect(Win32.FindWindow("Button", "Start"), ref Start);
+        Assert.True(StandInTaskbar.WaitFor(() => Win32.IsWindowVisible(Icon) && Win32.GetWindowRect(Icon, ref Bounds) && Bounds.right == Start.right && Bounds.top == Start.top));
+    }
+
+    [Fact]
+    public void WhileTheTaskbarBlocksItsMouseForADragAMessageShowsAboveThePointerUntilTheButtonIsReleased()
+    {
+        const string Message = "Drop on a pinned button to add it to that button's bin";
+        Xdotool("mousemove 300 100 mousedown 1");
+        try
+        {
+            Win32.PostMessage(Listener.LocalHost.Handle, NotificationMessages.Taskbar.TaskbarMouseMessageBlockingEnabled, IntPtr.Zero, IntPtr.Zero);
+            Win32.Rect Bounds = new Win32.Rect();
+            Assert.True(StandInTaskbar.WaitFor(() => Win32.IsWindowVisible(Win32.FindWindow(null, Message)) && Win32.GetWindowRect(Win32.FindWindow(null, Message), ref Bounds)));
+            Assert.True(Bounds.bottom <= 100 && Bounds.left < 300 && Bounds.right > 300);
+            Assert.False(StandInTaskbar.WaitFor(() => Win32.FindWindow(null, Message) == IntPtr.Zero, 1000));
+        }
+        finally
+        {
+            Xdotool("mouseup 1");
+        }
+        Assert.True(StandInTaskbar.WaitFor(() => Win32.FindWindow(null, Message) == IntPtr.Zero));
+    }
+}
