@@ -20,6 +20,18 @@ public class BinTests
         return Link;
     }
 
+    private static bool ScreenShows(System.Drawing.Rectangle Area, System.Drawing.Color Colour)
+    {
+        using (var Shot = new System.Drawing.Bitmap(Area.Width, Area.Height))
+        {
+            using (var Graphics = System.Drawing.Graphics.FromImage(Shot)) Graphics.CopyFromScreen(Area.Location, System.Drawing.Point.Empty, Area.Size);
+            for (int X = 0; X < Area.Width; X++)
+                for (int Y = 0; Y < Area.Height; Y++)
+                    if (Shot.GetPixel(X, Y).ToArgb() == Colour.ToArgb()) return true;
+        }
+        return false;
+    }
+
     [Fact]
     public void APinnedButtonWithABinGetsACompositeIconOnlyBehindTheLicenceGate()
     {
@@ -45,6 +57,9 @@ public class BinTests
 
             ShellIntegrationInterface.InvokeUI(new Action(() => ShellIntegrationInterface.TaskbarItem.IsReady = true));
             Assert.True(StandInTaskbar.WaitFor(() => File.Exists(IconFile)));
+            // The taskbar is told, and draws the red link's icon on the button.
+            System.Drawing.Rectangle Button = ShellIntegrationInterface.TaskbarList.FindItem("Gamma").AbsoluteBounds;
+            Assert.True(StandInTaskbar.WaitFor(() => ScreenShows(Button, System.Drawing.Color.Red)));
         }
         finally
         {
