@@ -90,7 +90,7 @@ public class ExtensionTests
     }
 
     [Fact]
-    public void HoveringThePinnedButtonOpensItsFlyoutInAGlassBubbleAboveItAndLeavingClosesIt()
+    public void HoveringThePinnedButtonOpensItsFlyoutInAGlassBubbleOnTheScreenSideOfItAndLeavingClosesIt()
     {
         StartExtensions();
         ShellIntegrationInterface.TaskbarItem.IsReady = true;
@@ -98,24 +98,31 @@ public class ExtensionTests
         {
             var Item = AddPinnedButtons();
             var Flyout = (Form)Item.GetAllPopups()[0];
-            Point Button = Center(Item.AbsoluteExactBounds);
-            MovePointer(Button.X, Button.Y);
-            Assert.True(StandInTaskbar.WaitFor(() => Flyout.Visible && Flyout.Opacity == 1));
+            foreach (bool AtTop in new[] { false, true })
+            {
+                // The stand-in taskbar moves to the top of the screen on an "@top" line.
+                if (AtTop) File.AppendAllText(Taskbar.ButtonsFile, "@top\n");
+                Assert.True(StandInTaskbar.WaitFor(() => ShellIntegrationInterface.Taskbar.Edge == (AtTop ? DockStyle.Top : DockStyle.Bottom) && (Item.AbsoluteExactBounds.Top == 0) == AtTop));
+                Point Button = Center(Item.AbsoluteExactBounds);
+                MovePointer(Button.X, Button.Y);
+                Assert.True(StandInTaskbar.WaitFor(() => Flyout.Visible && Flyout.Opacity == 1));
 
-            // The bubble (the flyout's owner window) opens upwards from the bottom taskbar, centred on
-            // the button, around the flyout.
-            IntPtr Bubble = (IntPtr)(int)Win32.GetWindowLong(Flyout.Handle, unchecked((uint)-8));
-            var Rect = new Win32.Rect();
-            Win32.GetWindowRect(Bubble, ref Rect);
-            Rectangle Bounds = Rectangle.FromLTRB(Rect.left, Rect.top, Rect.right, Rect.bottom);
-            Assert.True(Win32.IsWindowVisible(Bubble));
-            Assert.Equal(new Size(200, 100), Flyout.Size);
-            Assert.Equal(Item.AbsoluteExactBounds.Top, Bounds.Bottom);
-            Assert.InRange(Center(Bounds).X - Button.X, -1, 1);
-            Assert.True(Bounds.Contains(Flyout.Bounds) && Bounds != Flyout.Bounds);
+                // The bubble (the flyout's owner window) opens away from the taskbar's edge, centred
+                // on the button, around the flyout.
+                IntPtr Bubble = (IntPtr)(int)Win32.GetWindowLong(Flyout.Handle, unchecked((uint)-8));
+                var Rect = new Win32.Rect();
+                Win32.GetWindowRect(Bubble, ref Rect);
+                Rectangle Bounds = Rectangle.FromLTRB(Rect.left, Rect.top, Rect.right, Rect.bottom);
+                Assert.True(Win32.IsWindowVisible(Bubble));
+                Assert.Equal(new Size(200, 100), Flyout.Size);
+                if (AtTop) Assert.Equal(Item.AbsoluteExactBounds.Bottom, Bounds.Top);
+                else Assert.Equal(Item.AbsoluteExactBounds.Top, Bounds.Bottom);
+                Assert.InRange(Center(Bounds).X - Button.X, -1, 1);
+                Assert.True(Bounds.Contains(Flyout.Bounds) && Bounds != Flyout.Bounds);
 
-            MovePointer(Screen.PrimaryScreen.Bounds.Right - 5, 5);
-            Assert.True(StandInTaskbar.WaitFor(() => !Flyout.Visible && !Win32.IsWindowVisible(Bubble)));
+                MovePointer(Screen.PrimaryScreen.Bounds.Right - 5, Screen.PrimaryScreen.Bounds.Height / 2);
+                Assert.True(StandInTaskbar.WaitFor(() => !Flyout.Visible && !Win32.IsWindowVisible(Bubble)));
+            }
         }
         finally
         {

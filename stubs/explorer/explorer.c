@@ -1,6 +1,7 @@
 /* Stand-in for Explorer's taskbar with the product's part inside it, a separate X11 process.
    Usage: explorer BUTTONS-FILE. The file has one button a line: title TAB pinned link path (empty
-   when not pinned) TAB running (0/1); # starts a comment. It is re-read when it changes and
+   when not pinned) TAB running (0/1); # starts a comment; a line "@top" puts the taskbar at the top
+   of the screen instead of the bottom. It is re-read when it changes and
    rewritten on pin and unpin, which also copy or delete the link in the taskbar's pinned folder
    (~/.config/Microsoft/Internet Explorer/Quick Launch/User Pinned/TaskBar).
    Windows: Shell_TrayWnd at the bottom (> ReBarWindow32 > MSTaskSwWClass > MSTaskListWClass), the
@@ -11,7 +12,7 @@
    the state, and the RequestMessages are answered.
    The TaskbarDock::State property of Shell_TrayWnd (UTF-8 lines, screen pixels; item bounds
    relative to the taskbar) is what the ShellIntegration stand-in reads:
-     bounds L T R B | list L T R B | edge 3 | pressed BUTTONS | dragging DRAGGING EXTERNAL
+     bounds L T R B | list L T R B | edge 3 (bottom) or 1 (top) | pressed BUTTONS | dragging DRAGGING EXTERNAL
      mouseover TASKBAR AEROPEEK HOVERED | iconsize 32 | hot<TAB>TITLE
      popup OPACITY OFFSET<TAB>TITLE | jumplist WINDOW OPACITY L T R B
      item L T R B ISCHILD RUNNING<TAB>TITLE (one per button)
@@ -47,8 +48,8 @@
 typedef struct { uint32_t *Pixels; int W, H, X, Y; } IMAGE;
 typedef struct { char Title[512], Link[4096]; int Running, Nub, OwnJumpList; IMAGE Icon, Badge; } BUTTON;
 
-enum { UICREATED, CREATED, MOUSEOVER, PRESSED, DRAGGING, CONTENTS, HOTITEM, POPUP, POPUPINFO, FORCECONTENTS, FORCEPOSITIONS, ICONCHANGED, ICONCOLOR, JUMPLISTDISABLE, NUBMODE, NUBENABLED, NUBOPACITY, BLOCKPAINTING, AEROPEEKOFFSET, MESSAGES };
-static const char *Names[MESSAGES] = { "TaskbarDockUICreated", "TaskbarDockCreated", "TaskbarMouseoverChanged", "TaskbarPressedChanged", "TaskbarDraggingChanged", "TaskbarListContentsChanged", "TaskbarListMouseoverItemChanged", "TaskbarListPopupItemChanged", "TaskbarListPopupItemInfoChanged", "TaskbarListForceUpdateContents", "TaskbarListForceSendExactPositions", "TaskbarListIconChanged", "GetIconColor", "JumpListDisable", "NubSetMode", "NubSetEnabled", "NubSetOpacity", "SetBlockPainting", "SetAeroPeekOffset" };
+enum { UICREATED, CREATED, MOUSEOVER, PRESSED, DRAGGING, CONTENTS, HOTITEM, POPUP, POPUPINFO, FORCECONTENTS, FORCEPOSITIONS, ICONCHANGED, ICONCOLOR, JUMPLISTDISABLE, NUBMODE, NUBENABLED, NUBOPACITY, BLOCKPAINTING, AEROPEEKOFFSET, BOUNDS, MESSAGES };
+static const char *Names[MESSAGES] = { "TaskbarDockUICreated", "TaskbarDockCreated", "TaskbarMouseoverChanged", "TaskbarPressedChanged", "TaskbarDraggingChanged", "TaskbarListContentsChanged", "TaskbarListMouseoverItemChanged", "TaskbarListPopupItemChanged", "TaskbarListPopupItemInfoChanged", "TaskbarListForceUpdateContents", "TaskbarListForceSendExactPositions", "TaskbarListIconChanged", "GetIconColor", "JumpListDisable", "NubSetMode", "NubSetEnabled", "NubSetOpacity", "SetBlockPainting", "SetAeroPeekOffset", "TaskbarBoundsChanged" };
 static long Msg[MESSAGES];
 
 static Display *D;
@@ -218,8 +219,8 @@ static void Publish(void)
     FILE *M = open_memstream(&S, &N);
     XWindowAttributes J = { 0 };
     if (JumpShown) XGetWindowAttributes(D, Jump, &J);
-    fprintf(M, "bounds 0 %d %d %d\nlist %d %d %d %d\nedge 3\npressed %d\ndragging %d 0\nmouseover %d 0 %d\niconsize %d\n", Top, Width, Top + BAR, START, Top, Width, Top + BAR, Pressed, Dragging, Mouseover, Hovered, ICON);
-    fprintf(M, "hot\t%s\npopup %d %d\t%s\n", Hot >= 0 ? Buttons[Hot].Title : "", Popup >= 0 ? Shown : 0, Top, Popup >= 0 ? Buttons[Popup].Title : "");
+    fprintf(M, "bounds 0 %d %d %d\nlist %d %d %d %d\nedge %d\npressed %d\ndragging %d 0\nmouseover %d 0 %d\niconsize %d\n", Top, Width, Top + BAR, START, Top, Width, Top + BAR, Top ? 3 : 1, Pressed, Dragging, Mouseover, Hovered, ICON);
+    fprintf(M, "hot\t%s\npopup %d %d\t%s\n", Hot >= 0 ? Buttons[Hot].Title : "", Popup >= 0 ? Shown : 0, Top ? Top : BAR, Popup >= 0 ? Buttons[Popup].Title : "");
     fprintf(M, "jumplist %lu %d %d %d %d %d\n", JumpShown ? Jump : 0, JumpShown ? 255 : 0, J.x, J.y, J.x + J.width, J.y + J.height);
     for (int I = 0; I < Count; I++)
         fprintf(M, "item %d 0 %d %d 0 %d\t%s\n", START + I * SLOT, START + (I + 1) * SLOT, BAR, Buttons[I].Running, Buttons[I].Title);
@@ -335,7 +336,7 @@ static void ShowJumpList(int I)
     }
     if (Data) XFree(Data);
     if (!TaskCount) return;
-    XMoveResizeWindow(D, Jump, START + I * SLOT, Top - TaskCount * TASK - 8, 220, TaskCount * TASK + 8);
+    XMoveResizeWindow(D, Jump, START + I * SLOT, Top ? Top - TaskCount * TASK - 8 : BAR, 220, TaskCount * TASK + 8);
     XMapRaised(D, Jump);
     JumpShown = 1;
     Publish();
@@ -374,10 +375,12 @@ static void ReadButtons(void)
     FILE *F = fopen(File, "r");
     memcpy(Old, Buttons, sizeof Buttons);
     memset(Buttons, 0, sizeof Buttons);
+    int AtTop = 0;
     for (Count = 0; F && Count < MAXBUTTONS && fgets(Line, sizeof Line, F);)
     {
         Line[strcspn(Line, "\r\n")] = 0;
-        if (!Line[0] || Line[0] == '#') continue;
+        if (!strcmp(Line, "@top")) AtTop = 1;
+        if (!Line[0] || Line[0] == '#' || Line[0] == '@') continue;
         char *Link = strchr(Line, '\t'), *Running = Link ? strchr(Link + 1, '\t') : NULL;
         if (Link) *Link++ = 0;
         if (Running) *Running++ = 0;
@@ -392,6 +395,9 @@ static void ReadButtons(void)
     for (int I = 0; I < OldCount; I++) free(Old[I].Icon.Pixels), free(Old[I].Badge.Pixels);
     if (F) fclose(F);
     stat(File, &FileStat);
+    Top = AtTop ? 0 : DisplayHeight(D, DefaultScreen(D)) - BAR;
+    XMoveWindow(D, Tray, 0, Top);
+    XMoveWindow(D, Start, 0, Top);
     if (Hot >= Count) Hot = -1;
     if (Popup >= Count) SetPopup(-1);
     HideJumpList();
@@ -597,8 +603,10 @@ static void Tick(void)
         Checked = T;
         if (stat(File, &St) == 0 && (St.st_mtim.tv_sec != FileStat.st_mtim.tv_sec || St.st_mtim.tv_nsec != FileStat.st_mtim.tv_nsec || St.st_size != FileStat.st_size))
         {
+            int Was = Top;
             ReadButtons();
             Changed(CONTENTS);
+            if (Top != Was) Notify(BOUNDS);
         }
     }
     if (Mouseover && !Hovered && T - EnterAt > 500)
@@ -659,7 +667,6 @@ int main(int Argc, char **Argv)
     XSetErrorHandler(Ignore);
     Root = DefaultRootWindow(D);
     Width = DisplayWidth(D, DefaultScreen(D));
-    Top = DisplayHeight(D, DefaultScreen(D)) - BAR;
     for (int I = 0; I < MESSAGES; I++)
     {
         char Name[128];

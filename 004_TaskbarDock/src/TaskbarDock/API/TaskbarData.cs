@@ -22,9 +22,12 @@ namespace TaskbarDock.API
 
             public static bool OwnerChangingDisabled { get; private set; }
 
+            /// <summary>
+            /// Hides every flyout; the items keep them and show them again, placed anew, when next hovered.
+            /// </summary>
             public static void CloseAllFlyouts()
             {
-                foreach (IFlyout Flyout in Open.ToArray()) Flyout.Close();
+                foreach (IFlyout Flyout in Open.ToArray()) Flyout.Visible = false;
             }
 
             public static void DismissAeroPeek()
