@@ -37,6 +37,42 @@ public class ShellTests
         Assert.True(StartupFlags.ProcessStartupFlags(new[] { "/enable" }));
         Assert.Equal(0, Win32.GlobalFindAtom("TaskbarDock::Disabled"));
     }
+
+    private static void Xdotool(string Arguments)
+    {
+        System.Diagnostics.Process.Start("xdotool", Arguments).WaitForExit();
+    }
+
+    [Fact]
+    public void DraggingAButtonOverTheNextMarksItDragHoveredUntilReleased()
+    {
+        // Started on the shell's UI thread, as LocalServices starts it; it follows the buttons added after.
+        ShellIntegrationInterface.InvokeUI(new Action(TaskbarDockUI.Services.TaskbarDragHoverDetection.Service.Start));
+        File.AppendAllText(Taskbar.ButtonsFile, "Dragged\t\t1\nTarget\t\t1\n");
+        try
+        {
+            Assert.True(StandInTaskbar.WaitFor(() => ShellIntegrationInterface.TaskbarList.FindItem("Target") != null));
+            var Dragged = ShellIntegrationInterface.TaskbarList.FindItem("Dragged");
+            var Target = ShellIntegrationInterface.TaskbarList.FindItem("Target");
+            int X = (Dragged.AbsoluteBounds.Left + Dragged.AbsoluteBounds.Right) / 2, Y = (Dragged.AbsoluteBounds.Top + Dragged.AbsoluteBounds.Bottom) / 2;
+            Xdotool("mousemove " + X + " " + Y);
+            Assert.True(StandInTaskbar.WaitFor(() => Dragged.IsMouseover));
+
+            // Half a button and a little to the right, over the next one.
+            Xdotool("mousedown 1");
+            Xdotool("mousemove " + (X + Dragged.AbsoluteBounds.Width / 2 + 5) + " " + Y);
+            Assert.True(StandInTaskbar.WaitFor(() => Target.IsDraggingHovered));
+            Assert.True(Dragged.IsDragging);
+
+            Xdotool("mouseup 1");
+            Assert.True(StandInTaskbar.WaitFor(() => !Target.IsDraggingHovered && !Dragged.IsDragging));
+        }
+        finally
+        {
+            File.WriteAllText(Taskbar.ButtonsFile, "Alpha\t\t1\nBeta\t\t0\nGamma\t\t1\n");
+            Assert.True(StandInTaskbar.WaitFor(() => ShellIntegrationInterface.TaskbarList.Items.Count == 3));
+        }
+    }
 }
 
 public class IntegrityTests

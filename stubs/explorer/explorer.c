@@ -9,7 +9,9 @@
    messages (_STANDIN_REPLIES, see stubs/win32/user32.c). TaskbarDockUICreated (wParam: listener)
    is answered with TaskbarDockCreated (wParam: server, lParam: listener), which is also broadcast
    with lParam 0 at start; listeners then get the NotificationMessages as pointer events change
-   the state, and the RequestMessages are answered.
+   the state, and the RequestMessages are answered. While a button is dragged (left button held
+   and moved over 4 px) it stays the hot button and is published and drawn moved by the pointer's
+   movement since the press, with TaskbarListContentsChanged on each move; on release it goes back.
    The TaskbarDock::State property of Shell_TrayWnd (UTF-8 lines, screen pixels; item bounds
    relative to the taskbar) is what the ShellIntegration stand-in reads:
      bounds L T R B | list L T R B | edge 3 (bottom) or 1 (top) | pressed BUTTONS | dragging DRAGGING EXTERNAL
@@ -54,7 +56,7 @@ static long Msg[MESSAGES];
 
 static Display *D;
 static Window Root, Tray, List, Start, Server, Jump, Clients[16];
-static int Width, Top, ClientCount, Count, Hot = -1, Popup = -1, Shown, Target, Mouseover, Hovered, Pressed, Dragging, PressX, JumpShown, PaintLater;
+static int Width, Top, ClientCount, Count, Hot = -1, Popup = -1, Shown, Target, Mouseover, Hovered, Pressed, Dragging, PressX, PointerX, JumpShown, PaintLater;
 static long HotSince, EnterAt, LeaveAt, BlockUntil, Checked;
 static BUTTON Buttons[MAXBUTTONS];
 static const char *File;
@@ -212,6 +214,12 @@ static BUTTON *ByToken(long Token)
     return Found;
 }
 
+/* A button's left edge on the taskbar, moved with the pointer while it is dragged. */
+static int Left(int I)
+{
+    return START + I * SLOT + (Dragging && I == Hot ? PointerX - PressX : 0);
+}
+
 static void Publish(void)
 {
     char *S;
@@ -223,7 +231,7 @@ static void Publish(void)
     fprintf(M, "hot\t%s\npopup %d %d\t%s\n", Hot >= 0 ? Buttons[Hot].Title : "", Popup >= 0 ? Shown : 0, Top ? Top : BAR, Popup >= 0 ? Buttons[Popup].Title : "");
     fprintf(M, "jumplist %lu %d %d %d %d %d\n", JumpShown ? Jump : 0, JumpShown ? 255 : 0, J.x, J.y, J.x + J.width, J.y + J.height);
     for (int I = 0; I < Count; I++)
-        fprintf(M, "item %d 0 %d %d 0 %d\t%s\n", START + I * SLOT, START + (I + 1) * SLOT, BAR, Buttons[I].Running, Buttons[I].Title);
+        fprintf(M, "item %d 0 %d %d 0 %d\t%s\n", Left(I), Left(I) + SLOT, BAR, Buttons[I].Running, Buttons[I].Title);
     fclose(M);
     XChangeProperty(D, Tray, A("TaskbarDock::State"), A("UTF8_STRING"), 8, PropModeReplace, (unsigned char *)S, N);
     free(S);
@@ -258,7 +266,7 @@ static void Paint(void)
     for (int I = 0; I < Count; I++)
     {
         BUTTON *B = &Buttons[I];
-        int X = START + I * SLOT, Ix = X + (SLOT - ICON) / 2 + B->Icon.X, Iy = (BAR - ICON) / 2 + B->Icon.Y;
+        int X = Left(I), Ix = X + (SLOT - ICON) / 2 + B->Icon.X, Iy = (BAR - ICON) / 2 + B->Icon.Y;
         if (I == Hot) Fill(X + 2, 2, SLOT - 4, BAR - 4, Pressed ? 0xFF465064 : 0xFF343C4C);
         if (B->Running) Fill(X + 6, BAR - 4, SLOT - 12, 3, 0xFF8CB4F0);
         if (B->Icon.Pixels) Draw(&B->Icon, Ix, Iy, ICON);
@@ -271,7 +279,7 @@ static void Paint(void)
         if (!Buttons[I].Icon.Pixels)
         {
             XSetForeground(D, G, 0xFFFFFF);
-            XDrawString(D, Tray, G, START + I * SLOT + SLOT / 2 - 3, BAR / 2 + 4, Buttons[I].Title, 1);
+            XDrawString(D, Tray, G, Left(I) + SLOT / 2 - 3, BAR / 2 + 4, Buttons[I].Title, 1);
         }
 }
 
@@ -546,12 +554,14 @@ static void Event(XEvent *E)
     else if (E->type == LeaveNotify && E->xcrossing.window == Jump) HideJumpList();
     else if (E->type == MotionNotify)
     {
-        SetHot(ButtonAt(E->xmotion.x));
-        if ((Pressed & 1) && !Dragging && abs(E->xmotion.x - PressX) > 4)
+        if (!(Pressed & 1)) SetHot(ButtonAt(E->xmotion.x));
+        PointerX = E->xmotion.x;
+        if ((Pressed & 1) && !Dragging && abs(PointerX - PressX) > 4)
         {
             Dragging = 1;
             Changed(DRAGGING);
         }
+        if (Dragging) Changed(CONTENTS);
     }
     else if (E->type == ButtonPress && E->xbutton.window == Tray && Bit)
     {
@@ -567,8 +577,10 @@ static void Event(XEvent *E)
         {
             Dragging = 0;
             Changed(DRAGGING);
+            Changed(CONTENTS);
         }
         Changed(PRESSED);
+        if (Bit == 1) SetHot(ButtonAt(E->xbutton.x));
         if (Bit == 2) ShowJumpList(ButtonAt(E->xbutton.x));
     }
     else if (E->type == ButtonRelease && E->xbutton.window == Jump)
