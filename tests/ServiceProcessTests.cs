@@ -53,6 +53,15 @@ public sealed class ServiceProcessTests : IDisposable
     }
 
     /// <summary>
+    /// Presses the key in the window of that name, focused first.
+    /// </summary>
+    private bool Press(string Pattern, string Key)
+    {
+        Tool("xdotool", "search --name \"" + Pattern + "\" windowfocus --sync key " + Key);
+        return true;
+    }
+
+    /// <summary>
     /// Whether a process of this display runs the exe as the hook host (/elevatedhooks /run). It
     /// is started by another copy of the exe, so this test cannot wait on it as on a child.
     /// </summary>
@@ -77,10 +86,8 @@ public sealed class ServiceProcessTests : IDisposable
     {
         Service = Exe("");
         Assert.True(StandInTaskbar.WaitFor(() => WindowNamed("^Enter Unlock Code"), 60000));
-        Tool("xdotool", "key Escape");
-        Assert.True(StandInTaskbar.WaitFor(() => WindowNamed("^Bins$")));
-        Tool("xdotool", "key Return");
-        Assert.True(StandInTaskbar.WaitFor(() => !WindowNamed("^Enter Unlock Code|^Bins$")));
+        Assert.True(StandInTaskbar.WaitFor(() => Press("^Enter Unlock Code", "Escape") && StandInTaskbar.WaitFor(() => WindowNamed("^Bins$"), 2000)));
+        Assert.True(StandInTaskbar.WaitFor(() => Press("^Bins$", "Return") && StandInTaskbar.WaitFor(() => !WindowNamed("^Enter Unlock Code|^Bins$"), 2000)));
         Assert.True(Exe("/elevatedhooks").WaitForExit(60000));
         Assert.True(StandInTaskbar.WaitFor(HookHostRuns));
         System.Threading.Thread.Sleep(2000);

@@ -4,7 +4,7 @@
    of the screen instead of the bottom. It is re-read when it changes and
    rewritten on pin and unpin, which also copy or delete the link in the taskbar's pinned folder
    (~/.config/Microsoft/Internet Explorer/Quick Launch/User Pinned/TaskBar).
-   Windows: Shell_TrayWnd at the bottom (> ReBarWindow32 > MSTaskSwWClass > MSTaskListWClass), the
+   Windows: Shell_TrayWnd at the bottom or top (> ReBarWindow32 > MSTaskSwWClass > MSTaskListWClass), the
    top-level Start "Button", unmapped TaskbarDockServer and TaskListThumbnailWnd; all answer sent
    messages (_STANDIN_REPLIES, see stubs/win32/user32.c). TaskbarDockUICreated (wParam: listener)
    is answered with TaskbarDockCreated (wParam: server, lParam: listener), which is also broadcast
