@@ -30,7 +30,9 @@ if ! pgrep -f "$top/stubs/lib/explorer" >/dev/null; then
   "$top/stubs/lib/explorer" "$run/buttons.txt" & pids+=($!)
   sleep 0.5
 fi
-# The activation server stand-in, reached as the vendor's host through http_proxy.
-mono "$server" 18057 & pids+=($!)
+# The activation server stand-in, reached as the vendor's host through http_proxy, unless one runs already.
+if ! pgrep -f "$server 18057" >/dev/null; then
+  mono "$server" 18057 & pids+=($!)
+fi
 export http_proxy=http://127.0.0.1:18057
 mono "$top/$exe" "$@"
