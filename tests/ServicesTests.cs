@@ -96,6 +96,18 @@ public class ServicesTests
     }
 
     [Fact]
+    public void TheRecycleBinJumpListIsSetToRunTheLauncherAboveTheExe()
+    {
+        using (InstalledLayout Layout = new InstalledLayout())
+        {
+            Layout.Run("/setrecyclebinjumplist");
+            var Info = new ProcessStartInfo("xprop", "-id " + Win32.FindWindow("Shell_TrayWnd", null) + " TaskbarDock::RecycleBinJumpList") { UseShellExecute = false, RedirectStandardOutput = true };
+            using (Process Xprop = Process.Start(Info))
+                Assert.Contains("\\t" + Layout.Launcher + "\\t", Xprop.StandardOutput.ReadToEnd());
+        }
+    }
+
+    [Fact]
     public void RegisterAndUnregisterRelaunchAsTheirSecondSwitchAndAddAndRemoveTheStartupEntry()
     {
         using (InstalledLayout Layout = new InstalledLayout())
