@@ -63,7 +63,7 @@ public class ExtensionTests
 
     private static void MovePointer(int X, int Y)
     {
-        Process.Start("xdotool", "mousemove " + X + " " + Y).WaitForExit();
+        StandInTaskbar.Xdotool("mousemove " + X + " " + Y);
     }
 
     private static Point Center(Rectangle Bounds)

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Windows.Forms;
 using RenvaVex.Common;
 using TaskbarDock;
@@ -10,11 +9,6 @@ using Xunit;
 public class PopupTests
 {
     public PopupTests(StandInTaskbar Taskbar) { }
-
-    private static void Xdotool(string Arguments)
-    {
-        Process.Start("xdotool", Arguments).WaitForExit();
-    }
 
     [Fact]
     public void ThePlusIconIsPublishedOnTheTaskbarAndShownAtTheTopRightOfTheStartButton()
@@ -30,7 +24,7 @@ public class PopupTests
     public void WhileTheTaskbarBlocksItsMouseForADragAMessageShowsAboveThePointerUntilTheButtonIsReleased()
     {
         const string Message = "Drop on a pinned button to add it to that button's bin";
-        Xdotool("mousemove 300 100 mousedown 1");
+        StandInTaskbar.Xdotool("mousemove 300 100 mousedown 1");
         try
         {
             Win32.PostMessage(Listener.LocalHost.Handle, NotificationMessages.Taskbar.TaskbarMouseMessageBlockingEnabled, IntPtr.Zero, IntPtr.Zero);
@@ -41,7 +35,7 @@ public class PopupTests
         }
         finally
         {
-            Xdotool("mouseup 1");
+            StandInTaskbar.Xdotool("mouseup 1");
         }
         Assert.True(StandInTaskbar.WaitFor(() => Win32.FindWindow(null, Message) == IntPtr.Zero));
     }

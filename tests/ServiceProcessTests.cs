@@ -23,9 +23,9 @@ public sealed class ServiceProcessTests : IDisposable
         Explorer = Run(Path.Combine(StandInTaskbar.Root, "stubs/lib/explorer"), "\"" + ButtonsFile + "\"");
     }
 
-    private Process Run(string File, string Arguments)
+    private Process Run(string File, string Arguments, bool ReadOutput = false)
     {
-        var Info = new ProcessStartInfo(File, Arguments) { UseShellExecute = false };
+        var Info = new ProcessStartInfo(File, Arguments) { UseShellExecute = false, RedirectStandardOutput = ReadOutput };
         Info.EnvironmentVariables["DISPLAY"] = Display;
         return Process.Start(Info);
     }
@@ -37,9 +37,7 @@ public sealed class ServiceProcessTests : IDisposable
 
     private string Tool(string Name, string Arguments)
     {
-        var Info = new ProcessStartInfo(Name, Arguments) { UseShellExecute = false, RedirectStandardOutput = true };
-        Info.EnvironmentVariables["DISPLAY"] = Display;
-        using (Process Q = Process.Start(Info))
+        using (Process Q = Run(Name, Arguments, true))
         {
             string Output = Q.StandardOutput.ReadToEnd();
             Q.WaitForExit();
@@ -55,10 +53,9 @@ public sealed class ServiceProcessTests : IDisposable
     /// <summary>
     /// Presses the key in the window of that name, focused first.
     /// </summary>
-    private bool Press(string Pattern, string Key)
+    private void Press(string Pattern, string Key)
     {
         Tool("xdotool", "search --name \"" + Pattern + "\" windowfocus --sync key " + Key);
-        return true;
     }
 
     /// <summary>
@@ -86,8 +83,8 @@ public sealed class ServiceProcessTests : IDisposable
     {
         Service = Exe("");
         Assert.True(StandInTaskbar.WaitFor(() => WindowNamed("^Enter Unlock Code"), 60000));
-        Assert.True(StandInTaskbar.WaitFor(() => Press("^Enter Unlock Code", "Escape") && StandInTaskbar.WaitFor(() => WindowNamed("^Bins$"), 2000)));
-        Assert.True(StandInTaskbar.WaitFor(() => Press("^Bins$", "Return") && StandInTaskbar.WaitFor(() => !WindowNamed("^Enter Unlock Code|^Bins$"), 2000)));
+        Assert.True(StandInTaskbar.WaitFor(() => { Press("^Enter Unlock Code", "Escape"); return StandInTaskbar.WaitFor(() => WindowNamed("^Bins$"), 2000); }));
+        Assert.True(StandInTaskbar.WaitFor(() => { Press("^Bins$", "Return"); return StandInTaskbar.WaitFor(() => !WindowNamed("^Enter Unlock Code|^Bins$"), 2000); }));
         Assert.True(Exe("/elevatedhooks").WaitForExit(60000));
         Assert.True(StandInTaskbar.WaitFor(HookHostRuns));
         System.Threading.Thread.Sleep(2000);

@@ -38,11 +38,6 @@ public class ShellTests
         Assert.Equal(0, Win32.GlobalFindAtom("TaskbarDock::Disabled"));
     }
 
-    private static void Xdotool(string Arguments)
-    {
-        System.Diagnostics.Process.Start("xdotool", Arguments).WaitForExit();
-    }
-
     [Fact]
     public void DraggingAButtonOverTheNextMarksItDragHoveredUntilReleased()
     {
@@ -55,16 +50,16 @@ public class ShellTests
             var Dragged = ShellIntegrationInterface.TaskbarList.FindItem("Dragged");
             var Target = ShellIntegrationInterface.TaskbarList.FindItem("Target");
             int X = (Dragged.AbsoluteBounds.Left + Dragged.AbsoluteBounds.Right) / 2, Y = (Dragged.AbsoluteBounds.Top + Dragged.AbsoluteBounds.Bottom) / 2;
-            Xdotool("mousemove " + X + " " + Y);
+            StandInTaskbar.Xdotool("mousemove " + X + " " + Y);
             Assert.True(StandInTaskbar.WaitFor(() => Dragged.IsMouseover));
 
             // Half a button and a little to the right, over the next one.
-            Xdotool("mousedown 1");
-            Xdotool("mousemove " + (X + Dragged.AbsoluteBounds.Width / 2 + 5) + " " + Y);
+            StandInTaskbar.Xdotool("mousedown 1");
+            StandInTaskbar.Xdotool("mousemove " + (X + Dragged.AbsoluteBounds.Width / 2 + 5) + " " + Y);
             Assert.True(StandInTaskbar.WaitFor(() => Target.IsDraggingHovered));
             Assert.True(Dragged.IsDragging);
 
-            Xdotool("mouseup 1");
+            StandInTaskbar.Xdotool("mouseup 1");
             Assert.True(StandInTaskbar.WaitFor(() => !Target.IsDraggingHovered && !Dragged.IsDragging));
         }
         finally

@@ -37,6 +37,14 @@ public sealed class StandInTaskbar : IDisposable
         return Condition();
     }
 
+    /// <summary>
+    /// Runs xdotool with the arguments on the tests' display, to its end.
+    /// </summary>
+    public static void Xdotool(string Arguments)
+    {
+        Process.Start("xdotool", Arguments).WaitForExit();
+    }
+
     public void Dispose()
     {
         if (!Explorer.HasExited) Explorer.Kill();
