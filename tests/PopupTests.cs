@@ -11,8 +11,12 @@ public class PopupTests
     public PopupTests(StandInTaskbar Taskbar) { }
 
     [Fact]
-    public void ThePlusIconIsPublishedOnTheTaskbarAndShownAtTheTopRightOfTheStartButton()
+    public void ThePlusIconIsPublishedOnTheTaskbarAndShownAtTheTopRightOfTheStartButtonOnlyWhenItsSettingIsOn()
     {
+        Settings.ShowPlusButton = false;
+        ShellIntegrationInterface.InvokeUI(new MethodInvoker(TaskbarDockUI.Services.PlusIcon.Create));
+        Assert.Equal(IntPtr.Zero, Win32.GetProp(Win32.FindWindow("Shell_TrayWnd", ""), "TaskbarDock::PlusIcon::hwnd"));
+        Settings.ShowPlusButton = true;
         ShellIntegrationInterface.InvokeUI(new MethodInvoker(TaskbarDockUI.Services.PlusIcon.Create));
         IntPtr Icon = ShellIntegrationInterface.Taskbar.PlusIconHandle;
         Win32.Rect Start = new Win32.Rect(), Bounds = new Win32.Rect();

@@ -112,9 +112,7 @@ public class ServicesTests
     {
         using (InstalledLayout Layout = new InstalledLayout())
         {
-            // Mono has no Startup folder: the link's path is then relative to the exe's folder,
-            // which the program makes the current one.
-            string StartupLink = Path.Combine(Layout.App, InstallationSettings.StartupLinkPath);
+            string StartupLink = InstallationSettings.StartupLinkPath;
             Layout.Run("/register");
             Assert.Equal("\"" + Layout.Launcher + "\" /startup", RegistryUtils.LoadLM(RunKey, "Bins", ""));
             Assert.True(File.Exists(StartupLink));
@@ -138,10 +136,19 @@ public class ServicesTests
                 Assert.NotEqual(DateTime.MinValue, Settings.DateInstalled);
                 Assert.NotEqual("", Settings.InstallKey);
                 Assert.True(Settings.StartMenuEntryCreated);
+                // Mono gives no Startup or Programs folder: the links go where Windows lays them out
+                // under the roaming application data, not into the program folder.
+                string Programs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft/Windows/Start Menu/Programs");
+                string[] Links = { InstallationSettings.StartupLinkPath, Installation.StartMenuLinkPath };
+                Assert.Equal(new[] { Programs + "/Startup/Bins.lnk", Programs + "/Bins.lnk" }, Links);
+                foreach (string Link in Links)
+                    Assert.Equal(Layout.Launcher, TaskbarDock.ShellUtils.LinkUtils.LoadLink(Link).TargetPathResolved);
+                Assert.Empty(Directory.GetFiles(Layout.App, "*.lnk"));
 
                 Layout.Run("/uninstall2");
                 Assert.NotEqual(0, Win32.GlobalFindAtom("TaskbarDock::Uninstalled"));
                 Assert.Equal("", RegistryUtils.LoadLM(RunKey, "Bins", ""));
+                Assert.False(File.Exists(Links[0]) || File.Exists(Links[1]));
             }
         });
     }
@@ -166,7 +173,7 @@ public class ServicesTests
     }
 
     [Fact]
-    public void UsageIsCountedFromTheTaskbarAndAnEarlierDayWaitsAsThePreviousPostData()
+    public void UsageIsCountedFromTheTaskbarSavedByTheUpdateCheckAndAnEarlierDayWaitsAsThePreviousPostData()
     {
         UsageData Earlier = new UsageData();
         Earlier.Date = "1/1/2000";
@@ -181,7 +188,13 @@ public class ServicesTests
         MovePointer(Tray.right - 20, Tray.top + 10);
         Assert.True(StandInTaskbar.WaitFor(() => ((UsageData)Settings.TodaysData).TMouseInTaskbar > 0));
         MovePointer(Tray.right / 2, Tray.top / 2);
-        UsageStatsService.SaveTodaysData();
+        // What the update check timers call: the service saves the day's usage, then relaunches
+        // its exe to check (here the test runner, whose complaint about /checkforupdates shows in
+        // the output).
+        Settings.AutoCheckForUpdates = true;
+        Settings.LastSuccessfulUpdateCheck = DateTime.MinValue;
+        Settings.LastUpdateCheck = DateTime.MinValue;
+        UpdateChecking.PerformUpdateCheck(false);
 
         Assert.Equal(4u, SavedUsage("PreviousPostData").NBinsOpened);
         UsageData Today = SavedUsage("TodaysData");
@@ -226,6 +239,19 @@ public class ServicesTests
                 ShellIntegrationInterface.TaskbarItem.IsReady = false;
             }
         });
+    }
+
+    [Fact]
+    public void TheAskingDialogShownAsTheTimerShowsItClosesOnNotNow()
+    {
+        SolicitingDialog Dialog = null;
+        ShellIntegrationInterface.InvokeUI(new MethodInvoker(() =>
+        {
+            Dialog = new SolicitingDialog(null, "Heading", "Message", "Open", "http://localhost/");
+            Dialog.Show();
+            Dialog.Controls.OfType<Button>().First(Item => Item.Text == "Not now").PerformClick();
+        }));
+        Assert.True(Dialog.IsDisposed);
     }
 
     private class InstallerWindow : Form

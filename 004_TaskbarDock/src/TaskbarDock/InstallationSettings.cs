@@ -151,9 +151,22 @@ namespace TaskbarDock
             get
             {
                 if (StartupLinkPathCached != null) return StartupLinkPathCached;
-                StartupLinkPathCached = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Startup), "Bins.lnk");
+                StartupLinkPathCached = Path.Combine(ShellFolder(Environment.SpecialFolder.Startup, Path.Combine("Microsoft", "Windows", "Start Menu", "Programs", "Startup")), "Bins.lnk");
                 return StartupLinkPathCached;
             }
+        }
+
+        /// <summary>
+        /// The shell folder, or, when the framework gives none (Mono), the folder under the roaming
+        /// application data where Windows lays it out, created when missing.
+        /// </summary>
+        public static string ShellFolder(Environment.SpecialFolder Folder, string UnderApplicationData)
+        {
+            string Result = Environment.GetFolderPath(Folder);
+            if (Result != "") return Result;
+            Result = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), UnderApplicationData);
+            Directory.CreateDirectory(Result);
+            return Result;
         }
 
 

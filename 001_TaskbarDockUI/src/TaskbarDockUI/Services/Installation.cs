@@ -25,7 +25,7 @@ namespace TaskbarDockUI.Services
         /// </summary>
         internal static string StartMenuLinkPath
         {
-            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Bins.lnk"); }
+            get { return Path.Combine(InstallationSettings.ShellFolder(Environment.SpecialFolder.Programs, Path.Combine("Microsoft", "Windows", "Start Menu", "Programs")), "Bins.lnk"); }
         }
 
         /// <summary>

@@ -9,6 +9,7 @@ namespace TaskbarDockUI.Services
     /// The small "+" that sits on the taskbar's Start button. Its window is marked with the
     /// TaskbarDockPlus property (for mouseover tests) and published on Shell_TrayWnd as
     /// TaskbarDock::PlusIcon::hwnd, where the shell integration keeps it above the Start button.
+    /// It is shown only when the ShowPlusButton setting is on.
     /// </summary>
     public static class PlusIcon
     {
@@ -16,7 +17,7 @@ namespace TaskbarDockUI.Services
 
         public static void Create()
         {
-            if (Icon != null) return;
+            if (Icon != null || !TaskbarDock.Settings.ShowPlusButton) return;
             Icon = new Form();
             Icon.FormBorderStyle = FormBorderStyle.None;
             Icon.ShowInTaskbar = false;

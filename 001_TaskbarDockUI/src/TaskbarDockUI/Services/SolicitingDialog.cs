@@ -107,6 +107,7 @@ namespace TaskbarDockUI.Services
             this.NotNowBtn.TabIndex = 1;
             this.NotNowBtn.Text = "Not now";
             this.NotNowBtn.UseVisualStyleBackColor = true;
+            this.NotNowBtn.Click += new System.EventHandler(this.NotNowBtn_Click);
             // 
             // SolicitingDialog
             // 
@@ -137,6 +138,12 @@ namespace TaskbarDockUI.Services
         {
             try { System.Diagnostics.Process.Start(Page); }
             catch { MessageBox.Show("Unable to open web browser."); }
+            Close();
+        }
+
+        // Shown modeless, the dialog is not closed by its DialogResult.
+        private void NotNowBtn_Click(object sender, EventArgs e)
+        {
             Close();
         }
     }

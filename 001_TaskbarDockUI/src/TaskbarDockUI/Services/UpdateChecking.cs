@@ -90,7 +90,15 @@ namespace TaskbarDockUI.Services
 				}
 				catch { }
 			}
-			else
+			else PerformLaunchedUpdateCheck(Force);
+		}
+
+		/// <summary>
+		/// Names WPF's MessageBox, so it stays out of PerformUpdateCheck: Mono rejects a whole method that
+		/// names a WPF type, and the service's part of the check must run under it.
+		/// </summary>
+		private static void PerformLaunchedUpdateCheck(bool Force)
+		{
 			{// We are the launched process
 
 				ManuallyRequested = Force;
