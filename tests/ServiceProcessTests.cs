@@ -75,20 +75,43 @@ public sealed class ServiceProcessTests : IDisposable
     }
 
     /// <summary>
-    /// Starts the service, answers the unlock dialog it shows without a licence with Cancel and the
-    /// notice after it with OK, then runs /elevatedhooks, which returns once the tray window is up
-    /// and has started the hook host.
+    /// Starts the service and answers the unlock dialog it shows without a licence with Cancel and
+    /// the notice after it with OK.
     /// </summary>
-    private void StartServiceAndHooks()
+    private void StartService()
     {
         Service = Exe("");
         Assert.True(StandInTaskbar.WaitFor(() => WindowNamed("^Enter Unlock Code"), 60000));
         Assert.True(StandInTaskbar.WaitFor(() => { Press("^Enter Unlock Code", "Escape"); return StandInTaskbar.WaitFor(() => WindowNamed("^Bins$"), 2000); }));
         Assert.True(StandInTaskbar.WaitFor(() => { Press("^Bins$", "Return"); return StandInTaskbar.WaitFor(() => !WindowNamed("^Enter Unlock Code|^Bins$"), 2000); }));
+    }
+
+    /// <summary>
+    /// Starts the service, then runs /elevatedhooks, which returns once the tray window is up and
+    /// has started the hook host.
+    /// </summary>
+    private void StartServiceAndHooks()
+    {
+        StartService();
         Assert.True(Exe("/elevatedhooks").WaitForExit(60000));
         Assert.True(StandInTaskbar.WaitFor(HookHostRuns));
         System.Threading.Thread.Sleep(2000);
         Assert.True(HookHostRuns() && !Service.HasExited);
+    }
+
+    [Fact]
+    public void AfterInstallService2TheServiceStartsTheHookHostThroughTheScheduledTask()
+    {
+        Assert.True(Exe("/installservice2").WaitForExit(60000));
+        try
+        {
+            StartService();
+            Assert.True(StandInTaskbar.WaitFor(HookHostRuns, 60000));
+        }
+        finally
+        {
+            Assert.True(Exe("/uninstallservice2").WaitForExit(60000));
+        }
     }
 
     [Fact]

@@ -153,6 +153,18 @@ public class ServicesTests
         });
     }
 
+    [Fact]
+    public void FixPermissionsGivesBackWriteAccessToAFolderOfTheDataFolderThatWasMadeReadOnly()
+    {
+        string Locked = Path.Combine(Directories.BinnyAppData, "Locked");
+        Directory.CreateDirectory(Locked);
+        File.SetAttributes(Locked, FileAttributes.ReadOnly);
+        Installation.ResetDataFolderPermissions();
+        var Info = new ProcessStartInfo("stat", "-c %A \"" + Locked + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
+        using (Process Stat = Process.Start(Info))
+            Assert.StartsWith("drwx", Stat.StandardOutput.ReadToEnd());
+    }
+
     [DllImport("libX11.so.6")]
     private static extern IntPtr XOpenDisplay(string Name);
     [DllImport("libX11.so.6")]

@@ -13,6 +13,8 @@ cp -n ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/* tests/bin/Relea
 runner=tests/bin/Release/net48/xunit.console.exe
 # The Windows host stand-ins (stubs/) take the place of the Windows DLLs.
 export MONO_IOMAP=all LD_LIBRARY_PATH=$PWD/stubs/lib MONO_CONFIG=$PWD/stubs/win32/mono-config
+# and the Windows tools that the program runs.
+export PATH=$PWD/stubs/tools:$PATH
 # Settings, registry and data folders of the run go to a fresh home, not the user's.
 export HOME=$(mktemp -d)
 # The program's state is static, and the licence dialogs pump their own message loop, so they run
