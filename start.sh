@@ -28,7 +28,8 @@ sed "s|PINNED|$pinned|" stubs/explorer/sample/buttons.txt > "$run/buttons.txt"
 export LD_LIBRARY_PATH=$top/stubs/lib MONO_CONFIG=$top/stubs/win32/mono-config MONO_IOMAP=all
 # The Windows tools that the installer switches run (schtasks, sc, regsvr32, icacls).
 export PATH=$top/stubs/tools:$PATH
-if ! pgrep -f "$top/stubs/lib/explorer" >/dev/null; then
+# A taskbar on this display, of whichever start, serves; one on another display does not.
+if ! xdotool search --class '^Shell_TrayWnd$' >/dev/null; then
   "$top/stubs/lib/explorer" "$run/buttons.txt" & pids+=($!)
   sleep 0.5
 fi
