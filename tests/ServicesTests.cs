@@ -137,13 +137,21 @@ public class ServicesTests
                 Assert.NotEqual("", Settings.InstallKey);
                 Assert.True(Settings.StartMenuEntryCreated);
                 // Mono gives no Startup or Programs folder: the links go where Windows lays them out
-                // under the roaming application data, not into the program folder.
+                // under the roaming application data, not into the program folder. Each carries the
+                // program's model ID; a link made without one has none.
                 string Programs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft/Windows/Start Menu/Programs");
                 string[] Links = { InstallationSettings.StartupLinkPath, Installation.StartMenuLinkPath };
                 Assert.Equal(new[] { Programs + "/Startup/Bins.lnk", Programs + "/Bins.lnk" }, Links);
                 foreach (string Link in Links)
-                    Assert.Equal(Layout.Launcher, TaskbarDock.ShellUtils.LinkUtils.LoadLink(Link).TargetPathResolved);
+                {
+                    TaskbarDock.ShellUtils.Link Loaded = TaskbarDock.ShellUtils.LinkUtils.LoadLink(Link);
+                    Assert.Equal(Layout.Launcher, Loaded.TargetPathResolved);
+                    Assert.Equal(IDs.ModelID, Loaded.TargetModelID);
+                }
                 Assert.Empty(Directory.GetFiles(Layout.App, "*.lnk"));
+                string Plain = Path.Combine(Layout.Base, "Plain.lnk");
+                ShellLinks.CreateLinkBasic_WithModelID(Plain, Layout.Launcher, Layout.Base, "", "");
+                Assert.Equal("", TaskbarDock.ShellUtils.LinkUtils.GetLinkTargetFromDragDrop(Plain).ModelID);
 
                 Layout.Run("/uninstall2");
                 Assert.NotEqual(0, Win32.GlobalFindAtom("TaskbarDock::Uninstalled"));

@@ -1,10 +1,11 @@
 /* Stand-in for TaskbarDockUtilsNative32/64.dll, the product's shell helpers. Shortcuts (.lnk, the
    MS-SHLLINK format) give their target, arguments, working folder, icon location, app id and ID
-   list; .url files their URL. Icons come from .ico files (BMP or PNG images) and .png files as
-   32-bit premultiplied DIBs made by the gdi32 stand-in. Files are checked and started (programs
-   directly, .exe assemblies with mono, anything else with xdg-open). The Windows shell's data
-   objects and context menus do not exist here. String outputs fill the buffers the program gives:
-   4000 characters, 260 for GetWindowProcessPath. */
+   list, and take an app id into their property store; .url files give their URL. Icons come from
+   .ico files (BMP or PNG images) and .png files as 32-bit premultiplied DIBs made by the gdi32
+   stand-in. Files are checked and started (programs directly, .exe assemblies with mono, anything
+   else with xdg-open). The Windows shell's data objects and context menus do not exist here.
+   String outputs fill the buffers the program gives: 4000 characters, 260 for
+   GetWindowProcessPath. */
 #define _GNU_SOURCE
 #include <png.h>
 #include <stdio.h>
@@ -16,7 +17,7 @@
 #include "wstr.h"
 
 typedef struct { uint32_t Size; int32_t Width, Height; uint16_t Planes, BitCount; uint32_t Compression, SizeImage; int32_t XPels, YPels; uint32_t ClrUsed, ClrImportant; } BITMAPINFOHEADER;
-typedef struct { char *Target, *Arguments, *WorkingDir, *Icon, *ModelID; int IconIndex; uint8_t *IdList; int IdListSize; } LINK;
+typedef struct { char *Target, *Arguments, *WorkingDir, *Icon, *ModelID; int IconIndex; uint8_t *IdList; int IdListSize; long ExtraData; } LINK;
 
 intptr_t CreateDIBSection(intptr_t Dc, const BITMAPINFOHEADER *Info, uint32_t Usage, void **Bits, intptr_t Section, uint32_t Offset);
 int DeleteObject(intptr_t Object);
@@ -24,6 +25,8 @@ uint32_t GetWindowThreadProcessId(intptr_t Window, int *ProcessId);
 int SHGetPathFromIDList(const uint8_t *Pidl, char *Path);
 
 static int ImageSize = 32;
+/* The format ID of System.AppUserModel.ID ({9F4C2855-9F79-4B39-A8D0-E1D42DE1D5F3}), property 5. */
+static const uint8_t AppUserModel[16] = { 0x55, 0x28, 0x4C, 0x9F, 0x79, 0x9F, 0x39, 0x4B, 0xA8, 0xD0, 0xE1, 0xD4, 0x2D, 0xE1, 0xD5, 0xF3 };
 
 static uint32_t U32(const uint8_t *P)
 {
@@ -33,6 +36,11 @@ static uint32_t U32(const uint8_t *P)
 static int U16(const uint8_t *P)
 {
     return P[0] | P[1] << 8;
+}
+
+static void Set32(uint8_t *P, uint32_t V)
+{
+    P[0] = V, P[1] = V >> 8, P[2] = V >> 16, P[3] = V >> 24;
 }
 
 /* The whole file with two zero bytes after it (malloc'd), or NULL. */
@@ -88,15 +96,13 @@ uint8_t *Pidl_Concatenate(const uint8_t *PidlParent, const uint8_t *PidlChild)
     return P;
 }
 
-/* The System.AppUserModel.ID ({9F4C2855-9F79-4B39-A8D0-E1D42DE1D5F3}, 5) of a serialized
-   property store, or NULL. */
+/* The System.AppUserModel.ID of a serialized property store, or NULL. */
 static char *ModelID(const uint8_t *P, const uint8_t *End)
 {
-    static const uint8_t Format[16] = { 0x55, 0x28, 0x4C, 0x9F, 0x79, 0x9F, 0x39, 0x4B, 0xA8, 0xD0, 0xE1, 0xD4, 0x2D, 0xE1, 0xD5, 0xF3 };
     while (P + 24 <= End && U32(P) >= 24 && P + U32(P) <= End)
     {
         const uint8_t *Next = P + U32(P);
-        int Ours = !memcmp(P + 8, Format, 16);
+        int Ours = !memcmp(P + 8, AppUserModel, 16);
         for (P += 24; Ours && P + 17 <= Next && U32(P) >= 17; P += U32(P))
             if (U32(P + 4) == 5 && U16(P + 9) == 0x1F) return w2u((const WCHAR *)(P + 17));
         P = Next;
@@ -162,6 +168,7 @@ static int ReadLink(const char *Path, LINK *L)
             Strings[I] = String(P + 2, U16(P), Wide == 2);
             P += 2 + U16(P) * Wide;
         }
+    L->ExtraData = P - F;
     for (; P + 8 <= End && U32(P) >= 8 && P + U32(P) <= End; P += U32(P))
     {
         if (U32(P + 4) == 0xA0000001 && U32(P) >= 788 && (!L->Target || !*L->Target))
@@ -243,10 +250,42 @@ int Shell_GetUrlPath(const WCHAR *Path, WCHAR *UrlOut, WCHAR *ModelIDOut)
     return Url[0] != 0;
 }
 
-/* No caller uses it: a shortcut's property store is not rewritten here. */
+/* Rewrites the link with a property store data block (0xA0000009) that holds only ModelID as
+   System.AppUserModel.ID (VT_LPWSTR), in place of the one it had, last before the terminal block. */
 int Shell_SetLinkModelID(const WCHAR *LinkPath, const WCHAR *ModelID)
 {
-    return 0;
+    char *Path = w2u(LinkPath);
+    LINK L;
+    long Size = 0;
+    uint8_t *F = ReadLink(Path, &L) ? ReadAll(Path, &Size) : NULL, *End = F + Size, *P;
+    FILE *Out = F ? fopen(Path, "wb") : NULL;
+    free(Path);
+    if (!Out)
+    {
+        if (F) FreeLink(&L);
+        free(F);
+        return 0;
+    }
+    fwrite(F, 1, L.ExtraData, Out);
+    for (P = F + L.ExtraData; P + 8 <= End && U32(P) >= 8 && P + U32(P) <= End; P += U32(P))
+        if (U32(P + 4) != 0xA0000009) fwrite(P, 1, U32(P), Out);
+    int N = 1;
+    while (ModelID[N - 1]) N++;
+    /* Block: size, signature; storage: size, version "1SPS", format ID; value: size, ID, a reserved
+       byte, type, padding, length in characters with the terminator, the string; then the value
+       list's, the storages' and the link's terminal zeros. */
+    uint32_t Value = (17 + 2 * N + 3) & ~3, Storage = 24 + Value + 4, Block = 8 + Storage + 4;
+    uint8_t *B = calloc(Block + 4, 1);
+    Set32(B, Block), Set32(B + 4, 0xA0000009), Set32(B + 8, Storage), Set32(B + 12, 0x53505331);
+    memcpy(B + 16, AppUserModel, 16);
+    Set32(B + 32, Value), Set32(B + 36, 5), Set32(B + 41, 0x1F), Set32(B + 45, N);
+    memcpy(B + 49, ModelID, 2 * N);
+    int Ok = fwrite(B, 1, Block + 4, Out) == Block + 4;
+    Ok = !fclose(Out) && Ok;
+    free(B);
+    FreeLink(&L);
+    free(F);
+    return Ok;
 }
 
 /* The display name: the file name without its extension. */
