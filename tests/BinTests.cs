@@ -107,8 +107,10 @@ public class BinTests
         }
         finally
         {
-            // Gone again, so that no later "running copy" is found by the switches under test.
-            ShellIntegrationInterface.InvokeUI(new Action(TrayWindow.Dispose));
+            // Gone again, so that no later "running copy" is found by the switches under test; its
+            // icon too, docked in the stand-in taskbar, which Mono's finalizer could not undock.
+            var Icon = (System.Windows.Forms.NotifyIcon)typeof(TrayIcon).GetField("SystrayIcon", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(TrayWindow);
+            ShellIntegrationInterface.InvokeUI(new Action(() => { Icon.Dispose(); TrayWindow.Dispose(); }));
             Directory.Delete(Bin, true);
         }
     }

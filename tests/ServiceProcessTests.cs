@@ -75,15 +75,23 @@ public sealed class ServiceProcessTests : IDisposable
     }
 
     /// <summary>
-    /// Starts the service and answers the unlock dialog it shows without a licence with Cancel and
-    /// the notice after it with OK.
+    /// Answers the unlock dialog, which the service shows without a licence or the xdotool commands
+    /// (repeated until then) open, with Cancel and the notice after it with OK.
+    /// </summary>
+    private void CancelUnlock(string Opening = null)
+    {
+        Assert.True(StandInTaskbar.WaitFor(() => { if (Opening != null) Tool("xdotool", Opening); return StandInTaskbar.WaitFor(() => WindowNamed("^Enter Unlock Code")); }, 60000));
+        Assert.True(StandInTaskbar.WaitFor(() => { Press("^Enter Unlock Code", "Escape"); return StandInTaskbar.WaitFor(() => WindowNamed("^Bins$"), 2000); }));
+        Assert.True(StandInTaskbar.WaitFor(() => { Press("^Bins$", "Return"); return StandInTaskbar.WaitFor(() => !WindowNamed("^Enter Unlock Code|^Bins$"), 2000); }));
+    }
+
+    /// <summary>
+    /// Starts the service and answers its unlock dialog.
     /// </summary>
     private void StartService()
     {
         Service = Exe("");
-        Assert.True(StandInTaskbar.WaitFor(() => WindowNamed("^Enter Unlock Code"), 60000));
-        Assert.True(StandInTaskbar.WaitFor(() => { Press("^Enter Unlock Code", "Escape"); return StandInTaskbar.WaitFor(() => WindowNamed("^Bins$"), 2000); }));
-        Assert.True(StandInTaskbar.WaitFor(() => { Press("^Bins$", "Return"); return StandInTaskbar.WaitFor(() => !WindowNamed("^Enter Unlock Code|^Bins$"), 2000); }));
+        CancelUnlock();
     }
 
     /// <summary>
@@ -95,6 +103,9 @@ public sealed class ServiceProcessTests : IDisposable
         StartService();
         Assert.True(Exe("/elevatedhooks").WaitForExit(60000));
         Assert.True(StandInTaskbar.WaitFor(HookHostRuns));
+        // Its tray icon shows 2.5 s after the tray window is up, docked in the taskbar's notification
+        // area; an exit before that would leave it to show later.
+        Assert.True(StandInTaskbar.WaitFor(() => Tool("xwininfo", "-root -tree").Contains("40x40+1240+0")));
         System.Threading.Thread.Sleep(2000);
         Assert.True(HookHostRuns() && !Service.HasExited);
     }
@@ -131,6 +142,17 @@ public sealed class ServiceProcessTests : IDisposable
         Explorer.Kill();
         Assert.True(Service.WaitForExit(15000));
         Assert.True(StandInTaskbar.WaitFor(() => !HookHostRuns()));
+    }
+
+    [Fact]
+    public void TheTrayIconSitsInTheTaskbarAndItsUnlockItemAndADoubleClickOpenTheUnlockDialog()
+    {
+        Service = Exe("");
+        CancelUnlock();
+        // The icon docks at the right end of the taskbar (1280 x 800 screen, 40 px bar); its menu
+        // opens with its lower right corner at the pointer, the unlock item at the bottom.
+        CancelUnlock("mousemove 1260 780 click 3 sleep 1 mousemove 1220 768 click 1");
+        CancelUnlock("mousemove 1260 780 click --repeat 2 --delay 80 1");
     }
 
     public void Dispose()

@@ -23,7 +23,9 @@
    Button icons are the PNG files the program writes (TaskbarListIconChanged) under
    ~/.local/share/TaskbarDock/TaskbarPinnedAppIcons and ...Badges. The Recycle Bin's jump list,
    TaskbarDock::RecycleBinJumpList (title TAB program TAB arguments a line), opens on a right
-   click of the "Recycle Bin" button. */
+   click of the "Recycle Bin" button. Shell_TrayWnd is also the notification area: it owns the X system
+   tray selection _NET_SYSTEM_TRAY_S0 and docks the icon windows that ask (SYSTEM_TRAY_REQUEST_DOCK) at
+   its right end, one square of the bar's height each. */
 #define _GNU_SOURCE
 #include <locale.h>
 #include <png.h>
@@ -55,8 +57,8 @@ static const char *Names[MESSAGES] = { "TaskbarDockUICreated", "TaskbarDockCreat
 static long Msg[MESSAGES];
 
 static Display *D;
-static Window Root, Tray, List, Start, Server, Jump, Clients[16];
-static int Width, Top, ClientCount, Count, Hot = -1, Popup = -1, Shown, Target, Mouseover, Hovered, Pressed, Dragging, PressX, PointerX, JumpShown, PaintLater;
+static Window Root, Tray, List, Start, Server, Jump, Clients[16], Icons[16];
+static int Width, Top, ClientCount, IconCount, Count, Hot = -1, Popup = -1, Shown, Target, Mouseover, Hovered, Pressed, Dragging, PressX, PointerX, JumpShown, PaintLater;
 static long HotSince, EnterAt, LeaveAt, BlockUntil, Checked;
 static BUTTON Buttons[MAXBUTTONS];
 static const char *File;
@@ -280,6 +282,34 @@ static void Paint(void)
         {
             XSetForeground(D, G, 0xFFFFFF);
             XDrawString(D, Tray, G, Left(I) + SLOT / 2 - 3, BAR / 2 + 4, Buttons[I].Title, 1);
+        }
+}
+
+/* The docked notification icons, right to left from the bar's end; one its owner moved goes back. */
+static void PlaceIcons(void)
+{
+    XWindowAttributes At;
+    for (int I = 0; I < IconCount; I++)
+        if (XGetWindowAttributes(D, Icons[I], &At) && (At.x != Width - (I + 1) * BAR || At.y || At.width != BAR || At.height != BAR))
+            XMoveResizeWindow(D, Icons[I], Width - (I + 1) * BAR, 0, BAR, BAR);
+}
+
+static void Dock(Window W)
+{
+    if (IconCount == 16) return;
+    XReparentWindow(D, W, Tray, 0, 0);
+    Icons[IconCount++] = W;
+    PlaceIcons();
+    XMapRaised(D, W);
+}
+
+static void Undock(Window W)
+{
+    for (int I = 0; I < IconCount; I++)
+        if (Icons[I] == W)
+        {
+            memmove(&Icons[I], &Icons[I + 1], (--IconCount - I) * sizeof *Icons);
+            PlaceIcons();
         }
 }
 
@@ -590,6 +620,11 @@ static void Event(XEvent *E)
     }
     else if (E->type == PropertyNotify && E->xproperty.window == Server && E->xproperty.atom == A("TaskbarDock::PinRequests") && E->xproperty.state == PropertyNewValue)
         PinRequests();
+    else if (E->type == ClientMessage && E->xclient.message_type == A("_NET_SYSTEM_TRAY_OPCODE") && E->xclient.data.l[1] == 0)
+        Dock(E->xclient.data.l[2]);
+    else if (E->type == DestroyNotify) Undock(E->xdestroywindow.window);
+    else if (E->type == ConfigureNotify) PlaceIcons();
+    else if (E->type == ReparentNotify && E->xreparent.parent != Tray) Undock(E->xreparent.window);
     else if (E->type == ClientMessage && E->xclient.message_type == A("_SWF_PostMessageAtom"))
         Handle(E->xclient.window, E->xclient.data.l[1], E->xclient.data.l[2], E->xclient.data.l[3]);
     else if (E->type == ClientMessage && E->xclient.message_type == A("_STANDIN_SENDMESSAGE"))
@@ -685,7 +720,7 @@ int main(int Argc, char **Argv)
         snprintf(Name, sizeof Name, "TaskbarDock::%s", Names[I]);
         Msg[I] = 0xC000 | (A(Name) & 0x3FFF);
     }
-    Tray = Make(Root, 0, Top, Width, BAR, 1, "Shell_TrayWnd", "", 1, ExposureMask | ButtonPressMask | ButtonReleaseMask | PointerMotionMask | EnterWindowMask | LeaveWindowMask);
+    Tray = Make(Root, 0, Top, Width, BAR, 1, "Shell_TrayWnd", "", 1, ExposureMask | ButtonPressMask | ButtonReleaseMask | PointerMotionMask | EnterWindowMask | LeaveWindowMask | SubstructureNotifyMask);
     Window Rebar = Make(Tray, START, 0, Width - START, BAR, 0, "ReBarWindow32", "", 0, 0);
     Window TaskSwitcher = Make(Rebar, 0, 0, Width - START, BAR, 0, "MSTaskSwWClass", "", 0, 0);
     List = Make(TaskSwitcher, 0, 0, Width - START, BAR, 0, "MSTaskListWClass", "", 0, 0);
@@ -702,6 +737,9 @@ int main(int Argc, char **Argv)
     Letters = XLoadQueryFont(D, "fixed");
     ReadButtons();
     Publish();
+    XSetSelectionOwner(D, A("_NET_SYSTEM_TRAY_S0"), Tray, CurrentTime);
+    XEvent Manager = { .xclient = { .type = ClientMessage, .window = Root, .message_type = A("MANAGER"), .format = 32, .data.l = { CurrentTime, A("_NET_SYSTEM_TRAY_S0"), Tray } } };
+    XSendEvent(D, Root, False, StructureNotifyMask, &Manager);
     Broadcast(Msg[CREATED], Server, 0);
     for (;;)
     {
