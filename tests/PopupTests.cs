@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Windows.Forms;
 using RenvaVex.Common;
 using TaskbarDock;
@@ -8,7 +9,8 @@ using Xunit;
 [Collection("Taskbar")]
 public class PopupTests
 {
-    public PopupTests(StandInTaskbar Taskbar) { }
+    private readonly StandInTaskbar Taskbar;
+    public PopupTests(StandInTaskbar Taskbar) { this.Taskbar = Taskbar; }
 
     [Fact]
     public void ThePlusIconIsPublishedOnTheTaskbarAndShownAtTheTopRightOfTheStartButtonOnlyWhenItsSettingIsOn()
@@ -22,6 +24,18 @@ public class PopupTests
         Win32.Rect Start = new Win32.Rect(), Bounds = new Win32.Rect();
         Win32.GetWindowRect(Win32.FindWindow("Button", "Start"), ref Start);
         Assert.True(StandInTaskbar.WaitFor(() => Win32.IsWindowVisible(Icon) && Win32.GetWindowRect(Icon, ref Bounds) && Bounds.right == Start.right && Bounds.top == Start.top));
+
+        // The taskbar takes it along to the top of the screen.
+        File.AppendAllText(Taskbar.ButtonsFile, "@top\n");
+        try
+        {
+            Assert.True(StandInTaskbar.WaitFor(() => Win32.GetWindowRect(Icon, ref Bounds) && Bounds.top == 0 && Bounds.right == Start.right));
+        }
+        finally
+        {
+            File.WriteAllText(Taskbar.ButtonsFile, "Alpha\t\t1\nBeta\t\t0\nGamma\t\t1\n");
+            Assert.True(StandInTaskbar.WaitFor(() => ShellIntegrationInterface.Taskbar.Edge == DockStyle.Bottom));
+        }
     }
 
     [Fact]

@@ -23,7 +23,8 @@
    Button icons are the PNG files the program writes (TaskbarListIconChanged) under
    ~/.local/share/TaskbarDock/TaskbarPinnedAppIcons and ...Badges. The Recycle Bin's jump list,
    TaskbarDock::RecycleBinJumpList (title TAB program TAB arguments a line), opens on a right
-   click of the "Recycle Bin" button. Shell_TrayWnd is also the notification area: it owns the X system
+   click of the "Recycle Bin" button. The plus icon's window that the program publishes on Shell_TrayWnd
+   (TaskbarDock::PlusIcon::hwnd) is moved to the top right of Start with it. Shell_TrayWnd is also the notification area: it owns the X system
    tray selection _NET_SYSTEM_TRAY_S0 and docks the icon windows that ask (SYSTEM_TRAY_REQUEST_DOCK) at
    its right end, one square of the bar's height each. */
 #define _GNU_SOURCE
@@ -395,6 +396,28 @@ static void RunTask(int I)
     free(Command);
 }
 
+/* The plus icon's window that the program publishes on Shell_TrayWnd (its top-level frame) goes to
+   the top right of the Start button. */
+static void PlacePlus(void)
+{
+    Atom Type;
+    int Format;
+    unsigned long N = 0, After;
+    unsigned char *Data = NULL;
+    XGetWindowProperty(D, Tray, A("TaskbarDock::PlusIcon::hwnd"), 0, 1, False, XA_CARDINAL, &Type, &Format, &N, &After, &Data);
+    Window W = N ? *(long *)Data : 0, R, P, *C;
+    unsigned K;
+    XWindowAttributes At;
+    if (Data) XFree(Data);
+    while (W && XQueryTree(D, W, &R, &P, &C, &K))
+    {
+        if (C) XFree(C);
+        if (P == Root) break;
+        W = P;
+    }
+    if (W && XGetWindowAttributes(D, W, &At)) XMoveWindow(D, W, START - At.width, Top);
+}
+
 static void WriteButtons(void)
 {
     FILE *F = fopen(File, "w");
@@ -436,6 +459,7 @@ static void ReadButtons(void)
     Top = AtTop ? 0 : DisplayHeight(D, DefaultScreen(D)) - BAR;
     XMoveWindow(D, Tray, 0, Top);
     XMoveWindow(D, Start, 0, Top);
+    PlacePlus();
     if (Hot >= Count) Hot = -1;
     if (Popup >= Count) SetPopup(-1);
     HideJumpList();
