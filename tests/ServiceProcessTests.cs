@@ -105,7 +105,7 @@ public sealed class ServiceProcessTests : IDisposable
         Assert.True(StandInTaskbar.WaitFor(HookHostRuns));
         // Its tray icon shows 2.5 s after the tray window is up, docked in the taskbar's notification
         // area; an exit before that would leave it to show later.
-        Assert.True(StandInTaskbar.WaitFor(() => Tool("xwininfo", "-root -tree").Contains("40x40+1240+0")));
+        Assert.True(StandInTaskbar.WaitFor(() => Tool("xwininfo", "-root -tree").Contains("40x40+1228+0")));
         System.Threading.Thread.Sleep(2000);
         Assert.True(HookHostRuns() && !Service.HasExited);
     }
@@ -149,10 +149,10 @@ public sealed class ServiceProcessTests : IDisposable
     {
         Service = Exe("");
         CancelUnlock();
-        // The icon docks at the right end of the taskbar (1280 x 800 screen, 40 px bar); its menu
+        // The icon docks left of Show desktop (1280 x 800 screen, 40 px bar, 12 px strip); its menu
         // opens with its lower right corner at the pointer, the unlock item at the bottom.
-        CancelUnlock("mousemove 1260 780 click 3 sleep 1 mousemove 1220 768 click 1");
-        CancelUnlock("mousemove 1260 780 click --repeat 2 --delay 80 1");
+        CancelUnlock("mousemove 1248 780 click 3 sleep 1 mousemove 1208 768 click 1");
+        CancelUnlock("mousemove 1248 780 click --repeat 2 --delay 80 1");
     }
 
     public void Dispose()

@@ -207,6 +207,15 @@ public class ServicesTests
         Win32.GetWindowRect(Win32.FindWindow("Shell_TrayWnd", null), ref Tray);
         MovePointer(Tray.right - 20, Tray.top + 10);
         Assert.True(StandInTaskbar.WaitFor(() => ((UsageData)Settings.TodaysData).TMouseInTaskbar > 0));
+        // A press on the Show desktop strip at the taskbar's far end is an Aero Peek click, one on
+        // the bar elsewhere a taskbar click.
+        StandInTaskbar.Xdotool("mousemove " + (Tray.right - 3) + " " + (Tray.top + 10) + " mousedown 1");
+        Assert.True(StandInTaskbar.WaitFor(() => ((UsageData)Settings.TodaysData).NAeroPeekClicks == 1));
+        StandInTaskbar.Xdotool("mouseup 1");
+        Assert.True(StandInTaskbar.WaitFor(() => ShellIntegrationInterface.Taskbar.Pressed == TaskbarIntegration.PressedStatus.None));
+        StandInTaskbar.Xdotool("mousemove " + Tray.right / 2 + " " + (Tray.top + 10) + " mousedown 1");
+        Assert.True(StandInTaskbar.WaitFor(() => ((UsageData)Settings.TodaysData).NTaskbarClicks == 1));
+        StandInTaskbar.Xdotool("mouseup 1");
         MovePointer(Tray.right / 2, Tray.top / 2);
         // What the update check timers call: the service saves the day's usage, then relaunches
         // its exe to check (here the test runner, whose complaint about /checkforupdates shows in
@@ -221,6 +230,8 @@ public class ServicesTests
         Assert.Equal(DateTime.Today.Month + "/" + DateTime.Today.Day + "/" + DateTime.Today.Year, Today.Date);
         Assert.Equal(2u, Today.NBinOpenSessions);
         Assert.Equal(0u, Today.NBinsOpened);
+        Assert.Equal(1u, Today.NAeroPeekClicks);
+        Assert.Equal(1u, Today.NTaskbarClicks);
         Assert.True(Today.TMouseInTaskbar > 0 && Today.TActive >= Today.TMouseInTaskbar);
 
         UsageStatsService.ClearPreviousPostData();

@@ -15,7 +15,7 @@
    The TaskbarDock::State property of Shell_TrayWnd (UTF-8 lines, screen pixels; item bounds
    relative to the taskbar) is what the ShellIntegration stand-in reads:
      bounds L T R B | list L T R B | edge 3 (bottom) or 1 (top) | pressed BUTTONS | dragging DRAGGING EXTERNAL
-     mouseover TASKBAR AEROPEEK HOVERED | iconsize 32 | hot<TAB>TITLE
+     mouseover TASKBAR AEROPEEK HOVERED | aeropeek OPACITY | iconsize 32 | hot<TAB>TITLE
      popup OPACITY OFFSET<TAB>TITLE | jumplist WINDOW OPACITY L T R B
      item L T R B ISCHILD RUNNING<TAB>TITLE (one per button)
    The last SetAeroPeekOffset posted to the server is kept in its TaskbarDock::AeroPeekOffset.
@@ -26,7 +26,8 @@
    click of the "Recycle Bin" button. The plus icon's window that the program publishes on Shell_TrayWnd
    (TaskbarDock::PlusIcon::hwnd) is moved to the top right of Start with it. Shell_TrayWnd is also the notification area: it owns the X system
    tray selection _NET_SYSTEM_TRAY_S0 and docks the icon windows that ask (SYSTEM_TRAY_REQUEST_DOCK) at
-   its right end, one square of the bar's height each. */
+   its right end, one square of the bar's height each, left of the Show desktop strip at the far end,
+   whose mouseover and desktop peek opacity are published with their notifications. */
 #define _GNU_SOURCE
 #include <locale.h>
 #include <png.h>
@@ -49,18 +50,19 @@
 #define ICON 32
 #define MAXBUTTONS 64
 #define TASK 24
+#define PEEK 12
 
 typedef struct { uint32_t *Pixels; int W, H, X, Y; } IMAGE;
 typedef struct { char Title[512], Link[4096]; int Running, Nub, OwnJumpList; IMAGE Icon, Badge; } BUTTON;
 
-enum { UICREATED, CREATED, MOUSEOVER, PRESSED, DRAGGING, CONTENTS, HOTITEM, POPUP, POPUPINFO, FORCECONTENTS, FORCEPOSITIONS, ICONCHANGED, ICONCOLOR, JUMPLISTDISABLE, NUBMODE, NUBENABLED, NUBOPACITY, BLOCKPAINTING, AEROPEEKOFFSET, BOUNDS, MESSAGES };
-static const char *Names[MESSAGES] = { "TaskbarDockUICreated", "TaskbarDockCreated", "TaskbarMouseoverChanged", "TaskbarPressedChanged", "TaskbarDraggingChanged", "TaskbarListContentsChanged", "TaskbarListMouseoverItemChanged", "TaskbarListPopupItemChanged", "TaskbarListPopupItemInfoChanged", "TaskbarListForceUpdateContents", "TaskbarListForceSendExactPositions", "TaskbarListIconChanged", "GetIconColor", "JumpListDisable", "NubSetMode", "NubSetEnabled", "NubSetOpacity", "SetBlockPainting", "SetAeroPeekOffset", "TaskbarBoundsChanged" };
+enum { UICREATED, CREATED, MOUSEOVER, PRESSED, DRAGGING, CONTENTS, HOTITEM, POPUP, POPUPINFO, FORCECONTENTS, FORCEPOSITIONS, ICONCHANGED, ICONCOLOR, JUMPLISTDISABLE, NUBMODE, NUBENABLED, NUBOPACITY, BLOCKPAINTING, AEROPEEKOFFSET, BOUNDS, PEEKMOUSEOVER, PEEKOPACITY, MESSAGES };
+static const char *Names[MESSAGES] = { "TaskbarDockUICreated", "TaskbarDockCreated", "TaskbarMouseoverChanged", "TaskbarPressedChanged", "TaskbarDraggingChanged", "TaskbarListContentsChanged", "TaskbarListMouseoverItemChanged", "TaskbarListPopupItemChanged", "TaskbarListPopupItemInfoChanged", "TaskbarListForceUpdateContents", "TaskbarListForceSendExactPositions", "TaskbarListIconChanged", "GetIconColor", "JumpListDisable", "NubSetMode", "NubSetEnabled", "NubSetOpacity", "SetBlockPainting", "SetAeroPeekOffset", "TaskbarBoundsChanged", "AeroPeekMouseoverChanged", "AeroPeekOpacityChanged" };
 static long Msg[MESSAGES];
 
 static Display *D;
 static Window Root, Tray, List, Start, Server, Jump, Clients[16], Icons[16];
-static int Width, Top, ClientCount, IconCount, Count, Hot = -1, Popup = -1, Shown, Target, Mouseover, Hovered, Pressed, Dragging, PressX, PointerX, JumpShown, PaintLater;
-static long HotSince, EnterAt, LeaveAt, BlockUntil, Checked;
+static int Width, Top, ClientCount, IconCount, Count, Hot = -1, Popup = -1, Shown, Target, Mouseover, Hovered, Pressed, Dragging, PressX, PointerX, JumpShown, PaintLater, Peek, PeekShown;
+static long HotSince, EnterAt, LeaveAt, BlockUntil, Checked, PeekSince;
 static BUTTON Buttons[MAXBUTTONS];
 static const char *File;
 static struct stat FileStat;
@@ -230,7 +232,7 @@ static void Publish(void)
     FILE *M = open_memstream(&S, &N);
     XWindowAttributes J = { 0 };
     if (JumpShown) XGetWindowAttributes(D, Jump, &J);
-    fprintf(M, "bounds 0 %d %d %d\nlist %d %d %d %d\nedge %d\npressed %d\ndragging %d 0\nmouseover %d 0 %d\niconsize %d\n", Top, Width, Top + BAR, START, Top, Width, Top + BAR, Top ? 3 : 1, Pressed, Dragging, Mouseover, Hovered, ICON);
+    fprintf(M, "bounds 0 %d %d %d\nlist %d %d %d %d\nedge %d\npressed %d\ndragging %d 0\nmouseover %d %d %d\naeropeek %d\niconsize %d\n", Top, Width, Top + BAR, START, Top, Width, Top + BAR, Top ? 3 : 1, Pressed, Dragging, Mouseover, Peek, Hovered, PeekShown, ICON);
     fprintf(M, "hot\t%s\npopup %d %d\t%s\n", Hot >= 0 ? Buttons[Hot].Title : "", Popup >= 0 ? Shown : 0, Top ? Top : BAR, Popup >= 0 ? Buttons[Popup].Title : "");
     fprintf(M, "jumplist %lu %d %d %d %d %d\n", JumpShown ? Jump : 0, JumpShown ? 255 : 0, J.x, J.y, J.x + J.width, J.y + J.height);
     for (int I = 0; I < Count; I++)
@@ -277,6 +279,8 @@ static void Paint(void)
         if (B->Badge.Pixels) Draw(&B->Badge, X + (SLOT - ICON) / 2 + B->Badge.X, Iy + B->Badge.Y, ICON);
         if (B->Nub) Fill(X + SLOT / 2 - 3, 0, 6, 3, 0xFFFFFFFF);
     }
+    Fill(Width - PEEK, 0, PEEK, BAR, Peek ? 0xFF465064 : 0xFF2C3444);
+    Fill(Width - PEEK, 0, 1, BAR, 0xFF5A6478);
     XPutImage(D, Tray, G, Canvas, 0, 0, 0, 0, Width, BAR);
     for (int I = 0; I < Count && Letters; I++)
         if (!Buttons[I].Icon.Pixels)
@@ -291,8 +295,8 @@ static void PlaceIcons(void)
 {
     XWindowAttributes At;
     for (int I = 0; I < IconCount; I++)
-        if (XGetWindowAttributes(D, Icons[I], &At) && (At.x != Width - (I + 1) * BAR || At.y || At.width != BAR || At.height != BAR))
-            XMoveResizeWindow(D, Icons[I], Width - (I + 1) * BAR, 0, BAR, BAR);
+        if (XGetWindowAttributes(D, Icons[I], &At) && (At.x != Width - PEEK - (I + 1) * BAR || At.y || At.width != BAR || At.height != BAR))
+            XMoveResizeWindow(D, Icons[I], Width - PEEK - (I + 1) * BAR, 0, BAR, BAR);
 }
 
 static void Dock(Window W)
@@ -582,6 +586,15 @@ static long Handle(Window To, long M, long WParam, long LParam)
     return M != 0x7B;
 }
 
+/* The pointer over the Show desktop strip at the bar's far end, or not. */
+static void SetPeek(int Over)
+{
+    if (Over == Peek) return;
+    Peek = Over;
+    PeekSince = Now();
+    Changed(PEEKMOUSEOVER);
+}
+
 static int ButtonAt(int X)
 {
     int I = X >= START ? (X - START) / SLOT : -1;
@@ -597,6 +610,7 @@ static void Event(XEvent *E)
         Mouseover = 1;
         EnterAt = Now();
         Changed(MOUSEOVER);
+        SetPeek(E->xcrossing.x >= Width - PEEK);
     }
     else if (E->type == LeaveNotify && E->xcrossing.window == Tray && E->xcrossing.detail != NotifyInferior)
     {
@@ -604,11 +618,13 @@ static void Event(XEvent *E)
         LeaveAt = Now();
         SetHot(-1);
         Changed(MOUSEOVER);
+        SetPeek(0);
     }
     else if (E->type == LeaveNotify && E->xcrossing.window == Jump) HideJumpList();
     else if (E->type == MotionNotify)
     {
         if (!(Pressed & 1)) SetHot(ButtonAt(E->xmotion.x));
+        SetPeek(E->xmotion.x >= Width - PEEK);
         PointerX = E->xmotion.x;
         if ((Pressed & 1) && !Dragging && abs(PointerX - PressX) > 4)
         {
@@ -663,8 +679,8 @@ static void Event(XEvent *E)
 }
 
 /* Timers: the buttons file, hovering (0.5 s on the taskbar), the popup of a pinned button (fades in
-   after 0.4 s over it; fades out 0.5 s after the pointer left the taskbar for the bare desktop) and
-   the end of blocked painting. */
+   after 0.4 s over it; fades out 0.5 s after the pointer left the taskbar for the bare desktop), the
+   end of blocked painting and the desktop peek (fades in after 0.5 s over Show desktop, out off it). */
 static void Tick(void)
 {
     struct stat St;
@@ -702,6 +718,12 @@ static void Tick(void)
         XQueryPointer(D, Root, &R, &Child, &X, &Y, &Wx, &Wy, &Mask);
         if (Child == None) SetPopup(-1);
         else LeaveAt = T;
+    }
+    if (PeekShown != (Peek && T - PeekSince > 500 ? 255 : 0))
+    {
+        PeekShown += Peek && T - PeekSince > 500 ? 51 : -51;
+        Publish();
+        Notify(PEEKOPACITY);
     }
     if (PaintLater && T >= BlockUntil) Paint();
 }

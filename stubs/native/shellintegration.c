@@ -136,10 +136,11 @@ void GetTaskbarInfo(RECT *Bounds, RECT *ListBounds, uint32_t *Edge, int *Pressed
     free(Text);
 }
 
-/* The stand-in taskbar has no Aero Peek. */
+/* The desktop peek's opacity while the pointer rests on the Show desktop strip. */
 void GetAeroPeekInfo(uint32_t *Opacity)
 {
     *Opacity = 0;
+    Scan("aeropeek", "%u", Opacity);
 }
 
 void GetJumpListInfo(intptr_t *JumpListHandle, uint32_t *Opacity, RECT *Bounds)
