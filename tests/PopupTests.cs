@@ -3,7 +3,6 @@ using System.IO;
 using System.Windows.Forms;
 using RenvaVex.Common;
 using TaskbarDock;
-using TaskbarDock.ShellIntegration;
 using Xunit;
 
 [Collection("Taskbar")]
@@ -36,25 +35,5 @@ public class PopupTests
             File.WriteAllText(Taskbar.ButtonsFile, "Alpha\t\t1\nBeta\t\t0\nGamma\t\t1\n");
             Assert.True(StandInTaskbar.WaitFor(() => ShellIntegrationInterface.Taskbar.Edge == DockStyle.Bottom));
         }
-    }
-
-    [Fact]
-    public void WhileTheTaskbarBlocksItsMouseForADragAMessageShowsAboveThePointerUntilTheButtonIsReleased()
-    {
-        const string Message = "Drop on a pinned button to add it to that button's bin";
-        StandInTaskbar.Xdotool("mousemove 300 100 mousedown 1");
-        try
-        {
-            Win32.PostMessage(Listener.LocalHost.Handle, NotificationMessages.Taskbar.TaskbarMouseMessageBlockingEnabled, IntPtr.Zero, IntPtr.Zero);
-            Win32.Rect Bounds = new Win32.Rect();
-            Assert.True(StandInTaskbar.WaitFor(() => Win32.IsWindowVisible(Win32.FindWindow(null, Message)) && Win32.GetWindowRect(Win32.FindWindow(null, Message), ref Bounds)));
-            Assert.True(Bounds.bottom <= 100 && Bounds.left < 300 && Bounds.right > 300);
-            Assert.False(StandInTaskbar.WaitFor(() => Win32.FindWindow(null, Message) == IntPtr.Zero, 1000));
-        }
-        finally
-        {
-            StandInTaskbar.Xdotool("mouseup 1");
-        }
-        Assert.True(StandInTaskbar.WaitFor(() => Win32.FindWindow(null, Message) == IntPtr.Zero));
     }
 }

@@ -39,8 +39,9 @@ public class ShellTests
     }
 
     [Fact]
-    public void DraggingAButtonOverTheNextMarksItDragHoveredUntilReleased()
+    public void DraggingAButtonOverTheNextMarksItDragHoveredAndShowsTheDropMessageUntilReleased()
     {
+        const string Message = "Drop on a pinned button to add it to that button's bin";
         // Started on the shell's UI thread, as LocalServices starts it; it follows the buttons added after.
         ShellIntegrationInterface.InvokeUI(new Action(TaskbarDockUI.Services.TaskbarDragHoverDetection.Service.Start));
         File.AppendAllText(Taskbar.ButtonsFile, "Dragged\t\t1\nTarget\t\t1\n");
@@ -55,12 +56,19 @@ public class ShellTests
 
             // Half a button and a little to the right, over the next one.
             StandInTaskbar.Xdotool("mousedown 1");
-            StandInTaskbar.Xdotool("mousemove " + (X + Dragged.AbsoluteBounds.Width / 2 + 5) + " " + Y);
+            int PointerX = X + Dragged.AbsoluteBounds.Width / 2 + 5;
+            StandInTaskbar.Xdotool("mousemove " + PointerX + " " + Y);
             Assert.True(StandInTaskbar.WaitFor(() => Target.IsDraggingHovered));
             Assert.True(Dragged.IsDragging);
+            // The taskbar blocks its mouse for the drag: the message shows just above the pointer
+            // while the button is held.
+            Win32.Rect Notice = new Win32.Rect();
+            Assert.True(StandInTaskbar.WaitFor(() => Win32.IsWindowVisible(Win32.FindWindow(null, Message)) && Win32.GetWindowRect(Win32.FindWindow(null, Message), ref Notice)));
+            Assert.True(Notice.bottom <= Y && Notice.left < PointerX && Notice.right > PointerX);
+            Assert.False(StandInTaskbar.WaitFor(() => Win32.FindWindow(null, Message) == IntPtr.Zero, 1000));
 
             StandInTaskbar.Xdotool("mouseup 1");
-            Assert.True(StandInTaskbar.WaitFor(() => !Target.IsDraggingHovered && !Dragged.IsDragging));
+            Assert.True(StandInTaskbar.WaitFor(() => !Target.IsDraggingHovered && !Dragged.IsDragging && Win32.FindWindow(null, Message) == IntPtr.Zero));
         }
         finally
         {

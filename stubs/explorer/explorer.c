@@ -12,6 +12,7 @@
    the state, and the RequestMessages are answered. While a button is dragged (left button held
    and moved over 4 px) it stays the hot button and is published and drawn moved by the pointer's
    movement since the press, with TaskbarListContentsChanged on each move; on release it goes back.
+   The mouse is blocked for the drag: TaskbarMouseMessageBlockingEnabled is sent when it starts.
    The TaskbarDock::State property of Shell_TrayWnd (UTF-8 lines, screen pixels; item bounds
    relative to the taskbar) is what the ShellIntegration stand-in reads:
      bounds L T R B | list L T R B | edge 3 (bottom) or 1 (top) | pressed BUTTONS | dragging DRAGGING EXTERNAL
@@ -55,8 +56,8 @@
 typedef struct { uint32_t *Pixels; int W, H, X, Y; } IMAGE;
 typedef struct { char Title[512], Link[4096]; int Running, Nub, OwnJumpList; IMAGE Icon, Badge; } BUTTON;
 
-enum { UICREATED, CREATED, MOUSEOVER, PRESSED, DRAGGING, CONTENTS, HOTITEM, POPUP, POPUPINFO, FORCECONTENTS, FORCEPOSITIONS, ICONCHANGED, ICONCOLOR, JUMPLISTDISABLE, NUBMODE, NUBENABLED, NUBOPACITY, BLOCKPAINTING, AEROPEEKOFFSET, BOUNDS, PEEKMOUSEOVER, PEEKOPACITY, MESSAGES };
-static const char *Names[MESSAGES] = { "TaskbarDockUICreated", "TaskbarDockCreated", "TaskbarMouseoverChanged", "TaskbarPressedChanged", "TaskbarDraggingChanged", "TaskbarListContentsChanged", "TaskbarListMouseoverItemChanged", "TaskbarListPopupItemChanged", "TaskbarListPopupItemInfoChanged", "TaskbarListForceUpdateContents", "TaskbarListForceSendExactPositions", "TaskbarListIconChanged", "GetIconColor", "JumpListDisable", "NubSetMode", "NubSetEnabled", "NubSetOpacity", "SetBlockPainting", "SetAeroPeekOffset", "TaskbarBoundsChanged", "AeroPeekMouseoverChanged", "AeroPeekOpacityChanged" };
+enum { UICREATED, CREATED, MOUSEOVER, PRESSED, DRAGGING, CONTENTS, HOTITEM, POPUP, POPUPINFO, FORCECONTENTS, FORCEPOSITIONS, ICONCHANGED, ICONCOLOR, JUMPLISTDISABLE, NUBMODE, NUBENABLED, NUBOPACITY, BLOCKPAINTING, AEROPEEKOFFSET, BOUNDS, PEEKMOUSEOVER, PEEKOPACITY, BLOCKING, MESSAGES };
+static const char *Names[MESSAGES] = { "TaskbarDockUICreated", "TaskbarDockCreated", "TaskbarMouseoverChanged", "TaskbarPressedChanged", "TaskbarDraggingChanged", "TaskbarListContentsChanged", "TaskbarListMouseoverItemChanged", "TaskbarListPopupItemChanged", "TaskbarListPopupItemInfoChanged", "TaskbarListForceUpdateContents", "TaskbarListForceSendExactPositions", "TaskbarListIconChanged", "GetIconColor", "JumpListDisable", "NubSetMode", "NubSetEnabled", "NubSetOpacity", "SetBlockPainting", "SetAeroPeekOffset", "TaskbarBoundsChanged", "AeroPeekMouseoverChanged", "AeroPeekOpacityChanged", "TaskbarMouseMessageBlockingEnabled" };
 static long Msg[MESSAGES];
 
 static Display *D;
@@ -630,6 +631,7 @@ static void Event(XEvent *E)
         {
             Dragging = 1;
             Changed(DRAGGING);
+            Notify(BLOCKING);
         }
         if (Dragging) Changed(CONTENTS);
     }
