@@ -147,8 +147,7 @@ public sealed class ServiceProcessTests : IDisposable
     [Fact]
     public void TheTrayIconSitsInTheTaskbarAndItsUnlockItemAndADoubleClickOpenTheUnlockDialog()
     {
-        Service = Exe("");
-        CancelUnlock();
+        StartService();
         // The icon docks left of Show desktop (1280 x 800 screen, 40 px bar, 12 px strip); its menu
         // opens with its lower right corner at the pointer, the unlock item at the bottom.
         CancelUnlock("mousemove 1248 780 click 3 sleep 1 mousemove 1208 768 click 1");

@@ -721,9 +721,10 @@ static void Tick(void)
         if (Child == None) SetPopup(-1);
         else LeaveAt = T;
     }
-    if (PeekShown != (Peek && T - PeekSince > 500 ? 255 : 0))
+    int Peeked = Peek && T - PeekSince > 500;
+    if (PeekShown != (Peeked ? 255 : 0))
     {
-        PeekShown += Peek && T - PeekSince > 500 ? 51 : -51;
+        PeekShown += Peeked ? 51 : -51;
         Publish();
         Notify(PEEKOPACITY);
     }
