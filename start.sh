@@ -13,7 +13,8 @@ if [ ! -f "$exe" ] || [ ! -f stubs/lib/explorer ] || [ ! -f "$server" ]; then
   bash stubs/build.sh || exit 1
 fi
 pids=()
-trap 'kill "${pids[@]}" 2>/dev/null' EXIT
+# A taskbar that /restartexplorer restarted is a new process on this start's buttons file.
+trap 'kill "${pids[@]}" 2>/dev/null; [ -z "${run:-}" ] || pkill -f "^$top/stubs/lib/explorer $run/"' EXIT
 if [ -z "${DISPLAY:-}" ]; then
   Xvfb :57 -screen 0 1280x800x24 >/dev/null 2>&1 & pids+=($!)
   export DISPLAY=:57

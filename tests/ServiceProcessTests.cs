@@ -154,6 +154,21 @@ public sealed class ServiceProcessTests : IDisposable
         CancelUnlock("mousemove 1248 780 click --repeat 2 --delay 80 1");
     }
 
+    [Fact]
+    public void RestartExplorerHasTheRestartHelperStartTheTaskbarAnew()
+    {
+        long Logged = File.Exists(TaskbarDock.Error.ErrorPath) ? new FileInfo(TaskbarDock.Error.ErrorPath).Length : 0;
+        Assert.True(Exe("/restartexplorer").WaitForExit(60000));
+        Assert.True(Explorer.WaitForExit(15000));
+        string Pid = "";
+        Assert.True(StandInTaskbar.WaitFor(() => (Pid = Tool("xdotool", "search --class \"^Shell_TrayWnd$\" getwindowpid").Trim()) != "" && Pid != Explorer.Id.ToString()));
+        using (var Log = new FileStream(TaskbarDock.Error.ErrorPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+        {
+            Log.Position = Logged;
+            Assert.DoesNotContain("Unable to restart Explorer", new StreamReader(Log).ReadToEnd());
+        }
+    }
+
     public void Dispose()
     {
         foreach (Process P in new[] { Service, Explorer, Xvfb })

@@ -153,7 +153,12 @@ public class ServicesTests
                 ShellLinks.CreateLinkBasic_WithModelID(Plain, Layout.Launcher, Layout.Base, "", "");
                 Assert.Equal("", TaskbarDock.ShellUtils.LinkUtils.GetLinkTargetFromDragDrop(Plain).ModelID);
 
+                // /uninstall2 ends by restarting Explorer (checked in ServiceProcessTests); the shared
+                // taskbar's restart helper is held back, so that the other tests keep their taskbar.
+                IntPtr Helper = Win32.FindWindow_NoName("ExplorerRestart", IntPtr.Zero);
+                Win32.SetProp(Helper, "TaskbarDock::ExplorerRestart::SignalWindow", IntPtr.Zero);
                 Layout.Run("/uninstall2");
+                Win32.SetProp(Helper, "TaskbarDock::ExplorerRestart::SignalWindow", (IntPtr)1);
                 Assert.NotEqual(0, Win32.GlobalFindAtom("TaskbarDock::Uninstalled"));
                 Assert.Equal("", RegistryUtils.LoadLM(RunKey, "Bins", ""));
                 Assert.False(File.Exists(Links[0]) || File.Exists(Links[1]));

@@ -28,7 +28,9 @@
    (TaskbarDock::PlusIcon::hwnd) is moved to the top right of Start with it. Shell_TrayWnd is also the notification area: it owns the X system
    tray selection _NET_SYSTEM_TRAY_S0 and docks the icon windows that ask (SYSTEM_TRAY_REQUEST_DOCK) at
    its right end, one square of the bar's height each, left of the Show desktop strip at the far end,
-   whose mouseover and desktop peek opacity are published with their notifications. */
+   whose mouseover and desktop peek opacity are published with their notifications. The unmapped
+   ExplorerRestart window, with TaskbarDock::ExplorerRestart::SignalWindow set, is the restart helper:
+   it answers SignalExplorerRestart with 48104, and the taskbar then starts anew as a new process. */
 #define _GNU_SOURCE
 #include <locale.h>
 #include <png.h>
@@ -58,11 +60,11 @@ typedef struct { char Title[512], Link[4096]; int Running, Nub, OwnJumpList; IMA
 
 enum { UICREATED, CREATED, MOUSEOVER, PRESSED, DRAGGING, CONTENTS, HOTITEM, POPUP, POPUPINFO, FORCECONTENTS, FORCEPOSITIONS, ICONCHANGED, ICONCOLOR, JUMPLISTDISABLE, NUBMODE, NUBENABLED, NUBOPACITY, BLOCKPAINTING, AEROPEEKOFFSET, BOUNDS, PEEKMOUSEOVER, PEEKOPACITY, BLOCKING, MESSAGES };
 static const char *Names[MESSAGES] = { "TaskbarDockUICreated", "TaskbarDockCreated", "TaskbarMouseoverChanged", "TaskbarPressedChanged", "TaskbarDraggingChanged", "TaskbarListContentsChanged", "TaskbarListMouseoverItemChanged", "TaskbarListPopupItemChanged", "TaskbarListPopupItemInfoChanged", "TaskbarListForceUpdateContents", "TaskbarListForceSendExactPositions", "TaskbarListIconChanged", "GetIconColor", "JumpListDisable", "NubSetMode", "NubSetEnabled", "NubSetOpacity", "SetBlockPainting", "SetAeroPeekOffset", "TaskbarBoundsChanged", "AeroPeekMouseoverChanged", "AeroPeekOpacityChanged", "TaskbarMouseMessageBlockingEnabled" };
-static long Msg[MESSAGES];
+static long Msg[MESSAGES], RestartMsg;
 
 static Display *D;
-static Window Root, Tray, List, Start, Server, Jump, Clients[16], Icons[16];
-static int Width, Top, ClientCount, IconCount, Count, Hot = -1, Popup = -1, Shown, Target, Mouseover, Hovered, Pressed, Dragging, PressX, PointerX, JumpShown, PaintLater, Peek, PeekShown;
+static Window Root, Tray, List, Start, Server, Thumbnails, Jump, Signal, Clients[16], Icons[16];
+static int Width, Top, ClientCount, IconCount, Count, Hot = -1, Popup = -1, Shown, Target, Mouseover, Hovered, Pressed, Dragging, PressX, PointerX, JumpShown, PaintLater, Peek, PeekShown, Restart;
 static long HotSince, EnterAt, LeaveAt, BlockUntil, Checked, PeekSince;
 static BUTTON Buttons[MAXBUTTONS];
 static const char *File;
@@ -566,6 +568,11 @@ static long Handle(Window To, long M, long WParam, long LParam)
         if (LParam && WParam) Post(WParam, Msg[CREATED], Server, WParam);
         return 1;
     }
+    if (M == RestartMsg && To == Signal)
+    {
+        Restart = 1;
+        return 48104;
+    }
     if (M == Msg[FORCECONTENTS]) Publish();
     else if (M == Msg[ICONCHANGED])
     {
@@ -769,14 +776,18 @@ int main(int Argc, char **Argv)
         snprintf(Name, sizeof Name, "TaskbarDock::%s", Names[I]);
         Msg[I] = 0xC000 | (A(Name) & 0x3FFF);
     }
+    RestartMsg = 0xC000 | (A("TaskbarDock.Installation::SignalExplorerRestart") & 0x3FFF);
     Tray = Make(Root, 0, Top, Width, BAR, 1, "Shell_TrayWnd", "", 1, ExposureMask | ButtonPressMask | ButtonReleaseMask | PointerMotionMask | EnterWindowMask | LeaveWindowMask | SubstructureNotifyMask);
     Window Rebar = Make(Tray, START, 0, Width - START, BAR, 0, "ReBarWindow32", "", 0, 0);
     Window TaskSwitcher = Make(Rebar, 0, 0, Width - START, BAR, 0, "MSTaskSwWClass", "", 0, 0);
     List = Make(TaskSwitcher, 0, 0, Width - START, BAR, 0, "MSTaskListWClass", "", 0, 0);
     Start = Make(Root, 0, Top, START, BAR, 1, "Button", "Start", 1, ExposureMask);
     Server = Make(Root, 0, 0, 1, 1, 0, "TaskbarDockServer", "", 0, PropertyChangeMask);
-    Make(Root, 0, 0, 1, 1, 0, "TaskListThumbnailWnd", "", 0, 0);
+    Thumbnails = Make(Root, 0, 0, 1, 1, 0, "TaskListThumbnailWnd", "", 0, 0);
     Jump = Make(Root, 0, 0, 220, TASK, 1, "JumpList", "", 1, ExposureMask | ButtonReleaseMask | LeaveWindowMask);
+    Signal = Make(Root, 0, 0, 1, 1, 0, "ExplorerRestart", "", 0, 0);
+    long One = 1;
+    XChangeProperty(D, Signal, A("TaskbarDock::ExplorerRestart::SignalWindow"), XA_CARDINAL, 32, PropModeReplace, (unsigned char *)&One, 1);
     XMapWindow(D, List);
     XMapWindow(D, TaskSwitcher);
     XMapWindow(D, Rebar);
@@ -800,6 +811,18 @@ int main(int Argc, char **Argv)
         }
         Tick();
         XFlush(D);
+        /* After the signal's reply has gone out the windows go, and a new process takes over. The
+           connection is held a moment longer, so that its windows get other handles, as a new
+           Explorer's do. */
+        if (Restart)
+        {
+            Window Own[] = { Tray, Start, Server, Thumbnails, Jump, Signal };
+            for (int I = 0; I < 6; I++) XDestroyWindow(D, Own[I]);
+            XSync(D, False);
+            if (fork() == 0) execv("/proc/self/exe", Argv);
+            sleep(1);
+            return 0;
+        }
         struct pollfd P = { ConnectionNumber(D), POLLIN, 0 };
         poll(&P, 1, 50);
     }
