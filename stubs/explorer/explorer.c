@@ -86,6 +86,12 @@ static Atom A(const char *Name)
     return XInternAtom(D, Name, False);
 }
 
+/* The number RegisterWindowMessage gives the name (see stubs/win32/user32.c). */
+static long Registered(const char *Name)
+{
+    return 0xC000 | (A(Name) & 0x3FFF);
+}
+
 static int Ignore(Display *Dpy, XErrorEvent *E)
 {
     return 0;
@@ -774,9 +780,9 @@ int main(int Argc, char **Argv)
     {
         char Name[128];
         snprintf(Name, sizeof Name, "TaskbarDock::%s", Names[I]);
-        Msg[I] = 0xC000 | (A(Name) & 0x3FFF);
+        Msg[I] = Registered(Name);
     }
-    RestartMsg = 0xC000 | (A("TaskbarDock.Installation::SignalExplorerRestart") & 0x3FFF);
+    RestartMsg = Registered("TaskbarDock.Installation::SignalExplorerRestart");
     Tray = Make(Root, 0, Top, Width, BAR, 1, "Shell_TrayWnd", "", 1, ExposureMask | ButtonPressMask | ButtonReleaseMask | PointerMotionMask | EnterWindowMask | LeaveWindowMask | SubstructureNotifyMask);
     Window Rebar = Make(Tray, START, 0, Width - START, BAR, 0, "ReBarWindow32", "", 0, 0);
     Window TaskSwitcher = Make(Rebar, 0, 0, Width - START, BAR, 0, "MSTaskSwWClass", "", 0, 0);
@@ -817,7 +823,7 @@ int main(int Argc, char **Argv)
         if (Restart)
         {
             Window Own[] = { Tray, Start, Server, Thumbnails, Jump, Signal };
-            for (int I = 0; I < 6; I++) XDestroyWindow(D, Own[I]);
+            for (size_t I = 0; I < sizeof Own / sizeof *Own; I++) XDestroyWindow(D, Own[I]);
             XSync(D, False);
             if (fork() == 0) execv("/proc/self/exe", Argv);
             sleep(1);
