@@ -315,10 +315,9 @@ namespace TaskbarDockUI.Controls
 
                 if (File.Exists(ImageFile))
                 {
-                    Result = new Bitmap(ImageFile);
-
                     // allow GDI system to release file as we alreaey have a memory copy
-                    Result = ImageResizing.DuplicateImage(Result);
+                    using (Bitmap FileImage = new Bitmap(ImageFile))
+                        Result = ImageResizing.DuplicateImage(FileImage);
                 }
             }
             catch { }
@@ -406,8 +405,20 @@ namespace TaskbarDockUI.Controls
                         if (x > ContentBounds.Right - Arrow.Width - 2)
                             x = ContentBounds.Right - Arrow.Width - 2;
                     }
+                    else
+                    {
+                        y = ArrowTarget.Y - LayeredBounds.Y - (Arrow.Height / 2);
+
+                        if (y < ContentBounds.Top + 2)
+                            y = ContentBounds.Top + 2;
+
+                        if (y > ContentBounds.Bottom - Arrow.Height - 2)
+                            y = ContentBounds.Bottom - Arrow.Height - 2;
+                    }
                     if (ArrowLocation == DockStyle.Top) y = 0;
                     else if (ArrowLocation == DockStyle.Bottom) y = this.LayeredBounds.Height - Arrow.Height;
+                    else if (ArrowLocation == DockStyle.Left) x = 0;
+                    else if (ArrowLocation == DockStyle.Right) x = this.LayeredBounds.Width - Arrow.Width;
                 }
 
                 return new Point(x, y);
@@ -857,7 +868,7 @@ namespace TaskbarDockUI.Controls
                 g.Clear(Color.FromArgb(1, 0, 0, 0));
 
                 if (!DWM.IsCompositionEnabled && TmpRgn != null)
-                    g.FillRegion(new SolidBrush(System.Drawing.Color.FromArgb(255, 167, 192, 220)), TmpRgn);
+                    using (var Brush = new SolidBrush(System.Drawing.Color.FromArgb(255, 167, 192, 220))) g.FillRegion(Brush, TmpRgn);
 
                 if (DWM.IsCompositionEnabled)
                     g.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
@@ -878,10 +889,13 @@ namespace TaskbarDockUI.Controls
                     if (!DWM.IsCompositionEnabled && TmpRgn != null)
                     {
                         g.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceOver;
-                        var TmpRgn2 = new Region(new Rectangle(Arrow_Position.X, Arrow_Position.Y, Arrow.Width, Arrow.Height));
-                        TmpRgn2.Intersect(TmpRgn);
+                        using (var TmpRgn2 = new Region(new Rectangle(Arrow_Position.X, Arrow_Position.Y, Arrow.Width, Arrow.Height)))
+                        using (var Brush = new SolidBrush(System.Drawing.Color.FromArgb(255, 167, 192, 220)))
+                        {
+                            TmpRgn2.Intersect(TmpRgn);
 
-                        g.FillRegion(new SolidBrush(System.Drawing.Color.FromArgb(255, 167, 192, 220)), TmpRgn2);
+                            g.FillRegion(Brush, TmpRgn2);
+                        }
                     }
 
                     g.DrawImage(Arrow, new Rectangle(Arrow_Position.X, Arrow_Position.Y, Arrow.Width, Arrow.Height), 0, 0, Arrow.Width, Arrow.Height, GraphicsUnit.Pixel);
@@ -955,6 +969,8 @@ namespace TaskbarDockUI.Controls
                     catch { }
                 }
             }
+
+            if (TmpRgn != null) TmpRgn.Dispose();
 
             if (DemoLayers && ShiftPressedLast)
             {
