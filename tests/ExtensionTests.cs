@@ -82,6 +82,9 @@ public class ExtensionTests
             var Item = AddPinnedButtons();
             Assert.Equal("ExampleFlyout", Item.GetAllPopups()[0].GetType().Name);
             Assert.Empty(ShellIntegrationInterface.TaskbarList.FindItem("Other").GetAllPopups());
+            // The flyout as the item hands it out, not its bubble, removes it.
+            ShellIntegrationInterface.InvokeUI(new Action(() => Item.RemovePopup(Item.GetAllPopups()[0])));
+            Assert.Empty(Item.GetAllPopups());
         }
         finally
         {

@@ -20,6 +20,7 @@ public class ShellTests
         Assert.False(ShellIntegrationInterface.TaskbarList.FindItem("Beta").IsRunning);
         Assert.True(ShellIntegrationInterface.TaskbarList.FindItem("Gamma").IsRunning);
         Assert.True(ShellIntegrationInterface.TaskbarList.FindItem("Alpha").Bounds.Width > 0);
+        Assert.False(ShellIntegrationInterface.TaskbarList.FindItem("Alpha").PinnedLink.Equals(new TaskbarLink("", "", "", null)));
 
         File.AppendAllText(Taskbar.ButtonsFile, "Delta\t\t1\n");
         Assert.True(StandInTaskbar.WaitFor(() => ShellIntegrationInterface.TaskbarList.FindItem("Delta") != null));

@@ -131,7 +131,10 @@ namespace TaskbarDock
                 }
                 else
                 {
+                    Bitmap previousOverlayIcon;
+                    OverlayIconsByWindowHandle.TryGetValue(hwndOverlayIconChanging, out previousOverlayIcon);
                     OverlayIconsByWindowHandle[hwndOverlayIconChanging] = validatedOverlayIcon;
+                    if (previousOverlayIcon != null) lock (previousOverlayIcon) previousOverlayIcon.Dispose();
 
                     string linkPath = String.Empty;
 

@@ -372,6 +372,10 @@ namespace TaskbarDock
 
             public void RemovePopup(IFlyout Popup)
             {
+                foreach (IFlyout Wrapper in AllPopups)
+                {
+                    if (Wrapper is IFlyoutWrapper && ((IFlyoutWrapper)Wrapper).RootFlyout == Popup) { Popup = Wrapper; break; }
+                }
                 if (AllPopups.Contains(Popup)) AllPopups.Remove(Popup);
                 if (AllGlobalActiveFlyouts.Contains(Popup)) AllGlobalActiveFlyouts.Remove(Popup);
                 UpdateGlobalFlyoutsActive();

@@ -301,6 +301,7 @@ namespace TaskbarDock
                 Delay.Interval = 2000;
                 Delay.Tick +=delegate{
                     Delay.Stop();
+                    Delay.Dispose();
                     Bounds = AbsoluteBounds;
                     ExactBounds = AbsoluteExactBounds;
                     IsScrolledOffScreen = IsScrolledOffScreenCurrent;

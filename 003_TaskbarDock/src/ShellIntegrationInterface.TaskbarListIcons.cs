@@ -54,6 +54,7 @@ namespace TaskbarDock
                 if (!Directory.Exists(Constants.Directories.SettingsFolders.TaskbarPinnedAppBadges))
                     Directory.CreateDirectory(Constants.Directories.SettingsFolders.TaskbarPinnedAppBadges);
 
+                bool Saved = false;
                 try
                 {
                     if (Offset == new Point(0, 0))
@@ -62,20 +63,21 @@ namespace TaskbarDock
                         {
                             // remove if offset is 0
                             if (File.Exists(OffsetPath)) File.Delete(OffsetPath);
+                            Saved = true;
                         }
                         catch { }
                     }
                     else
                     {
-                        Win32.WritePrivateProfileString(OffsetPath, "Offset", "X", Offset.X.ToString());
-                        Win32.WritePrivateProfileString(OffsetPath, "Offset", "Y", Offset.Y.ToString());
+                        Saved = Win32.WritePrivateProfileString(OffsetPath, "Offset", "X", Offset.X.ToString());
+                        Saved = Win32.WritePrivateProfileString(OffsetPath, "Offset", "Y", Offset.Y.ToString()) && Saved;
                     }
                 }
                 catch { }
 
 
-                AppIcon_SendChangedNotification(AppTitle, Type, AppIconMode.PositionOnly);
-                return true;
+                if (Saved) AppIcon_SendChangedNotification(AppTitle, Type, AppIconMode.PositionOnly);
+                return Saved;
             }
 
             /// <summary>

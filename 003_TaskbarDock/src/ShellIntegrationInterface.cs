@@ -104,11 +104,11 @@ namespace TaskbarDock {
 					Win32.SystemParametersInfo(Win32.SPI_GETFOREGROUNDLOCKTIMEOUT, 0, ref originalTimeOut, 0);
 					Win32.SystemParametersInfo(Win32.SPI_SETFOREGROUNDLOCKTIMEOUT, 0, IntPtr.Zero, 0);
 					try {
-						bool HaventDelayedYet = false;
+						bool HaventDelayedYet = true;
 						for (int x = FinalWindows.Count - 1; x >= 0; x--) {
 							IntPtr CurWindow = FinalWindows[x];
 							if (!Win32.IsWindowVisible(CurWindow)) continue;
-							if (!HaventDelayedYet) Thread.Sleep(250);
+							if (HaventDelayedYet) Thread.Sleep(250);
 							if (Win32.IsIconic(CurWindow))
 								Win32.PostMessage(CurWindow, Win32.WM_SYSCOMMAND, (IntPtr)Win32.SC_RESTORE, IntPtr.Zero);
 							else Win32.SetWindowPos(CurWindow, Win32.HWND_TOP, 0, 0, 0, 0, Win32.SWP_NOMOVE | Win32.SWP_NOSIZE);
@@ -422,6 +422,7 @@ namespace TaskbarDock {
 					Point Offset = new Point(4, 2);
 					if (BadgeImage != null) SetBadgeWithOffset(BadgeImage, new Point(((IconSize - BadgeImage.Width) / 2) + Offset.X, ((IconSize - BadgeImage.Height) / 2) + Offset.Y));
 					else SetBadgeWithOffset(null, new Point(0, 0));
+					if (BadgeImage != null) BadgeImage.Dispose();
 				}
 			}
 			private static Bitmap GenerateBadge(string Message, Color ColorDark, Color ColorLight, Color ColorText) {
@@ -436,7 +437,10 @@ namespace TaskbarDock {
 						sf.Alignment = StringAlignment.Center;
 						sf.LineAlignment = StringAlignment.Center;
 						sf.Trimming = StringTrimming.Character;
-						GraphicsHandle.DrawString(Message, new Font("Segoe UI", 7, FontStyle.Regular), new SolidBrush(ColorText), new RectangleF(0, 0, BadgeBitmap.Width, BadgeBitmap.Height), sf);
+						using (Font BadgeFont = new Font("Segoe UI", 7, FontStyle.Regular))
+						using (SolidBrush BadgeBrush = new SolidBrush(ColorText))
+							GraphicsHandle.DrawString(Message, BadgeFont, BadgeBrush, new RectangleF(0, 0, BadgeBitmap.Width, BadgeBitmap.Height), sf);
+						sf.Dispose();
 					}
 					BadgeBitmap.Dispose();
 				} catch (Exception ex) { TraceLog.WriteLine("Failure creating badge for: " + Message + " - " + ex.Message); }

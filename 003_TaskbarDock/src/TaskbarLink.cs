@@ -61,10 +61,10 @@ namespace TaskbarDock
         public override bool Equals(object obj)
         {
             if (obj == null || !(obj is TaskbarLink)) return false;
-            if (((TaskbarLink)obj)._LinkPath.ToLower() != _LinkPath.ToLower()) return false;
-            if (((TaskbarLink)obj)._LinkTarget.ToLower() != _LinkTarget.ToLower()) return false;
-            if (((TaskbarLink)obj)._LinkArguments.ToLower() != _LinkArguments.ToLower()) return false;
-            if (((TaskbarLink)obj)._LinkAppModelID.ToLower() != _LinkAppModelID.ToLower()) return false;
+            if (((TaskbarLink)obj)._LinkPath?.ToLower() != _LinkPath?.ToLower()) return false;
+            if (((TaskbarLink)obj)._LinkTarget?.ToLower() != _LinkTarget?.ToLower()) return false;
+            if (((TaskbarLink)obj)._LinkArguments?.ToLower() != _LinkArguments?.ToLower()) return false;
+            if (((TaskbarLink)obj)._LinkAppModelID?.ToLower() != _LinkAppModelID?.ToLower()) return false;
             return true;
         }
     }
