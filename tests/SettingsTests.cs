@@ -23,6 +23,28 @@ public class SettingsTests
     }
 
     [Fact]
+    public void ErrorLogStaysReadableAfterItIsTrimmed()
+    {
+        string Log = TaskbarDock.Error.ErrorPath;
+        byte[] Kept = System.IO.File.Exists(Log) ? System.IO.File.ReadAllBytes(Log) : null;
+        System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Log));
+        try
+        {
+            // Over 10 MiB and 4000 lines, so the start's trim cuts it down.
+            System.IO.File.WriteAllLines(Log, System.Linq.Enumerable.Repeat(new string('x', 200), 60000));
+            TaskbarDock.Error.TrimLog();
+            TaskbarDock.Error.Log("Trimmed", "caf\u00e9", null);
+            string[] Lines = System.IO.File.ReadAllLines(Log);
+            Assert.Equal(new string('x', 200), Lines[0]);
+            Assert.Contains("Message:\tcaf\u00e9", Lines);
+        }
+        finally
+        {
+            if (Kept != null) System.IO.File.WriteAllBytes(Log, Kept); else System.IO.File.Delete(Log);
+        }
+    }
+
+    [Fact]
     public void UsageDataRoundTripsThroughItsSavedString()
     {
         TaskbarDock.Settings.InstallKey = "guid";

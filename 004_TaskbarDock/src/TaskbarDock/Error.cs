@@ -108,7 +108,7 @@ namespace TaskbarDock
                 {
                     int NumberOfLinesToKeep = lines.Count - MinLogSize;
                     lines.RemoveRange(0, NumberOfLinesToKeep);
-                    File.WriteAllLines(ErrorPath, lines.ToArray(), Encoding.Unicode); //use unicode because the file may contain unicode chars
+                    File.WriteAllLines(ErrorPath, lines.ToArray(), Encoding.UTF8); //UTF-8, as Log appends with, because the file may contain unicode chars
                 }
             }
             catch (Exception ex)

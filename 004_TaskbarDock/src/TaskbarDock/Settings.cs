@@ -634,10 +634,10 @@ namespace TaskbarDock
             {
                 double cap = 0;
                 var wmi_query = new System.Management.ObjectQuery("select * from Win32_PhysicalMemory");
-                var searcher = new System.Management.ManagementObjectSearcher(wmi_query);
-                var collection = searcher.Get();
-                foreach (var memory in collection)
-                    cap += Convert.ToDouble(memory.GetPropertyValue("Capacity"));
+                using (var searcher = new System.Management.ManagementObjectSearcher(wmi_query))
+                using (var collection = searcher.Get())
+                    foreach (var memory in collection)
+                        cap += Convert.ToDouble(memory.GetPropertyValue("Capacity"));
 
                 result = cap / 1024 / 1024;
             }

@@ -627,13 +627,16 @@ namespace TaskbarDock
 
         public static unsafe System.Drawing.Bitmap ConvertImageSourceToBitmap(BitmapSource bitmapSource)
         {
+            // The pixels are read as 32bpp PArgb, so any other source format is converted to it
+            // first.
+            if (bitmapSource.Format != PixelFormats.Pbgra32)
+                bitmapSource = new FormatConvertedBitmap(bitmapSource, PixelFormats.Pbgra32, null, 0);
 
             // Plotting it on a image surface object.
             int width = bitmapSource.PixelWidth;
             int height = bitmapSource.PixelHeight;
             // The stride is padded to whole bytes per pixel. For example, a 32bpp image 10 pixels
-            // wide has a stride of 40. The pixels are read as 32bpp PArgb whatever the source
-            // format is.
+            // wide has a stride of 40.
             int stride = width * ((bitmapSource.Format.BitsPerPixel + 7) / 8);
             byte[] bits = new byte[height * stride];
 

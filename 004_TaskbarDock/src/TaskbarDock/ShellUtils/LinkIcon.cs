@@ -139,9 +139,9 @@ namespace TaskbarDock.ShellUtils
         {
             get
             {
-                // Both the cache slot and this size follow LoadLargeBitmap, except when
-                // ForceLargeBitmapAlways redirects the slot only.
-                return LoadLargeBitmap ? 256 : 32;
+                // Both the cache slot and this size follow LoadLargeBitmap, or
+                // ForceLargeBitmapAlways.
+                return (LoadLargeBitmap || ForceLargeBitmapAlways) ? 256 : 32;
             }
         }
 
@@ -198,8 +198,8 @@ namespace TaskbarDock.ShellUtils
                                     {
                                         ForceLargeBitmapAlways = true;
                                         // The flag is set for the large slot, and any bitmap
-                                        // assigned next also lands in the large slot, even though
-                                        // IconSizeToLoad still follows LoadLargeBitmap.
+                                        // assigned next is loaded large and lands in the large
+                                        // slot.
                                         _BitmapLoadTried = true;
                                     }
                                 }
@@ -241,7 +241,10 @@ namespace TaskbarDock.ShellUtils
                         if (_Bitmap != null)
                         {
                             if (_Bitmap.Width == 0 || _Bitmap.Height == 0)
+                            {
+                                _Bitmap.Dispose();
                                 _Bitmap = null;
+                            }
                         }
                     }
                     catch (Exception ex) { }

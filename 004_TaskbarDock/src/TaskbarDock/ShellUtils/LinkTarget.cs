@@ -181,7 +181,8 @@ namespace TaskbarDock.ShellUtils
         {
             get
             {
-                if (_UnresolvedWorkingPathAtLastResolve == _WorkingPath)
+                // WorkingPath is read first, so a folder it derives from the target is resolved too.
+                if (_UnresolvedWorkingPathAtLastResolve == WorkingPath)
                     return _WorkingPathResolved;
                 _WorkingPathResolved = LinkUtils.ResolvePath(_WorkingPath);
                 _UnresolvedWorkingPathAtLastResolve = _WorkingPath;

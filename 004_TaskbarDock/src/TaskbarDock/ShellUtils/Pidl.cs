@@ -195,9 +195,9 @@ namespace TaskbarDock.ShellUtils
                     // 40, the parent is 28 bytes and the item is 60.
                     uint parentLength = CIDA1.aoffset[1] - CIDA1.aoffset[0];
                     uint PidlSize = ((uint)data.Length) - CIDA1.aoffset[1];
-                    // The item must be non-empty and lie inside the buffer before anything is
-                    // copied.
-                    if (parentLength >= 0 && PidlSize > 0 && (CIDA1.aoffset[1] + PidlSize) <= data.Length)
+                    // The parent must not run backwards, and the item must be non-empty and lie
+                    // inside the buffer, before anything is copied.
+                    if (CIDA1.aoffset[0] <= CIDA1.aoffset[1] && CIDA1.aoffset[1] < data.Length)
                     {
                         byte[] parentPidlData = new byte[parentLength];
                         byte[] PidlData = new byte[PidlSize];
@@ -227,6 +227,9 @@ namespace TaskbarDock.ShellUtils
                                     NativeMethods.Pidl_Free(FullPidl1);
                             }
                         }
+                        // Pidl_Concatenate copies both parts, so their task memory is freed here.
+                        parentPidl.Dispose();
+                        PidlToConcat1.Dispose();
                     }
                 }
                 // The raw CIDA copy is needed only for PtrToStructure and is always released once

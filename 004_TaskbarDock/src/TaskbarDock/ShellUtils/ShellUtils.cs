@@ -47,7 +47,8 @@ namespace TaskbarDock.ShellUtils
                     NativeMethods.ShellGraphics_LoadIconFromFile(Path, Index, ref DIBSection, ref ScanData, ref Width, ref Height);
                     // The copy must be made before FreeDIB, because the wrapped bitmap only points
                     // into the DIB's memory.
-                    Bitmap1 = GraphicHelpers.CopyBitmap(GraphicHelpers.BitmapFromDIB32(Width, Height, ScanData));
+                    using (Bitmap DIBBitmap = GraphicHelpers.BitmapFromDIB32(Width, Height, ScanData))
+                        Bitmap1 = GraphicHelpers.CopyBitmap(DIBBitmap);
                     if (DIBSection != IntPtr.Zero)
                         NativeMethods.FreeDIB(ref DIBSection);
                 }
@@ -74,7 +75,8 @@ namespace TaskbarDock.ShellUtils
                     IntPtr ScanData = IntPtr.Zero;
                     IntPtr DIBSection = IntPtr.Zero;
                     NativeMethods.ShellGraphics_LoadIconOfFile(Path, Pidl, ref DIBSection, ref ScanData, ref Width, ref Height);
-                    Bitmap1 = GraphicHelpers.CopyBitmap(GraphicHelpers.BitmapFromDIB32(Width, Height, ScanData));
+                    using (Bitmap DIBBitmap = GraphicHelpers.BitmapFromDIB32(Width, Height, ScanData))
+                        Bitmap1 = GraphicHelpers.CopyBitmap(DIBBitmap);
                     if (DIBSection != IntPtr.Zero)
                         NativeMethods.FreeDIB(ref DIBSection);
                 }
@@ -118,6 +120,7 @@ namespace TaskbarDock.ShellUtils
                 Graphics graphics1 = Graphics.FromImage(Bitmap2);
                 graphics1.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.High;
                 graphics1.DrawImage(Bitmap, new Rectangle(0, 0, Bitmap.Width, Bitmap.Height), 0, 0, Bitmap.Width, Bitmap.Height, GraphicsUnit.Pixel);
+                graphics1.Dispose();
                 return Bitmap2;
             }
         }

@@ -58,6 +58,9 @@ namespace TaskbarDockUI.Controls
 
             if (EnableUpdating)
             {
+                // Watcher events arrive on pool threads. They are posted to the thread that made
+                // this source, where every other Sync runs, so the lists and Changed stay on it.
+                WatcherContext = System.Threading.SynchronizationContext.Current ?? new System.Threading.SynchronizationContext();
                 Watcher = new System.IO.FileSystemWatcher(FolderPath);
                 // Subdirectory events also trigger Sync even though only top-level files are
                 // listed; the resulting Sync just finds no change.
@@ -121,7 +124,7 @@ namespace TaskbarDockUI.Controls
 
         private void Watcher_Deleted(object sender, FileSystemEventArgs e)
         {
-            Sync();
+            WatcherContext.Post(delegate { Sync(); }, null);
         }
 
         Dictionary<string, string> RecentRenames = new Dictionary<string, string>();
@@ -131,16 +134,19 @@ namespace TaskbarDockUI.Controls
         /// </summary>
         private void Watcher_Renamed(object sender, RenamedEventArgs e)
         {
-            // The old key is removed and then set again, so a repeated rename of the same path
-            // keeps only the latest target.
-            if (RecentRenames.ContainsKey(e.OldFullPath)) RecentRenames.Remove(e.OldFullPath);
-            RecentRenames[e.OldFullPath] = e.FullPath;
-            Sync();
+            WatcherContext.Post(delegate
+            {
+                // The old key is removed and then set again, so a repeated rename of the same path
+                // keeps only the latest target.
+                if (RecentRenames.ContainsKey(e.OldFullPath)) RecentRenames.Remove(e.OldFullPath);
+                RecentRenames[e.OldFullPath] = e.FullPath;
+                Sync();
+            }, null);
         }
 
         private void Watcher_Created(object sender, FileSystemEventArgs e)
         {
-            Sync();
+            WatcherContext.Post(delegate { Sync(); }, null);
         }
 
         private void UpdateDelayTimer_Tick(object sender, EventArgs e)
@@ -152,6 +158,7 @@ namespace TaskbarDockUI.Controls
 
         private System.Windows.Forms.Timer UpdateDelayTimer;
         private System.IO.FileSystemWatcher Watcher;
+        private System.Threading.SynchronizationContext WatcherContext;
 
         #region IDisposable Members
 
@@ -229,8 +236,8 @@ namespace TaskbarDockUI.Controls
 
             try
             {
-                // If listing fails, for example because the folder is missing, FileList stays
-                // empty. Every saved entry is then removed and the empty order is saved.
+                // If listing fails, for example because the folder is unreachable, nothing is
+                // synced, so the saved order is kept for when it can be listed again.
                 FileInfo[] FileInfoThings = new DirectoryInfo(_FolderPath).GetFiles();
 
                 foreach (FileInfo fil in FileInfoThings)
@@ -241,7 +248,7 @@ namespace TaskbarDockUI.Controls
                     FileList.Add(fil.Name);
                 }
             }
-            catch { }
+            catch { return; }
 
             // The sort runs on bare names before combining, so new files are appended
             // alphabetically. Sort uses the current culture and is case-sensitive in tie-breaking.

@@ -24,8 +24,10 @@ namespace TaskbarDockUI.Controls
             Initalize();
             try
             {
+                // SetImage copies the pixels, so the loaded bitmap is disposed after it.
                 if (System.IO.File.Exists(BitmapPath))
-                    SetImage(new System.Drawing.Bitmap(BitmapPath));
+                    using (System.Drawing.Bitmap Image = new System.Drawing.Bitmap(BitmapPath))
+                        SetImage(Image);
             }
             catch { }
 

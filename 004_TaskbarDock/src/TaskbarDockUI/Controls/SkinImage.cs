@@ -393,10 +393,13 @@ namespace TaskbarDockUI.Controls
 
 		public static unsafe Bitmap ConvertImageSourceToBitmap(BitmapSource bitmapSource)
 		{
+			// The pixels are read as premultiplied 32-bit, so any other source format is converted
+			// to it first.
+			if (bitmapSource.Format != PixelFormats.Pbgra32)
+				bitmapSource = new FormatConvertedBitmap(bitmapSource, PixelFormats.Pbgra32, null, 0);
 			var width = bitmapSource.PixelWidth;
 			var height = bitmapSource.PixelHeight;
-			// The stride assumes tightly packed rows. The pixels are read as premultiplied 32-bit,
-			// so the source must be 32 bits per pixel.
+			// The stride assumes tightly packed rows.
 			int stride = width * ((bitmapSource.Format.BitsPerPixel + 7) / 8);
 			byte[] data = new byte[stride * height];
 
@@ -405,8 +408,10 @@ namespace TaskbarDockUI.Controls
 			fixed (byte* ptr = data)
 			{
 				var scan = new IntPtr(ptr);
-				var bitmap = new Bitmap(width, height, stride, System.Drawing.Imaging.PixelFormat.Format32bppPArgb, scan);
-				return bitmap;
+				// This wraps the pinned array only inside this fixed block, so a copy that owns its
+				// memory is returned.
+				using (var bitmap = new Bitmap(width, height, stride, System.Drawing.Imaging.PixelFormat.Format32bppPArgb, scan))
+					return new Bitmap(bitmap);
 			}
 		}
 
