@@ -62,7 +62,7 @@ namespace TaskbarDock
 				// the key, e.g. "C:\Apps\Tool.exe" is stripped to "CAppsTool.exe", giving "CA" +
 				// "xe" + hash. This keeps file names short while still unique per key.
 				if (Key.Length > 8)
-					ValidKey = Key.Substring(0, 2) + Key.Substring(Key.Length - 2, 2) + Utils.GenerateMD5(Encoding.UTF8.GetBytes(Key));
+					ValidKey = Key.Substring(0, 2) + Key.Substring(Key.Length - 2, 2) + Utils.GenerateMD5(Encoding.ASCII.GetBytes(Key));
 
 				string SavePath = Path.Combine(Constants.Directories.SettingsFolders.TaskbarPinnedAppSettings, ValidKey + ".xml");
 				SettingsStorage NewStore = new SettingsStorage(Key, SavePath);
