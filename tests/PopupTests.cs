@@ -1,7 +1,9 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
 using RenvaVex.Common;
+using RenvaVex.Common.Skinning;
 using TaskbarDock;
 using Xunit;
 
@@ -34,6 +36,27 @@ public class PopupTests
         {
             File.WriteAllText(Taskbar.ButtonsFile, "Alpha\t\t1\nBeta\t\t0\nGamma\t\t1\n");
             Assert.True(StandInTaskbar.WaitFor(() => ShellIntegrationInterface.Taskbar.Edge == DockStyle.Bottom));
+        }
+    }
+
+    [Fact]
+    public void TheScreenAreaFrozenWhileAPopupResizesIsReleasedShortlyAfterDisable()
+    {
+        ScreenFreezer Freezer = null;
+        ShellIntegrationInterface.InvokeUI(new MethodInvoker(() =>
+        {
+            Freezer = new ScreenFreezer();
+            Freezer.Enable(null, new Rectangle(0, 0, 40, 40));
+        }));
+        try
+        {
+            Assert.True(Freezer.Visible);
+            ShellIntegrationInterface.InvokeUI(new MethodInvoker(Freezer.Disable));
+            Assert.True(StandInTaskbar.WaitFor(() => !Freezer.Visible, 2000));
+        }
+        finally
+        {
+            ShellIntegrationInterface.InvokeUI(new MethodInvoker(Freezer.Close));
         }
     }
 }

@@ -259,18 +259,18 @@ namespace RenvaVex.Common
             // A negative height means top-down rows, so the Bitmap starts at Bits and steps
             // forward by 4 * Width.
             if (Height < 0)
-                return new Bitmap(Width, Math.Abs(Height), 4 * (Width), PixelFormat.Format32bppArgb, (IntPtr)(Int32)Bits);
+                return new Bitmap(Width, Math.Abs(Height), 4 * (Width), PixelFormat.Format32bppArgb, Bits);
             // For bottom-up rows the Bitmap starts at the last row in memory, which is the top
             // image row, and steps backward. For example, a 10x5 image starts 10*5*4 - 10*4 = 160
             // bytes past Bits, with stride -40.
-            return new Bitmap(Width, Height, -(4 * (Width)), PixelFormat.Format32bppArgb, (IntPtr)((Int32)Bits + Width * Height * 4 - Width * 4));
+            return new Bitmap(Width, Height, -(4 * (Width)), PixelFormat.Format32bppArgb, (IntPtr)((Int64)Bits + Width * Height * 4 - Width * 4));
         }
 
         public static Bitmap CreateBitmapFromBits_Premultiplied(int Width, int Height, IntPtr Bits)
         {
             if (Height < 0)
-                return new Bitmap(Width, Math.Abs(Height), 4 * (Width), PixelFormat.Format32bppPArgb, (IntPtr)(Int32)Bits);
-            return new Bitmap(Width, Height, -(4 * (Width)), PixelFormat.Format32bppPArgb, (IntPtr)((Int32)Bits + Width * Height * 4 - Width * 4));
+                return new Bitmap(Width, Math.Abs(Height), 4 * (Width), PixelFormat.Format32bppPArgb, Bits);
+            return new Bitmap(Width, Height, -(4 * (Width)), PixelFormat.Format32bppPArgb, (IntPtr)((Int64)Bits + Width * Height * 4 - Width * 4));
         }
 
         #endregion Static helpers

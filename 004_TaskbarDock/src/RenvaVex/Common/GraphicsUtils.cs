@@ -65,14 +65,15 @@ namespace RenvaVex.Common
             }
 
             /// <summary>
-            /// Evaluates 1 − cos(dπ/2), with 0 and 1 returned unchanged; d = 0.5 gives about 0.293.
+            /// Quarter-sine ease-out, sin(dπ/2): steepest at 0 and flat at 1, with 0 and 1 returned
+            /// unchanged; d = 0.5 gives about 0.707.
             /// </summary>
             public static double EaseOutSin(double d)
             {
                 if (d == 1 || d == 0)
                     return d;
                 else
-                    return 1 - Math.Cos(d * Math.PI / 2);
+                    return Math.Sin(d * Math.PI / 2);
             }
 
             /// <summary>
@@ -130,7 +131,7 @@ namespace RenvaVex.Common
                                     s = x;
                                 e = x;
                             }
-                            else if(s > 0)
+                            else if(s >= 0)
                                 EmptyAfter = false;
                         }
 
@@ -140,14 +141,15 @@ namespace RenvaVex.Common
                     }
 
                     // We have a rectangle
-                    if (e > s)
+                    if (s >= 0)
                     {
-                        // A row adds a rectangle only when its run end lies right of its start.
-                        // Rows with no pixel above 128 keep s and e at −1 and add nothing.
+                        // A row adds a rectangle from its run's first to its last pixel, one pixel
+                        // wide for a lone pixel. Rows with no pixel above 128 keep s and e at −1 and
+                        // add nothing.
                         if (R == null)
-                            R = new Region(new Rectangle(s, y, e - s, 1));
+                            R = new Region(new Rectangle(s, y, e - s + 1, 1));
                         else
-                            R.Union(new Rectangle(s, y, e - s, 1));
+                            R.Union(new Rectangle(s, y, e - s + 1, 1));
                     }
                 }
 
@@ -257,9 +259,9 @@ namespace RenvaVex.Common
 
             /// <summary>
             /// Maps each pixel onto a two-colour ramp using the average of its channels, Lum
-            /// (0–255). Output is ColorBlack weighted by Lum/255 plus ColorWhite weighted by (255 −
-            /// Lum)/255, so Lum 0 yields ColorWhite and Lum 255 yields ColorBlack. Example: Lum 51
-            /// with ColorBlack (255,0,0) and ColorWhite (0,0,255) gives R 51 and B 204.
+            /// (0–255). Output is ColorBlack weighted by (255 − Lum)/255 plus ColorWhite weighted by
+            /// Lum/255, so Lum 0 yields ColorBlack and Lum 255 yields ColorWhite. Example: Lum 51
+            /// with ColorBlack (255,0,0) and ColorWhite (0,0,255) gives R 204 and B 51.
             /// </summary>
             public static unsafe Bitmap ColorizeViaGadient(Bitmap Image, Color ColorBlack, Color ColorWhite)
             {
@@ -288,10 +290,10 @@ namespace RenvaVex.Common
                     // Plain average of the three colour bytes. The sum is at most 765, so the
                     // quotient always fits a byte.
                     byte Lum = (byte)((*(SrcPos + 2) + *(SrcPos + 1) + *(SrcPos + 0)) / 3);
-                    byte C2 = (byte)(255 - Lum);
+                    byte C2 = Lum;
                     // CC + C2 is always 255, so each weighted sum below is at most 255 and the
                     // byte casts never wrap.
-                    byte CC = Lum;
+                    byte CC = (byte)(255 - Lum);
 
                     *(SrcPos + 2) = (byte)((ColorBlack.R * CC / 255) + (ColorWhite.R * C2 / 255));
                     *(SrcPos + 1) = (byte)((ColorBlack.G * CC / 255) + (ColorWhite.G * C2 / 255));
@@ -1144,6 +1146,7 @@ namespace RenvaVex.Common
                     new Rectangle(0, 0, w, h),
                     new Rectangle(0, 0, Image.Width, Image.Height),
                     GraphicsUnit.Pixel);
+                g.Dispose();
 
                 return ret;
             }

@@ -84,7 +84,7 @@ namespace RenvaVex.Common
             MemoryStream w = new MemoryStream();
             XmlSerializer xs = new XmlSerializer(obj.GetType());
             System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
-            XmlTextWriter xtw = new XmlTextWriter(w, System.Text.Encoding.UTF8);
+            XmlTextWriter xtw = new XmlTextWriter(w, encoding);
             xs.Serialize(xtw, obj);
             w = (MemoryStream) xtw.BaseStream;
             str = encoding.GetString(w.ToArray());

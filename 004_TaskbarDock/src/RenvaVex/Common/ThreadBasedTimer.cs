@@ -58,7 +58,7 @@ namespace RenvaVex.Common
                     // In thread mode a running thread is never started twice.
                     if (Enabled == value)//already enabled, break
                         return;
-                    RunningTimerThread = new Thread(ThreadProc);
+                    RunningTimerThread = new Thread(ThreadProc) { IsBackground = true };
                     RunningTimerThread.Start();
                 }
                 else
@@ -83,6 +83,9 @@ namespace RenvaVex.Common
         void ThreadProc()
         {
             TaskbarDock.Error.RunWithErrorLogging(ThreadProcInternal);
+            // A thread ended by a throwing Tick clears itself, so Enabled reads false and Start
+            // starts a new one.
+            Interlocked.CompareExchange(ref RunningTimerThread, null, Thread.CurrentThread);
         }
 
         void ThreadProcInternal()
@@ -149,6 +152,8 @@ namespace RenvaVex.Common
             // will not raise Tick again.
             Enabled = false;
             _Tick = null;
+            RegularTimer.Dispose();
+            ReadyToStart.Close();
         }
     }
 }

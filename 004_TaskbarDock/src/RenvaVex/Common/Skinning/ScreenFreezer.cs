@@ -56,6 +56,7 @@ namespace RenvaVex.Common.Skinning
                 DisableFreezer.Tick += new EventHandler(delegate(object a, EventArgs b)
                 {
                     DisableFreezer.Enabled = false;
+                    this.Visible = false;
                 });
             }
 

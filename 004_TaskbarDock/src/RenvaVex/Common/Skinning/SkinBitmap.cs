@@ -34,7 +34,8 @@ namespace RenvaVex.Common.Skinning
             try
             {
                 // The loaded image is copied, and that copy is what the skin keeps.
-                this.Image = GraphicsUtils.ImageResizing.DuplicateImage(new Bitmap(SkinImagePath));
+                using (Bitmap Loaded = new Bitmap(SkinImagePath))
+                    this.Image = GraphicsUtils.ImageResizing.DuplicateImage(Loaded);
                 if (File.Exists(SkinXmlPath))
                 {
                     this.Margin = (Padding)ObjectSerializer.Deserialize(typeof(Padding), SkinXmlPath);
@@ -214,6 +215,7 @@ namespace RenvaVex.Common.Skinning
                     imageAttr.SetColorMatrix(newColorMatrix, ColorMatrixFlag.Default, ColorAdjustType.Bitmap);
                 }
                 graphics.DrawImage(image, new Rectangle(xDest, yDest, cxDest, cyDest), xSource, ySource, cxSource, cySource, GraphicsUnit.Pixel, imageAttr, null, IntPtr.Zero);
+                if (imageAttr != null) imageAttr.Dispose();
             }
         }
 
@@ -241,6 +243,7 @@ namespace RenvaVex.Common.Skinning
                         {
                             cyChunk = cyArea;
                         }
+                        this.TileBitmap(graphics, image, xDest, yDest, cxDest, cyChunk, xSource, ySource, cxSource, cyChunk, true, false, alpha);
                         cyTopRun += cyChunk;
                         yDest += cyChunk;
                     }
