@@ -7,6 +7,7 @@
    messages: a _STANDIN_SENDMESSAGE ClientMessage (data.l = msg, wParam, lParam, reply window,
    serial) is answered by a _STANDIN_REPLY ClientMessage (data.l = serial, result) to the reply
    window. Parameters travel as 32 bits, as X carries them. */
+#include <dlfcn.h>
 #include <poll.h>
 #include <string.h>
 #include <strings.h>
@@ -19,7 +20,14 @@
 typedef intptr_t HWND;
 typedef int (*ENUMPROC)(HWND, intptr_t);
 
-int BitBlt(intptr_t Dst, int X, int Y, int W, int H, intptr_t Src, int SrcX, int SrcY, uint32_t Rop);
+/* gdi32's BitBlt, taken from that stand-in itself: libgdiplus exports a BitBlt too, and when Mono
+   loads it first, a call by plain name would reach that one. */
+static int GdiBitBlt(intptr_t Dst, int X, int Y, int W, int H, intptr_t Src, int SrcX, int SrcY, uint32_t Rop)
+{
+    static int (*Blt)(intptr_t, int, int, int, int, intptr_t, int, int, uint32_t);
+    if (!Blt) Blt = dlsym(dlopen("libgdi32.so", RTLD_LAZY), "BitBlt");
+    return Blt(Dst, X, Y, W, H, Src, SrcX, SrcY, Rop);
+}
 
 static Window Root(void)
 {
@@ -697,5 +705,5 @@ int UpdateLayeredWindow(HWND H, intptr_t DcDst, POINT *PtDst, POINT *Size, intpt
     if (PtDst) XMoveWindow(Dpy, F, PtDst->x, PtDst->y);
     if (Size) XResizeWindow(Dpy, F, Size->x, Size->y);
     if (!XLeave()) return 0;
-    return !DcSrc || BitBlt(WINDOW_DC | H, 0, 0, Size ? Size->x : A.width, Size ? Size->y : A.height, DcSrc, PtSrc ? PtSrc->x : 0, PtSrc ? PtSrc->y : 0, 0xCC0020);
+    return !DcSrc || GdiBitBlt(WINDOW_DC | H, 0, 0, Size ? Size->x : A.width, Size ? Size->y : A.height, DcSrc, PtSrc ? PtSrc->x : 0, PtSrc ? PtSrc->y : 0, 0xCC0020);
 }
