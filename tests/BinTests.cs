@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Windows.Forms;
 using TaskbarDock;
 using TaskbarDock.Constants;
 using TaskbarDockUI.Services;
@@ -32,8 +33,18 @@ public class BinTests
         return false;
     }
 
+    private static MethodInvoker SettingsChanged { get { return (MethodInvoker)typeof(ShellIntegrationInterface.Taskbar).GetField("SettingsChanged", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null); } }
+
+    private static int GroupIconsOf(ShellIntegrationInterface.TaskbarItem Item)
+    {
+        int Count = 0;
+        foreach (Delegate Handler in SettingsChanged.GetInvocationList())
+            if (Handler.Target != null && Handler.Target.GetType().Name == "SuperIcon4" && Handler.Target.GetType().GetField("Item", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Handler.Target) == Item) Count++;
+        return Count;
+    }
+
     [Fact]
-    public void APinnedButtonWithABinGetsACompositeIconOnlyBehindTheLicenceGate()
+    public void APinnedButtonWithABinGetsACompositeIconOnlyBehindTheLicenceGateThatFollowsTheStyleAndGoesWithTheButton()
     {
         string Bin = Path.Combine(Directories.PinnedLinksFolders.BinnedApps, "Gamma");
         foreach (System.Drawing.Color Colour in new[] { System.Drawing.Color.Red, System.Drawing.Color.Lime, System.Drawing.Color.Blue })
@@ -60,12 +71,28 @@ public class BinTests
             // The taskbar is told, and draws the red link's icon on the button.
             System.Drawing.Rectangle Button = ShellIntegrationInterface.TaskbarList.FindItem("Gamma").AbsoluteBounds;
             Assert.True(StandInTaskbar.WaitFor(() => ScreenShows(Button, System.Drawing.Color.Red)));
+
+            // Two style changes in quick succession, as a slider gives: the last one (the app's
+            // own icon only) is drawn too.
+            ShellIntegrationInterface.InvokeUI(new Action(() => { TaskbarDock.Settings.StyleIdle = 2; SettingsChanged(); TaskbarDock.Settings.StyleRunning = 0; SettingsChanged(); }));
+            Assert.True(StandInTaskbar.WaitFor(() => !ScreenShows(Button, System.Drawing.Color.Red)));
+
+            // The button goes: its group icon lets go of the taskbar's events.
+            var Gamma = ShellIntegrationInterface.TaskbarList.FindItem("Gamma");
+            Assert.NotEqual(0, GroupIconsOf(Gamma));
+            File.WriteAllText(Taskbar.ButtonsFile, "Alpha\t\t1\nBeta\t\t0\n");
+            Assert.True(StandInTaskbar.WaitFor(() => ShellIntegrationInterface.TaskbarList.FindItem("Gamma") == null));
+            Assert.Equal(0, GroupIconsOf(Gamma));
         }
         finally
         {
             ShellIntegrationInterface.InvokeUI(new Action(() => ShellIntegrationInterface.TaskbarItem.IsReady = false));
+            TaskbarDock.Settings.StyleIdle = 1;
+            TaskbarDock.Settings.StyleRunning = 3;
             File.Delete(PinnedLink);
             Directory.Delete(Bin, true);
+            File.WriteAllText(Taskbar.ButtonsFile, "Alpha\t\t1\nBeta\t\t0\nGamma\t\t1\n");
+            Assert.True(StandInTaskbar.WaitFor(() => ShellIntegrationInterface.TaskbarList.FindItem("Gamma") != null));
         }
     }
 

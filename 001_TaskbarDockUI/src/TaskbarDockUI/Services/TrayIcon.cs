@@ -292,8 +292,9 @@ namespace TaskbarDockUI.Services
         private void BuildSystrayMenu(bool ShowExtraOptions)
         {
             MenuItem EnableBetaVers = null;
-            // Every call replaces the whole context menu. No items carry over from the previous
-            // build.
+            // Every call replaces the whole context menu, disposing the previous one. No items carry
+            // over from the previous build.
+            if (this.SystrayIcon.ContextMenu != null) this.SystrayIcon.ContextMenu.Dispose();
             this.SystrayIcon.ContextMenu = new ContextMenu();
 
             //Build activation menu items

@@ -281,7 +281,8 @@ namespace TaskbarDockUI.Services
 			{
 				try
 				{
-					Process.Start(Data.ManualDownloadLink);
+					// The link comes with the update data, so it is opened only as a web address.
+					if (Data.ManualDownloadLink.ToLower().StartsWith("http://") || Data.ManualDownloadLink.ToLower().StartsWith("https://")) Process.Start(Data.ManualDownloadLink);
 				}
 				catch { }
 			}
@@ -291,7 +292,8 @@ namespace TaskbarDockUI.Services
 			}
 			else
 			{
-				if (File.Exists(DownloadedFileLocation) == false) return;
+				// The installer runs with administrator rights, so it must carry a signature that verifies.
+				if (File.Exists(DownloadedFileLocation) == false || WinTrust.VerifyEmbeddedSignature(DownloadedFileLocation) == false) return;
 
 				bool SuccessfulInstall = false;
 				for (int i = 0; i < 2 && SuccessfulInstall == false; i++)

@@ -90,7 +90,7 @@ namespace TaskbarDockUI.Services {
             Wrapper.EdgeOffset = -5;
             Wrapper.OvercompensateForDPI = Content is System.Windows.Controls.WebBrowser;
             Wrapper.SetFlyoutInfo(TaskbarDock.ShellIntegrationInterface.Taskbar.FlyoutDirection, PopupAlignment.FixBiasTowardsTop, TaskbarBounds, false);
-            Wrapper.ShowInnerFrame = Data.WebpageUrl != "";
+            Wrapper.ShowInnerFrame = IsWebpage;
             Wrapper.IsResizable = false;
             Wrapper.UpdateSizePosition();
 
@@ -99,7 +99,7 @@ namespace TaskbarDockUI.Services {
                 // the layout is redone at 200 ms and again at 600 ms after the wrapper appears.
                 TaskbarDock.Utils.QuickTimer(200, delegate { Width = DesiredPopupSize.Width - 1; Width = DesiredPopupSize.Width; Height = DesiredPopupSize.Height; TaskbarDock.Utils.QuickTimer(400, delegate { Width = DesiredPopupSize.Width - 1; Width = DesiredPopupSize.Width; Height = DesiredPopupSize.Height; }); });
 
-            if (Data.WebpageUrl != "") {
+            if (IsWebpage) {
                 base.Background = new SolidColorBrush(Color.FromArgb(255, 255, 255, 255));
                 base.AllowsTransparency = false;
             }

@@ -178,11 +178,11 @@ namespace TaskbarDockUI.Services
 
             Data = Data.Substring(Index + TokenNorm.Length);
 
-            // A value is read only up to the next '&'. The last field in a string has no trailing
-            // '&' and therefore reads as empty, as does a field whose value is itself empty.
+            // A value is read up to the next '&', or to the end for the last field in a string. A
+            // field whose value is itself empty reads as empty.
             Index = Data.IndexOf("&");
-            if (Index <= 0) return "";
-            Data = Data.Substring(0, Index);
+            if (Index == 0) return "";
+            if (Index > 0) Data = Data.Substring(0, Index);
 
             return Data;
         }

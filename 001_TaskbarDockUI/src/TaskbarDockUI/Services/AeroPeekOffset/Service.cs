@@ -11,6 +11,8 @@ namespace TaskbarDockUI.Services.AeroPeekOffset {
             InitalizeAeroPeekOffsetService();
         }
         public static void Stop() {
+            TaskbarDock.ShellIntegrationInterface.TaskbarItem.GlobalAnyFlyoutsActiveChanged -= new MethodInvoker(TaskbarItem_GlobalAnyFlyoutsActiveChanged);
+            AeroPeekOffsetAnimation.Dispose();
         }
 
         

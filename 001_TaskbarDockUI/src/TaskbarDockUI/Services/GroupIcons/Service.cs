@@ -1510,9 +1510,10 @@ namespace TaskbarDockUI.Services.GroupIcons
 			private TaskbarDock.ShellIntegrationInterface.TaskbarItem Item;
 			private TaskbarDockUI.Controls.FolderDataSource DataSource;
 			private MethodInvoker EnabledChangedDelegate;
+			private MethodInvoker TaskbarModeChangedDelegate;
 			private bool _Enabled = false; // enabled logic
 
-			private RenvaVex.Common.Skinning.AnimationTimer Animator = new RenvaVex.Common.Skinning.AnimationTimer();
+			private RenvaVex.Common.Skinning.AnimationTimer Animator;
 			private int IconSizeLast = 0;
 			private int LastRunningAppCount = 0;
 			private bool UpdatingSettings_TransparencyOnly = false; // if we are currently updating the settings due to a transparency only change (allows us to whisk into action)
@@ -1562,12 +1563,14 @@ namespace TaskbarDockUI.Services.GroupIcons
 				Item.IconNeedsUpdating += delegate(TaskbarDock.ShellIntegrationInterface.TaskbarItem Item) { UpdateIcon(); };
 				Item.IsPinnedChanged += delegate(TaskbarDock.ShellIntegrationInterface.TaskbarItem Item) { UpdateEnabled(); };
 				Item.OverlayIconChanged += delegate(TaskbarDock.ShellIntegrationInterface.TaskbarItem Item) { UpdateIconImage(); };
+				Item.Removed += delegate(TaskbarDock.ShellIntegrationInterface.TaskbarItem Item) { Dispose(); };
 
 				TaskbarDock.ShellIntegrationInterface.TaskbarItem.OpenLinkLiveOrderingChanged += UpdateIcon;
 				// Both steps are needed on a mode change. UpdateEnabled alone only reaches
 				// UpdateIcon when Enabled actually flips, yet the open list is cleared whenever
 				// the mode is not Normal.
-				TaskbarDock.ShellIntegrationInterface.Taskbar.TaskbarModeChanged += delegate { UpdateEnabled(); UpdateIcon(); };
+				TaskbarModeChangedDelegate = delegate { UpdateEnabled(); UpdateIcon(); };
+				TaskbarDock.ShellIntegrationInterface.Taskbar.TaskbarModeChanged += TaskbarModeChangedDelegate;
 				TaskbarDock.ShellIntegrationInterface.PopupsAndSettings.BinnedLinkOrderChanged += UpdateIcon;
 				// This is a static event, so it keeps this instance reachable until UnhookEvents
 				// removes the handler.
@@ -1585,7 +1588,7 @@ namespace TaskbarDockUI.Services.GroupIcons
 			private void UnhookEvents()
 			{
 				TaskbarDock.ShellIntegrationInterface.TaskbarItem.OpenLinkLiveOrderingChanged -= UpdateIcon;
-				TaskbarDock.ShellIntegrationInterface.Taskbar.TaskbarModeChanged -= UpdateEnabled;
+				TaskbarDock.ShellIntegrationInterface.Taskbar.TaskbarModeChanged -= TaskbarModeChangedDelegate;
 				TaskbarDock.ShellIntegrationInterface.PopupsAndSettings.BinnedLinkOrderChanged -= UpdateIcon;
 				TaskbarDock.ShellIntegrationInterface.TaskbarItem.IsReadyChanged -= UpdateEnabled;
 				TaskbarDock.ShellIntegrationInterface.Taskbar.SettingsChanged -= Taskbar_SettingsChanged;
@@ -1600,12 +1603,12 @@ namespace TaskbarDockUI.Services.GroupIcons
 
 			/// <summary>
 			/// The counters are reset first, so a later update treats the size and running count as
-			/// changed. It returns early when nothing is held.
+			/// changed. It returns early, after disposing the shared timer, when nothing is held.
 			/// </summary>
 			private void ClearAllIcons()
 			{
 				IconSizeLast = 0; LastRunningAppCount = 0;
-				if (Icons.Count == 0 && IconsDrawing.Count == 0) return;
+				if (Icons.Count == 0 && IconsDrawing.Count == 0) { Animator.Dispose(); return; }
 
 				List<AnimatingIcon> ExistingIcons, ExistingIconsDrawing;
 				bool Locked = false;
@@ -1669,8 +1672,8 @@ namespace TaskbarDockUI.Services.GroupIcons
 				// throttle the update speed
 				TimeSpan SpanSinceLastUpdate = System.DateTime.Now - TimeOfLastSettingsChangeUpdate;
 				TimeOfLastSettingsChangeUpdate = System.DateTime.Now;
-				// For example, if the previous change was 30 ms ago, nothing is redrawn for this
-				// change. The recorded style values are already updated, so a later identical
+				// For example, if the previous change was 30 ms ago, this change is redrawn only 50 ms
+				// later, below. The recorded style values are already updated, so a later identical
 				// notification returns early at the quick test.
 				if (SpanSinceLastUpdate.TotalMilliseconds >= 50)
 				{
@@ -1683,6 +1686,12 @@ namespace TaskbarDockUI.Services.GroupIcons
 					// of icons is unchanged.
 					UpdateIcon(true);
 					UpdatingSettings_TransparencyOnly = false;
+				}
+				else
+				{
+					// Drawn 50 ms later, unless a newer change has come in by then and takes its place.
+					DateTime TimeOfThisChange = TimeOfLastSettingsChangeUpdate;
+					TaskbarDock.Utils.QuickTimer(50, delegate { if (TimeOfThisChange == TimeOfLastSettingsChangeUpdate) { UpdatingSettings_TransparencyOnly = OnlyTransparencyChanged; UpdateEnabled(); UpdateIcon(true); UpdatingSettings_TransparencyOnly = false; } });
 				}
 			}
 
@@ -1857,7 +1866,7 @@ namespace TaskbarDockUI.Services.GroupIcons
 						if (Enabled)
 						{
 							// generate a snapshot list of the current openned and favorited apps
-							NewLinksBinned = Item.OpenLinks;
+							NewLinksBinned = NewLinksOpen;
 
 							// add the new links, remove the ones we're still using off the list of possibles
 							// (which remaining items are the ones that should be faded out)

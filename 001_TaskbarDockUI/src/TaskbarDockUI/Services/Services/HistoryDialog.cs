@@ -21,7 +21,8 @@ namespace TaskbarDockUI.Services.Services
 			UpdateText.Select(0, 0);
 			OKBtn.Focus();
 
-
+			// Made before the worker starts, so that its BeginInvoke has a window to post to.
+			CreateHandle();
 			Worker = new Thread(new ThreadStart(ThreadWorkerFn));
 			Worker.IsBackground = true;
 			Worker.Start();
@@ -38,7 +39,7 @@ namespace TaskbarDockUI.Services.Services
 				string NewText = "Unable to retrieve at this time. Please try again.";
 
 				var UpdateData = UpdateChecking.RetrieveUpdateData_Latest();
-				if (UpdateData != null)
+				if (UpdateData != null && UpdateData.History != null)
 					NewText = UpdateData.History.Replace("\r\n", "\n").Replace("\r", "\n").Replace("\n", "\r\n");
 
 				if (IsClosed || this.IsDisposed) return;

@@ -184,11 +184,13 @@ namespace TaskbarDockUI.Services.TaskbarDragHoverDetection {
 		}
 
 		/// <summary>
-		/// Clears stale references so a removed button is never marked or compared against later.
+		/// Clears stale references so a removed button is never marked or compared against later,
+		/// and queues a detection pass, which unmarks a button that a removed dragged one hovered.
 		/// </summary>
 		private static void Item_Removed(TaskbarItem Item) {
 			if (DraggingItem == Item) DraggingItem = null;
 			if (HoveringItem == Item) HoveringItem = null;
+			UpdateHoveringDetectionDelayed();
 		}
 
 		/// <summary>

@@ -23,6 +23,13 @@ namespace TaskbarDockUI.Services.Tooltips
 
         public static void Stop()
         {
+            TaskbarList.ItemAdded -= new ItemChangedHandler(TaskbarList_ItemAdded);
+            foreach (TaskbarItem Item in TaskbarList.Items)
+            {
+                Item.IsMouseoverChanged -= new ItemChangedHandler(Item_UpdateLabel);
+                Item.IsDraggingChanged -= new ItemChangedHandler(Item_UpdateLabel);
+                Item.Removed -= new ItemChangedHandler(Item_Removed);
+            }
         }
 
         public static void StartReal()
