@@ -82,7 +82,7 @@ public class BinTests
             Assert.NotEqual(0, GroupIconsOf(Gamma));
             File.WriteAllText(Taskbar.ButtonsFile, "Alpha\t\t1\nBeta\t\t0\n");
             Assert.True(StandInTaskbar.WaitFor(() => ShellIntegrationInterface.TaskbarList.FindItem("Gamma") == null));
-            Assert.Equal(0, GroupIconsOf(Gamma));
+            Assert.True(StandInTaskbar.WaitFor(() => GroupIconsOf(Gamma) == 0));
         }
         finally
         {
