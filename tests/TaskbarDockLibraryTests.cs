@@ -1,13 +1,23 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
-using System.Windows.Forms;
 using TaskbarDockUI.Controls;
 using Xunit;
 
 public class TaskbarDockLibraryTests
 {
+    /// <summary>
+    /// Runs what is posted to it on the thread that takes it, as a UI thread's context does. (Mono's
+    /// Windows Forms context posts to the first thread that made one, whichever test that was.)
+    /// </summary>
+    private sealed class QueueContext : SynchronizationContext
+    {
+        public readonly BlockingCollection<Action> Posted = new BlockingCollection<Action>();
+        public override void Post(SendOrPostCallback Callback, object State) { Posted.Add(() => Callback(State)); }
+    }
+
     [Fact]
     public void FolderDataSourceKeepsItsOrderAndSyncsOnItsOwnThread()
     {
@@ -29,14 +39,14 @@ public class TaskbarDockLibraryTests
             Assert.Equal(Order, Source.GetList());
 
             // A file created in a watched folder is synced, and Changed raised, on the thread that made the source.
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            QueueContext Context = new QueueContext();
+            SynchronizationContext.SetSynchronizationContext(Context);
             using (FolderDataSource Watched = new FolderDataSource(Folder, true))
             {
                 int ChangedOn = 0;
                 Watched.Changed += delegate { ChangedOn = Thread.CurrentThread.ManagedThreadId; };
                 File.WriteAllText(Path.Combine(Folder, "d.lnk"), "");
-                for (DateTime End = DateTime.Now.AddSeconds(10); ChangedOn == 0 && DateTime.Now < End; Thread.Sleep(20))
-                    Application.DoEvents();
+                for (Action Next; ChangedOn == 0 && Context.Posted.TryTake(out Next, 10000); ) Next();
                 Assert.Equal(Thread.CurrentThread.ManagedThreadId, ChangedOn);
                 Order.Add(Path.Combine(Folder, "d.lnk"));
                 Assert.Equal(Order, Watched.GetList());
