@@ -169,8 +169,8 @@ namespace TaskbarDockUI.Controls
                 }
             }
 
-            int Tricky = 1;
-            Win32.DwmSetWindowAttribute(Handle, DWMWA_EXCLUDED_FROM_PEEK, ref Tricky, 4);
+            int ExcludedFromPeek = 1;
+            Win32.DwmSetWindowAttribute(Handle, DWMWA_EXCLUDED_FROM_PEEK, ref ExcludedFromPeek, 4);
 
             TopMost = true;
             ShowInTaskbar = false;
@@ -687,12 +687,12 @@ namespace TaskbarDockUI.Controls
             _UpdatingLocked = true;
             _BeforeLock_ArrowTargetRelativeAlongEdge = ArrowTargetRelativeAlongEdge;
 
-            _BeforeLock_BeforeLock_ArrowLocation = ArrowLocation;
+            _BeforeLock_ArrowLocation = ArrowLocation;
             _BeforeLock_LayeredBounds = LayeredBounds;
         }
 
         int _BeforeLock_ArrowTargetRelativeAlongEdge = 0;
-        DockStyle _BeforeLock_BeforeLock_ArrowLocation = DockStyle.None;
+        DockStyle _BeforeLock_ArrowLocation = DockStyle.None;
         Rectangle _BeforeLock_LayeredBounds = new Rectangle();
 
         public void UnlockUpdating()
@@ -707,7 +707,7 @@ namespace TaskbarDockUI.Controls
                 SizeArrowChanged |= !(_BeforeLock_ArrowTargetRelativeAlongEdge == ArrowTargetRelativeAlongEdge);
 
             if (!SizeArrowChanged)
-                SizeArrowChanged |= !(_BeforeLock_BeforeLock_ArrowLocation == ArrowLocation);
+                SizeArrowChanged |= !(_BeforeLock_ArrowLocation == ArrowLocation);
 
             if (!SizeArrowChanged)
                 SizeArrowChanged |= _BeforeLock_LayeredBounds.Size != LayeredBounds.Size;
@@ -824,11 +824,11 @@ namespace TaskbarDockUI.Controls
             {
                 LayeredBoundsDeletion = Rectangle.Union(LayeredBoundsDeletion, _LayeredBounds_LastRender);
 
-                int H_Difference = Math.Abs(_LayeredBounds_LastRender.Height - LayeredBounds.Height);
-                int V_Difference = Math.Abs(_LayeredBounds_LastRender.Width - LayeredBounds.Width);
+                int HeightDifference = Math.Abs(_LayeredBounds_LastRender.Height - LayeredBounds.Height);
+                int WidthDifference = Math.Abs(_LayeredBounds_LastRender.Width - LayeredBounds.Width);
 
-                LayeredBoundsDeletion_H = new Rectangle(LayeredBoundsDeletion.Right - V_Difference, LayeredBoundsDeletion.Top, V_Difference, LayeredBoundsDeletion.Height);
-                LayeredBoundsDeletion_V = new Rectangle(LayeredBoundsDeletion.Left, LayeredBoundsDeletion.Bottom - H_Difference, LayeredBoundsDeletion.Width, H_Difference);
+                LayeredBoundsDeletion_H = new Rectangle(LayeredBoundsDeletion.Right - WidthDifference, LayeredBoundsDeletion.Top, WidthDifference, LayeredBoundsDeletion.Height);
+                LayeredBoundsDeletion_V = new Rectangle(LayeredBoundsDeletion.Left, LayeredBoundsDeletion.Bottom - HeightDifference, LayeredBoundsDeletion.Width, HeightDifference);
 
 
                 if (DeleteBoundsY)
@@ -1229,16 +1229,16 @@ namespace TaskbarDockUI.Controls
 
                     if ((SizeMode & SizeModeStyle.Left) == SizeModeStyle.Left)
                     {
-                        int VerticalGrowShrink = MouseMovement.X * -1;
+                        int HorizontalGrowShrink = MouseMovement.X * -1;
 
-                        if (VerticalGrowShrink < -(PreAdjustSize.Width - MininumSize.Width))
-                            VerticalGrowShrink = -(PreAdjustSize.Width - MininumSize.Width);
+                        if (HorizontalGrowShrink < -(PreAdjustSize.Width - MininumSize.Width))
+                            HorizontalGrowShrink = -(PreAdjustSize.Width - MininumSize.Width);
 
-                        if (VerticalGrowShrink > ContentMaximumSize.Width - PreAdjustSize.Width && ContentMaximumSize.Width > 0)
-                            VerticalGrowShrink = ContentMaximumSize.Width - PreAdjustSize.Width;
+                        if (HorizontalGrowShrink > ContentMaximumSize.Width - PreAdjustSize.Width && ContentMaximumSize.Width > 0)
+                            HorizontalGrowShrink = ContentMaximumSize.Width - PreAdjustSize.Width;
 
-                        NewBounds.X -= VerticalGrowShrink;
-                        NewBounds.Width += VerticalGrowShrink;
+                        NewBounds.X -= HorizontalGrowShrink;
+                        NewBounds.Width += HorizontalGrowShrink;
                     }
                     else if ((SizeMode & SizeModeStyle.Right) == SizeModeStyle.Right)
                     {
