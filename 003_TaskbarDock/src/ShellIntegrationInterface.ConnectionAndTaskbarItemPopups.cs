@@ -64,10 +64,10 @@ namespace TaskbarDock
             private bool _PopupOpacitySmoothingActive;
             private Timer _PopupOpacitySmoothingTimer;
 
-            public event ItemChangedHandler PopupInitalize { add { am += value; } remove { am -= value; } }
-            public event ItemChangedHandler PopupUninitalize { add { an += value; } remove { an -= value; } }
-            public event ItemChangedHandler PopupOpacityChanged { add { ao += value; } remove { ao -= value; } }
-            public event ItemChangedHandler PopupLocationChanged { add { ap += value; } remove { ap -= value; } }
+            public event ItemChangedHandler PopupInitalize { add { _PopupInitalize += value; } remove { _PopupInitalize -= value; } }
+            public event ItemChangedHandler PopupUninitalize { add { _PopupUninitalize += value; } remove { _PopupUninitalize -= value; } }
+            public event ItemChangedHandler PopupOpacityChanged { add { _PopupOpacityChanged += value; } remove { _PopupOpacityChanged -= value; } }
+            public event ItemChangedHandler PopupLocationChanged { add { _PopupLocationChanged += value; } remove { _PopupLocationChanged -= value; } }
 
             private List<IFlyout> AllPopups = new List<IFlyout>();
             private List<IFlyout> AllActivePopups = new List<IFlyout>();
@@ -181,7 +181,7 @@ namespace TaskbarDock
                     _Bounds = value;
                     bool ScrolledOffScreen = IsScrolledOffScreenCurrent;
                     if (ScrolledOffScreen && !IsScrolledOffScreen) IsScrolledOffScreen = ScrolledOffScreen;
-                    if (ay != null) ay(this);
+                    if (_BoundsChanged != null) _BoundsChanged(this);
                     if (!ScrolledOffScreen && IsScrolledOffScreen) IsScrolledOffScreen = ScrolledOffScreen;
                 }
             }
@@ -197,7 +197,7 @@ namespace TaskbarDock
                 {
                     if (_ExactBounds == value) return;
                     _ExactBounds = value;
-                    if (az != null) az(this);
+                    if (_ExactBoundsChanged != null) _ExactBoundsChanged(this);
                 }
             }
 
@@ -442,7 +442,7 @@ namespace TaskbarDock
                 foreach (FlyoutBubbleWrapper Wrapper in AllActivePopupsGlass)
                     Wrapper.UnlockUpdating();
 
-                if (LocationChanged && ap != null) ap(this);
+                if (LocationChanged && _PopupLocationChanged != null) _PopupLocationChanged(this);
             }
 
             private void UpdatePopupLocations()
@@ -462,7 +462,7 @@ namespace TaskbarDock
                 foreach (FlyoutBubbleWrapper Wrapper in AllActivePopupsGlass)
                     Wrapper.UnlockUpdating();
 
-                if (LocationChanged && ap != null) ap(this);
+                if (LocationChanged && _PopupLocationChanged != null) _PopupLocationChanged(this);
             }
             #endregion
         }

@@ -149,7 +149,7 @@ namespace TaskbarDock
                 Created += (e) => { IsReadyChanged += new MethodInvoker(TaskbarItem_IsReadyChanged); };
                 Removed += (e) => { IsReadyChanged -= new MethodInvoker(TaskbarItem_IsReadyChanged); };
 
-                if (ax != null) ax(this);
+                if (_Created != null) _Created(this);
             }
 
             #region "Main"
@@ -165,19 +165,19 @@ namespace TaskbarDock
             {
                 if (OpenWindowHandles.Contains(hwndOverlayIconChanged))
                 {
-                    if (UpdateOverlayIcon(hwndOverlayIconChanged)) if (bo != null) bo(this);
+                    if (UpdateOverlayIcon(hwndOverlayIconChanged)) if (_OverlayIconChanged != null) _OverlayIconChanged(this);
                 }
             }
 
             void Taskbar_StatNotifyEvent(int EventType, int EventSubType)
             {
-                if (br != null) br(EventType, EventSubType);
+                if (_StatNotifyEvent != null) _StatNotifyEvent(EventType, EventSubType);
             }
 
             void Taskbar_HotkeyChordLaunched(string TaskbarIconTitle, int BinIconIndex)
             {
                 if (TaskbarIconTitle != Title) return;
-                if (bq != null) bq(TaskbarIconTitle, BinIconIndex);
+                if (_HotkeyChordLaunched != null) _HotkeyChordLaunched(TaskbarIconTitle, BinIconIndex);
             }
 
             void Taskbar_HotkeyShowBin(string TaskbarIconTitle)

@@ -45,8 +45,8 @@ namespace TaskbarDock
                 _BinnedLinks = CachedLinks;
 
                 if (AnyLinksChanged)
-                    if (bl != null)
-                        bl(this);
+                    if (_BinnedLinksChanged != null)
+                        _BinnedLinksChanged(this);
             }
 
             private void TaskbarItem_IsMouseoverChanged(ShellIntegrationInterface.TaskbarItem Item)
@@ -94,8 +94,8 @@ namespace TaskbarDock
 
             public event MethodInvoker Disposed
             {
-                add { bs += value; }
-                remove { bs -= value; }
+                add { _Disposed += value; }
+                remove { _Disposed -= value; }
             }
             public void Dispose()
             {
@@ -105,12 +105,12 @@ namespace TaskbarDock
                 WasRemoved = true;
 
                 //Clear Event Handlers
-                bp = null;
+                _Removed = null;
 
                 //Fire Event
-                if (bs != null)
-                    bs();
-                bs = null;
+                if (_Disposed != null)
+                    _Disposed();
+                _Disposed = null;
             }
 
             #region Data Updating
@@ -132,12 +132,12 @@ namespace TaskbarDock
                 if (WasJustAdded)
                 {
                     if (!this.Bounds.IsEmpty)
-                        if (ay != null)
-                            ay(this);
+                        if (_BoundsChanged != null)
+                            _BoundsChanged(this);
 
                     if (!this.ExactBounds.IsEmpty)
-                        if (az != null)
-                            az(this);
+                        if (_ExactBoundsChanged != null)
+                            _ExactBoundsChanged(this);
                 }
 
                 //Otherwise, if we haven't sent any events yet..
@@ -148,21 +148,21 @@ namespace TaskbarDock
 
                 SentInitalEvents = true;
                 if (IsScrolledOffScreen)
-                    if (bg != null)
-                        bg(this);
+                    if (_IsScrolledOffScreenChanged != null)
+                        _IsScrolledOffScreenChanged(this);
                 if (IsRunning)
-                    if (be != null)
-                        be(this);
+                    if (_IsRunningChanged != null)
+                        _IsRunningChanged(this);
                 if (IsPinned)
-                    if (bf != null)
-                        bf(this);
+                    if (_IsPinnedChanged != null)
+                        _IsPinnedChanged(this);
                 if (ChildWindows.Count > 0)
-                    if (bh != null)
-                        bh(this);
-                if (bm != null)
-                    bm(this);
-                if (bn != null)
-                    bn(this);
+                    if (_ChildWindowsChanged != null)
+                        _ChildWindowsChanged(this);
+                if (_IconNeedsUpdating != null)
+                    _IconNeedsUpdating(this);
+                if (_BadgeNeedsUpdating != null)
+                    _BadgeNeedsUpdating(this);
             }
             #endregion
 

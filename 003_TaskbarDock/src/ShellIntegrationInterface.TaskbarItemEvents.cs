@@ -7,13 +7,13 @@ namespace TaskbarDock
         public partial class TaskbarItem
         {
             // Backing fields of the events whose add/remove accessors are written out in the other parts.
-            private ItemChangedHandler ax, ay, az, ba, bb, bc, bd, be, bf, bg, bh, bi, bj, bl, bm, bn, bo, bp;
-            private ItemSettingChangedHandler bk;
-            private Taskbar.HotkeyChordLaunchedEventEventHandler bq;
-            private Taskbar.StatNotifyEventHandler br;
-            private MethodInvoker bs;
-            private static MethodInvoker aw;
-            private ItemChangedHandler am, an, ao, ap, ar, at, au, av;
+            private ItemChangedHandler _Created, _BoundsChanged, _ExactBoundsChanged, _IsPressedChanged, _IsMouseoverChanged, _IsDraggingChanged, _IsDraggingHoveredChanged, _IsRunningChanged, _IsPinnedChanged, _IsScrolledOffScreenChanged, _ChildWindowsChanged, _OpenLinksChanged, _OpenWindowHandlesChanged, _BinnedLinksChanged, _IconNeedsUpdating, _BadgeNeedsUpdating, _OverlayIconChanged, _Removed;
+            private ItemSettingChangedHandler _SettingChanged;
+            private Taskbar.HotkeyChordLaunchedEventEventHandler _HotkeyChordLaunched;
+            private Taskbar.StatNotifyEventHandler _StatNotifyEvent;
+            private MethodInvoker _Disposed;
+            private static MethodInvoker _OpenLinkLiveOrderingChanged;
+            private ItemChangedHandler _PopupInitalize, _PopupUninitalize, _PopupOpacityChanged, _PopupLocationChanged, _SettingsPanelInitalize, _SettingsPanelUninitalize, _SettingsPanelOpacityChanged, _SettingsPanelLocationChanged;
 
             public event ItemChangedHandler IconChanged;
             public event ItemChangedHandler UnpinnedItemLinkChanged;

@@ -180,28 +180,28 @@ namespace TaskbarDock
             {
                 add
                 {
-                    ItemChangedHandler priorHandler = ax;
+                    ItemChangedHandler priorHandler = _Created;
                     ItemChangedHandler newHandler;
                     do
                     {
                         newHandler = priorHandler;
                         ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Combine(newHandler, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref ax, latestValue, newHandler);
+                      ref _Created, latestValue, newHandler);
                     }
                     while (priorHandler != newHandler);
                 }
 
                 remove
                 {
-                    ItemChangedHandler priorHandler = ax;
+                    ItemChangedHandler priorHandler = _Created;
                     ItemChangedHandler newHandler;
                     do
                     {
                         newHandler = priorHandler;
                         ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Remove(newHandler, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref ax, latestValue, newHandler);
+                      ref _Created, latestValue, newHandler);
                     }
                     while (priorHandler != newHandler);
                 }
@@ -211,28 +211,28 @@ namespace TaskbarDock
             {
                 add
                 {
-                    ItemChangedHandler priorHandler = ay;
+                    ItemChangedHandler priorHandler = _BoundsChanged;
                     ItemChangedHandler newHandler;
                     do
                     {
                         newHandler = priorHandler;
                         ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Combine(newHandler, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref ay, latestValue, newHandler);
+                      ref _BoundsChanged, latestValue, newHandler);
                     }
                     while (priorHandler != newHandler);
                 }
 
                 remove
                 {
-                    ItemChangedHandler priorHandler = ay;
+                    ItemChangedHandler priorHandler = _BoundsChanged;
                     ItemChangedHandler newHandler;
                     do
                     {
                         newHandler = priorHandler;
                         ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Remove(newHandler, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref ay, latestValue, newHandler);
+                      ref _BoundsChanged, latestValue, newHandler);
                     }
                     while (priorHandler != newHandler);
                 }
@@ -242,28 +242,28 @@ namespace TaskbarDock
             {
                 add
                 {
-                    ItemChangedHandler priorHandler = az;
+                    ItemChangedHandler priorHandler = _ExactBoundsChanged;
                     ItemChangedHandler newHandler;
                     do
                     {
                         newHandler = priorHandler;
                         ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Combine(newHandler, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref az, latestValue, newHandler);
+                      ref _ExactBoundsChanged, latestValue, newHandler);
                     }
                     while (priorHandler != newHandler);
                 }
 
                 remove
                 {
-                    ItemChangedHandler priorHandler = az;
+                    ItemChangedHandler priorHandler = _ExactBoundsChanged;
                     ItemChangedHandler newHandler;
                     do
                     {
                         newHandler = priorHandler;
                         ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Remove(newHandler, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref az, latestValue, newHandler);
+                      ref _ExactBoundsChanged, latestValue, newHandler);
                     }
                     while (priorHandler != newHandler);
                 }
@@ -273,28 +273,28 @@ namespace TaskbarDock
             {
                 add
                 {
-                    ItemChangedHandler priorHandler = ba;
+                    ItemChangedHandler priorHandler = _IsPressedChanged;
                     ItemChangedHandler newHandler;
                     do
                     {
                         newHandler = priorHandler;
                         ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Combine(newHandler, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref ba, latestValue, newHandler);
+                      ref _IsPressedChanged, latestValue, newHandler);
                     }
                     while (priorHandler != newHandler);
                 }
 
                 remove
                 {
-                    ItemChangedHandler priorHandler = ba;
+                    ItemChangedHandler priorHandler = _IsPressedChanged;
                     ItemChangedHandler newHandler;
                     do
                     {
                         newHandler = priorHandler;
                         ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Remove(newHandler, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref ba, latestValue, newHandler);
+                      ref _IsPressedChanged, latestValue, newHandler);
                     }
                     while (priorHandler != newHandler);
                 }
@@ -304,28 +304,28 @@ namespace TaskbarDock
             {
                 add
                 {
-                    ItemChangedHandler priorHandler = bb;
+                    ItemChangedHandler priorHandler = _IsMouseoverChanged;
                     ItemChangedHandler newHandler;
                     do
                     {
                         newHandler = priorHandler;
                         ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Combine(newHandler, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref bb, latestValue, newHandler);
+                      ref _IsMouseoverChanged, latestValue, newHandler);
                     }
                     while (priorHandler != newHandler);
                 }
 
                 remove
                 {
-                    ItemChangedHandler priorHandler = bb;
+                    ItemChangedHandler priorHandler = _IsMouseoverChanged;
                     ItemChangedHandler newHandler;
                     do
                     {
                         newHandler = priorHandler;
                         ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Remove(newHandler, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref bb, latestValue, newHandler);
+                      ref _IsMouseoverChanged, latestValue, newHandler);
                     }
                     while (priorHandler != newHandler);
                 }
@@ -335,28 +335,28 @@ namespace TaskbarDock
             {
                 add
                 {
-                    ItemChangedHandler priorHandler = bc;
+                    ItemChangedHandler priorHandler = _IsDraggingChanged;
                     ItemChangedHandler newHandler;
                     do
                     {
                         newHandler = priorHandler;
                         ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Combine(newHandler, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref bc, latestValue, newHandler);
+                      ref _IsDraggingChanged, latestValue, newHandler);
                     }
                     while (priorHandler != newHandler);
                 }
 
                 remove
                 {
-                    ItemChangedHandler priorHandler = bc;
+                    ItemChangedHandler priorHandler = _IsDraggingChanged;
                     ItemChangedHandler newHandler;
                     do
                     {
                         newHandler = priorHandler;
                         ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Remove(newHandler, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref bc, latestValue, newHandler);
+                      ref _IsDraggingChanged, latestValue, newHandler);
                     }
                     while (priorHandler != newHandler);
                 }
@@ -366,28 +366,28 @@ namespace TaskbarDock
             {
                 add
                 {
-                    ItemChangedHandler priorHandler = bd;
+                    ItemChangedHandler priorHandler = _IsDraggingHoveredChanged;
                     ItemChangedHandler newHandler;
                     do
                     {
                         newHandler = priorHandler;
                         ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Combine(newHandler, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref bd, latestValue, newHandler);
+                      ref _IsDraggingHoveredChanged, latestValue, newHandler);
                     }
                     while (priorHandler != newHandler);
                 }
 
                 remove
                 {
-                    ItemChangedHandler priorHandler = bd;
+                    ItemChangedHandler priorHandler = _IsDraggingHoveredChanged;
                     ItemChangedHandler newHandler;
                     do
                     {
                         newHandler = priorHandler;
                         ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Remove(newHandler, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref bd, latestValue, newHandler);
+                      ref _IsDraggingHoveredChanged, latestValue, newHandler);
                     }
                     while (priorHandler != newHandler);
                 }
@@ -397,28 +397,28 @@ namespace TaskbarDock
             {
                 add
                 {
-                    ItemChangedHandler priorHandler = be;
+                    ItemChangedHandler priorHandler = _IsRunningChanged;
                     ItemChangedHandler newHandler;
                     do
                     {
                         newHandler = priorHandler;
                         ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Combine(newHandler, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref be, latestValue, newHandler);
+                      ref _IsRunningChanged, latestValue, newHandler);
                     }
                     while (priorHandler != newHandler);
                 }
 
                 remove
                 {
-                    ItemChangedHandler priorHandler = be;
+                    ItemChangedHandler priorHandler = _IsRunningChanged;
                     ItemChangedHandler newHandler;
                     do
                     {
                         newHandler = priorHandler;
                         ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Remove(newHandler, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref be, latestValue, newHandler);
+                      ref _IsRunningChanged, latestValue, newHandler);
                     }
                     while (priorHandler != newHandler);
                 }
@@ -428,28 +428,28 @@ namespace TaskbarDock
             {
                 add
                 {
-                    ItemChangedHandler priorHandler = bf;
+                    ItemChangedHandler priorHandler = _IsPinnedChanged;
                     ItemChangedHandler newHandler;
                     do
                     {
                         newHandler = priorHandler;
                         ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Combine(newHandler, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref bf, latestValue, newHandler);
+                      ref _IsPinnedChanged, latestValue, newHandler);
                     }
                     while (priorHandler != newHandler);
                 }
 
                 remove
                 {
-                    ItemChangedHandler priorHandler = bf;
+                    ItemChangedHandler priorHandler = _IsPinnedChanged;
                     ItemChangedHandler newHandler;
                     do
                     {
                         newHandler = priorHandler;
                         ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Remove(newHandler, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref bf, latestValue, newHandler);
+                      ref _IsPinnedChanged, latestValue, newHandler);
                     }
                     while (priorHandler != newHandler);
                 }
@@ -459,28 +459,28 @@ namespace TaskbarDock
             {
                 add
                 {
-                    ItemChangedHandler priorHandler = bg;
+                    ItemChangedHandler priorHandler = _IsScrolledOffScreenChanged;
                     ItemChangedHandler newHandler;
                     do
                     {
                         newHandler = priorHandler;
                         ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Combine(newHandler, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref bg, latestValue, newHandler);
+                      ref _IsScrolledOffScreenChanged, latestValue, newHandler);
                     }
                     while (priorHandler != newHandler);
                 }
 
                 remove
                 {
-                    ItemChangedHandler priorHandler = bg;
+                    ItemChangedHandler priorHandler = _IsScrolledOffScreenChanged;
                     ItemChangedHandler newHandler;
                     do
                     {
                         newHandler = priorHandler;
                         ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Remove(newHandler, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref bg, latestValue, newHandler);
+                      ref _IsScrolledOffScreenChanged, latestValue, newHandler);
                     }
                     while (priorHandler != newHandler);
                 }
@@ -490,28 +490,28 @@ namespace TaskbarDock
             {
                 add
                 {
-                    ItemChangedHandler priorHandler = bh;
+                    ItemChangedHandler priorHandler = _ChildWindowsChanged;
                     ItemChangedHandler newHandler;
                     do
                     {
                         newHandler = priorHandler;
                         ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Combine(newHandler, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref bh, latestValue, newHandler);
+                      ref _ChildWindowsChanged, latestValue, newHandler);
                     }
                     while (priorHandler != newHandler);
                 }
 
                 remove
                 {
-                    ItemChangedHandler priorHandler = bh;
+                    ItemChangedHandler priorHandler = _ChildWindowsChanged;
                     ItemChangedHandler newHandler;
                     do
                     {
                         newHandler = priorHandler;
                         ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Remove(newHandler, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref bh, latestValue, newHandler);
+                      ref _ChildWindowsChanged, latestValue, newHandler);
                     }
                     while (priorHandler != newHandler);
                 }
@@ -521,28 +521,28 @@ namespace TaskbarDock
             {
                 add
                 {
-                    ItemChangedHandler priorHandler = bi;
+                    ItemChangedHandler priorHandler = _OpenLinksChanged;
                     ItemChangedHandler newHandler;
                     do
                     {
                         newHandler = priorHandler;
                         ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Combine(newHandler, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref bi, latestValue, newHandler);
+                      ref _OpenLinksChanged, latestValue, newHandler);
                     }
                     while (priorHandler != newHandler);
                 }
 
                 remove
                 {
-                    ItemChangedHandler priorHandler = bi;
+                    ItemChangedHandler priorHandler = _OpenLinksChanged;
                     ItemChangedHandler newHandler;
                     do
                     {
                         newHandler = priorHandler;
                         ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Remove(newHandler, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref bi, latestValue, newHandler);
+                      ref _OpenLinksChanged, latestValue, newHandler);
                     }
                     while (priorHandler != newHandler);
                 }
@@ -552,28 +552,28 @@ namespace TaskbarDock
             {
                 add
                 {
-                    ItemChangedHandler priorHandler = bj;
+                    ItemChangedHandler priorHandler = _OpenWindowHandlesChanged;
                     ItemChangedHandler newHandler;
                     do
                     {
                         newHandler = priorHandler;
                         ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Combine(newHandler, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref bj, latestValue, newHandler);
+                      ref _OpenWindowHandlesChanged, latestValue, newHandler);
                     }
                     while (priorHandler != newHandler);
                 }
 
                 remove
                 {
-                    ItemChangedHandler priorHandler = bj;
+                    ItemChangedHandler priorHandler = _OpenWindowHandlesChanged;
                     ItemChangedHandler newHandler;
                     do
                     {
                         newHandler = priorHandler;
                         ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Remove(newHandler, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref bj, latestValue, newHandler);
+                      ref _OpenWindowHandlesChanged, latestValue, newHandler);
                     }
                     while (priorHandler != newHandler);
                 }
@@ -583,28 +583,28 @@ namespace TaskbarDock
             {
                 add
                 {
-                    ItemSettingChangedHandler priorHandler = bk;
+                    ItemSettingChangedHandler priorHandler = _SettingChanged;
                     ItemSettingChangedHandler newHandler;
                     do
                     {
                         newHandler = priorHandler;
                         ItemSettingChangedHandler latestValue = (ItemSettingChangedHandler)Delegate.Combine(newHandler, value);
                         priorHandler = Interlocked.CompareExchange<ItemSettingChangedHandler>(
-                      ref bk, latestValue, newHandler);
+                      ref _SettingChanged, latestValue, newHandler);
                     }
                     while (priorHandler != newHandler);
                 }
 
                 remove
                 {
-                    ItemSettingChangedHandler priorHandler = bk;
+                    ItemSettingChangedHandler priorHandler = _SettingChanged;
                     ItemSettingChangedHandler newHandler;
                     do
                     {
                         newHandler = priorHandler;
                         ItemSettingChangedHandler latestValue = (ItemSettingChangedHandler)Delegate.Remove(newHandler, value);
                         priorHandler = Interlocked.CompareExchange<ItemSettingChangedHandler>(
-                      ref bk, latestValue, newHandler);
+                      ref _SettingChanged, latestValue, newHandler);
                     }
                     while (priorHandler != newHandler);
                 }
@@ -614,28 +614,28 @@ namespace TaskbarDock
             {
                 add
                 {
-                    ItemChangedHandler priorHandler = bl;
+                    ItemChangedHandler priorHandler = _BinnedLinksChanged;
                     ItemChangedHandler newHandler;
                     do
                     {
                         newHandler = priorHandler;
                         ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Combine(newHandler, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref bl, latestValue, newHandler);
+                      ref _BinnedLinksChanged, latestValue, newHandler);
                     }
                     while (priorHandler != newHandler);
                 }
 
                 remove
                 {
-                    ItemChangedHandler priorHandler = bl;
+                    ItemChangedHandler priorHandler = _BinnedLinksChanged;
                     ItemChangedHandler newHandler;
                     do
                     {
                         newHandler = priorHandler;
                         ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Remove(newHandler, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref bl, latestValue, newHandler);
+                      ref _BinnedLinksChanged, latestValue, newHandler);
                     }
                     while (priorHandler != newHandler);
                 }
@@ -645,28 +645,28 @@ namespace TaskbarDock
             {
                 add
                 {
-                    ItemChangedHandler priorHandler = bm;
+                    ItemChangedHandler priorHandler = _IconNeedsUpdating;
                     ItemChangedHandler newHandler;
                     do
                     {
                         newHandler = priorHandler;
                         ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Combine(newHandler, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref bm, latestValue, newHandler);
+                      ref _IconNeedsUpdating, latestValue, newHandler);
                     }
                     while (priorHandler != newHandler);
                 }
 
                 remove
                 {
-                    ItemChangedHandler priorHandler = bm;
+                    ItemChangedHandler priorHandler = _IconNeedsUpdating;
                     ItemChangedHandler newHandler;
                     do
                     {
                         newHandler = priorHandler;
                         ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Remove(newHandler, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref bm, latestValue, newHandler);
+                      ref _IconNeedsUpdating, latestValue, newHandler);
                     }
                     while (priorHandler != newHandler);
                 }
@@ -676,28 +676,28 @@ namespace TaskbarDock
             {
                 add
                 {
-                    ItemChangedHandler priorHandler = bn;
+                    ItemChangedHandler priorHandler = _BadgeNeedsUpdating;
                     ItemChangedHandler newHandler;
                     do
                     {
                         newHandler = priorHandler;
                         ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Combine(newHandler, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref bn, latestValue, newHandler);
+                      ref _BadgeNeedsUpdating, latestValue, newHandler);
                     }
                     while (priorHandler != newHandler);
                 }
 
                 remove
                 {
-                    ItemChangedHandler priorHandler = bn;
+                    ItemChangedHandler priorHandler = _BadgeNeedsUpdating;
                     ItemChangedHandler newHandler;
                     do
                     {
                         newHandler = priorHandler;
                         ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Remove(newHandler, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref bn, latestValue, newHandler);
+                      ref _BadgeNeedsUpdating, latestValue, newHandler);
                     }
                     while (priorHandler != newHandler);
                 }
@@ -707,28 +707,28 @@ namespace TaskbarDock
             {
                 add
                 {
-                    ItemChangedHandler priorHandler = bo;
+                    ItemChangedHandler priorHandler = _OverlayIconChanged;
                     ItemChangedHandler newHandler;
                     do
                     {
                         newHandler = priorHandler;
                         ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Combine(newHandler, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref bo, latestValue, newHandler);
+                      ref _OverlayIconChanged, latestValue, newHandler);
                     }
                     while (priorHandler != newHandler);
                 }
 
                 remove
                 {
-                    ItemChangedHandler priorHandler = bo;
+                    ItemChangedHandler priorHandler = _OverlayIconChanged;
                     ItemChangedHandler newHandler;
                     do
                     {
                         newHandler = priorHandler;
                         ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Remove(newHandler, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref bo, latestValue, newHandler);
+                      ref _OverlayIconChanged, latestValue, newHandler);
                     }
                     while (priorHandler != newHandler);
                 }
@@ -738,28 +738,28 @@ namespace TaskbarDock
             {
                 add
                 {
-                    ItemChangedHandler priorHandler = bp;
+                    ItemChangedHandler priorHandler = _Removed;
                     ItemChangedHandler newHandler;
                     do
                     {
                         newHandler = priorHandler;
                         ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Combine(newHandler, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref bp, latestValue, newHandler);
+                      ref _Removed, latestValue, newHandler);
                     }
                     while (priorHandler != newHandler);
                 }
 
                 remove
                 {
-                    ItemChangedHandler priorHandler = bp;
+                    ItemChangedHandler priorHandler = _Removed;
                     ItemChangedHandler newHandler;
                     do
                     {
                         newHandler = priorHandler;
                         ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Remove(newHandler, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref bp, latestValue, newHandler);
+                      ref _Removed, latestValue, newHandler);
                     }
                     while (priorHandler != newHandler);
                 }
@@ -769,28 +769,28 @@ namespace TaskbarDock
             {
                 add
                 {
-                    Taskbar.HotkeyChordLaunchedEventEventHandler priorHandler = bq;
+                    Taskbar.HotkeyChordLaunchedEventEventHandler priorHandler = _HotkeyChordLaunched;
                     Taskbar.HotkeyChordLaunchedEventEventHandler newHandler;
                     do
                     {
                         newHandler = priorHandler;
                         Taskbar.HotkeyChordLaunchedEventEventHandler latestValue = (Taskbar.HotkeyChordLaunchedEventEventHandler)Delegate.Combine(newHandler, value);
                         priorHandler = Interlocked.CompareExchange<Taskbar.HotkeyChordLaunchedEventEventHandler>(
-                      ref bq, latestValue, newHandler);
+                      ref _HotkeyChordLaunched, latestValue, newHandler);
                     }
                     while (priorHandler != newHandler);
                 }
 
                 remove
                 {
-                    Taskbar.HotkeyChordLaunchedEventEventHandler priorHandler = bq;
+                    Taskbar.HotkeyChordLaunchedEventEventHandler priorHandler = _HotkeyChordLaunched;
                     Taskbar.HotkeyChordLaunchedEventEventHandler newHandler;
                     do
                     {
                         newHandler = priorHandler;
                         Taskbar.HotkeyChordLaunchedEventEventHandler latestValue = (Taskbar.HotkeyChordLaunchedEventEventHandler)Delegate.Remove(newHandler, value);
                         priorHandler = Interlocked.CompareExchange<Taskbar.HotkeyChordLaunchedEventEventHandler>(
-                      ref bq, latestValue, newHandler);
+                      ref _HotkeyChordLaunched, latestValue, newHandler);
                     }
                     while (priorHandler != newHandler);
                 }
@@ -800,28 +800,28 @@ namespace TaskbarDock
             {
                 add
                 {
-                    Taskbar.StatNotifyEventHandler priorHandler = br;
+                    Taskbar.StatNotifyEventHandler priorHandler = _StatNotifyEvent;
                     Taskbar.StatNotifyEventHandler newHandler;
                     do
                     {
                         newHandler = priorHandler;
                         Taskbar.StatNotifyEventHandler latestValue = (Taskbar.StatNotifyEventHandler)Delegate.Combine(newHandler, value);
                         priorHandler = Interlocked.CompareExchange<Taskbar.StatNotifyEventHandler>(
-                      ref br, latestValue, newHandler);
+                      ref _StatNotifyEvent, latestValue, newHandler);
                     }
                     while (priorHandler != newHandler);
                 }
 
                 remove
                 {
-                    Taskbar.StatNotifyEventHandler priorHandler = br;
+                    Taskbar.StatNotifyEventHandler priorHandler = _StatNotifyEvent;
                     Taskbar.StatNotifyEventHandler newHandler;
                     do
                     {
                         newHandler = priorHandler;
                         Taskbar.StatNotifyEventHandler latestValue = (Taskbar.StatNotifyEventHandler)Delegate.Remove(newHandler, value);
                         priorHandler = Interlocked.CompareExchange<Taskbar.StatNotifyEventHandler>(
-                      ref br, latestValue, newHandler);
+                      ref _StatNotifyEvent, latestValue, newHandler);
                     }
                     while (priorHandler != newHandler);
                 }
@@ -829,31 +829,31 @@ namespace TaskbarDock
 
             void UnhookInternalEvents()
             {
-                ax = null;
-                ay = null;
-                az = null;
-                ba = null;
-                bb = null;
-                bc = null;
-                bd = null;
-                be = null;
-                bf = null;
-                bg = null;
-                bh = null;
-                bi = null;
-                bj = null;
-                bl = null;
-                bm = null;
-                bn = null;
-                bk = null;
-                am = null;
-                an = null;
-                ao = null;
-                ap = null;
-                aw = null;
-                bq = null;
-                bo = null;
-                br = null;
+                _Created = null;
+                _BoundsChanged = null;
+                _ExactBoundsChanged = null;
+                _IsPressedChanged = null;
+                _IsMouseoverChanged = null;
+                _IsDraggingChanged = null;
+                _IsDraggingHoveredChanged = null;
+                _IsRunningChanged = null;
+                _IsPinnedChanged = null;
+                _IsScrolledOffScreenChanged = null;
+                _ChildWindowsChanged = null;
+                _OpenLinksChanged = null;
+                _OpenWindowHandlesChanged = null;
+                _BinnedLinksChanged = null;
+                _IconNeedsUpdating = null;
+                _BadgeNeedsUpdating = null;
+                _SettingChanged = null;
+                _PopupInitalize = null;
+                _PopupUninitalize = null;
+                _PopupOpacityChanged = null;
+                _PopupLocationChanged = null;
+                _OpenLinkLiveOrderingChanged = null;
+                _HotkeyChordLaunched = null;
+                _OverlayIconChanged = null;
+                _StatNotifyEvent = null;
 
                 OverlayIconsByWindowHandle = new Dictionary<IntPtr, Bitmap>();
                 OverlayIconsWindowHandleToLinkPath = new Dictionary<IntPtr, string>();

@@ -47,18 +47,18 @@ namespace TaskbarDock {
 			// Event MethodInvoker Pattern
 			public static event MethodInvoker OpenLinkLiveOrderingChanged {
 				add {
-					MethodInvoker w = aw, t;
+					MethodInvoker handler = _OpenLinkLiveOrderingChanged, comparand;
 					do {
-						t = w;
-						w = System.Threading.Interlocked.CompareExchange(ref aw, t + value, t);
-					} while (w != t);
+						comparand = handler;
+						handler = System.Threading.Interlocked.CompareExchange(ref _OpenLinkLiveOrderingChanged, comparand + value, comparand);
+					} while (handler != comparand);
 				}
 				remove {
-					MethodInvoker w = aw, t;
+					MethodInvoker handler = _OpenLinkLiveOrderingChanged, comparand;
 					do {
-						t = w;
-						w = System.Threading.Interlocked.CompareExchange(ref aw, t - value, t);
-					} while (w != t);
+						comparand = handler;
+						handler = System.Threading.Interlocked.CompareExchange(ref _OpenLinkLiveOrderingChanged, comparand - value, comparand);
+					} while (handler != comparand);
 				}
 			}
 
@@ -168,7 +168,7 @@ namespace TaskbarDock {
 				private set {
 					if (_IsPressed == value) return;
 					_IsPressed = value;
-					if (ba != null) ba(this);
+					if (_IsPressedChanged != null) _IsPressedChanged(this);
 				}
 			}
 			public bool IsMouseover {
@@ -177,7 +177,7 @@ namespace TaskbarDock {
 					if (_IsMouseover == value) return;
 					_IsMouseover = value;
 					CreateBinForUnpinnedItem();
-					if (bb != null) bb(this);
+					if (_IsMouseoverChanged != null) _IsMouseoverChanged(this);
 				}
 			}
 			public bool IsDragging {
@@ -202,7 +202,7 @@ namespace TaskbarDock {
 						TraceLog.WriteLine("BINNY/UI: TaskbarDraggingLink Changed - Blank");
 					}
 
-					if (bc != null) bc(this);
+					if (_IsDraggingChanged != null) _IsDraggingChanged(this);
 
 					UpdatePopup();
 				}
@@ -213,7 +213,7 @@ namespace TaskbarDock {
 					if (_IsDraggingHovered == value) return;
 					_IsDraggingHovered = value;
 					CreateBinForUnpinnedItem();
-					if (bd != null) bd(this);
+					if (_IsDraggingHoveredChanged != null) _IsDraggingHoveredChanged(this);
 					UpdatePopup();
 				}
 			}
@@ -237,7 +237,7 @@ namespace TaskbarDock {
 				private set {
 					if (_IsRunning == value) return;
 					_IsRunning = value;
-					if (be != null) be(this);
+					if (_IsRunningChanged != null) _IsRunningChanged(this);
 				}
 			}
 			public bool IsScrolledOffScreen {
@@ -247,7 +247,7 @@ namespace TaskbarDock {
 					_IsScrolledOffScreen = value;
 					RelativeExactBoundsReceived = false;
 					if (!IsScrolledOffScreen) ExactBounds = Bounds;
-					if (bg != null) bg(this);
+					if (_IsScrolledOffScreenChanged != null) _IsScrolledOffScreenChanged(this);
 					if (IsScrolledOffScreen) ExactBounds = Bounds;
 					UpdateIndicatorEnabledInternal();
 				}
@@ -267,7 +267,7 @@ namespace TaskbarDock {
 				private set {
 					if (_WasRemoved == value) return;
 					_WasRemoved = value;
-					if (bp != null) bp(this);
+					if (_Removed != null) _Removed(this);
 				}
 			}
 			
@@ -277,7 +277,7 @@ namespace TaskbarDock {
 					if (value) _OpenLinkLiveOrdering++;
 					else _OpenLinkLiveOrdering--;
 					if (_OpenLinkLiveOrdering==0 || _OpenLinkLiveOrdering==1)
-					if (aw != null) aw();
+					if (_OpenLinkLiveOrderingChanged != null) _OpenLinkLiveOrderingChanged();
 					if (_OpenLinkLiveOrdering < 0) _OpenLinkLiveOrdering = 0;
 				}
 			}
@@ -300,7 +300,7 @@ namespace TaskbarDock {
 					if (OpenLinkLiveOrdering && Utils.ListsEqual(_ChildWindows, NewValue)) return;
 
 					_ChildWindows = new List<string>(NewValue);
-					if (bh != null) bh(this);
+					if (_ChildWindowsChanged != null) _ChildWindowsChanged(this);
 
 					if (OpenLinksTrackingEnabled || OpenWindowHandlesTrackingEnabled) {
 						UpdateOpenLinksAndWindowHandles();
@@ -317,7 +317,7 @@ namespace TaskbarDock {
 					if (!OpenLinkLiveOrdering && Utils.ListsEqualAnyOrder(_OpenLinks, value)) return;
 					if (OpenLinkLiveOrdering && Utils.ListsEqual(_OpenLinks, value)) return;
 					_OpenLinks = value;
-					if (bi != null) bi(this);
+					if (_OpenLinksChanged != null) _OpenLinksChanged(this);
 				}
 			}
 			public List<IntPtr> OpenWindowHandles {
@@ -326,11 +326,11 @@ namespace TaskbarDock {
 					if (!OpenLinkLiveOrdering && Utils.ListsEqualAnyOrder(_OpenWindowHandles, value)) return;
 					if (OpenLinkLiveOrdering && Utils.ListsEqual(_OpenWindowHandles, value)) return;
 					_OpenWindowHandles = value;
-					if (bj != null) bj(this);
+					if (_OpenWindowHandlesChanged != null) _OpenWindowHandlesChanged(this);
 					if (OverlayIconsLinkPathToWindowHandles.Count > 0) {
 						CleanOverlayIconsList();
 						if (OverlayIconsLinkPathToWindowHandles.Count > 0) {
-							if (bo != null) bo(this);
+							if (_OverlayIconChanged != null) _OverlayIconChanged(this);
 						}
 					}
 				}
@@ -467,7 +467,7 @@ namespace TaskbarDock {
 					if (_IsPinned != null && (bool)_IsPinned == value) return;
 					_IsPinned = value;
 					UpdateBinnedLinks();
-					if (bf != null) bf(this);
+					if (_IsPinnedChanged != null) _IsPinnedChanged(this);
 				}
 			}
 			private bool IsPinnedCurrent {

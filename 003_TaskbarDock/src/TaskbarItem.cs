@@ -121,7 +121,7 @@ namespace TaskbarDock
                     // Do it again, just because the first time there's no other windows...
                     foreach (IFlyout Flyout in AllActivePopups) Flyout.BringToForeground();
                     Taskbar.BringToForeground();
-                    if (am != null) am(this);
+                    if (_PopupInitalize != null) _PopupInitalize(this);
                     foreach (IFlyout Flyout in AllActivePopups) Flyout.BringToForeground();
                     Taskbar.BringToForeground();
                     PopupsActive = true;
@@ -132,7 +132,7 @@ namespace TaskbarDock
                 if (PopupOpacity != 0 && OffsetChanged)
                 {
                     foreach (FlyoutBubbleWrapper dynFlyout in AllActivePopupsGlass) dynFlyout.LockUpdating();
-                    if (ap != null) ap(this);
+                    if (_PopupLocationChanged != null) _PopupLocationChanged(this);
                     foreach (IFlyout Flyout in AllActivePopups) Flyout.Bounds = GetPopupBounds(Flyout.Bounds.Size, Flyout);
                     UpdatePopupArrows();
                     foreach (FlyoutBubbleWrapper dynFlyout in AllActivePopupsGlass) dynFlyout.UnlockUpdating();
@@ -161,7 +161,7 @@ namespace TaskbarDock
                 if (OpacityChanged)
                 {
                     double PopupOpacityTemp = PopupOpacity;
-                    if (ao != null) ao(this);
+                    if (_PopupOpacityChanged != null) _PopupOpacityChanged(this);
                     foreach (IFlyout Flyout in AllActivePopups)
                     {
                         if (PopupOpacityTemp > 0)
@@ -179,7 +179,7 @@ namespace TaskbarDock
                 {
                     foreach (IFlyout Flyout in AllActivePopups) { IFlyoutInitalizable Initable = Flyout as IFlyoutInitalizable; if (Initable != null) Initable.PopupUninitalize(); }
                     foreach (IFlyout Flyout in AllActivePopups) { if (AllGlobalActiveFlyouts.Contains(Flyout)) AllGlobalActiveFlyouts.Remove(Flyout); UpdateGlobalFlyoutsActive(); }
-                    if (an != null) an(this);
+                    if (_PopupUninitalize != null) _PopupUninitalize(this);
                     PopupsActive = false;
                 }
 
@@ -342,32 +342,32 @@ namespace TaskbarDock
             /// </summary>
             public event ItemChangedHandler SettingsPanelInitalize
             {
-                add { var handler = ar; ItemChangedHandler comparand; do { comparand = handler; var newHandler = (ItemChangedHandler)Delegate.Combine(comparand, value); handler = Interlocked.CompareExchange(ref ar, newHandler, comparand); } while (handler != comparand); }
-                remove { var handler = ar; ItemChangedHandler comparand; do { comparand = handler; var newHandler = (ItemChangedHandler)Delegate.Remove(comparand, value); handler = Interlocked.CompareExchange(ref ar, newHandler, comparand); } while (handler != comparand); }
+                add { var handler = _SettingsPanelInitalize; ItemChangedHandler comparand; do { comparand = handler; var newHandler = (ItemChangedHandler)Delegate.Combine(comparand, value); handler = Interlocked.CompareExchange(ref _SettingsPanelInitalize, newHandler, comparand); } while (handler != comparand); }
+                remove { var handler = _SettingsPanelInitalize; ItemChangedHandler comparand; do { comparand = handler; var newHandler = (ItemChangedHandler)Delegate.Remove(comparand, value); handler = Interlocked.CompareExchange(ref _SettingsPanelInitalize, newHandler, comparand); } while (handler != comparand); }
             }
             /// <summary>
             /// What happens when this item is changed.
             /// </summary>
             public event ItemChangedHandler SettingsPanelUninitalize
             {
-                add { var handler = at; ItemChangedHandler comparand; do { comparand = handler; var newHandler = (ItemChangedHandler)Delegate.Combine(comparand, value); handler = Interlocked.CompareExchange(ref at, newHandler, comparand); } while (handler != comparand); }
-                remove { var handler = at; ItemChangedHandler comparand; do { comparand = handler; var newHandler = (ItemChangedHandler)Delegate.Remove(comparand, value); handler = Interlocked.CompareExchange(ref at, newHandler, comparand); } while (handler != comparand); }
+                add { var handler = _SettingsPanelUninitalize; ItemChangedHandler comparand; do { comparand = handler; var newHandler = (ItemChangedHandler)Delegate.Combine(comparand, value); handler = Interlocked.CompareExchange(ref _SettingsPanelUninitalize, newHandler, comparand); } while (handler != comparand); }
+                remove { var handler = _SettingsPanelUninitalize; ItemChangedHandler comparand; do { comparand = handler; var newHandler = (ItemChangedHandler)Delegate.Remove(comparand, value); handler = Interlocked.CompareExchange(ref _SettingsPanelUninitalize, newHandler, comparand); } while (handler != comparand); }
             }
             /// <summary>
             /// What happens when this item is changed.
             /// </summary>
             public event ItemChangedHandler SettingsPanelOpacityChanged
             {
-                add { var handler = au; ItemChangedHandler comparand; do { comparand = handler; var newHandler = (ItemChangedHandler)Delegate.Combine(comparand, value); handler = Interlocked.CompareExchange(ref au, newHandler, comparand); } while (handler != comparand); }
-                remove { var handler = au; ItemChangedHandler comparand; do { comparand = handler; var newHandler = (ItemChangedHandler)Delegate.Remove(comparand, value); handler = Interlocked.CompareExchange(ref au, newHandler, comparand); } while (handler != comparand); }
+                add { var handler = _SettingsPanelOpacityChanged; ItemChangedHandler comparand; do { comparand = handler; var newHandler = (ItemChangedHandler)Delegate.Combine(comparand, value); handler = Interlocked.CompareExchange(ref _SettingsPanelOpacityChanged, newHandler, comparand); } while (handler != comparand); }
+                remove { var handler = _SettingsPanelOpacityChanged; ItemChangedHandler comparand; do { comparand = handler; var newHandler = (ItemChangedHandler)Delegate.Remove(comparand, value); handler = Interlocked.CompareExchange(ref _SettingsPanelOpacityChanged, newHandler, comparand); } while (handler != comparand); }
             }
             /// <summary>
             /// What happens when this item is changed.
             /// </summary>
             public event ItemChangedHandler SettingsPanelLocationChanged
             {
-                add { var handler = av; ItemChangedHandler comparand; do { comparand = handler; var newHandler = (ItemChangedHandler)Delegate.Combine(comparand, value); handler = Interlocked.CompareExchange(ref av, newHandler, comparand); } while (handler != comparand); }
-                remove { var handler = av; ItemChangedHandler comparand; do { comparand = handler; var newHandler = (ItemChangedHandler)Delegate.Remove(comparand, value); handler = Interlocked.CompareExchange(ref av, newHandler, comparand); } while (handler != comparand); }
+                add { var handler = _SettingsPanelLocationChanged; ItemChangedHandler comparand; do { comparand = handler; var newHandler = (ItemChangedHandler)Delegate.Combine(comparand, value); handler = Interlocked.CompareExchange(ref _SettingsPanelLocationChanged, newHandler, comparand); } while (handler != comparand); }
+                remove { var handler = _SettingsPanelLocationChanged; ItemChangedHandler comparand; do { comparand = handler; var newHandler = (ItemChangedHandler)Delegate.Remove(comparand, value); handler = Interlocked.CompareExchange(ref _SettingsPanelLocationChanged, newHandler, comparand); } while (handler != comparand); }
             }
             /// <summary>
             /// Updates the display and behavior for the settings panel.
@@ -386,19 +386,19 @@ namespace TaskbarDock
                 bool ParentLocationChanged = SettingsPanelParentBoundsNew != _SettingsPanelParentBounds;
                 if (OpacityChanged) _SettingsPanelOpacity = SettingsPanelOpacityNew;
                 if (_SettingsPanelOpacity != 0 && ParentLocationChanged) _SettingsPanelParentBounds = SettingsPanelParentBoundsNew;
-                if (OpacityChanged && _SettingsPanelOpacity != 0 && SettingsPanelOpacityOld == 0) if (ar != null) ar(this);
+                if (OpacityChanged && _SettingsPanelOpacity != 0 && SettingsPanelOpacityOld == 0) if (_SettingsPanelInitalize != null) _SettingsPanelInitalize(this);
                 if (_SettingsPanelOpacity != 0 && ParentLocationChanged)
                 {
-                    if (av != null) av(this);
+                    if (_SettingsPanelLocationChanged != null) _SettingsPanelLocationChanged(this);
                     if (SettingsFlyout != null) SettingsFlyout.Bounds = GetSettingsPanelBounds(SettingsFlyout.Bounds.Height);
                 }
                 if (OpacityChanged)
                 {
-                    if (au != null) au(this);
+                    if (_SettingsPanelOpacityChanged != null) _SettingsPanelOpacityChanged(this);
                     if (SettingsFlyout != null) SettingsFlyout.Opacity = SettingsPanelOpacity;
                 }
                 if (OpacityChanged && _SettingsPanelOpacity == 0 && SettingsPanelOpacityOld != 0)
-                    if (at != null) at(this);
+                    if (_SettingsPanelUninitalize != null) _SettingsPanelUninitalize(this);
             }
             /// <summary>
             /// Gets the desired bounds of <see cref="SettingsFlyout"/>, given the height of the settings panel.
