@@ -38,9 +38,9 @@ namespace TaskbarDock
                 // setup jumplist override callbacck
                 Notifications.JumpListOverrideAction += delegate(IntPtr wParam, IntPtr lParam)
                 {
-                    JumplistOverrideCallback tmp = JumplistOverrideItemClicked;
+                    JumplistOverrideCallback Callback = JumplistOverrideItemClicked;
                     JumplistOverrideItemClicked = null;
-                    if(tmp != null)tmp(wParam, lParam);
+                    if(Callback != null)Callback(wParam, lParam);
                 };
             }
         }

@@ -310,26 +310,26 @@ namespace TaskbarDock
 			/// <summary>Saves the task bar items to the registry after changes; used during the IPC process</summary>
 			private static void Notifications_TaskbarListSaveToRegistry()
 			{
-				string A = "";
-				string B = "";
-				A = Taskbar.Edge.ToString() + "?";
-				A += Bounds.Left + ",";
-				A += Bounds.Top + ",";
-				A += Bounds.Width + ",";
-				A += Bounds.Height + "?";
+				string State = "";
+				string Titles = "";
+				State = Taskbar.Edge.ToString() + "?";
+				State += Bounds.Left + ",";
+				State += Bounds.Top + ",";
+				State += Bounds.Width + ",";
+				State += Bounds.Height + "?";
 				foreach (TaskbarItem item in Items)
 				{
 					if (item.IsScrolledOffScreen || item.AbsoluteBounds.Width <= 0 || item.AbsoluteBounds.Height <= 0)
 						continue;
 
-					A += item.AbsoluteBounds.Left + ",";
-					A += item.AbsoluteBounds.Top + ",";
-					A += item.AbsoluteBounds.Width + ",";
-					A += item.AbsoluteBounds.Height + "|";
-					B += item.Title.Replace("|", "").Replace(",", "").Replace("?", "") + "|";
+					State += item.AbsoluteBounds.Left + ",";
+					State += item.AbsoluteBounds.Top + ",";
+					State += item.AbsoluteBounds.Width + ",";
+					State += item.AbsoluteBounds.Height + "|";
+					Titles += item.Title.Replace("|", "").Replace(",", "").Replace("?", "") + "|";
 				}
-				RenvaVex.Common.RegistryUtils.SaveCU(Constants.Registry.Binny, Constants.Registry.IPC.TaskbarState, A);
-				RenvaVex.Common.RegistryUtils.SaveCU(Constants.Registry.Binny, Constants.Registry.IPC.TaskbarState + "2", B);
+				RenvaVex.Common.RegistryUtils.SaveCU(Constants.Registry.Binny, Constants.Registry.IPC.TaskbarState, State);
+				RenvaVex.Common.RegistryUtils.SaveCU(Constants.Registry.Binny, Constants.Registry.IPC.TaskbarState + "2", Titles);
 			}
 		}
 

@@ -303,11 +303,11 @@ namespace TaskbarDock
                 if (hwndRunningAppsList == IntPtr.Zero) return false;
 
                 Win32.Point itemLocationAbsolute = new Win32.Point(ExactBounds.Left + ExactBounds.Width / 2, ExactBounds.Top + ExactBounds.Height / 2);
-                Win32.Point itemLocationAbsoluteHelp = new Win32.Point(itemLocationAbsolute.x, itemLocationAbsolute.y);
-                Win32.ScreenToClient(hwndRunningAppsList, ref itemLocationAbsoluteHelp);
-                Win32.Point mouseLocation5 = new Win32.Point(AbsoluteExactBounds.Left + AbsoluteExactBounds.Width / 2, AbsoluteExactBounds.Top + AbsoluteExactBounds.Height / 2);
-                Win32.PostMessage(hwndRunningAppsList, Win32.WM_MOUSEMOVE, NotificationMessages.Taskbar.MK_INJECTED, Win32.MakeWParam(itemLocationAbsoluteHelp.x, itemLocationAbsoluteHelp.y));
-                Win32.PostMessage(hwndRunningAppsList, WM_CONTEXTMENU, NotificationMessages.Taskbar.MK_INJECTED, Win32.MakeWParam(mouseLocation5.x, mouseLocation5.y));
+                Win32.Point itemLocationClient = new Win32.Point(itemLocationAbsolute.x, itemLocationAbsolute.y);
+                Win32.ScreenToClient(hwndRunningAppsList, ref itemLocationClient);
+                Win32.Point contextMenuLocation = new Win32.Point(AbsoluteExactBounds.Left + AbsoluteExactBounds.Width / 2, AbsoluteExactBounds.Top + AbsoluteExactBounds.Height / 2);
+                Win32.PostMessage(hwndRunningAppsList, Win32.WM_MOUSEMOVE, NotificationMessages.Taskbar.MK_INJECTED, Win32.MakeWParam(itemLocationClient.x, itemLocationClient.y));
+                Win32.PostMessage(hwndRunningAppsList, WM_CONTEXTMENU, NotificationMessages.Taskbar.MK_INJECTED, Win32.MakeWParam(contextMenuLocation.x, contextMenuLocation.y));
                 return true;
             }
             /// <summary>

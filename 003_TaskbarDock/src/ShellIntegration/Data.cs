@@ -254,7 +254,7 @@ namespace TaskbarDock.ShellIntegration
                     else
                         Interop.x86.StartGetTaskbarContents(out GetCount, out iLockHandle);
 
-                    Interop.TASKBARITEM lastMpe = null;
+                    Interop.TASKBARITEM lastParentItem = null;
 
 
                     for (Int32 i = 0; i < GetCount; i++)
@@ -278,21 +278,21 @@ namespace TaskbarDock.ShellIntegration
 
                         if (Item.IsChild == false)
                         {
-                            foreach (char File in Path.GetInvalidPathChars())
-                                itm.Title = itm.Title.Replace(File.ToString(), "");
+                            foreach (char InvalidChar in Path.GetInvalidPathChars())
+                                itm.Title = itm.Title.Replace(InvalidChar.ToString(), "");
                         }
 
                         if (itm.Title.Trim() == "") continue;
                         // handle child windows
                         if (Item.IsChild)
                         {
-                            if (lastMpe != null && itm.Title.Trim() != "")
-                                lastMpe.ChildrenWindows.Add(itm.Title);
+                            if (lastParentItem != null && itm.Title.Trim() != "")
+                                lastParentItem.ChildrenWindows.Add(itm.Title);
 
                         }
                         else
                         {
-                            lastMpe = itm;
+                            lastParentItem = itm;
                             Items.Add(itm);
                         }
 
@@ -343,14 +343,14 @@ namespace TaskbarDock.ShellIntegration
         {
             get
             {
-                uint cacheLine = 0;
+                uint Opacity = 0;
 
                 if (Interop.Is64BitMode())
-                    Interop.x64.GetAeroPeekInfo(out cacheLine);
+                    Interop.x64.GetAeroPeekInfo(out Opacity);
                 else
-                    Interop.x86.GetAeroPeekInfo(out cacheLine);
+                    Interop.x86.GetAeroPeekInfo(out Opacity);
 
-                AeroPeekOpacityCached = cacheLine;
+                AeroPeekOpacityCached = Opacity;
                 return (UInt32)AeroPeekOpacityCached;
             }
         }
@@ -359,14 +359,14 @@ namespace TaskbarDock.ShellIntegration
         {
             get
             {
-                uint cacheLine = 0;
+                uint Opacity = 0;
                 Win32.Rect rct = new Win32.Rect();
                 IntPtr handle = IntPtr.Zero;
 
                 if (Interop.Is64BitMode())
-                    Interop.x64.GetJumpListInfo(out handle, out cacheLine, out rct);
+                    Interop.x64.GetJumpListInfo(out handle, out Opacity, out rct);
                 else
-                    Interop.x86.GetJumpListInfo(out handle, out cacheLine, out rct);
+                    Interop.x86.GetJumpListInfo(out handle, out Opacity, out rct);
 
                 JumpListHandleCached = handle;
                 return (IntPtr)JumpListHandleCached;
@@ -378,16 +378,16 @@ namespace TaskbarDock.ShellIntegration
         {
             get
             {
-                uint cacheLine = 0;
+                uint Opacity = 0;
                 Win32.Rect rct = new Win32.Rect();
                 IntPtr handle = IntPtr.Zero;
 
                 if (Interop.Is64BitMode())
-                    Interop.x64.GetJumpListInfo(out handle, out cacheLine, out rct);
+                    Interop.x64.GetJumpListInfo(out handle, out Opacity, out rct);
                 else
-                    Interop.x86.GetJumpListInfo(out handle, out cacheLine, out rct);
+                    Interop.x86.GetJumpListInfo(out handle, out Opacity, out rct);
 
-                JumpListOpacityCached = cacheLine;
+                JumpListOpacityCached = Opacity;
                 return (UInt32)JumpListOpacityCached;
             }
 
@@ -397,14 +397,14 @@ namespace TaskbarDock.ShellIntegration
         {
             get
             {
-                uint cacheLine = 0;
+                uint Opacity = 0;
                 Win32.Rect rct = new Win32.Rect();
                 IntPtr handle = IntPtr.Zero;
 
                 if (Interop.Is64BitMode())
-                    Interop.x64.GetJumpListInfo(out handle, out cacheLine, out rct);
+                    Interop.x64.GetJumpListInfo(out handle, out Opacity, out rct);
                 else
-                    Interop.x86.GetJumpListInfo(out handle, out cacheLine, out rct);
+                    Interop.x86.GetJumpListInfo(out handle, out Opacity, out rct);
 
                 JumpListBoundsCached = Rectangle.FromLTRB(rct.left, rct.top, rct.right, rct.bottom);
                 return (Rectangle)JumpListBoundsCached;
@@ -519,11 +519,11 @@ namespace TaskbarDock.ShellIntegration
                 bool DraggingExternal = false;
 
                 if (Interop.Is64BitMode())
-                    Interop.x64.GetTaskbarInfo(out ListBounds, out Bounds, out Edge, out Pressed, out Dragging, out DraggingExternal);
+                    Interop.x64.GetTaskbarInfo(out Bounds, out ListBounds, out Edge, out Pressed, out Dragging, out DraggingExternal);
                 else
-                    Interop.x86.GetTaskbarInfo(out ListBounds, out Bounds, out Edge, out Pressed, out Dragging, out DraggingExternal);
+                    Interop.x86.GetTaskbarInfo(out Bounds, out ListBounds, out Edge, out Pressed, out Dragging, out DraggingExternal);
 
-                TaskbarListBoundsCached = Rectangle.FromLTRB(Bounds.left, Bounds.top, Bounds.right, Bounds.bottom);
+                TaskbarListBoundsCached = Rectangle.FromLTRB(ListBounds.left, ListBounds.top, ListBounds.right, ListBounds.bottom);
                 return (Rectangle)TaskbarListBoundsCached;
             }
         }
@@ -760,11 +760,11 @@ namespace TaskbarDock.ShellIntegration
                 Boolean Hovered = false;
 
                 if (Interop.Is64BitMode())
-                    Interop.x64.GetTaskbarMouseoverInfo(out Taskbar, out Hovered, out AeroPeek);
+                    Interop.x64.GetTaskbarMouseoverInfo(out Taskbar, out AeroPeek, out Hovered);
                 else
-                    Interop.x86.GetTaskbarMouseoverInfo(out Taskbar, out Hovered, out AeroPeek);
+                    Interop.x86.GetTaskbarMouseoverInfo(out Taskbar, out AeroPeek, out Hovered);
 
-                TaskbarHoveredCached = AeroPeek;
+                TaskbarHoveredCached = Hovered;
                 return (bool)TaskbarHoveredCached;
             }
         }
@@ -781,11 +781,11 @@ namespace TaskbarDock.ShellIntegration
                 Boolean Hovered = false;
 
                 if (Interop.Is64BitMode())
-                    Interop.x64.GetTaskbarMouseoverInfo(out AeroPeek, out Taskbar, out Hovered);
+                    Interop.x64.GetTaskbarMouseoverInfo(out Taskbar, out AeroPeek, out Hovered);
                 else
-                    Interop.x86.GetTaskbarMouseoverInfo(out AeroPeek, out Taskbar, out Hovered);
+                    Interop.x86.GetTaskbarMouseoverInfo(out Taskbar, out AeroPeek, out Hovered);
 
-                TaskbarMouseoverCached = AeroPeek;
+                TaskbarMouseoverCached = Taskbar;
                 return (bool)TaskbarMouseoverCached;
             }
         }

@@ -142,19 +142,19 @@ namespace TaskbarDock.ShellIntegration
                     TaskbarIconDrawnMessageProcessingQueue.RemoveAt(0);
                 }
 
-                Interop.TaskbarIconDrawnData Star = new Interop.TaskbarIconDrawnData();
+                Interop.TaskbarIconDrawnData DrawnData = new Interop.TaskbarIconDrawnData();
                 try
                 {
-                    Star = (Interop.TaskbarIconDrawnData)ObjectSerializer.DeserializeFromString(typeof(Interop.TaskbarIconDrawnData), Message);
+                    DrawnData = (Interop.TaskbarIconDrawnData)ObjectSerializer.DeserializeFromString(typeof(Interop.TaskbarIconDrawnData), Message);
                 }
                 catch (Exception e) { }
 
-                if (Star.IconName.Trim() == "") continue;
+                if (DrawnData.IconName.Trim() == "") continue;
 
-                if (!ProcessedOrder.Contains(Star.IconName))
-                    ProcessedOrder.Add(Star.IconName);
+                if (!ProcessedOrder.Contains(DrawnData.IconName))
+                    ProcessedOrder.Add(DrawnData.IconName);
 
-                MatchedIconStats[Star.IconName] = Star;
+                MatchedIconStats[DrawnData.IconName] = DrawnData;
             }
 
             foreach (String Item in ProcessedOrder)
