@@ -17,7 +17,7 @@ namespace TaskbarDock
             /// <summary>
             /// Jump list bounding rectangle
             /// </summary>
-            public static Rectangle Mouseover { get { return Data.JumpListBounds; } }
+            public static Rectangle Bounds { get { return Data.JumpListBounds; } }
 
             /// <summary>
             /// Jump list opacity percentage
