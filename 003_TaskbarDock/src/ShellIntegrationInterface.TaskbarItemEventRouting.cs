@@ -195,11 +195,11 @@ namespace TaskbarDock
 
             #region JumpList/Override Functions
 
-            private void JLCommunicator(TaskbarItem e)
+            private void HookTaskbarBoundsChanged(TaskbarItem e)
             {
                 ShellIntegrationInterface.Taskbar.BoundsChanged += new MethodInvoker(Taskbar_BoundsChanged);
             }
-            private void H_JLCommunicator(TaskbarItem e)
+            private void UnhookTaskbarBoundsChanged(TaskbarItem e)
             {
                 ShellIntegrationInterface.Taskbar.BoundsChanged -= new MethodInvoker(Taskbar_BoundsChanged);
             }
@@ -215,19 +215,19 @@ namespace TaskbarDock
             }
             #endregion
             #region Shell Appearance Change (eg. hide/show, taskbar relevant bounds change), Grab exact bounds
-            private void TaskbarItem_HideShowChanged_GrabExactBounds(TaskbarItem e)
+            private void HookTaskbarDraggingChanged(TaskbarItem e)
             {
                 ShellIntegrationInterface.Taskbar.DraggingChanged += new MethodInvoker(Taskbar_DraggingChanged);
             }
-            private void H_TaskbarItem_HideShowChanged_GrabExactBounds(TaskbarItem e)
+            private void UnhookTaskbarDraggingChanged(TaskbarItem e)
             {
                 ShellIntegrationInterface.Taskbar.DraggingChanged -= new MethodInvoker(Taskbar_DraggingChanged);
             }
-            private void CheckRelativeBounds(TaskbarItem e)
+            private void HookTaskbarPressedChanged(TaskbarItem e)
             {
                 ShellIntegrationInterface.Taskbar.PressedChanged += new MethodInvoker(Taskbar_PressedChanged);
             }
-            private void H_CheckRelativeBounds(TaskbarItem e)
+            private void UnhookTaskbarPressedChanged(TaskbarItem e)
             {
                 ShellIntegrationInterface.Taskbar.PressedChanged -= new MethodInvoker(Taskbar_PressedChanged);
             }
@@ -295,40 +295,40 @@ namespace TaskbarDock
             }
 
             #region Popup Settings State - Update popup content
-            private void DownUpdPop_Set(TaskbarItem e)
+            private void HookSettingsItemChanged(TaskbarItem e)
             {
                 ShellIntegrationInterface.PopupsAndSettings.SettingsItemChanged += new EventHandler(PopupsAndSettings_UpdateSettings);
             }
-            private void H_DownUpdPop_Set(TaskbarItem e)
+            private void UnhookSettingsItemChanged(TaskbarItem e)
             {
                 ShellIntegrationInterface.PopupsAndSettings.SettingsItemChanged -= new EventHandler(PopupsAndSettings_UpdateSettings);
             }
-            private void DashboardUpdSetPop2(TaskbarItem e)
+            private void HookSettingsItemInfoChanged(TaskbarItem e)
             {
                 ShellIntegrationInterface.PopupsAndSettings.SettingsItemInfoChanged += new EventHandler(PopupsAndSettings_UpdateSettings);
             }
-            private void H_DashboardUpdSetPop2(TaskbarItem e)
+            private void UnhookSettingsItemInfoChanged(TaskbarItem e)
             {
                 ShellIntegrationInterface.PopupsAndSettings.SettingsItemInfoChanged -= new EventHandler(PopupsAndSettings_UpdateSettings);
             }
             #endregion
 
             #region Pinned Items Changed - Update PinnedLink
-            private void TaskbarItem_IsReadyChanged_BinnedChanged(TaskbarItem e)
+            private void HookPinnedItemsChanged(TaskbarItem e)
             {
                 AppIntegrationInterface.PinnedItemsChanged += new MethodInvoker(AppIntegrationInterface_PinnedItemsChanged);
             }
-            private void H_TaskbarItem_IsReadyChanged_BinnedChanged(TaskbarItem e)
+            private void UnhookPinnedItemsChanged(TaskbarItem e)
             {
                 AppIntegrationInterface.PinnedItemsChanged -= new MethodInvoker(AppIntegrationInterface_PinnedItemsChanged);
             }
             #endregion
             #region Binned Items Changed - Update BinsLinks
-            private void TaskbarItem_IsReadyChanged_UpdatePin(TaskbarItem e)
+            private void HookBinnedItemsChanged(TaskbarItem e)
             {
                 AppIntegrationInterface.BinnedItemsChanged += new MethodInvoker(AppIntegrationInterface_BinnedItemsChanged);
             }
-            private void H_TaskbarItem_IsReadyChanged_UpdatePin(TaskbarItem e)
+            private void UnhookBinnedItemsChanged(TaskbarItem e)
             {
                 AppIntegrationInterface.BinnedItemsChanged -= new MethodInvoker(AppIntegrationInterface_BinnedItemsChanged);
             }
@@ -419,41 +419,41 @@ namespace TaskbarDock
             #endregion
 
             #region Monitor Hotkeys
-            private void Taskbar_HotkeyChordLaunched_Hotkey_EventRaw_JustTryChord_Debug(TaskbarItem e)
+            private void HookHotkeyChordLaunched(TaskbarItem e)
             {
                 ShellIntegrationInterface.Taskbar.HotkeyChordLaunched += new ShellIntegrationInterface.Taskbar.HotkeyChordLaunchedEventEventHandler(Taskbar_HotkeyChordLaunched);
             }
-            private void H_Taskbar_HotkeyChordLaunched_Hotkey_EventRaw_JustTryChord_Debug(TaskbarItem e)
+            private void UnhookHotkeyChordLaunched(TaskbarItem e)
             {
                 ShellIntegrationInterface.Taskbar.HotkeyChordLaunched -= new ShellIntegrationInterface.Taskbar.HotkeyChordLaunchedEventEventHandler(Taskbar_HotkeyChordLaunched);
             }
-            private void Taskbar_HotkeyChordLaunched_Hotkey_EventRaw_JustTryChord_ShowBin(TaskbarItem e)
+            private void HookHotkeyShowBin(TaskbarItem e)
             {
                 ShellIntegrationInterface.Taskbar.HotkeyShowBin += new ShellIntegrationInterface.Taskbar.HotkeyShowBinEventHandler(Taskbar_HotkeyShowBin);
             }
-            private void H_Taskbar_HotkeyChordLaunched_Hotkey_EventRaw_JustTryChord_ShowBin(TaskbarItem e)
+            private void UnhookHotkeyShowBin(TaskbarItem e)
             {
                 ShellIntegrationInterface.Taskbar.HotkeyShowBin -= new ShellIntegrationInterface.Taskbar.HotkeyShowBinEventHandler(Taskbar_HotkeyShowBin);
             }
             #endregion
 
             #region OverlayIconHost/Refresh
-            private void Taskbar_StatNotifyEvent_Toggle_StatNotifyEvent(TaskbarItem e)
+            private void HookStatNotifyEvent(TaskbarItem e)
             {
                 ShellIntegrationInterface.Taskbar.StatNotifyEvent += new ShellIntegrationInterface.Taskbar.StatNotifyEventHandler(Taskbar_StatNotifyEvent);
             }
-            private void H_Taskbar_StatNotifyEvent_Toggle_StatNotifyEvent(TaskbarItem e)
+            private void UnhookStatNotifyEvent(TaskbarItem e)
             {
                 ShellIntegrationInterface.Taskbar.StatNotifyEvent -= new ShellIntegrationInterface.Taskbar.StatNotifyEventHandler(Taskbar_StatNotifyEvent);
             }
             #endregion
 
             #region Overlays
-            private void TaskbarItem_IsReadyChanged_IconOverlay_OverlayIconChanged1(TaskbarItem e)
+            private void HookOverlayIconChanged(TaskbarItem e)
             {
                 ShellIntegrationInterface.Taskbar.OverlayIconChanged += new ShellIntegrationInterface.Taskbar.OverlayIconChangedEventHandler(Taskbar_OverlayIconChanged);
             }
-            private void H_TaskbarItem_IsReadyChanged_IconOverlay_OverlayIconChanged1(TaskbarItem e)
+            private void UnhookOverlayIconChanged(TaskbarItem e)
             {
                 ShellIntegrationInterface.Taskbar.OverlayIconChanged -= new ShellIntegrationInterface.Taskbar.OverlayIconChangedEventHandler(Taskbar_OverlayIconChanged);
             }
