@@ -374,7 +374,7 @@ namespace TaskbarDock
         TaskbarModeType RetVal = TaskbarModeType.CombineAlways;
         try
         {
-          if (RegistryUtils.LoadCU(@"Software\Microsoft\Windows\CurrentVersion\Explorer\Advanced", "TaskbarGlomLevel", (int)0) != 0) RetVal = TaskbarModeType.DontCombine;
+          if (RegistryUtils.LoadCU(@"Software\Microsoft\Windows\CurrentVersion\Explorer\Advanced", "TaskbarGlomLevel", 0) != 0) RetVal = TaskbarModeType.DontCombine;
         }
         catch { }
 

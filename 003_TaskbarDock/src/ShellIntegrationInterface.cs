@@ -139,7 +139,7 @@ namespace TaskbarDock {
 							for (int x = FinalWindows.Count - 1; x >= 0; x--) {
 								IntPtr CurWindow = FinalWindows[x];
 								if (TheWindow.LastActiveWindow == CurWindow) { GoToMinimize = true; break; }
-								if ((IntPtr)Win32.GetAncestor(TheWindow.LastActiveWindow, Win32.GA_ROOT) == Win32.GetAncestor(CurWindow, Win32.GA_ROOT)) { GoToMinimize = true; break; }
+								if (Win32.GetAncestor(TheWindow.LastActiveWindow, Win32.GA_ROOT) == Win32.GetAncestor(CurWindow, Win32.GA_ROOT)) { GoToMinimize = true; break; }
 								int Process1 = 0, Process2 = 0;
 								Win32.GetWindowThreadProcessId(TheWindow.LastActiveWindow, ref Process1);
 								Win32.GetWindowThreadProcessId(CurWindow, ref Process2);
@@ -391,7 +391,7 @@ namespace TaskbarDock {
 					if (!Directory.Exists(Constants.Directories.SettingsFolders.TaskbarPinnedAppSettings))
 						Directory.CreateDirectory(Constants.Directories.SettingsFolders.TaskbarPinnedAppSettings);
 					if (!File.Exists(Path))
-						TaskbarDock.ShellIntegration.Listener.SendCommunication(RequestMessages.TaskbarListIcons.GetIconColor, (IntPtr)(int)CommunicationToken, (IntPtr)0);
+						TaskbarDock.ShellIntegration.Listener.SendCommunication(RequestMessages.TaskbarListIcons.GetIconColor, (IntPtr)CommunicationToken, (IntPtr)0);
 					if (!File.Exists(Path)) return;
 					_BadgeColorsRetrieved = true;
 					_BadgeColorPrimary = Color.FromArgb(Win32.GetPrivateProfileInt(Path, "IconColors", "Primary", 0));
@@ -509,7 +509,7 @@ namespace TaskbarDock {
 				}
 			}
 			private void SendJumpListOverrideNotification() {
-				ShellIntegrationInterface.SendCommunication(RequestMessages.JumpList.JumpListDisable, (IntPtr)(int)CommunicationToken, (IntPtr)(_JumpListOverrideEnabled ? 1 : 0));
+				ShellIntegrationInterface.SendCommunication(RequestMessages.JumpList.JumpListDisable, (IntPtr)CommunicationToken, (IntPtr)(_JumpListOverrideEnabled ? 1 : 0));
 			}
 
 			public ushort CommunicationToken {
@@ -541,10 +541,10 @@ namespace TaskbarDock {
 				if (_IndicatorEnabledInternal != null && RealValue == (bool)_IndicatorEnabledInternal) return;
 				_IndicatorEnabledInternal = RealValue;
 
-				ShellIntegrationInterface.SendCommunication(RequestMessages.Nubs.NubSetMode, (IntPtr)(int)(1), (IntPtr)0);
-				ShellIntegrationInterface.SendCommunication(RequestMessages.Nubs.NubSetEnabled, (IntPtr)(int)CommunicationToken, (IntPtr)(RealValue ? 1 : 0));
+				ShellIntegrationInterface.SendCommunication(RequestMessages.Nubs.NubSetMode, (IntPtr)1, (IntPtr)0);
+				ShellIntegrationInterface.SendCommunication(RequestMessages.Nubs.NubSetEnabled, (IntPtr)CommunicationToken, (IntPtr)(RealValue ? 1 : 0));
 				if (RealValue) {
-					ShellIntegrationInterface.SendCommunication(RequestMessages.Nubs.NubSetOpacity, (IntPtr)(int)CommunicationToken, (IntPtr)255);
+					ShellIntegrationInterface.SendCommunication(RequestMessages.Nubs.NubSetOpacity, (IntPtr)CommunicationToken, (IntPtr)255);
 					Utils.QuickTimer(1, delegate {
 						Win32.RedrawWindow(Win32.FindWindow("Shell_TrayWnd", ""), IntPtr.Zero, IntPtr.Zero, Win32.RDW_ERASE | Win32.RDW_INVALIDATE | Win32.RDW_ALLCHILDREN);
 					});

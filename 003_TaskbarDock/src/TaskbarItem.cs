@@ -83,7 +83,7 @@ namespace TaskbarDock
                     }
                     if (PreviousOpacity == 0 && OpacityNew == 1) LastDismissWasDueToEscape = false;
                     if (Smoothing && !Taskbar.Dragging && Taskbar.ExternalDragging) Smoothing = false;
-                    if (Smoothing && Win32.IsKeyDown(27)) Smoothing = false;
+                    if (Smoothing && Win32.IsKeyDown(Keys.Escape)) Smoothing = false;
                     if (Smoothing && LastDismissWasDueToEscape) Smoothing = false;
                     
                     if (Smoothing)
@@ -288,7 +288,7 @@ namespace TaskbarDock
                 foreach (IFlyout Flyout in AllActivePopups)
                 {
                     if (Flyout is FlyoutBubbleWrapper)
-                        if (Settings.AeroPeekAbovePopupEnabled_ConsiderDWM) ((FlyoutBubbleWrapper)Flyout).DoubleBlurOpacity = 0; else ((FlyoutBubbleWrapper)Flyout).DoubleBlurOpacity = (double)AeroPeek.Opacity;
+                        if (Settings.AeroPeekAbovePopupEnabled_ConsiderDWM) ((FlyoutBubbleWrapper)Flyout).DoubleBlurOpacity = 0; else ((FlyoutBubbleWrapper)Flyout).DoubleBlurOpacity = AeroPeek.Opacity;
                 }
             }
 
