@@ -17,35 +17,28 @@ namespace TaskbarDock
             {
                 get
                 {
-                    IntPtr Result = Win32.FindWindow("Shell_TrayWnd", "");
-                    return Result;
+                    return Win32.FindWindow("Shell_TrayWnd", "");
                 }
             }
             public static IntPtr hwndRebar
             {
                 get
                 {
-                    IntPtr Parent = hwndTaskbar;
-                    IntPtr Result = Win32.FindWindowEx(Parent, IntPtr.Zero, "ReBarWindow32", "");
-                    return Result;
+                    return Win32.FindWindowEx(hwndTaskbar, IntPtr.Zero, "ReBarWindow32", "");
                 }
             }
             public static IntPtr hwndRunningApps
             {
                 get
                 {
-                    IntPtr Parent = hwndRebar;
-                    IntPtr Result = Win32.FindWindowEx_NoName(Parent, IntPtr.Zero, "MSTaskSwWClass", IntPtr.Zero);
-                    return Result;
+                    return Win32.FindWindowEx_NoName(hwndRebar, IntPtr.Zero, "MSTaskSwWClass", IntPtr.Zero);
                 }
             }
             public static IntPtr hwndRunningAppsList
             {
                 get
                 {
-                    IntPtr Parent = hwndRunningApps;
-                    IntPtr Result = Win32.FindWindowEx_NoName(Parent, IntPtr.Zero, "MSTaskListWClass", IntPtr.Zero);
-                    return Result;
+                    return Win32.FindWindowEx_NoName(hwndRunningApps, IntPtr.Zero, "MSTaskListWClass", IntPtr.Zero);
                 }
             }
             #endregion
