@@ -54,7 +54,7 @@ namespace TaskbarDock
         private static bool HooksStarted;
         /// <summary>
         /// The hook host (/elevatedhooks /run) follows the links as the service does; on Windows the
-        /// shell hooks would be installed here, which this machine has no stand-in for.
+        /// shell hooks would be installed here.
         /// </summary>
         public static void StartHooks(bool Param)
         {
