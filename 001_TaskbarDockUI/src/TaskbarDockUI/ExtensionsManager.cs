@@ -17,7 +17,7 @@ namespace TaskbarDockUI
         /// </summary>
         static List<String> AttemptedLoads = new List<String>();
         static Dictionary<String, ITaskbarExtension> ExtensionsList = new Dictionary<String, ITaskbarExtension>();
-        static object SyncLock1 = new object(), SyncLock2 = new object();
+        static object JudgingLock = new object(), PopupCreationLock = new object();
 
         /// <summary>
         /// Extensions are loaded before ItemAdded is hooked, so items added after that point are
@@ -140,7 +140,7 @@ namespace TaskbarDockUI
         {
             // Serialises judging across thread-pool callbacks. SetApartmentState throws once a
             // thread has started, so failures here are ignored.
-            lock (SyncLock1)
+            lock (JudgingLock)
             {
                 try
                 {
@@ -212,23 +212,23 @@ namespace TaskbarDockUI
                 // there because they may have changed since judging on the worker thread.
                 TaskbarDock.ShellIntegrationInterface.BeginInvokeUI(new MethodInvoker(delegate()
                 {
-                    lock (SyncLock2)
+                    lock (PopupCreationLock)
                     {
                         try
                         {
                         if (Item.GetAllPopups().Count >= 1) SelectedBinExtension = null;
                         if (Item.GetAllPopups().Count >= 2) SelectedTaskletExtension = null;
 
-			IFlyout Popup = null, Popup2 = null;
+			IFlyout BinPopup = null, TaskletPopup = null;
 			if (SelectedBinExtension != null)
-			Popup = SelectedBinExtension.Instantiate(Item.Title, Item.PinnedLink, Item.BinnedLinks);
+			BinPopup = SelectedBinExtension.Instantiate(Item.Title, Item.PinnedLink, Item.BinnedLinks);
                         if (SelectedTaskletExtension != null)
-                            Popup2 = SelectedTaskletExtension.Instantiate(Item.Title, Item.PinnedLink, Item.BinnedLinks);
+                            TaskletPopup = SelectedTaskletExtension.Instantiate(Item.Title, Item.PinnedLink, Item.BinnedLinks);
                             
-                        if (Popup != null)
-                            Item.AddPopup(Popup, true);
-                        if (Popup2 != null)
-                            Item.AddPopup(Popup2, false);
+                        if (BinPopup != null)
+                            Item.AddPopup(BinPopup, true);
+                        if (TaskletPopup != null)
+                            Item.AddPopup(TaskletPopup, false);
                         }
                         catch(Exception Ex) {
                             TaskbarDock.TraceLog.WriteLine("ERROR CREATING POPUP: " + Ex.Message + Ex.StackTrace);
