@@ -817,20 +817,19 @@ namespace TaskbarDockUI.Services
             var list = new List<string>();
             // Builds a reversed copy, so links are unpinned in the opposite order to how they were
             // pinned.
-            foreach (var lnk in Program.BinnedLinksRecentlyPinnedToTaskbar) { var lnk2 = lnk; list.Insert(0, lnk2); }
+            foreach (var lnk in Program.BinnedLinksRecentlyPinnedToTaskbar) { list.Insert(0, lnk); }
 
             foreach (var lnk in list)
             {
-                var lnk2 = lnk;
                 try
                 {
                     // The copy in the taskbar pinned folder is unpinned when it exists; otherwise
                     // the original path in the bin is used.
-                    var lnkdest = Path.Combine(Directories.PinnedLinksFolders.TaskbarPinnedApps, new FileInfo(lnk2).Name);
+                    var lnkdest = Path.Combine(Directories.PinnedLinksFolders.TaskbarPinnedApps, new FileInfo(lnk).Name);
                     if (File.Exists(lnkdest))
                         TaskbarDock.ShellIntegrationInterface.Taskbar.UnPinFromTaskbar(lnkdest);
                     else
-                        TaskbarDock.ShellIntegrationInterface.Taskbar.UnPinFromTaskbar(lnk2);
+                        TaskbarDock.ShellIntegrationInterface.Taskbar.UnPinFromTaskbar(lnk);
                 }
                 catch { }
                 System.Threading.Thread.Sleep(50);
