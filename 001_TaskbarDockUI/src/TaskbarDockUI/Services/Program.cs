@@ -536,7 +536,7 @@ namespace TaskbarDockUI.Services
             wnd.Visibility = System.Windows.Visibility.Visible;
             var injecttimer = new Timer();
             injecttimer.Interval = 10;
-            injecttimer.Tick += delegate(object a, EventArgs b)
+            injecttimer.Tick += delegate(object sender, EventArgs e)
             {
 
                     // explorer not ready yet; do a cheap test to see if it is or not, then if not, delay the injection
