@@ -528,11 +528,11 @@ namespace TaskbarDockUI.Services
 													// Copy the output to the local file
 													int count = 0;
 													int totalCount = 0;
-													byte[] hitch = new byte[32768];
+													byte[] DownloadBuffer = new byte[32768];
 
-													while ((count = responseStream.Read(hitch, 0, hitch.Length)) > 0)
+													while ((count = responseStream.Read(DownloadBuffer, 0, DownloadBuffer.Length)) > 0)
 													{
-														outfile.Write(hitch, 0, count);
+														outfile.Write(DownloadBuffer, 0, count);
 														totalCount += count;
 													}
 
