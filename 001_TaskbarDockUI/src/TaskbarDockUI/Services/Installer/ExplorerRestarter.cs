@@ -50,11 +50,11 @@ namespace TaskbarDockUI.Services.Installer
                             bool Delegated = RenvaVex.Common.Win32.SendMessage(_MarshalWindow, TaskbarDock.Constants.NotificationMessages.Installation.RunInstallationCommand, (IntPtr)0, (IntPtr)0) == (IntPtr)2;
                             if (Delegated)
                             {
-                                DateTime wT = DateTime.Now;
+                                DateTime WaitStarted = DateTime.Now;
                                 // Polls every 250 ms for up to 10 seconds of wall-clock time,
                                 // stopping as soon as a window carrying the signal property turns
                                 // up.
-                                while (ExplorerRestartWorker == IntPtr.Zero && (DateTime.Now - wT).TotalSeconds < 10)
+                                while (ExplorerRestartWorker == IntPtr.Zero && (DateTime.Now - WaitStarted).TotalSeconds < 10)
                                 {
                                     RenvaVex.Common.Win32.EnumWindows(new RenvaVex.Common.Win32.EnumWindowsProc(delegate (IntPtr hwnd, IntPtr lParam)
                                     {
