@@ -186,14 +186,14 @@ namespace TaskbarDockUI.Services {
                     var InputPoint = new RenvaVex.Common.Win32.Point();
                     RenvaVex.Common.Win32.GetCursorPos(ref InputPoint);
 
-                    var NativeMouse = base.PointToScreen(new Point(186, 53));
+                    var MenuAnchor = base.PointToScreen(new Point(186, 53));
 
                     System.Windows.Forms.ToolStripDropDownMenu DropDownMenu = new System.Windows.Forms.ToolStripDropDownMenu();
                     DropDownMenu.Items.Add("Skip this update", null, delegate(object sender, EventArgs e) { HandleCommand(HitTestResult.Skip); });
                     DropDownMenu.Items.Add("Ask again tomorrow", null, delegate(object sender, EventArgs e) { HandleCommand(HitTestResult.Later); });
                     // The offset from the form's position is undone, so the menu opens above and
                     // to the right of image point (186, 53) in screen pixels.
-                    DropDownMenu.Show(MenuTarget, new System.Drawing.Point((int)(-MenuTarget.Left + NativeMouse.X), (int)(-MenuTarget.Top + NativeMouse.Y)), System.Windows.Forms.ToolStripDropDownDirection.AboveRight);
+                    DropDownMenu.Show(MenuTarget, new System.Drawing.Point((int)(-MenuTarget.Left + MenuAnchor.X), (int)(-MenuTarget.Top + MenuAnchor.Y)), System.Windows.Forms.ToolStripDropDownDirection.AboveRight);
                     MenuTarget.Close();
                     break;
                 case HitTestResult.Later:
