@@ -314,8 +314,7 @@ namespace TaskbarDockUI.Services.TaskbarDragHoverDetection {
 			if (UseBackupDetectionMode) {
 				// Backup IF: If we're not hovering over any taskbar items, we cancel the process altogether
 				TaskbarItem TaskbarItemUnderCursor = null;
-				foreach (TaskbarItem Item in TaskbarDock.ShellIntegrationInterface.TaskbarList.Items) {
-					TaskbarItem TaskbarItem = Item;
+				foreach (TaskbarItem TaskbarItem in TaskbarDock.ShellIntegrationInterface.TaskbarList.Items) {
 					if (TaskbarItem == DraggingItem || TaskbarItem.IsDragging) continue;
 
 					if (TaskbarItem.Title == TaskbarDock.ShellIntegrationInterface.Taskbar.RecycleBinLocalizedName) continue;
@@ -347,8 +346,7 @@ namespace TaskbarDockUI.Services.TaskbarDragHoverDetection {
 			TaskbarItem HoveringItem = null;
 
 			// Determine the hovering item, based on the amount of overlap with the dragged item
-			foreach (TaskbarItem Item in TaskbarDock.ShellIntegrationInterface.TaskbarList.Items) {
-				TaskbarItem TaskbarItem = Item;
+			foreach (TaskbarItem TaskbarItem in TaskbarDock.ShellIntegrationInterface.TaskbarList.Items) {
 
 				// Ignore invalid regions
 				if (TaskbarItem == DraggingItem || TaskbarItem.IsDragging) continue;
