@@ -342,7 +342,7 @@ namespace TaskbarDockUI.Services.TaskbarDragHoverDetection {
 			}
 
 
-			int HoveringItem_Percentage = 0;
+			int HoveringItem_OverlapPixels = 0;
 			TaskbarItem HoveringItem = null;
 
 			// Determine the hovering item, based on the amount of overlap with the dragged item
@@ -373,9 +373,9 @@ namespace TaskbarDockUI.Services.TaskbarDragHoverDetection {
 				}
 
 				// Ignore items we're not overlapping least by
-				if (OverlapSize <= HoveringItem_Percentage) continue;
+				if (OverlapSize <= HoveringItem_OverlapPixels) continue;
 
-				HoveringItem_Percentage = OverlapSize;
+				HoveringItem_OverlapPixels = OverlapSize;
 				HoveringItem = TaskbarItem;
 			}
 
@@ -387,9 +387,8 @@ namespace TaskbarDockUI.Services.TaskbarDragHoverDetection {
 
 			// The overlap as a fraction of the dragged button's length along the taskbar, for
 			// example 20 px out of 60 is 0.33.
-			double HoveringItem_PercentageDouble = (double)HoveringItem_Percentage / (double)RequiredOverlapPixels;
+			double HoveringItem_PercentageDouble = (double)HoveringItem_OverlapPixels / (double)RequiredOverlapPixels;
 
-			int OverlapPixels = HoveringItem_Percentage;
 			double Threshold = EnterTheshold;
 			int ThresholdPixels = EnterThesholdPixels;
 
@@ -409,7 +408,7 @@ namespace TaskbarDockUI.Services.TaskbarDragHoverDetection {
 			// Ignore if the overlap is invalid
 			// Either overlapping items by pixels
 			if (UseBackupDetectionMode) {
-				if (OverlapPixels < ThresholdPixels) return null;
+				if (HoveringItem_OverlapPixels < ThresholdPixels) return null;
 			}
 			// or overlapping item by a certain percentage
 			else {
