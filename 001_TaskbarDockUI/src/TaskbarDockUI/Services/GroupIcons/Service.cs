@@ -775,8 +775,7 @@ namespace TaskbarDockUI.Services.GroupIcons
 						// current order, so reordering never drops an icon.
 						foreach (AnimatingIcon ExistingIcon in Icons) // add the icons we didn't know about before
 						{
-							AnimatingIcon FoundIcon = ExistingIcon;
-							if (!NewIcons.Contains(FoundIcon)) NewIcons.Add(FoundIcon);
+							if (!NewIcons.Contains(ExistingIcon)) NewIcons.Add(ExistingIcon);
 						}
 						if (!Utils.ListsEqual<AnimatingIcon>(Icons, NewIcons))
 						{
@@ -1839,18 +1838,16 @@ namespace TaskbarDockUI.Services.GroupIcons
 					if (Settings.StyleRunning == 0 || (!HasOpenedApps && Settings.StyleIdle == 0))
 					{
 						// off, use the app icon only
-						foreach (AnimatingIcon IconSearch in Icons) // finish siderails mode display (if required)
+						foreach (AnimatingIcon Candidate in Icons) // finish siderails mode display (if required)
 						{
-							AnimatingIcon Candidate = IconSearch;
 							if (Candidate.Path.ToLower() == Item.PinnedLinkPath.ToLower()) continue; // leave this one alone
 							IconsToFadeOut.Add(Candidate);
 							Dirty = true;
 						}
 						// Removal happens in a second loop because Icons cannot be modified while
 						// the first loop enumerates it.
-						foreach (AnimatingIcon Icon in IconsToFadeOut)
+						foreach (AnimatingIcon Candidate in IconsToFadeOut)
 						{
-							AnimatingIcon Candidate = Icon;
 							if (Icons.Contains(Candidate)) Icons.Remove(Candidate);
 						}
 						// The highlight list always mirrors the current open links, so a later
@@ -1962,9 +1959,8 @@ namespace TaskbarDockUI.Services.GroupIcons
 
 							// final list : items in the list that are opened
 							List<string> FinalList = new List<string>();
-							foreach (string SearchString in NewLinksOpen)
+							foreach (string Search in NewLinksOpen)
 							{
-								string Search = SearchString;
 								FinalList.Add(Search);
 								// At most four open items are considered for taking over
 								// quadrants.
@@ -1973,9 +1969,8 @@ namespace TaskbarDockUI.Services.GroupIcons
 
 							// collect the opened items that are not already in the list
 							List<string> ItemsTaken = new List<string>();
-							foreach (string SearchString in FinalList)
+							foreach (string Search in FinalList)
 							{
-								string Search = SearchString;
 								// Open items already shown in a quadrant need no slot.
 								if (Utils.ListsContainsCaseInsensitive(NewLinksBinned, Search)) continue; // we already have this item
 								ItemsTaken.Add(Search);
