@@ -379,17 +379,17 @@ namespace TaskbarDockUI.Services.GroupIcons
 							g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
 
 							g.Clear(Color.FromArgb(0, 0, 0, 0));
-							foreach (AnimatingIcon i in IconsDrawing) // blit all the icons
+							foreach (AnimatingIcon Icon in IconsDrawing) // blit all the icons
 							{
 								// Icons whose image failed to load, that are fully transparent, or
 								// that have zero size are skipped. If all are skipped, the item
 								// icon is cleared.
-								if (i.Image == null || i.Image.Width <= 0) continue; // skip nulls
-								if (i.Opacity <= 0) continue; // nothing to draw
+								if (Icon.Image == null || Icon.Image.Width <= 0) continue; // skip nulls
+								if (Icon.Opacity <= 0) continue; // nothing to draw
 
-								if (i.CX <= 0 || i.CY <= 0) continue; // skip it
+								if (Icon.CX <= 0 || Icon.CY <= 0) continue; // skip it
 
-								g.DrawImage(i.Image, new Rectangle(i.X, i.Y, i.CX, i.CY), 0, 0, i.Image.Width, i.Image.Height, GraphicsUnit.Pixel, RenvaVex.Common.GraphicsUtils.GraphicsHelp.GetAlphaMatrix(i.Opacity));
+								g.DrawImage(Icon.Image, new Rectangle(Icon.X, Icon.Y, Icon.CX, Icon.CY), 0, 0, Icon.Image.Width, Icon.Image.Height, GraphicsUnit.Pixel, RenvaVex.Common.GraphicsUtils.GraphicsHelp.GetAlphaMatrix(Icon.Opacity));
 								Dirty = true;
 							}
 						}
@@ -867,18 +867,18 @@ namespace TaskbarDockUI.Services.GroupIcons
 							g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
 
 							g.Clear(Color.FromArgb(0, 0, 0, 0));
-							foreach (AnimatingIcon i in IconsDrawing) // blit all the icons
+							foreach (AnimatingIcon Icon in IconsDrawing) // blit all the icons
 							{
-								if (i.Image == null || i.Image.Width <= 0) continue; // skip nulls
-								if (i.Opacity <= 0) continue; // nothing to draw
+								if (Icon.Image == null || Icon.Image.Width <= 0) continue; // skip nulls
+								if (Icon.Opacity <= 0) continue; // nothing to draw
 
-								if (i.CX <= 0 || i.CY <= 0) continue; // skip it
+								if (Icon.CX <= 0 || Icon.CY <= 0) continue; // skip it
 
-								int Opacity = i.Opacity;
+								int Opacity = Icon.Opacity;
 								// Dimmed icons are drawn at a quarter of their animated opacity.
 								// For example, 255 becomes 63.
-								if (i.Dimmed) Opacity /= 4;
-								g.DrawImage(i.Image, new Rectangle(i.X, i.Y, i.CX, i.CY), 0, 0, i.Image.Width, i.Image.Height, GraphicsUnit.Pixel, RenvaVex.Common.GraphicsUtils.GraphicsHelp.GetAlphaMatrix(Opacity));
+								if (Icon.Dimmed) Opacity /= 4;
+								g.DrawImage(Icon.Image, new Rectangle(Icon.X, Icon.Y, Icon.CX, Icon.CY), 0, 0, Icon.Image.Width, Icon.Image.Height, GraphicsUnit.Pixel, RenvaVex.Common.GraphicsUtils.GraphicsHelp.GetAlphaMatrix(Opacity));
 								Dirty = true;
 							}
 						}
@@ -1361,14 +1361,14 @@ namespace TaskbarDockUI.Services.GroupIcons
 							g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
 
 							g.Clear(Color.FromArgb(0, 0, 0, 0));
-							foreach (AnimatingIcon i in IconsDrawing) // blit all the icons
+							foreach (AnimatingIcon Icon in IconsDrawing) // blit all the icons
 							{
-								if (i.Image == null || i.Image.Width <= 0) continue; // skip nulls
-								if (i.Opacity <= 0) continue; // nothing to draw
+								if (Icon.Image == null || Icon.Image.Width <= 0) continue; // skip nulls
+								if (Icon.Opacity <= 0) continue; // nothing to draw
 
-								if (i.CX <= 0 || i.CY <= 0) continue; // skip it
+								if (Icon.CX <= 0 || Icon.CY <= 0) continue; // skip it
 
-								g.DrawImage(i.Image, new Rectangle(i.X, i.Y, i.CX, i.CY), 0, 0, i.Image.Width, i.Image.Height, GraphicsUnit.Pixel, RenvaVex.Common.GraphicsUtils.GraphicsHelp.GetAlphaMatrix(i.Opacity));
+								g.DrawImage(Icon.Image, new Rectangle(Icon.X, Icon.Y, Icon.CX, Icon.CY), 0, 0, Icon.Image.Width, Icon.Image.Height, GraphicsUnit.Pixel, RenvaVex.Common.GraphicsUtils.GraphicsHelp.GetAlphaMatrix(Icon.Opacity));
 								Dirty = true;
 							}
 						}
@@ -2231,23 +2231,23 @@ namespace TaskbarDockUI.Services.GroupIcons
 								g.DrawImage(BaseIcon, new Rectangle(2, 2, IconSize, IconSize), 0, 0, BaseIcon.Width, BaseIcon.Height, GraphicsUnit.Pixel, RenvaVex.Common.GraphicsUtils.GraphicsHelp.GetAlphaMatrix(Settings.StyleTransparencyBackdrop));
 							}
 
-							foreach (AnimatingIcon i in IconsDrawing) // blit all the icons
+							foreach (AnimatingIcon Icon in IconsDrawing) // blit all the icons
 							{
 								// draw the icon
-								if (i == null) continue;
+								if (Icon == null) continue;
 								// Read once into a local, because Image switches between the 16
 								// and 32 px bitmap as CX animates.
-								Bitmap IconImage = i.Image;
+								Bitmap IconImage = Icon.Image;
 								if (IconImage == null) continue; // no don't draw
-								int OpacityOfIcon = i.Opacity;
+								int OpacityOfIcon = Icon.Opacity;
 
 								// lock the image before we check it's properties
 								lock (IconImage)
 								{
 									if (IconImage.Width <= 0) continue; // skip 0 width icons
-									if (i.CX <= 0 || i.CY <= 0) continue; // skip empty icons
+									if (Icon.CX <= 0 || Icon.CY <= 0) continue; // skip empty icons
 									if (OpacityOfIcon <= 0) continue; // nothing to draw
-									g.DrawImage(IconImage, new Rectangle(i.X, i.Y, i.CX, i.CY), 0, 0, IconImage.Width, IconImage.Height, GraphicsUnit.Pixel, RenvaVex.Common.GraphicsUtils.GraphicsHelp.GetAlphaMatrix(OpacityOfIcon));
+									g.DrawImage(IconImage, new Rectangle(Icon.X, Icon.Y, Icon.CX, Icon.CY), 0, 0, IconImage.Width, IconImage.Height, GraphicsUnit.Pixel, RenvaVex.Common.GraphicsUtils.GraphicsHelp.GetAlphaMatrix(OpacityOfIcon));
 								}
 
 								// draw the overlay too
@@ -2256,12 +2256,12 @@ namespace TaskbarDockUI.Services.GroupIcons
 									// The overlay badge covers the bottom-right quarter of each
 									// mini and fades with it. Any failure to fetch or draw it
 									// leaves the mini itself intact.
-									Bitmap OverlayIconImage = Item.LocateOverlayIcon(i.Path);
+									Bitmap OverlayIconImage = Item.LocateOverlayIcon(Icon.Path);
 									if (OverlayIconImage != null)
 									{
 										lock (OverlayIconImage)
 										{
-											g.DrawImage(OverlayIconImage, new Rectangle(i.X + (i.CX / 2), i.Y + (i.CY / 2), (i.CX / 2), (i.CY / 2)), 0, 0, OverlayIconImage.Width, OverlayIconImage.Height, GraphicsUnit.Pixel, RenvaVex.Common.GraphicsUtils.GraphicsHelp.GetAlphaMatrix(OpacityOfIcon));
+											g.DrawImage(OverlayIconImage, new Rectangle(Icon.X + (Icon.CX / 2), Icon.Y + (Icon.CY / 2), (Icon.CX / 2), (Icon.CY / 2)), 0, 0, OverlayIconImage.Width, OverlayIconImage.Height, GraphicsUnit.Pixel, RenvaVex.Common.GraphicsUtils.GraphicsHelp.GetAlphaMatrix(OpacityOfIcon));
 										}
 									}
 								}
