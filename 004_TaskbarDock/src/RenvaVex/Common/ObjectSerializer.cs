@@ -28,15 +28,15 @@ namespace RenvaVex.Common
 
         public static object Deserialize(System.Type type, XmlDocument xmlDoc)
         {
-            object obj2;
+            object Result;
             // Reads from the root element, so anything before it, such as the XML declaration, is
             // not passed to the serializer.
             using (XmlNodeReader reader = new XmlNodeReader(xmlDoc.DocumentElement))
             {
                 XmlSerializer serializer = new XmlSerializer(type);
-                obj2 = serializer.Deserialize(reader);
+                Result = serializer.Deserialize(reader);
             }
-            return obj2;
+            return Result;
         }
 
         public static object Deserialize(System.Type type, Stream stream)
@@ -49,7 +49,7 @@ namespace RenvaVex.Common
         {
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.XmlResolver = null;
-            object obj2;
+            object Result;
             // Drops any leading text, such as a byte-order mark or whitespace, before the first
             // tag. If there is no '<' at all, LoadXml throws.
             int index = xml.IndexOf("<");
@@ -61,9 +61,9 @@ namespace RenvaVex.Common
             using (XmlNodeReader reader = new XmlNodeReader(xmlDoc.DocumentElement))
             {
                 XmlSerializer serializer = new XmlSerializer(type);
-                obj2 = serializer.Deserialize(reader);
+                Result = serializer.Deserialize(reader);
             }
-            return obj2;
+            return Result;
         }
 
         public static void Serialize(object obj, string path)
@@ -80,15 +80,13 @@ namespace RenvaVex.Common
         /// </summary>
         public static string SeralizeToString(object obj)
         {
-            string str = null;
             MemoryStream w = new MemoryStream();
             XmlSerializer xs = new XmlSerializer(obj.GetType());
             System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
             XmlTextWriter xtw = new XmlTextWriter(w, encoding);
             xs.Serialize(xtw, obj);
             w = (MemoryStream) xtw.BaseStream;
-            str = encoding.GetString(w.ToArray());
-            return str;
+            return encoding.GetString(w.ToArray());
         }
     }
 }
