@@ -37,7 +37,7 @@ namespace TaskbarDock.ShellUtils
                 if (Path == "" || !File.Exists(Path))
                     return null;
 
-                Bitmap Bitmap1 = null;
+                Bitmap Result = null;
                 try
                 {
                     int Width = 0;
@@ -48,12 +48,12 @@ namespace TaskbarDock.ShellUtils
                     // The copy must be made before FreeDIB, because the wrapped bitmap only points
                     // into the DIB's memory.
                     using (Bitmap DIBBitmap = GraphicHelpers.BitmapFromDIB32(Width, Height, ScanData))
-                        Bitmap1 = GraphicHelpers.CopyBitmap(DIBBitmap);
+                        Result = GraphicHelpers.CopyBitmap(DIBBitmap);
                     if (DIBSection != IntPtr.Zero)
                         NativeMethods.FreeDIB(ref DIBSection);
                 }
                 catch (Exception) { }
-                return Bitmap1;
+                return Result;
             }
         }
 
@@ -67,7 +67,7 @@ namespace TaskbarDock.ShellUtils
                 if (Path == "" && Pidl == IntPtr.Zero)
                     return null;
 
-                Bitmap Bitmap1 = null;
+                Bitmap Result = null;
                 try
                 {
                     int Width = 0;
@@ -76,12 +76,12 @@ namespace TaskbarDock.ShellUtils
                     IntPtr DIBSection = IntPtr.Zero;
                     NativeMethods.ShellGraphics_LoadIconOfFile(Path, Pidl, ref DIBSection, ref ScanData, ref Width, ref Height);
                     using (Bitmap DIBBitmap = GraphicHelpers.BitmapFromDIB32(Width, Height, ScanData))
-                        Bitmap1 = GraphicHelpers.CopyBitmap(DIBBitmap);
+                        Result = GraphicHelpers.CopyBitmap(DIBBitmap);
                     if (DIBSection != IntPtr.Zero)
                         NativeMethods.FreeDIB(ref DIBSection);
                 }
                 catch (Exception) { }
-                return Bitmap1;
+                return Result;
             }
         }
 
@@ -95,16 +95,16 @@ namespace TaskbarDock.ShellUtils
                     return null;
                 // The negative stride walks rows backward from Scan0. The pixels are read as
                 // premultiplied ARGB, and this Bitmap does not own them.
-                Bitmap Bitmap2 = new Bitmap(width, height, -(4 * width), PixelFormat.Format32bppPArgb, Scan0);
+                Bitmap Wrapped = new Bitmap(width, height, -(4 * width), PixelFormat.Format32bppPArgb, Scan0);
                 // A zero-sized result is disposed and reported as null, so callers only check for
                 // null.
-                if (Bitmap2 != null && (Bitmap2.Width == 0 || Bitmap2.Height == 0))
+                if (Wrapped != null && (Wrapped.Width == 0 || Wrapped.Height == 0))
                 {
-                    Bitmap2.Dispose();
-                    Bitmap2 = null;
+                    Wrapped.Dispose();
+                    Wrapped = null;
                     return null;
                 }
-                return Bitmap2;
+                return Wrapped;
             }
 
             // Copies a Bitmap.
@@ -116,12 +116,12 @@ namespace TaskbarDock.ShellUtils
                     return null;
                 // The copy is a plain (non-premultiplied) ARGB bitmap with its own memory, so it
                 // stays valid after the source memory is freed.
-                Bitmap Bitmap2 = new Bitmap(Bitmap.Width, Bitmap.Height, PixelFormat.Format32bppArgb);
-                Graphics graphics1 = Graphics.FromImage(Bitmap2);
-                graphics1.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.High;
-                graphics1.DrawImage(Bitmap, new Rectangle(0, 0, Bitmap.Width, Bitmap.Height), 0, 0, Bitmap.Width, Bitmap.Height, GraphicsUnit.Pixel);
-                graphics1.Dispose();
-                return Bitmap2;
+                Bitmap Copy = new Bitmap(Bitmap.Width, Bitmap.Height, PixelFormat.Format32bppArgb);
+                Graphics CopyGraphics = Graphics.FromImage(Copy);
+                CopyGraphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.High;
+                CopyGraphics.DrawImage(Bitmap, new Rectangle(0, 0, Bitmap.Width, Bitmap.Height), 0, 0, Bitmap.Width, Bitmap.Height, GraphicsUnit.Pixel);
+                CopyGraphics.Dispose();
+                return Copy;
             }
         }
         #endregion
