@@ -180,56 +180,55 @@ namespace TaskbarDock.ShellUtils
         public static IntPtr FromDataObject(MemoryStream ShellIDListArrayDataStream)
         {
             IntPtr Pidl = IntPtr.Zero;
-            MemoryStream stream1 = ShellIDListArrayDataStream;
             
-            byte[] data = stream1.ToArray();
+            byte[] data = ShellIDListArrayDataStream.ToArray();
             if (data != null && data.Length > 0)
             {
                 IntPtr memData = Marshal.AllocCoTaskMem(data.Length);
                 Marshal.Copy(data, 0, memData, data.Length);
-                CIDA CIDA1 = (CIDA)Marshal.PtrToStructure(memData, typeof(CIDA));
-                if (CIDA1.cidl != 0)
+                CIDA IDListArray = (CIDA)Marshal.PtrToStructure(memData, typeof(CIDA));
+                if (IDListArray.cidl != 0)
                 {
                     // The parent runs from aoffset[0] up to aoffset[1], and the item is assumed to
                     // run to the end of the buffer. For example, with 100 bytes and offsets 12 and
                     // 40, the parent is 28 bytes and the item is 60.
-                    uint parentLength = CIDA1.aoffset[1] - CIDA1.aoffset[0];
-                    uint PidlSize = ((uint)data.Length) - CIDA1.aoffset[1];
+                    uint parentLength = IDListArray.aoffset[1] - IDListArray.aoffset[0];
+                    uint PidlSize = ((uint)data.Length) - IDListArray.aoffset[1];
                     // The parent must not run backwards, and the item must be non-empty and lie
                     // inside the buffer, before anything is copied.
-                    if (CIDA1.aoffset[0] <= CIDA1.aoffset[1] && CIDA1.aoffset[1] < data.Length)
+                    if (IDListArray.aoffset[0] <= IDListArray.aoffset[1] && IDListArray.aoffset[1] < data.Length)
                     {
                         byte[] parentPidlData = new byte[parentLength];
                         byte[] PidlData = new byte[PidlSize];
                         // A zero-length parent is not copied; the resulting Pidl is then invalid
                         // and its pointer is zero.
                         if (parentLength != 0)
-                            Array.Copy(data, CIDA1.aoffset[0], parentPidlData, 0, parentLength);
-                        Array.Copy(data, CIDA1.aoffset[1], PidlData, 0, PidlSize);
+                            Array.Copy(data, IDListArray.aoffset[0], parentPidlData, 0, parentLength);
+                        Array.Copy(data, IDListArray.aoffset[1], PidlData, 0, PidlSize);
                         Pidl parentPidl = new Pidl(parentPidlData);
-                        Pidl PidlToConcat1 = new Pidl(PidlData);
+                        Pidl ItemPidl = new Pidl(PidlData);
 
                         //Concatenate PIDLS
                         IntPtr parentPidlPtr = parentPidl.PidlPtr;
-                        IntPtr Pidl1 = PidlToConcat1.PidlPtr;
+                        IntPtr ItemPidlPtr = ItemPidl.PidlPtr;
 
-                        if (Pidl1 != IntPtr.Zero)
+                        if (ItemPidlPtr != IntPtr.Zero)
                         {
-                            IntPtr FullPidl1 = NativeMethods.Pidl_Concatenate(parentPidlPtr, Pidl1);
-                            if (FullPidl1 != IntPtr.Zero)
+                            IntPtr FullPidl = NativeMethods.Pidl_Concatenate(parentPidlPtr, ItemPidlPtr);
+                            if (FullPidl != IntPtr.Zero)
                             {
-                                int newSize = NativeMethods.Pidl_GetSize(FullPidl1);
+                                int newSize = NativeMethods.Pidl_GetSize(FullPidl);
                                 if (newSize > 0)
                                 {
-                                    Pidl = FullPidl1;
+                                    Pidl = FullPidl;
                                 }
                                 else
-                                    NativeMethods.Pidl_Free(FullPidl1);
+                                    NativeMethods.Pidl_Free(FullPidl);
                             }
                         }
                         // Pidl_Concatenate copies both parts, so their task memory is freed here.
                         parentPidl.Dispose();
-                        PidlToConcat1.Dispose();
+                        ItemPidl.Dispose();
                     }
                 }
                 // The raw CIDA copy is needed only for PtrToStructure and is always released once
