@@ -174,9 +174,9 @@ namespace TaskbarDockUI.Controls
                 Watcher = null;
             }
 
-            ah = null;
+            ChangedHandlers = null;
         }
-        FolderDataSourceChanged ah;
+        FolderDataSourceChanged ChangedHandlers;
         /// <summary>
         /// The add and remove accessors retry Delegate.Combine or Remove with CompareExchange until
         /// no other thread has swapped the handler list in between. This avoids a lock while
@@ -186,27 +186,27 @@ namespace TaskbarDockUI.Controls
         {
             add
             {
-                FolderDataSourceChanged a = ah;
-                FolderDataSourceChanged ac;
+                FolderDataSourceChanged Seen = ChangedHandlers;
+                FolderDataSourceChanged Expected;
                 do
                 {
-                    ac = a;
-                    FolderDataSourceChanged combinedah = (FolderDataSourceChanged)System.Delegate.Combine(ac, value);
-                    a = System.Threading.Interlocked.CompareExchange(ref ah, combinedah, ac);
+                    Expected = Seen;
+                    FolderDataSourceChanged Combined = (FolderDataSourceChanged)System.Delegate.Combine(Expected, value);
+                    Seen = System.Threading.Interlocked.CompareExchange(ref ChangedHandlers, Combined, Expected);
                 }
-                while ((object)a != (object)ac);
+                while ((object)Seen != (object)Expected);
             }
             remove
             {
-                FolderDataSourceChanged a = ah;
-                FolderDataSourceChanged ac;
+                FolderDataSourceChanged Seen = ChangedHandlers;
+                FolderDataSourceChanged Expected;
                 do
                 {
-                    ac = a;
-                    FolderDataSourceChanged removedah = (FolderDataSourceChanged)System.Delegate.Remove(ac, value);
-                    a = System.Threading.Interlocked.CompareExchange(ref ah, removedah, ac);
+                    Expected = Seen;
+                    FolderDataSourceChanged Removed = (FolderDataSourceChanged)System.Delegate.Remove(Expected, value);
+                    Seen = System.Threading.Interlocked.CompareExchange(ref ChangedHandlers, Removed, Expected);
                 }
-                while ((object)a != (object)ac);
+                while ((object)Seen != (object)Expected);
             }
         }
         void IFolderDataSource.Update() 
@@ -317,7 +317,7 @@ namespace TaskbarDockUI.Controls
                 // new order.
                 Save();
 
-                if (ah != null) ah(this);
+                if (ChangedHandlers != null) ChangedHandlers(this);
             }
 
         }
