@@ -29,11 +29,11 @@ namespace RenvaVex.Common.Skinning
 
             // Leaves the window out of Aero Peek and turns off non-client rendering, so only the
             // blur behind it is seen.
-            int d;
-            d = 1;
-            Win32.DwmSetWindowAttribute(this.Handle, Win32.DWMWA_EXCLUDED_FROM_PEEK, ref d, 4);
-            d = 2;
-            Win32.DwmSetWindowAttribute(this.Handle, Win32.DWMWA_NCRENDERING_POLICY, ref d, 4);
+            int AttributeValue;
+            AttributeValue = 1;
+            Win32.DwmSetWindowAttribute(this.Handle, Win32.DWMWA_EXCLUDED_FROM_PEEK, ref AttributeValue, 4);
+            AttributeValue = 2;
+            Win32.DwmSetWindowAttribute(this.Handle, Win32.DWMWA_NCRENDERING_POLICY, ref AttributeValue, 4);
 
             // Message 134 is WM_NCACTIVATE; wParam 1 draws the window as active.
             Win32.PostMessage(this.Handle, 134, (IntPtr)1, (IntPtr)0);
@@ -42,7 +42,7 @@ namespace RenvaVex.Common.Skinning
 
             // Closes together with FollowForm, marshalled to this window's thread when needed;
             // errors are ignored because either window may already be torn down.
-            FollowForm.FormClosing += new FormClosingEventHandler(delegate(object a, FormClosingEventArgs b)
+            FollowForm.FormClosing += new FormClosingEventHandler(delegate(object sender, FormClosingEventArgs e)
             {
                 try
                 {
@@ -57,7 +57,7 @@ namespace RenvaVex.Common.Skinning
 
             // Each activation of the follower may change its z-order, so this window is restacked
             // behind it again.
-            FollowForm.Activated += new EventHandler(delegate(object a, EventArgs b)
+            FollowForm.Activated += new EventHandler(delegate(object sender, EventArgs e)
             {
                 if (this.IsDisposed) return;
                 UpdateZOrder();
@@ -67,7 +67,7 @@ namespace RenvaVex.Common.Skinning
             // without composition there is no blur to show.
             Visible = this.FollowForm.Visible && TaskbarDock.DWM.IsCompositionEnabled;
 
-            FollowForm.VisibleChanged += new EventHandler(delegate(object a, EventArgs b)
+            FollowForm.VisibleChanged += new EventHandler(delegate(object sender, EventArgs e)
             {
                 try
                 {

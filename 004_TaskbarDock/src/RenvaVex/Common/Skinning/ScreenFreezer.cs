@@ -41,7 +41,7 @@ namespace RenvaVex.Common.Skinning
             {
                 BigDisableFreezer = new Timer();
                 BigDisableFreezer.Interval = 5000;
-                BigDisableFreezer.Tick += new EventHandler(delegate(object a, EventArgs b)
+                BigDisableFreezer.Tick += new EventHandler(delegate(object sender, EventArgs e)
                 {
                     BigDisableFreezer.Stop();
                     if (Screenshot != null) Screenshot.Dispose();
@@ -53,7 +53,7 @@ namespace RenvaVex.Common.Skinning
             {
                 DisableFreezer = new Timer();
                 DisableFreezer.Interval = 100;
-                DisableFreezer.Tick += new EventHandler(delegate(object a, EventArgs b)
+                DisableFreezer.Tick += new EventHandler(delegate(object sender, EventArgs e)
                 {
                     DisableFreezer.Enabled = false;
                     this.Visible = false;
