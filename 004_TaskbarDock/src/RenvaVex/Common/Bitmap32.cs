@@ -230,24 +230,24 @@ namespace RenvaVex.Common
         {
             IntPtr hdc = GetWindowDC(IntPtr.Zero);
 
-            BITMAPINFO Bitmap = new BITMAPINFO();
+            BITMAPINFO Info = new BITMAPINFO();
             // A positive biHeight makes a bottom-up DIB, so the first row in memory is the bottom
             // image row.
-            Bitmap.biSize = (uint)Marshal.SizeOf(Bitmap);
-            Bitmap.biSize = 40; // don't know why the above is incorrect
-            Bitmap.biWidth = Width;
-            Bitmap.biHeight = Height;
-            Bitmap.biPlanes = 1;
-            Bitmap.biBitCount = 32;
-            Bitmap.biXPelsPerMeter = 10000;
-            Bitmap.biYPelsPerMeter = 10000;
-            Bitmap.biCompression = 0; // BI_RGB
-            Bitmap.biClrUsed = 0;
-            Bitmap.biClrImportant = 0;
+            Info.biSize = (uint)Marshal.SizeOf(Info);
+            Info.biSize = 40; // don't know why the above is incorrect
+            Info.biWidth = Width;
+            Info.biHeight = Height;
+            Info.biPlanes = 1;
+            Info.biBitCount = 32;
+            Info.biXPelsPerMeter = 10000;
+            Info.biYPelsPerMeter = 10000;
+            Info.biCompression = 0; // BI_RGB
+            Info.biClrUsed = 0;
+            Info.biClrImportant = 0;
 
             // Usage 0 means the color table holds RGB values. Bits receives the pixel memory,
             // which belongs to the returned handle and is freed with DeleteObject.
-            IntPtr ptr = CreateDIBSection(hdc, Bitmap, 0, out Bits, IntPtr.Zero, 0);
+            IntPtr ptr = CreateDIBSection(hdc, Info, 0, out Bits, IntPtr.Zero, 0);
             int lastError = Marshal.GetLastWin32Error();
 
             ReleaseDC(IntPtr.Zero, hdc);
