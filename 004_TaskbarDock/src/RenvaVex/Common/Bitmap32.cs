@@ -367,7 +367,7 @@ namespace RenvaVex.Common
         {
             // The source DC comes from GetHdc and stays cached until ReleaseHdc or Dispose. The
             // constant alpha is clamped to 0..255 and multiplies each pixel's own alpha.
-            AlphaBlend(hdc, x, y, cx, cy, GetHdc(), xSrc, ySrc, cxSrc, cySrc, new BLENDFUNCTION(0x00,0x00,(byte)Math.Max(0,Math.Min(a,255)),0x01));
+            AlphaBlend(hdc, x, y, cx, cy, GetHdc(), xSrc, ySrc, cxSrc, cySrc, new BLENDFUNCTION(AC_SRC_OVER,0x00,(byte)Math.Max(0,Math.Min(a,255)),AC_SRC_ALPHA));
 
         }
 
@@ -375,7 +375,7 @@ namespace RenvaVex.Common
         {
             int intAlpha = (int)Math.Round(255 * alpha);
             //Assumes destination hdc has 32-bit color
-            AlphaBlend(hdc, x, y, cx, cy, GetHdc(), xSrc, ySrc, cxSrc, cySrc, new BLENDFUNCTION(0x00, 0x00, (byte)Math.Max(0, Math.Min(intAlpha, 255)), 0x01));
+            AlphaBlend(hdc, x, y, cx, cy, GetHdc(), xSrc, ySrc, cxSrc, cySrc, new BLENDFUNCTION(AC_SRC_OVER, 0x00, (byte)Math.Max(0, Math.Min(intAlpha, 255)), AC_SRC_ALPHA));
             
         }
 

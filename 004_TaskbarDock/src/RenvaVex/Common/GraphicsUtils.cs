@@ -1261,7 +1261,7 @@ namespace RenvaVex.Common
                             Bitmap32 Display = new Bitmap32(SZ.Width, SZ.Height);
 
                             //Draws 1 image source bitmap on top of another by using Alpha Blending.
-                            Bitmap32.AlphaBlend(Display.GetHdc(), 0, 0, SZ.Width, SZ.Height, MemoryDc, 0, 0, SZ.Width, SZ.Height, new Bitmap32.BLENDFUNCTION(0, 0, 255, 1));
+                            Bitmap32.AlphaBlend(Display.GetHdc(), 0, 0, SZ.Width, SZ.Height, MemoryDc, 0, 0, SZ.Width, SZ.Height, new Bitmap32.BLENDFUNCTION(Bitmap32.AC_SRC_OVER, 0, 255, Bitmap32.AC_SRC_ALPHA));
 
                             //Unmanaged resources must all be freed up; they do not have normal garbage collection.
                             Display.ReleaseHdc();

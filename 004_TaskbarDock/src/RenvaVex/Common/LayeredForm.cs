@@ -46,7 +46,7 @@ namespace RenvaVex.Common
             Win32.Point Destination = new Win32.Point(Location);
             Win32.Point Source = new Win32.Point(SourceOffset);
             SIZE WindowSize = new SIZE { cx = Size.Width, cy = Size.Height };
-            Bitmap32.BLENDFUNCTION Blend = new Bitmap32.BLENDFUNCTION(0x00, 0x00, (byte)Math.Max(0, Math.Min(Opacity, 255)), 0x01);
+            Bitmap32.BLENDFUNCTION Blend = new Bitmap32.BLENDFUNCTION(Bitmap32.AC_SRC_OVER, 0x00, (byte)Math.Max(0, Math.Min(Opacity, 255)), Bitmap32.AC_SRC_ALPHA);
             UpdateLayeredWindow(Handle, Bitmap.GetScreenHdc(), ref Destination, ref WindowSize, Bitmap.GetHdc(), ref Source, 0, ref Blend, ULW_ALPHA);
             Bitmap.ReleaseScreenHdc();
         }
