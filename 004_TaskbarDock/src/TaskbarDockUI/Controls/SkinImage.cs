@@ -351,38 +351,37 @@ namespace TaskbarDockUI.Controls
 		{
 			double offsetX = 0;
 			double offsetY = 0;
-			// The names are crossed: MinWidth holds the height and MinHeight holds the width.
-			// Padding is subtracted to match, and the bitmap below is built as (width, height).
-			double MinWidth = this.ActualHeight;
-			double MinHeight = this.ActualWidth;
+			// The bitmap below is built as (width, height), less the padding on each side.
+			double RenderHeight = this.ActualHeight;
+			double RenderWidth = this.ActualWidth;
 
-			if (MinWidth <= 0 || MinHeight <= 0)
+			if (RenderHeight <= 0 || RenderWidth <= 0)
 				return;
 
 			offsetX = SkinPadding.Left;
 			offsetY = SkinPadding.Top;
 
-			MinWidth -= (SkinPadding.Top + SkinPadding.Bottom);
-			MinHeight -= (SkinPadding.Left + SkinPadding.Right);
+			RenderHeight -= (SkinPadding.Top + SkinPadding.Bottom);
+			RenderWidth -= (SkinPadding.Left + SkinPadding.Right);
 
-			MinWidth = Math.Round(MinWidth);
-			MinHeight = Math.Round(MinHeight);
+			RenderHeight = Math.Round(RenderHeight);
+			RenderWidth = Math.Round(RenderWidth);
 
-			if (MinWidth <= 0 || MinHeight <= 0)
+			if (RenderHeight <= 0 || RenderWidth <= 0)
 				return;
 
 			// Each render draws the skin at the padded size into a 32-bit transparent bitmap, then
 			// copies it into a frozen WPF image.
-			using (System.Drawing.Bitmap BackBuffer = new System.Drawing.Bitmap((int)MinHeight, (int)MinWidth, System.Drawing.Imaging.PixelFormat.Format32bppArgb))
+			using (System.Drawing.Bitmap BackBuffer = new System.Drawing.Bitmap((int)RenderWidth, (int)RenderHeight, System.Drawing.Imaging.PixelFormat.Format32bppArgb))
 			{
 				using (Graphics SkinGraphics = Graphics.FromImage(BackBuffer))
 				{
 					SkinGraphics.Clear(System.Drawing.Color.Transparent);
-					Skin[_State].Draw(SkinGraphics, new System.Drawing.Rectangle(0, 0, (int)MinHeight, (int)MinWidth));
+					Skin[_State].Draw(SkinGraphics, new System.Drawing.Rectangle(0, 0, (int)RenderWidth, (int)RenderHeight));
 				}
 
 				var bitMapSource = ConvertToImageSource(BackBuffer);
-				drawingContext.DrawImage(bitMapSource, new Rect(offsetX, offsetY, (int)MinHeight, (int)MinWidth));
+				drawingContext.DrawImage(bitMapSource, new Rect(offsetX, offsetY, (int)RenderWidth, (int)RenderHeight));
 			}
 
 
