@@ -562,10 +562,10 @@ namespace TaskbarDock.ShellUtils
             // replace paths
             for (int VariableIndex = 0; VariableIndex < CachedOriginals.Count; VariableIndex++)
             {
-                string Value = CachedOriginals[VariableIndex];
-                string Path2 = CachedPaths[VariableIndex];
+                string VariableName = CachedOriginals[VariableIndex];
+                string VariablePath = CachedPaths[VariableIndex];
 
-                string LowerPath = Path2.ToLower();
+                string LowerPath = VariablePath.ToLower();
                 string LowerComparePath = Path.ToLower();
                 while (LowerComparePath.Contains(LowerPath))
                 {
@@ -576,9 +576,9 @@ namespace TaskbarDock.ShellUtils
                     // using the index (for case insensitivity), cut the original path in 2, and merge all 3 strings with replaced paths
                     if (Index > 0) FinalPath += Path.Substring(0, Index);
                     FinalPath += "%";
-                    FinalPath += Value.ToUpper();
+                    FinalPath += VariableName.ToUpper();
                     FinalPath += "%";
-                    if (Index + Path2.Length < Path.Length) FinalPath += Path.Substring(Index + Path2.Length);
+                    if (Index + VariablePath.Length < Path.Length) FinalPath += Path.Substring(Index + VariablePath.Length);
 
                     // reassign the path
                     Path = FinalPath;
@@ -586,7 +586,7 @@ namespace TaskbarDock.ShellUtils
 
                     // Stops the loop when the variable's name contains its own value, so inserting
                     // the name cannot create a new match and loop forever.
-                    if (Value.ToLower().Contains(Path2.ToLower()))
+                    if (VariableName.ToLower().Contains(VariablePath.ToLower()))
                     {
                         break;
                     }
