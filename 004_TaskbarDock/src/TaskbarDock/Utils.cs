@@ -438,9 +438,9 @@ namespace TaskbarDock
                         return "";
                     System.Text.StringBuilder dir = new System.Text.StringBuilder(Size);
 
-                    // The API returns zero on failure, so retVal being true means the call failed.
-                    bool retVal = (0 == GetDefaultUserProfileDirectory(dir, ref Size));
-                    if (retVal)
+                    // The API returns zero on failure.
+                    bool Failed = (0 == GetDefaultUserProfileDirectory(dir, ref Size));
+                    if (Failed)
                         return "";
 
                     string ProfilePath = dir.ToString();
