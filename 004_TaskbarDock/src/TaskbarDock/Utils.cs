@@ -66,7 +66,7 @@ namespace TaskbarDock
                     // 96 DPI counts as 1.0. At 120 DPI the factor is 96/120 = 0.8, and at 144 DPI
                     // it is about 0.667. Multiplying by it shrinks sizes by the same amount the
                     // system scales them up.
-                    _CounteractDPI = (double)(96.0 / (double)nLogPixelsX);
+                    _CounteractDPI = 96.0 / nLogPixelsX;
                 }
 
                 if (_CounteractDPI == null)
@@ -484,7 +484,7 @@ namespace TaskbarDock
             {
                 ((System.Windows.Forms.Timer)sender).Stop();
                 // The timer itself is passed as the sender.
-                QuickMethod((object)QuickTimer, new System.EventArgs());
+                QuickMethod(QuickTimer, new System.EventArgs());
             };
             QuickTimer.Start();
         }
