@@ -439,7 +439,7 @@ namespace TaskbarDock
             {
                 // The default 1 is an index into the appearance list in the summary.
                 if (!_StyleIdle.IsSet)
-                    _StyleIdle.Value = RegistryUtils.LoadCU(Constants.Registry.Binny_Settings, "StyleIdle", (int)1);
+                    _StyleIdle.Value = RegistryUtils.LoadCU(Constants.Registry.Binny_Settings, "StyleIdle", 1);
                 return _StyleIdle.Value;
             }
             set
@@ -459,7 +459,7 @@ namespace TaskbarDock
             {
                 // The default 3 is an index into the same appearance list.
                 if (!_StyleRunning.IsSet)
-                    _StyleRunning.Value = RegistryUtils.LoadCU(Constants.Registry.Binny_Settings, "StyleRunning", (int)3);
+                    _StyleRunning.Value = RegistryUtils.LoadCU(Constants.Registry.Binny_Settings, "StyleRunning", 3);
                 return _StyleRunning.Value;
             }
             set
@@ -499,7 +499,7 @@ namespace TaskbarDock
             get
             {
                 if (!_StyleTransparencyBackdrop.IsSet)
-                    _StyleTransparencyBackdrop.Value = RegistryUtils.LoadCU(Constants.Registry.Binny_Settings, "StyleTransparencyBackdrop", (int)0);
+                    _StyleTransparencyBackdrop.Value = RegistryUtils.LoadCU(Constants.Registry.Binny_Settings, "StyleTransparencyBackdrop", 0);
                 return _StyleTransparencyBackdrop.Value;
             }
             set
@@ -563,7 +563,7 @@ namespace TaskbarDock
                 // Values outside 0 to 2 are stored and returned unchanged. Nothing here checks the
                 // range.
                 if (!_LabelsMode.IsSet)
-                    _LabelsMode.Value = RegistryUtils.LoadCU(Constants.Registry.Binny_Settings, "LabelsMode", (int)0);
+                    _LabelsMode.Value = RegistryUtils.LoadCU(Constants.Registry.Binny_Settings, "LabelsMode", 0);
                 return _LabelsMode.Value;
             }
             set
