@@ -655,12 +655,12 @@ namespace TaskbarDock
                 if (OptimizeFormMemoryDefault == null)
                 {
                     OptimizeFormMemoryDefault = false;
-                    double m = GetMemoryInfoInMB();
+                    double MemoryInMB = GetMemoryInfoInMB();
                     // A result of 0 means the WMI query failed or found nothing, so it counts as
                     // unknown and keeps the default at false. Exactly 1024 MB still counts as low
                     // memory. For example, two modules of 536870912 bytes give 1073741824 / 1024 /
                     // 1024 = 1024, which gives true.
-                    if (m != 0 && m <= 1024)
+                    if (MemoryInMB != 0 && MemoryInMB <= 1024)
                         OptimizeFormMemoryDefault = true;
                 }
                 // The memory check only supplies the default. A value the user has saved in the
