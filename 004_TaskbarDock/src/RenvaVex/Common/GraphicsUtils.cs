@@ -1116,8 +1116,8 @@ namespace RenvaVex.Common
         {
             /// <summary>
             /// Makes an independent 32bpp ARGB copy at the original size by redrawing it.
-            /// GetImageFromHIcon and Errr rely on this so their temporary Bitmap32 can be disposed
-            /// afterwards.
+            /// GetImageFromHIcon and DrawIconToBitmap rely on this so their temporary Bitmap32 can be
+            /// disposed afterwards.
             /// </summary>
             public static Bitmap DuplicateImage(Bitmap Image)
             {
@@ -1308,7 +1308,7 @@ namespace RenvaVex.Common
             /// </summary>
             /// <param name="Icon"></param>
             /// <returns></returns>
-            public static Bitmap Errr(IntPtr Icon)
+            public static Bitmap DrawIconToBitmap(IntPtr Icon)
             {
                 // Renders the icon with DrawIconEx and DI_NORMAL (image plus mask) into a fresh
                 // 32-bit Bitmap32 and returns a copy. A zero handle, a zero size or sides over 512
