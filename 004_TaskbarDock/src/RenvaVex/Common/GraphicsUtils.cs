@@ -290,14 +290,14 @@ namespace RenvaVex.Common
                     // Plain average of the three colour bytes. The sum is at most 765, so the
                     // quotient always fits a byte.
                     byte Lum = (byte)((*(SrcPos + 2) + *(SrcPos + 1) + *(SrcPos + 0)) / 3);
-                    byte C2 = Lum;
-                    // CC + C2 is always 255, so each weighted sum below is at most 255 and the
-                    // byte casts never wrap.
-                    byte CC = (byte)(255 - Lum);
+                    byte WhiteWeight = Lum;
+                    // BlackWeight + WhiteWeight is always 255, so each weighted sum below is at
+                    // most 255 and the byte casts never wrap.
+                    byte BlackWeight = (byte)(255 - Lum);
 
-                    *(SrcPos + 2) = (byte)((ColorBlack.R * CC / 255) + (ColorWhite.R * C2 / 255));
-                    *(SrcPos + 1) = (byte)((ColorBlack.G * CC / 255) + (ColorWhite.G * C2 / 255));
-                    *(SrcPos + 0) = (byte)((ColorBlack.B * CC / 255) + (ColorWhite.B * C2 / 255));
+                    *(SrcPos + 2) = (byte)((ColorBlack.R * BlackWeight / 255) + (ColorWhite.R * WhiteWeight / 255));
+                    *(SrcPos + 1) = (byte)((ColorBlack.G * BlackWeight / 255) + (ColorWhite.G * WhiteWeight / 255));
+                    *(SrcPos + 0) = (byte)((ColorBlack.B * BlackWeight / 255) + (ColorWhite.B * WhiteWeight / 255));
 
                     SrcPos += Bpp;
                 }
