@@ -379,9 +379,7 @@ namespace RenvaVex.Common
                 Color Colorized = GetColorFromGradient(gray, Colorize);
 
                 // Build color while retaining alpha of source
-                Color NewColor = Color.FromArgb(PixelColor.A, Colorized.R, Colorized.G, Colorized.B);
-
-                return NewColor;
+                return Color.FromArgb(PixelColor.A, Colorized.R, Colorized.G, Colorized.B);
             }
 
             /// <summary>
@@ -394,17 +392,16 @@ namespace RenvaVex.Common
                 // Ignore totally transparent pixels
                 if (color.A == 0)
                     return 0;
-                int r = (int)color.R;
-                int g = (int)color.G;
-                int b = (int)color.B;
+                int r = color.R;
+                int g = color.G;
+                int b = color.B;
                 long w =
                     r * r +
                     g * g +
                     b * b;
                 // Truncated to int. It stays within 0–255 because the mean of the squares never
                 // exceeds 255².
-                int avg = (int)Math.Sqrt(w / 3.0);
-                return avg;
+                return (int)Math.Sqrt(w / 3.0);
             }
 
             /// <summary>
@@ -1062,9 +1059,9 @@ namespace RenvaVex.Common
             {
                 HSBColor ret = new HSBColor(0f, 0f, 0f);
 
-                float r = (float)color.R;
-                float g = (float)color.G;
-                float b = (float)color.B;
+                float r = color.R;
+                float g = color.G;
+                float b = color.B;
 
                 float max = Math.Max(r, Math.Max(g, b));
 
@@ -1178,11 +1175,7 @@ namespace RenvaVex.Common
             {
                 if (Image == null)
                     return null;
-                Bitmap ret = Image;
-
-                ret = ResizeImage(ret, (double)HeightNew / (double)Image.Height);
-
-                return ret;
+                return ResizeImage(Image, (double)HeightNew / (double)Image.Height);
             }
         }
 
