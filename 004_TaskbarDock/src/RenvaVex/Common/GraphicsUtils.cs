@@ -491,7 +491,7 @@ namespace RenvaVex.Common
             /// <summary>
             /// Converts to HSL (hue in degrees, saturation and lightness 0–255), adds Rotate to the
             /// hue, optionally compresses lightness, and converts back. This is RGBtoHSL followed
-            /// by HSLtoRGB in one body; the locals h, s and l hold R, G and B at the start and at
+            /// by HSLtoRGB in one body; the locals r, g and b hold the channels at the start and at
             /// the end.
             /// </summary>
             private static Color RotateColor(Color c, int Rotate, bool DoubleLum)
@@ -504,35 +504,35 @@ namespace RenvaVex.Common
 
                 // Calculate Luminance, range:  0 <-> 255,
 
-                double h = c.R;
-                double s = c.G;
-                double l = c.B;
+                double r = c.R;
+                double g = c.G;
+                double b = c.B;
                 double hNew;
                 double sNew;
 
                 // Find maximum L value and minimum L value
-                double var_Min = h;
-                if (s < var_Min) var_Min = s;
-                if (l < var_Min) var_Min = l;
+                double var_Min = r;
+                if (g < var_Min) var_Min = g;
+                if (b < var_Min) var_Min = b;
 
-                double var_Max = h;
+                double var_Max = r;
                 double del_Max;
                 // The largest channel picks where the hue sector starts: red 0°, green 120°, blue
                 // 240°. del_R is the difference of the other two channels, ordered so hue grows
                 // around the circle. Ties keep the earlier channel.
                 double H_Offset = 0;
-                double del_R = s - l;
-                if (s > var_Max)
+                double del_R = g - b;
+                if (g > var_Max)
                 {
-                    var_Max = s;
+                    var_Max = g;
                     H_Offset = 120; //2 * 60
-                    del_R = l - h;
+                    del_R = b - r;
                 }
-                if (l > var_Max)
+                if (b > var_Max)
                 {
-                    var_Max = l;
+                    var_Max = b;
                     H_Offset = 240; //4 * 60
-                    del_R = h - s;
+                    del_R = r - g;
                 }
 
                 del_Max = var_Max - var_Min;
@@ -591,9 +591,9 @@ namespace RenvaVex.Common
                 // every channel is truncated to int and the input alpha is carried over.
                 if (sNew == 0)
                 {
-                    h = L_New;
-                    s = L_New;
-                    l = L_New;
+                    r = L_New;
+                    g = L_New;
+                    b = L_New;
                 }
                 else
                 {
@@ -625,23 +625,23 @@ namespace RenvaVex.Common
                     // Example: hue 0 puts red at 120°, so red gets var_1.
                     if (Hue2Rgb < 60)
                     {
-                        h = var_2 + (var_1 - var_2) * Hue2Rgb * 0.0166666666666667;
+                        r = var_2 + (var_1 - var_2) * Hue2Rgb * 0.0166666666666667;
                     }
                     else
                     {
                         if (Hue2Rgb < 180)
                         {
-                            h = var_1;
+                            r = var_1;
                         }
                         else
                         {
                             if (Hue2Rgb < 240)
                             {
-                                h = var_2 + (var_1 - var_2) * (4 - (Hue2Rgb * 0.0166666666666667));
+                                r = var_2 + (var_1 - var_2) * (4 - (Hue2Rgb * 0.0166666666666667));
                             }
                             else
                             {
-                                h = var_2;
+                                r = var_2;
                             }
                         }
                     }
@@ -651,23 +651,23 @@ namespace RenvaVex.Common
 
                     if (Hue2Rgb < 60)
                     {
-                        s = var_2 + (var_1 - var_2) * Hue2Rgb * 0.0166666666666667;
+                        g = var_2 + (var_1 - var_2) * Hue2Rgb * 0.0166666666666667;
                     }
                     else
                     {
                         if (Hue2Rgb < 180)
                         {
-                            s = var_1;
+                            g = var_1;
                         }
                         else
                         {
                             if (Hue2Rgb < 240)
                             {
-                                s = var_2 + (var_1 - var_2) * (4 - (Hue2Rgb * 0.0166666666666667));
+                                g = var_2 + (var_1 - var_2) * (4 - (Hue2Rgb * 0.0166666666666667));
                             }
                             else
                             {
-                                s = var_2;
+                                g = var_2;
                             }
                         }
                     }
@@ -680,23 +680,23 @@ namespace RenvaVex.Common
 
                     if (Hue2Rgb < 60)
                     {
-                        l = var_2 + (var_1 - var_2) * Hue2Rgb * 0.0166666666666667;
+                        b = var_2 + (var_1 - var_2) * Hue2Rgb * 0.0166666666666667;
                     }
                     else
                     {
                         if (Hue2Rgb < 180)
                         {
-                            l = var_1;
+                            b = var_1;
                         }
                         else
                         {
                             if (Hue2Rgb < 240)
                             {
-                                l = var_2 + (var_1 - var_2) * (4 - (Hue2Rgb * 0.0166666666666667));
+                                b = var_2 + (var_1 - var_2) * (4 - (Hue2Rgb * 0.0166666666666667));
                             }
                             else
                             {
-                                l = var_2;
+                                b = var_2;
                             }
                         }
                     }
@@ -706,9 +706,9 @@ namespace RenvaVex.Common
 
                 // This function returns an RGB value from 0-255
                 return Color.FromArgb(c.A,
-                    (int)(h),
-                    (int)(s),
-                    (int)(l));
+                    (int)(r),
+                    (int)(g),
+                    (int)(b));
             }
 
             /// <summary>
@@ -724,32 +724,32 @@ namespace RenvaVex.Common
 
                 // Calculate Luminance, range:  0 <-> 255,
 
-                double h = c.R;
-                double s = c.G;
-                double l = c.B;
+                double r = c.R;
+                double g = c.G;
+                double b = c.B;
                 double hNew;
                 double sNew;
 
                 // Find maximum L value and minimum L value
-                double var_Min = h;
-                if (s < var_Min) var_Min = s;
-                if (l < var_Min) var_Min = l;
+                double var_Min = r;
+                if (g < var_Min) var_Min = g;
+                if (b < var_Min) var_Min = b;
 
-                double var_Max = h;
+                double var_Max = r;
                 double del_Max;
                 double H_Offset = 0;
-                double del_R = s - l;
-                if (s > var_Max)
+                double del_R = g - b;
+                if (g > var_Max)
                 {
-                    var_Max = s;
+                    var_Max = g;
                     H_Offset = 120; //2 * 60
-                    del_R = l - h;
+                    del_R = b - r;
                 }
-                if (l > var_Max)
+                if (b > var_Max)
                 {
-                    var_Max = l;
+                    var_Max = b;
                     H_Offset = 240; //4 * 60
-                    del_R = h - s;
+                    del_R = r - g;
                 }
 
                 del_Max = var_Max - var_Min;
