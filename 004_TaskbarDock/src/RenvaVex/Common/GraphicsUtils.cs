@@ -1346,12 +1346,12 @@ namespace RenvaVex.Common
             /// </summary>
             public static GraphicsPath CreateRoundedRectanglePath(Rectangle rect, int cornerRadius, bool RoundTop, bool RoundBottom)
             {
-                int CR = cornerRadius;
-                int CR2 = cornerRadius;
+                int TopRadius = cornerRadius;
+                int BottomRadius = cornerRadius;
                 if (!RoundTop)
-                    CR = 0;
+                    TopRadius = 0;
                 if (!RoundBottom)
-                    CR2 = 0;
+                    BottomRadius = 0;
 
                 // Shrinks the rectangle by one so the right and bottom edges lie on the last pixel
                 // inside it rather than one past it. Rectangle is a struct, so the caller's value
@@ -1365,22 +1365,22 @@ namespace RenvaVex.Common
                 // Each arc's bounding box is a 2·radius square; this one sweeps 90° starting at
                 // 180°. Example: rect 0,0,100,50 with radius 5 becomes 99 × 49, and this arc sits
                 // in the box 0,0,10,10.
-                if (CR > 0)
-                    roundedRect.AddArc(rect.X, rect.Y, CR * 2, CR * 2, 180, 90);
+                if (TopRadius > 0)
+                    roundedRect.AddArc(rect.X, rect.Y, TopRadius * 2, TopRadius * 2, 180, 90);
 
-                roundedRect.AddLine(rect.X + CR, rect.Y, rect.X + rect.Width - CR * 2, rect.Y);
+                roundedRect.AddLine(rect.X + TopRadius, rect.Y, rect.X + rect.Width - TopRadius * 2, rect.Y);
 
-                if (CR > 0)
-                    roundedRect.AddArc(rect.X + rect.Width - CR * 2, rect.Y, CR * 2, CR * 2, 270, 90);
+                if (TopRadius > 0)
+                    roundedRect.AddArc(rect.X + rect.Width - TopRadius * 2, rect.Y, TopRadius * 2, TopRadius * 2, 270, 90);
                 // The right edge starts below the top-right arc, using the top radius, and ends
                 // above the bottom-right arc, using the bottom radius.
-                roundedRect.AddLine(rect.X + rect.Width, rect.Y + CR * 2, rect.X + rect.Width, rect.Y + rect.Height - CR2 * 2);
-                if (CR2 > 0)
-                    roundedRect.AddArc(rect.X + rect.Width - CR2 * 2, rect.Y + rect.Height - CR2 * 2, CR2 * 2, CR2 * 2, 0, 90);
-                roundedRect.AddLine(rect.X + rect.Width - CR2 * 2, rect.Y + rect.Height, rect.X + CR2 * 2, rect.Y + rect.Height);
-                if (CR2 > 0)
-                    roundedRect.AddArc(rect.X, rect.Y + rect.Height - CR2 * 2, CR2 * 2, CR2 * 2, 90, 90);
-                roundedRect.AddLine(rect.X, rect.Y + rect.Height - CR2 * 2, rect.X, rect.Y + CR * 2);
+                roundedRect.AddLine(rect.X + rect.Width, rect.Y + TopRadius * 2, rect.X + rect.Width, rect.Y + rect.Height - BottomRadius * 2);
+                if (BottomRadius > 0)
+                    roundedRect.AddArc(rect.X + rect.Width - BottomRadius * 2, rect.Y + rect.Height - BottomRadius * 2, BottomRadius * 2, BottomRadius * 2, 0, 90);
+                roundedRect.AddLine(rect.X + rect.Width - BottomRadius * 2, rect.Y + rect.Height, rect.X + BottomRadius * 2, rect.Y + rect.Height);
+                if (BottomRadius > 0)
+                    roundedRect.AddArc(rect.X, rect.Y + rect.Height - BottomRadius * 2, BottomRadius * 2, BottomRadius * 2, 90, 90);
+                roundedRect.AddLine(rect.X, rect.Y + rect.Height - BottomRadius * 2, rect.X, rect.Y + TopRadius * 2);
                 // Joins the last line back to the start so the path can be filled as well as
                 // outlined.
                 roundedRect.CloseFigure();
