@@ -467,7 +467,7 @@ namespace TaskbarDock
                     finally
                     {
                         if (tw != null)
-                            ((IDisposable)tw).Dispose();
+                            tw.Dispose();
 
                     }
                 }
