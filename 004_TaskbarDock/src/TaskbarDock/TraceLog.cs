@@ -54,8 +54,7 @@ namespace TaskbarDock
 
         public static void WriteLine(string Message)
         {
-            bool Debug = ShowDebugOutput;
-            if (Debug)
+            if (ShowDebugOutput)
                 Trace.WriteLine(Message);
         }
     }

@@ -223,7 +223,6 @@ namespace RenvaVex.Common.Skinning
         {
             // Steps one frame in Direction; Finished fires on the tick that reaches an end.
             if (!this.Active) return;
-            long TempTicksLastFrame = TicksLastFrame;
             CurrentFrame += Direction;
             TicksLastFrame = DateTime.Now.Ticks;
             if (Tick != null) Tick(this, e);

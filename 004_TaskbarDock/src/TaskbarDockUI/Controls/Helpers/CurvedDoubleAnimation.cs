@@ -47,8 +47,7 @@ namespace TaskbarDockUI.Controls.Helpers
             double normalCurrentValue = base.GetCurrentValueCore(defaultOriginValue, defaultDestinationValue, animationClock);
             // With an origin of 10, a destination of 30 and progress of 0.25, the value is 0.25·20
             // + 10 = 15. The value from the base class above is computed but not used.
-            double curvedCurrentValue = (SmoothCurve(animationClock.CurrentProgress.Value) * (defaultDestinationValue - defaultOriginValue) + defaultOriginValue);
-            return curvedCurrentValue;
+            return (SmoothCurve(animationClock.CurrentProgress.Value) * (defaultDestinationValue - defaultOriginValue) + defaultOriginValue);
         }
 
         private double SmoothCurve(double d)
