@@ -108,7 +108,6 @@ namespace RenvaVex.Common
                 // The pointer is never reset per row; it runs straight from one row into the next,
                 // which relies on the packed-stride check above.
                 byte* SrcPos = (byte*)(void*)MyBitmap.Scan0;
-                int Total = MyBitmap.Height * MyBitmap.Width;
 
                 for (int y = 0; y < MyBitmap.Height; y++)
                 {
