@@ -5,10 +5,10 @@
 set -u
 cd "$(dirname "$0")"
 top=$PWD
-exe=001_TaskbarDockUI/bin/Release/net48/TaskbarDockUI.exe
+exe=TaskbarDockUI/bin/Release/net48/TaskbarDockUI.exe
 server=stubs/activation/bin/Release/net48/ActivationServer.exe
 if [ ! -f "$exe" ] || [ ! -f stubs/lib/explorer ] || [ ! -f "$server" ]; then
-  dotnet build 001_TaskbarDockUI/TaskbarDockUI.csproj -c Release -nologo -v q || exit 1
+  dotnet build TaskbarDockUI/TaskbarDockUI.csproj -c Release -nologo -v q || exit 1
   dotnet build stubs/activation/ActivationServer.csproj -c Release -nologo -v q || exit 1
   bash stubs/build.sh || exit 1
 fi

@@ -32,7 +32,7 @@ public sealed class ServiceProcessTests : IDisposable
 
     private Process Exe(string Switches)
     {
-        return Run("mono", "\"" + Path.Combine(StandInTaskbar.Root, "001_TaskbarDockUI/bin/Release/net48/TaskbarDockUI.exe") + "\" " + Switches);
+        return Run("mono", "\"" + Path.Combine(StandInTaskbar.Root, "TaskbarDockUI/bin/Release/net48/TaskbarDockUI.exe") + "\" " + Switches);
     }
 
     private string Tool(string Name, string Arguments)

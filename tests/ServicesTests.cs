@@ -26,7 +26,7 @@ public sealed class InstalledLayout : IDisposable
         App = Path.Combine(Base, "app");
         Launcher = Path.Combine(Base, "BinsLauncher.exe");
         Directory.CreateDirectory(App);
-        foreach (string Item in Directory.GetFiles(Path.Combine(StandInTaskbar.Root, "001_TaskbarDockUI/bin/Release/net48")))
+        foreach (string Item in Directory.GetFiles(Path.Combine(StandInTaskbar.Root, "TaskbarDockUI/bin/Release/net48")))
             File.Copy(Item, Path.Combine(App, Path.GetFileName(Item)));
         File.WriteAllText(Launcher, "");
     }

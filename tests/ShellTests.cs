@@ -84,7 +84,7 @@ public class IntegrityTests
     [Fact]
     public void TheBuiltExeVerifiesAndAChangedCopyDoesNot()
     {
-        string Exe = Path.Combine(StandInTaskbar.Root, "001_TaskbarDockUI/bin/Release/net48/TaskbarDockUI.exe");
+        string Exe = Path.Combine(StandInTaskbar.Root, "TaskbarDockUI/bin/Release/net48/TaskbarDockUI.exe");
         Assert.True(WinTrust.VerifyEmbeddedSignature(Exe));
         Assert.Equal(WinTrust.WinVerifyTrustResult.Success, WinTrust.LastWinTrustResult);
 
