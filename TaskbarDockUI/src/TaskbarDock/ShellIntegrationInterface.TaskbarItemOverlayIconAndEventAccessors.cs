@@ -181,29 +181,29 @@ namespace TaskbarDock
                 add
                 {
                     ItemChangedHandler priorHandler = _Created;
-                    ItemChangedHandler newHandler;
+                    ItemChangedHandler comparand;
                     do
                     {
-                        newHandler = priorHandler;
-                        ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Combine(newHandler, value);
+                        comparand = priorHandler;
+                        ItemChangedHandler newHandler = (ItemChangedHandler)Delegate.Combine(comparand, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref _Created, latestValue, newHandler);
+                      ref _Created, newHandler, comparand);
                     }
-                    while (priorHandler != newHandler);
+                    while (priorHandler != comparand);
                 }
 
                 remove
                 {
                     ItemChangedHandler priorHandler = _Created;
-                    ItemChangedHandler newHandler;
+                    ItemChangedHandler comparand;
                     do
                     {
-                        newHandler = priorHandler;
-                        ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Remove(newHandler, value);
+                        comparand = priorHandler;
+                        ItemChangedHandler newHandler = (ItemChangedHandler)Delegate.Remove(comparand, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref _Created, latestValue, newHandler);
+                      ref _Created, newHandler, comparand);
                     }
-                    while (priorHandler != newHandler);
+                    while (priorHandler != comparand);
                 }
             }
 
@@ -212,29 +212,29 @@ namespace TaskbarDock
                 add
                 {
                     ItemChangedHandler priorHandler = _BoundsChanged;
-                    ItemChangedHandler newHandler;
+                    ItemChangedHandler comparand;
                     do
                     {
-                        newHandler = priorHandler;
-                        ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Combine(newHandler, value);
+                        comparand = priorHandler;
+                        ItemChangedHandler newHandler = (ItemChangedHandler)Delegate.Combine(comparand, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref _BoundsChanged, latestValue, newHandler);
+                      ref _BoundsChanged, newHandler, comparand);
                     }
-                    while (priorHandler != newHandler);
+                    while (priorHandler != comparand);
                 }
 
                 remove
                 {
                     ItemChangedHandler priorHandler = _BoundsChanged;
-                    ItemChangedHandler newHandler;
+                    ItemChangedHandler comparand;
                     do
                     {
-                        newHandler = priorHandler;
-                        ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Remove(newHandler, value);
+                        comparand = priorHandler;
+                        ItemChangedHandler newHandler = (ItemChangedHandler)Delegate.Remove(comparand, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref _BoundsChanged, latestValue, newHandler);
+                      ref _BoundsChanged, newHandler, comparand);
                     }
-                    while (priorHandler != newHandler);
+                    while (priorHandler != comparand);
                 }
             }
 
@@ -243,29 +243,29 @@ namespace TaskbarDock
                 add
                 {
                     ItemChangedHandler priorHandler = _ExactBoundsChanged;
-                    ItemChangedHandler newHandler;
+                    ItemChangedHandler comparand;
                     do
                     {
-                        newHandler = priorHandler;
-                        ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Combine(newHandler, value);
+                        comparand = priorHandler;
+                        ItemChangedHandler newHandler = (ItemChangedHandler)Delegate.Combine(comparand, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref _ExactBoundsChanged, latestValue, newHandler);
+                      ref _ExactBoundsChanged, newHandler, comparand);
                     }
-                    while (priorHandler != newHandler);
+                    while (priorHandler != comparand);
                 }
 
                 remove
                 {
                     ItemChangedHandler priorHandler = _ExactBoundsChanged;
-                    ItemChangedHandler newHandler;
+                    ItemChangedHandler comparand;
                     do
                     {
-                        newHandler = priorHandler;
-                        ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Remove(newHandler, value);
+                        comparand = priorHandler;
+                        ItemChangedHandler newHandler = (ItemChangedHandler)Delegate.Remove(comparand, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref _ExactBoundsChanged, latestValue, newHandler);
+                      ref _ExactBoundsChanged, newHandler, comparand);
                     }
-                    while (priorHandler != newHandler);
+                    while (priorHandler != comparand);
                 }
             }
 
@@ -274,29 +274,29 @@ namespace TaskbarDock
                 add
                 {
                     ItemChangedHandler priorHandler = _IsPressedChanged;
-                    ItemChangedHandler newHandler;
+                    ItemChangedHandler comparand;
                     do
                     {
-                        newHandler = priorHandler;
-                        ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Combine(newHandler, value);
+                        comparand = priorHandler;
+                        ItemChangedHandler newHandler = (ItemChangedHandler)Delegate.Combine(comparand, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref _IsPressedChanged, latestValue, newHandler);
+                      ref _IsPressedChanged, newHandler, comparand);
                     }
-                    while (priorHandler != newHandler);
+                    while (priorHandler != comparand);
                 }
 
                 remove
                 {
                     ItemChangedHandler priorHandler = _IsPressedChanged;
-                    ItemChangedHandler newHandler;
+                    ItemChangedHandler comparand;
                     do
                     {
-                        newHandler = priorHandler;
-                        ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Remove(newHandler, value);
+                        comparand = priorHandler;
+                        ItemChangedHandler newHandler = (ItemChangedHandler)Delegate.Remove(comparand, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref _IsPressedChanged, latestValue, newHandler);
+                      ref _IsPressedChanged, newHandler, comparand);
                     }
-                    while (priorHandler != newHandler);
+                    while (priorHandler != comparand);
                 }
             }
 
@@ -305,29 +305,29 @@ namespace TaskbarDock
                 add
                 {
                     ItemChangedHandler priorHandler = _IsMouseoverChanged;
-                    ItemChangedHandler newHandler;
+                    ItemChangedHandler comparand;
                     do
                     {
-                        newHandler = priorHandler;
-                        ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Combine(newHandler, value);
+                        comparand = priorHandler;
+                        ItemChangedHandler newHandler = (ItemChangedHandler)Delegate.Combine(comparand, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref _IsMouseoverChanged, latestValue, newHandler);
+                      ref _IsMouseoverChanged, newHandler, comparand);
                     }
-                    while (priorHandler != newHandler);
+                    while (priorHandler != comparand);
                 }
 
                 remove
                 {
                     ItemChangedHandler priorHandler = _IsMouseoverChanged;
-                    ItemChangedHandler newHandler;
+                    ItemChangedHandler comparand;
                     do
                     {
-                        newHandler = priorHandler;
-                        ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Remove(newHandler, value);
+                        comparand = priorHandler;
+                        ItemChangedHandler newHandler = (ItemChangedHandler)Delegate.Remove(comparand, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref _IsMouseoverChanged, latestValue, newHandler);
+                      ref _IsMouseoverChanged, newHandler, comparand);
                     }
-                    while (priorHandler != newHandler);
+                    while (priorHandler != comparand);
                 }
             }
 
@@ -336,29 +336,29 @@ namespace TaskbarDock
                 add
                 {
                     ItemChangedHandler priorHandler = _IsDraggingChanged;
-                    ItemChangedHandler newHandler;
+                    ItemChangedHandler comparand;
                     do
                     {
-                        newHandler = priorHandler;
-                        ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Combine(newHandler, value);
+                        comparand = priorHandler;
+                        ItemChangedHandler newHandler = (ItemChangedHandler)Delegate.Combine(comparand, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref _IsDraggingChanged, latestValue, newHandler);
+                      ref _IsDraggingChanged, newHandler, comparand);
                     }
-                    while (priorHandler != newHandler);
+                    while (priorHandler != comparand);
                 }
 
                 remove
                 {
                     ItemChangedHandler priorHandler = _IsDraggingChanged;
-                    ItemChangedHandler newHandler;
+                    ItemChangedHandler comparand;
                     do
                     {
-                        newHandler = priorHandler;
-                        ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Remove(newHandler, value);
+                        comparand = priorHandler;
+                        ItemChangedHandler newHandler = (ItemChangedHandler)Delegate.Remove(comparand, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref _IsDraggingChanged, latestValue, newHandler);
+                      ref _IsDraggingChanged, newHandler, comparand);
                     }
-                    while (priorHandler != newHandler);
+                    while (priorHandler != comparand);
                 }
             }
 
@@ -367,29 +367,29 @@ namespace TaskbarDock
                 add
                 {
                     ItemChangedHandler priorHandler = _IsDraggingHoveredChanged;
-                    ItemChangedHandler newHandler;
+                    ItemChangedHandler comparand;
                     do
                     {
-                        newHandler = priorHandler;
-                        ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Combine(newHandler, value);
+                        comparand = priorHandler;
+                        ItemChangedHandler newHandler = (ItemChangedHandler)Delegate.Combine(comparand, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref _IsDraggingHoveredChanged, latestValue, newHandler);
+                      ref _IsDraggingHoveredChanged, newHandler, comparand);
                     }
-                    while (priorHandler != newHandler);
+                    while (priorHandler != comparand);
                 }
 
                 remove
                 {
                     ItemChangedHandler priorHandler = _IsDraggingHoveredChanged;
-                    ItemChangedHandler newHandler;
+                    ItemChangedHandler comparand;
                     do
                     {
-                        newHandler = priorHandler;
-                        ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Remove(newHandler, value);
+                        comparand = priorHandler;
+                        ItemChangedHandler newHandler = (ItemChangedHandler)Delegate.Remove(comparand, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref _IsDraggingHoveredChanged, latestValue, newHandler);
+                      ref _IsDraggingHoveredChanged, newHandler, comparand);
                     }
-                    while (priorHandler != newHandler);
+                    while (priorHandler != comparand);
                 }
             }
 
@@ -398,29 +398,29 @@ namespace TaskbarDock
                 add
                 {
                     ItemChangedHandler priorHandler = _IsRunningChanged;
-                    ItemChangedHandler newHandler;
+                    ItemChangedHandler comparand;
                     do
                     {
-                        newHandler = priorHandler;
-                        ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Combine(newHandler, value);
+                        comparand = priorHandler;
+                        ItemChangedHandler newHandler = (ItemChangedHandler)Delegate.Combine(comparand, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref _IsRunningChanged, latestValue, newHandler);
+                      ref _IsRunningChanged, newHandler, comparand);
                     }
-                    while (priorHandler != newHandler);
+                    while (priorHandler != comparand);
                 }
 
                 remove
                 {
                     ItemChangedHandler priorHandler = _IsRunningChanged;
-                    ItemChangedHandler newHandler;
+                    ItemChangedHandler comparand;
                     do
                     {
-                        newHandler = priorHandler;
-                        ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Remove(newHandler, value);
+                        comparand = priorHandler;
+                        ItemChangedHandler newHandler = (ItemChangedHandler)Delegate.Remove(comparand, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref _IsRunningChanged, latestValue, newHandler);
+                      ref _IsRunningChanged, newHandler, comparand);
                     }
-                    while (priorHandler != newHandler);
+                    while (priorHandler != comparand);
                 }
             }
 
@@ -429,29 +429,29 @@ namespace TaskbarDock
                 add
                 {
                     ItemChangedHandler priorHandler = _IsPinnedChanged;
-                    ItemChangedHandler newHandler;
+                    ItemChangedHandler comparand;
                     do
                     {
-                        newHandler = priorHandler;
-                        ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Combine(newHandler, value);
+                        comparand = priorHandler;
+                        ItemChangedHandler newHandler = (ItemChangedHandler)Delegate.Combine(comparand, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref _IsPinnedChanged, latestValue, newHandler);
+                      ref _IsPinnedChanged, newHandler, comparand);
                     }
-                    while (priorHandler != newHandler);
+                    while (priorHandler != comparand);
                 }
 
                 remove
                 {
                     ItemChangedHandler priorHandler = _IsPinnedChanged;
-                    ItemChangedHandler newHandler;
+                    ItemChangedHandler comparand;
                     do
                     {
-                        newHandler = priorHandler;
-                        ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Remove(newHandler, value);
+                        comparand = priorHandler;
+                        ItemChangedHandler newHandler = (ItemChangedHandler)Delegate.Remove(comparand, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref _IsPinnedChanged, latestValue, newHandler);
+                      ref _IsPinnedChanged, newHandler, comparand);
                     }
-                    while (priorHandler != newHandler);
+                    while (priorHandler != comparand);
                 }
             }
 
@@ -460,29 +460,29 @@ namespace TaskbarDock
                 add
                 {
                     ItemChangedHandler priorHandler = _IsScrolledOffScreenChanged;
-                    ItemChangedHandler newHandler;
+                    ItemChangedHandler comparand;
                     do
                     {
-                        newHandler = priorHandler;
-                        ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Combine(newHandler, value);
+                        comparand = priorHandler;
+                        ItemChangedHandler newHandler = (ItemChangedHandler)Delegate.Combine(comparand, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref _IsScrolledOffScreenChanged, latestValue, newHandler);
+                      ref _IsScrolledOffScreenChanged, newHandler, comparand);
                     }
-                    while (priorHandler != newHandler);
+                    while (priorHandler != comparand);
                 }
 
                 remove
                 {
                     ItemChangedHandler priorHandler = _IsScrolledOffScreenChanged;
-                    ItemChangedHandler newHandler;
+                    ItemChangedHandler comparand;
                     do
                     {
-                        newHandler = priorHandler;
-                        ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Remove(newHandler, value);
+                        comparand = priorHandler;
+                        ItemChangedHandler newHandler = (ItemChangedHandler)Delegate.Remove(comparand, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref _IsScrolledOffScreenChanged, latestValue, newHandler);
+                      ref _IsScrolledOffScreenChanged, newHandler, comparand);
                     }
-                    while (priorHandler != newHandler);
+                    while (priorHandler != comparand);
                 }
             }
 
@@ -491,29 +491,29 @@ namespace TaskbarDock
                 add
                 {
                     ItemChangedHandler priorHandler = _ChildWindowsChanged;
-                    ItemChangedHandler newHandler;
+                    ItemChangedHandler comparand;
                     do
                     {
-                        newHandler = priorHandler;
-                        ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Combine(newHandler, value);
+                        comparand = priorHandler;
+                        ItemChangedHandler newHandler = (ItemChangedHandler)Delegate.Combine(comparand, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref _ChildWindowsChanged, latestValue, newHandler);
+                      ref _ChildWindowsChanged, newHandler, comparand);
                     }
-                    while (priorHandler != newHandler);
+                    while (priorHandler != comparand);
                 }
 
                 remove
                 {
                     ItemChangedHandler priorHandler = _ChildWindowsChanged;
-                    ItemChangedHandler newHandler;
+                    ItemChangedHandler comparand;
                     do
                     {
-                        newHandler = priorHandler;
-                        ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Remove(newHandler, value);
+                        comparand = priorHandler;
+                        ItemChangedHandler newHandler = (ItemChangedHandler)Delegate.Remove(comparand, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref _ChildWindowsChanged, latestValue, newHandler);
+                      ref _ChildWindowsChanged, newHandler, comparand);
                     }
-                    while (priorHandler != newHandler);
+                    while (priorHandler != comparand);
                 }
             }
 
@@ -522,29 +522,29 @@ namespace TaskbarDock
                 add
                 {
                     ItemChangedHandler priorHandler = _OpenLinksChanged;
-                    ItemChangedHandler newHandler;
+                    ItemChangedHandler comparand;
                     do
                     {
-                        newHandler = priorHandler;
-                        ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Combine(newHandler, value);
+                        comparand = priorHandler;
+                        ItemChangedHandler newHandler = (ItemChangedHandler)Delegate.Combine(comparand, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref _OpenLinksChanged, latestValue, newHandler);
+                      ref _OpenLinksChanged, newHandler, comparand);
                     }
-                    while (priorHandler != newHandler);
+                    while (priorHandler != comparand);
                 }
 
                 remove
                 {
                     ItemChangedHandler priorHandler = _OpenLinksChanged;
-                    ItemChangedHandler newHandler;
+                    ItemChangedHandler comparand;
                     do
                     {
-                        newHandler = priorHandler;
-                        ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Remove(newHandler, value);
+                        comparand = priorHandler;
+                        ItemChangedHandler newHandler = (ItemChangedHandler)Delegate.Remove(comparand, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref _OpenLinksChanged, latestValue, newHandler);
+                      ref _OpenLinksChanged, newHandler, comparand);
                     }
-                    while (priorHandler != newHandler);
+                    while (priorHandler != comparand);
                 }
             }
 
@@ -553,29 +553,29 @@ namespace TaskbarDock
                 add
                 {
                     ItemChangedHandler priorHandler = _OpenWindowHandlesChanged;
-                    ItemChangedHandler newHandler;
+                    ItemChangedHandler comparand;
                     do
                     {
-                        newHandler = priorHandler;
-                        ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Combine(newHandler, value);
+                        comparand = priorHandler;
+                        ItemChangedHandler newHandler = (ItemChangedHandler)Delegate.Combine(comparand, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref _OpenWindowHandlesChanged, latestValue, newHandler);
+                      ref _OpenWindowHandlesChanged, newHandler, comparand);
                     }
-                    while (priorHandler != newHandler);
+                    while (priorHandler != comparand);
                 }
 
                 remove
                 {
                     ItemChangedHandler priorHandler = _OpenWindowHandlesChanged;
-                    ItemChangedHandler newHandler;
+                    ItemChangedHandler comparand;
                     do
                     {
-                        newHandler = priorHandler;
-                        ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Remove(newHandler, value);
+                        comparand = priorHandler;
+                        ItemChangedHandler newHandler = (ItemChangedHandler)Delegate.Remove(comparand, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref _OpenWindowHandlesChanged, latestValue, newHandler);
+                      ref _OpenWindowHandlesChanged, newHandler, comparand);
                     }
-                    while (priorHandler != newHandler);
+                    while (priorHandler != comparand);
                 }
             }
 
@@ -584,29 +584,29 @@ namespace TaskbarDock
                 add
                 {
                     ItemSettingChangedHandler priorHandler = _SettingChanged;
-                    ItemSettingChangedHandler newHandler;
+                    ItemSettingChangedHandler comparand;
                     do
                     {
-                        newHandler = priorHandler;
-                        ItemSettingChangedHandler latestValue = (ItemSettingChangedHandler)Delegate.Combine(newHandler, value);
+                        comparand = priorHandler;
+                        ItemSettingChangedHandler newHandler = (ItemSettingChangedHandler)Delegate.Combine(comparand, value);
                         priorHandler = Interlocked.CompareExchange<ItemSettingChangedHandler>(
-                      ref _SettingChanged, latestValue, newHandler);
+                      ref _SettingChanged, newHandler, comparand);
                     }
-                    while (priorHandler != newHandler);
+                    while (priorHandler != comparand);
                 }
 
                 remove
                 {
                     ItemSettingChangedHandler priorHandler = _SettingChanged;
-                    ItemSettingChangedHandler newHandler;
+                    ItemSettingChangedHandler comparand;
                     do
                     {
-                        newHandler = priorHandler;
-                        ItemSettingChangedHandler latestValue = (ItemSettingChangedHandler)Delegate.Remove(newHandler, value);
+                        comparand = priorHandler;
+                        ItemSettingChangedHandler newHandler = (ItemSettingChangedHandler)Delegate.Remove(comparand, value);
                         priorHandler = Interlocked.CompareExchange<ItemSettingChangedHandler>(
-                      ref _SettingChanged, latestValue, newHandler);
+                      ref _SettingChanged, newHandler, comparand);
                     }
-                    while (priorHandler != newHandler);
+                    while (priorHandler != comparand);
                 }
             }
 
@@ -615,29 +615,29 @@ namespace TaskbarDock
                 add
                 {
                     ItemChangedHandler priorHandler = _BinnedLinksChanged;
-                    ItemChangedHandler newHandler;
+                    ItemChangedHandler comparand;
                     do
                     {
-                        newHandler = priorHandler;
-                        ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Combine(newHandler, value);
+                        comparand = priorHandler;
+                        ItemChangedHandler newHandler = (ItemChangedHandler)Delegate.Combine(comparand, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref _BinnedLinksChanged, latestValue, newHandler);
+                      ref _BinnedLinksChanged, newHandler, comparand);
                     }
-                    while (priorHandler != newHandler);
+                    while (priorHandler != comparand);
                 }
 
                 remove
                 {
                     ItemChangedHandler priorHandler = _BinnedLinksChanged;
-                    ItemChangedHandler newHandler;
+                    ItemChangedHandler comparand;
                     do
                     {
-                        newHandler = priorHandler;
-                        ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Remove(newHandler, value);
+                        comparand = priorHandler;
+                        ItemChangedHandler newHandler = (ItemChangedHandler)Delegate.Remove(comparand, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref _BinnedLinksChanged, latestValue, newHandler);
+                      ref _BinnedLinksChanged, newHandler, comparand);
                     }
-                    while (priorHandler != newHandler);
+                    while (priorHandler != comparand);
                 }
             }
 
@@ -646,29 +646,29 @@ namespace TaskbarDock
                 add
                 {
                     ItemChangedHandler priorHandler = _IconNeedsUpdating;
-                    ItemChangedHandler newHandler;
+                    ItemChangedHandler comparand;
                     do
                     {
-                        newHandler = priorHandler;
-                        ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Combine(newHandler, value);
+                        comparand = priorHandler;
+                        ItemChangedHandler newHandler = (ItemChangedHandler)Delegate.Combine(comparand, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref _IconNeedsUpdating, latestValue, newHandler);
+                      ref _IconNeedsUpdating, newHandler, comparand);
                     }
-                    while (priorHandler != newHandler);
+                    while (priorHandler != comparand);
                 }
 
                 remove
                 {
                     ItemChangedHandler priorHandler = _IconNeedsUpdating;
-                    ItemChangedHandler newHandler;
+                    ItemChangedHandler comparand;
                     do
                     {
-                        newHandler = priorHandler;
-                        ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Remove(newHandler, value);
+                        comparand = priorHandler;
+                        ItemChangedHandler newHandler = (ItemChangedHandler)Delegate.Remove(comparand, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref _IconNeedsUpdating, latestValue, newHandler);
+                      ref _IconNeedsUpdating, newHandler, comparand);
                     }
-                    while (priorHandler != newHandler);
+                    while (priorHandler != comparand);
                 }
             }
 
@@ -677,29 +677,29 @@ namespace TaskbarDock
                 add
                 {
                     ItemChangedHandler priorHandler = _BadgeNeedsUpdating;
-                    ItemChangedHandler newHandler;
+                    ItemChangedHandler comparand;
                     do
                     {
-                        newHandler = priorHandler;
-                        ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Combine(newHandler, value);
+                        comparand = priorHandler;
+                        ItemChangedHandler newHandler = (ItemChangedHandler)Delegate.Combine(comparand, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref _BadgeNeedsUpdating, latestValue, newHandler);
+                      ref _BadgeNeedsUpdating, newHandler, comparand);
                     }
-                    while (priorHandler != newHandler);
+                    while (priorHandler != comparand);
                 }
 
                 remove
                 {
                     ItemChangedHandler priorHandler = _BadgeNeedsUpdating;
-                    ItemChangedHandler newHandler;
+                    ItemChangedHandler comparand;
                     do
                     {
-                        newHandler = priorHandler;
-                        ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Remove(newHandler, value);
+                        comparand = priorHandler;
+                        ItemChangedHandler newHandler = (ItemChangedHandler)Delegate.Remove(comparand, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref _BadgeNeedsUpdating, latestValue, newHandler);
+                      ref _BadgeNeedsUpdating, newHandler, comparand);
                     }
-                    while (priorHandler != newHandler);
+                    while (priorHandler != comparand);
                 }
             }
 
@@ -708,29 +708,29 @@ namespace TaskbarDock
                 add
                 {
                     ItemChangedHandler priorHandler = _OverlayIconChanged;
-                    ItemChangedHandler newHandler;
+                    ItemChangedHandler comparand;
                     do
                     {
-                        newHandler = priorHandler;
-                        ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Combine(newHandler, value);
+                        comparand = priorHandler;
+                        ItemChangedHandler newHandler = (ItemChangedHandler)Delegate.Combine(comparand, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref _OverlayIconChanged, latestValue, newHandler);
+                      ref _OverlayIconChanged, newHandler, comparand);
                     }
-                    while (priorHandler != newHandler);
+                    while (priorHandler != comparand);
                 }
 
                 remove
                 {
                     ItemChangedHandler priorHandler = _OverlayIconChanged;
-                    ItemChangedHandler newHandler;
+                    ItemChangedHandler comparand;
                     do
                     {
-                        newHandler = priorHandler;
-                        ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Remove(newHandler, value);
+                        comparand = priorHandler;
+                        ItemChangedHandler newHandler = (ItemChangedHandler)Delegate.Remove(comparand, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref _OverlayIconChanged, latestValue, newHandler);
+                      ref _OverlayIconChanged, newHandler, comparand);
                     }
-                    while (priorHandler != newHandler);
+                    while (priorHandler != comparand);
                 }
             }
 
@@ -739,29 +739,29 @@ namespace TaskbarDock
                 add
                 {
                     ItemChangedHandler priorHandler = _Removed;
-                    ItemChangedHandler newHandler;
+                    ItemChangedHandler comparand;
                     do
                     {
-                        newHandler = priorHandler;
-                        ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Combine(newHandler, value);
+                        comparand = priorHandler;
+                        ItemChangedHandler newHandler = (ItemChangedHandler)Delegate.Combine(comparand, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref _Removed, latestValue, newHandler);
+                      ref _Removed, newHandler, comparand);
                     }
-                    while (priorHandler != newHandler);
+                    while (priorHandler != comparand);
                 }
 
                 remove
                 {
                     ItemChangedHandler priorHandler = _Removed;
-                    ItemChangedHandler newHandler;
+                    ItemChangedHandler comparand;
                     do
                     {
-                        newHandler = priorHandler;
-                        ItemChangedHandler latestValue = (ItemChangedHandler)Delegate.Remove(newHandler, value);
+                        comparand = priorHandler;
+                        ItemChangedHandler newHandler = (ItemChangedHandler)Delegate.Remove(comparand, value);
                         priorHandler = Interlocked.CompareExchange<ItemChangedHandler>(
-                      ref _Removed, latestValue, newHandler);
+                      ref _Removed, newHandler, comparand);
                     }
-                    while (priorHandler != newHandler);
+                    while (priorHandler != comparand);
                 }
             }
 
@@ -770,29 +770,29 @@ namespace TaskbarDock
                 add
                 {
                     Taskbar.HotkeyChordLaunchedEventEventHandler priorHandler = _HotkeyChordLaunched;
-                    Taskbar.HotkeyChordLaunchedEventEventHandler newHandler;
+                    Taskbar.HotkeyChordLaunchedEventEventHandler comparand;
                     do
                     {
-                        newHandler = priorHandler;
-                        Taskbar.HotkeyChordLaunchedEventEventHandler latestValue = (Taskbar.HotkeyChordLaunchedEventEventHandler)Delegate.Combine(newHandler, value);
+                        comparand = priorHandler;
+                        Taskbar.HotkeyChordLaunchedEventEventHandler newHandler = (Taskbar.HotkeyChordLaunchedEventEventHandler)Delegate.Combine(comparand, value);
                         priorHandler = Interlocked.CompareExchange<Taskbar.HotkeyChordLaunchedEventEventHandler>(
-                      ref _HotkeyChordLaunched, latestValue, newHandler);
+                      ref _HotkeyChordLaunched, newHandler, comparand);
                     }
-                    while (priorHandler != newHandler);
+                    while (priorHandler != comparand);
                 }
 
                 remove
                 {
                     Taskbar.HotkeyChordLaunchedEventEventHandler priorHandler = _HotkeyChordLaunched;
-                    Taskbar.HotkeyChordLaunchedEventEventHandler newHandler;
+                    Taskbar.HotkeyChordLaunchedEventEventHandler comparand;
                     do
                     {
-                        newHandler = priorHandler;
-                        Taskbar.HotkeyChordLaunchedEventEventHandler latestValue = (Taskbar.HotkeyChordLaunchedEventEventHandler)Delegate.Remove(newHandler, value);
+                        comparand = priorHandler;
+                        Taskbar.HotkeyChordLaunchedEventEventHandler newHandler = (Taskbar.HotkeyChordLaunchedEventEventHandler)Delegate.Remove(comparand, value);
                         priorHandler = Interlocked.CompareExchange<Taskbar.HotkeyChordLaunchedEventEventHandler>(
-                      ref _HotkeyChordLaunched, latestValue, newHandler);
+                      ref _HotkeyChordLaunched, newHandler, comparand);
                     }
-                    while (priorHandler != newHandler);
+                    while (priorHandler != comparand);
                 }
             }
 
@@ -801,29 +801,29 @@ namespace TaskbarDock
                 add
                 {
                     Taskbar.StatNotifyEventHandler priorHandler = _StatNotifyEvent;
-                    Taskbar.StatNotifyEventHandler newHandler;
+                    Taskbar.StatNotifyEventHandler comparand;
                     do
                     {
-                        newHandler = priorHandler;
-                        Taskbar.StatNotifyEventHandler latestValue = (Taskbar.StatNotifyEventHandler)Delegate.Combine(newHandler, value);
+                        comparand = priorHandler;
+                        Taskbar.StatNotifyEventHandler newHandler = (Taskbar.StatNotifyEventHandler)Delegate.Combine(comparand, value);
                         priorHandler = Interlocked.CompareExchange<Taskbar.StatNotifyEventHandler>(
-                      ref _StatNotifyEvent, latestValue, newHandler);
+                      ref _StatNotifyEvent, newHandler, comparand);
                     }
-                    while (priorHandler != newHandler);
+                    while (priorHandler != comparand);
                 }
 
                 remove
                 {
                     Taskbar.StatNotifyEventHandler priorHandler = _StatNotifyEvent;
-                    Taskbar.StatNotifyEventHandler newHandler;
+                    Taskbar.StatNotifyEventHandler comparand;
                     do
                     {
-                        newHandler = priorHandler;
-                        Taskbar.StatNotifyEventHandler latestValue = (Taskbar.StatNotifyEventHandler)Delegate.Remove(newHandler, value);
+                        comparand = priorHandler;
+                        Taskbar.StatNotifyEventHandler newHandler = (Taskbar.StatNotifyEventHandler)Delegate.Remove(comparand, value);
                         priorHandler = Interlocked.CompareExchange<Taskbar.StatNotifyEventHandler>(
-                      ref _StatNotifyEvent, latestValue, newHandler);
+                      ref _StatNotifyEvent, newHandler, comparand);
                     }
-                    while (priorHandler != newHandler);
+                    while (priorHandler != comparand);
                 }
             }
 
