@@ -1674,7 +1674,7 @@ namespace TaskbarDockUI.Services.GroupIcons
 				// For example, if the previous change was 30 ms ago, this change is redrawn only 50 ms
 				// later, below. The recorded style values are already updated, so a later identical
 				// notification returns early at the quick test.
-				if (SpanSinceLastUpdate.TotalMilliseconds >= 50)
+				MethodInvoker Redraw = delegate
 				{
 					// This flag is read by AnimatingIcon.SetOpacity during UpdateIcon. It must be
 					// set before UpdateIcon(true) and cleared right after, or later normal updates
@@ -1685,12 +1685,16 @@ namespace TaskbarDockUI.Services.GroupIcons
 					// of icons is unchanged.
 					UpdateIcon(true);
 					UpdatingSettings_TransparencyOnly = false;
+				};
+				if (SpanSinceLastUpdate.TotalMilliseconds >= 50)
+				{
+					Redraw();
 				}
 				else
 				{
 					// Drawn 50 ms later, unless a newer change has come in by then and takes its place.
 					DateTime TimeOfThisChange = TimeOfLastSettingsChangeUpdate;
-					TaskbarDock.Utils.QuickTimer(50, delegate { if (TimeOfThisChange == TimeOfLastSettingsChangeUpdate) { UpdatingSettings_TransparencyOnly = OnlyTransparencyChanged; UpdateEnabled(); UpdateIcon(true); UpdatingSettings_TransparencyOnly = false; } });
+					TaskbarDock.Utils.QuickTimer(50, delegate { if (TimeOfThisChange == TimeOfLastSettingsChangeUpdate) Redraw(); });
 				}
 			}
 
